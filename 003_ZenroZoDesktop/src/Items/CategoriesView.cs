@@ -12,7 +12,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using ZenroZo.Application;
 using ZenroZo.Desktop.Shell;
-using Spr = ZenroZo.Desktop.Medicines.MedicineRules;
+using Spr = ZenroZo.Desktop.Items.MedicineRules;
 
 namespace ZenroZo.Desktop.Items;
 

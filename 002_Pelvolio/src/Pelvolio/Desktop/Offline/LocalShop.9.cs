@@ -50,8 +50,6 @@ public sealed partial class LocalShop
     private static readonly string[] ReportKeys = ["bills", "cancelled", "taxablePaise",
         "taxPaise", "salesPaise", "paidAtCounterPaise", "returnsPaise", "netPaise"];
 
-    private static long SumMine(Func<System.Text.Json.Nodes.JsonNode, long> f, ref cq scope) => System.Linq.Enumerable.Sum(scope.mine, f);
-
     private sealed record Loaded(
         long Writes,
         System.Text.Json.Nodes.JsonObject Detail,

@@ -88,7 +88,7 @@ public static class BillSide
         var open = GridKit.Primary("Icon.Printer", GridKit.T("bh.open"), () => shell.Open("/bills/invoice", new InvoiceView(shell, id)));
         open.HorizontalAlignment = HorizontalAlignment.Stretch;
         ((Border)open.Content).HorizontalAlignment = HorizontalAlignment.Stretch;
-        ((Border)open.Content).Child!.HorizontalAlignment = HorizontalAlignment.Center;
+        ((FrameworkElement)((Border)open.Content).Child).HorizontalAlignment = HorizontalAlignment.Center;
 
         // A missing invoice number leaves the panel title empty rather than failing.
         return GridKit.SidePanel(((string?)inv["invoiceNo"]) ?? "", stack, open, room);

@@ -97,8 +97,8 @@ public sealed class InvoiceView : UserControl
                 // design 0.
                 e.Handled = true;
                 var designs = InvoiceDocument.DesignsFor(_template);
-                var i = Array.FindIndex(designs, d => d.key == Design);
-                PickDesign(designs[(i + (e.Key == Key.Right ? 1 : designs.Length - 1)) % designs.Length].key);
+                var i = Array.FindIndex(designs, d => d.Key == Design);
+                PickDesign(designs[(i + (e.Key == Key.Right ? 1 : designs.Length - 1)) % designs.Length].Key);
             }
         };
         // Focus comes first so PreviewKeyDown receives keys at once, even while the bill is still
@@ -140,7 +140,7 @@ public sealed class InvoiceView : UserControl
             // A kept design key that this template no longer offers falls back to the template's
             // first design. Designs are kept per template key, so each template remembers its own
             // look.
-            return designs.Any(d => d.key == kept) ? kept! : designs[0].key;
+            return designs.Any(d => d.Key == kept) ? kept! : designs[0].Key;
         }
     }
 

@@ -93,6 +93,23 @@ public static partial class BillRules
         return i;
     }
 
+    /// A new line from a stock search hit: stock from its qty, the batch from its first batch.
+    /// A product packed in strips starts by the strip, the way the counter sells it.
+    private static BillLine LineFrom(JsonNode m) => new()
+    {
+        VariantId = Text(m["variantId"]), ProductId = Text(m["productId"]),
+        Label = Text(m["label"]), Unit = Text(m["unit"]),
+        Custom = m["custom"] is JsonObject c ? (JsonObject)c.DeepClone() : null,
+        Rack = (string?)m["rack"],
+        BatchNo = (string?)m["firstBatch"]?["batchNo"], Expiry = (string?)m["firstBatch"]?["expiry"],
+        Stock = (string?)m["qty"] ?? "0",
+        MrpPaise = m["mrpPaise"] is { } mrp ? Js.Whole(mrp) : null,
+        SalePricePaise = m["salePricePaise"] is { } sp ? Js.Whole(sp) : 0,
+        WholesalePricePaise = m["wholesalePricePaise"] is { } wp ? Js.Whole(wp) : null,
+        StripOf = StripOf(m),
+        ByStrip = StripOf(m) is not null,
+    };
+
     // Quantity: up to 3 decimals, no exponent; it must also be above zero.
     [GeneratedRegex(@"^\d{1,11}(\.\d{1,3})?$")]
     private static partial Regex QtyPattern();

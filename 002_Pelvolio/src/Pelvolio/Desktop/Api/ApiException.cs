@@ -4,14 +4,15 @@ namespace Pelvolio.Desktop.Api;
 
 /// The web's one voice: { code, english, hindi, fields? } from every API
 /// error, and a sentence for whatever went wrong on the wire.
-public sealed class ApiException : Exception
+public sealed class ApiException(int status, string code, string english, string hindi,
+    IReadOnlyDictionary<string, string>? fields = null, object? details = null) : Exception(english)
 {
-    public int Status { get; }
-    public string Code { get; }
-    public string English { get; }
-    public string Hindi { get; }
-    public IReadOnlyDictionary<string, string> Fields { get; }
-    public object? Details { get; }
+    public int Status { get; } = status;
+    public string Code { get; } = code;
+    public string English { get; } = english;
+    public string Hindi { get; } = hindi;
+    public IReadOnlyDictionary<string, string> Fields { get; } = fields ?? new Dictionary<string, string>();
+    public object? Details { get; } = details;
 
     /// The exchange never produced an answer worth shaping — unreachable or
     /// too slow (stopped service, dead VPN). What the cashier sees is the

@@ -240,7 +240,7 @@ public sealed partial class LocalShop
                 }
             }
         var next = NextOffline(branchId, priced.ChargeTax);
-        string? device = Copy.Device;
+        Device? device = Copy.Device;
         // With no device or no series for this branch, year and kind, the bill cannot be numbered
         // offline. It is refused with 503 instead of being saved without a number.
         if (device is null || next is null)
@@ -250,25 +250,14 @@ public sealed partial class LocalShop
         var userName = Db.Read(t => (string?)t.Kv("userName"));
         // The body queued for the server: each line as this computer priced it.
         JsonObject send = (JsonObject)body.DeepClone();
-        // Only manual prices and batch-potency rates are pinned into the queued lines. Other lines
-        // are left for the server to price. "unit" is removed from every line.
-        send["lines"] = new JsonArray(body["lines"]!.AsArray().Select((l, i) => { JsonObject o = (JsonObject)l!.DeepClone(); var c = priced.Priced[i]; o.Remove("unit"); if (c.Manual) o["price"] = c.SalePaise; else if (c.BatchAllocation is { Potency: not null }) o["price"] = c.RatePaise; return (JsonNode?)o; }).ToArray());
+        // Only manual prices are pinned into the queued lines. Other lines are left for the server
+        // to price. "unit" is removed from every line.
+        send["lines"] = new JsonArray(body["lines"]!.AsArray().Select((l, i) => { JsonObject o = (JsonObject)l!.DeepClone(); var c = priced.Priced[i]; o.Remove("unit"); if (c.RateSource is "manual" or "offline") o["price"] = c.RatePaise; return (JsonNode?)o; }).ToArray());
 
-        JsonObject invoice = Db.Write(tx =>
-        {
-            // The number is read and bumped inside the write transaction, so two saves cannot get
-            // the same number. With no stored counter the series' own NextNumber is used. The
-            // stored value is the next number to give, not the last one given.
-            long number = (int?)tx.Kv("seq:" + series.Id) ?? series.NextNumber;
-            tx.SetKv("seq:" + series.Id, number + 1);
-            var memberSale = MemberSaleInput(tx);
-            // The body's own id is preferred as the reference key. The path id is used when the
-            // body has none.
-            string refKey = (string?)body["id"] ?? id;
-            return memberSale is null
-                ? Client.PayCash(tx, shop, id, body, at, day, userName, member: false, begun: null)
-                : PayMember(tx, memberSale, shop, body, at, day, userName, refKey);
-        });
+        // The number is read and bumped inside the write transaction, so two saves cannot get the
+        // same number.
+        JsonObject invoice = Db.Write(tx => SaveInvoice(tx, id, branchId, priced, series, day, partyRow, body,
+            result, paidTotal, outstanding, stamp, userName ?? "", pays, tracked, device, send));
         invoice["shop"] = ShopOf(branchId);
         invoice["offline"] = true;
         return new JsonObject { ["invoice"] = invoice, ["warnings"] = new JsonArray(warnings.Select(w => (JsonNode?)w).ToArray()) };

@@ -77,7 +77,7 @@ public sealed partial class LocalShop
             var l = Need();
             var scope = Scope();
             var path = "/businesses/" + Copy.BusinessId + "/stock/" + kind;
-            bool Branch(string? b) => b != null && l.Branches.TryGetValue(b, out var x) && x.active;
+            bool Branch(string? b) => IsBranchInScope(b, scope, l) && l.Detail["branches"]!.AsArray().Any(x => (string?)x!["id"] == b && ((bool?)x["active"] ?? false));
 
             // local deltas only. The OUTBOX row always carries the ORIGINAL body.
             var deltas = new List<(string branch, string variantId, long delta)>();
@@ -129,12 +129,7 @@ public sealed partial class LocalShop
             }
 
             var work = _newId();
-            Db.Write(t =>
-            {
-                foreach (var k in deltas) ShopCopy.AddDelta(t, work, "stock", k.branch, k.variantId, k.delta, false);
-                t.Exec("INSERT INTO outbox (id, kind, method, path, body, key, label, status, error, created_at)\nVALUES ($1, 'receipt', 'POST', $2, $3, $4, $5, 'pending', NULL, $6)",
-                    work, path, body, _newId(), label, Iso(_now()));
-            });
+            Db.Write(t => SaveStockMove(t, work, deltas, path, body, label));
             // The document id returned is the outbox work id, which also tags the local deltas.
             return new JsonObject { ["documentId"] = work, ["lines"] = lines.Count };
         }
@@ -203,15 +198,9 @@ public sealed partial class LocalShop
                 ["active"] = true, ["balancePaise"] = input["openingBalancePaise"]?.DeepClone(),
                 ["updatedAt"] = Iso(_now()), ["lastActivityDate"] = null,
             };
-            Db.Write(t =>
-            {
-                var work = _newId();
-                t.Exec("INSERT INTO outbox (id, kind, method, path, body, key, label, status, error, created_at)\nVALUES ($1, 'create', 'POST', $2, $3, $4, $5, 'pending', NULL, $6)",
-                    work, $"/businesses/{Copy.BusinessId}/parties", raw, _newId(), (string)party["name"]!, Iso(_now()));
-                // Upsert, so a create repeated with the same id overwrites the cached row instead
-                // of failing.
-                t.Exec("INSERT INTO parties (id, doc) VALUES ($1, $2) ON CONFLICT (id) DO UPDATE SET doc = excluded.doc", id, party);
-            });
+            // Upsert, so a create repeated with the same id overwrites the cached row instead of
+            // failing.
+            Db.Write(t => SaveParty(t, id, party, raw));
             return new JsonObject { ["party"] = party };
         }
 

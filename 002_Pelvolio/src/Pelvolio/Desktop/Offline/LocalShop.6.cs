@@ -11,12 +11,7 @@ public sealed partial class LocalShop
         var cur = Need();
         var raw = (JsonObject)body.DeepClone();
         raw["id"] = body["id"]?.DeepClone() ?? (JsonNode)_newId();
-        raw["variants"] = new JsonArray((body["variants"] as JsonArray ?? new JsonArray()).Select(v =>
-        {
-            var n = v is JsonObject o ? (JsonObject)o.DeepClone() : new JsonObject();
-            n["id"] = v?["id"]?.DeepClone() ?? (JsonNode)_newId();
-            return (JsonNode)n;
-        }).ToArray());
+        raw["variants"] = new JsonArray((body["variants"] as JsonArray ?? new JsonArray()).Select(VariantWithId).ToArray());
         var input = ProductSchemas.Create.Parse(raw).AsObject();
         var id = (string)input["id"]!;
 
@@ -106,11 +101,7 @@ public sealed partial class LocalShop
             }).ToArray()),
             ["pending"] = true,
         };
-        Db.Write(t =>
-        {
-            t.Exec(LocalShop.Sql.InsertProduct, id, product);
-            Outbox.Queue(t, _now, _newId, "create", "POST", $"/businesses/{Copy.BusinessId}/products", raw, $"create:{id}", (string?)product["name"] ?? "");
-        });
+        Db.Write(t => SaveProduct(t, id, product, input, branch, opening.Select(x => (x.id!, x.i)).ToList(), variants!, raw));
         return new JsonObject
         {
             ["product"] = WithStock((JsonObject)product),
@@ -196,7 +187,7 @@ public sealed partial class LocalShop
         return Product(id);
     }
 
-    private List<(JsonObject, string, string, long?)> StockRows(string? branchId)
+    private List<(JsonObject Row, string Label, string Severity, long? ValuePaise)> StockRows(string? branchId)
     {
         var cur = Need();
         var branches = branchId is not null ? new HashSet<string> { branchId } : Scope();
@@ -205,7 +196,7 @@ public sealed partial class LocalShop
         var variants = products.SelectMany(p => p["variants"]!.AsArray()).Where(v => (bool?)v!["active"] == true)
             .Select(v => (string)v!["id"]!).ToList();
         var qty = StockMilli(branches, variants);
-        var rows = new List<(JsonObject, string, string, long?)>();
+        var rows = new List<(JsonObject Row, string Label, string Severity, long? ValuePaise)>();
         foreach (var p in products)
         foreach (var v in p["variants"]!.AsArray().Select(v => v).OrderBy(v => Js.Whole(v!["position"])))
         {

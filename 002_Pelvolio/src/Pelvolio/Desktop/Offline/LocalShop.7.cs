@@ -102,11 +102,11 @@ public sealed partial class LocalShop
         var all = AllInvoices();
         // Invoices are filtered by the day that Settings.IstDay gives for their timestamp, but
         // line 117 groups them by the raw invoiceDate string.
-        var bills = all.Where(i => In(Settings.IstDay(DateTimeOffset.Parse((string)i.Invoice["invoiceDate"]!, CultureInfo.InvariantCulture)))).Select(i => i.Invoice).ToList();
+        var bills = all.Where(i => In(Settings.IstDay(DateTimeOffset.Parse((string)i.doc["invoiceDate"]!, CultureInfo.InvariantCulture)))).Select(i => i.doc).ToList();
         // Returns come from pending local returns when a saved copy exists, otherwise from each
         // invoice's own returns; the payment list is always empty here, so returns never move
         // received or refunded amounts by mode.
-        var returns = kept is not null ? PendingList("returns").Select(r => (Day: (string)r["returnDate"]!, Paise: Js.Whole(r["totalPaise"]), Pays: new List<(string Mode, long Paise)>())) : all.SelectMany(i => (i.Invoice["returns"] as JsonArray ?? new JsonArray()).Select(r => (Day: (string)r!["returnDate"]!, Paise: Js.Whole(r["totalPaise"]), Pays: new List<(string Mode, long Paise)>())));
+        var returns = kept is not null ? PendingList("returns").Select(r => (Day: (string)r["returnDate"]!, Paise: Js.Whole(r["totalPaise"]), Pays: new List<(string Mode, long Paise)>())) : all.SelectMany(i => (i.doc["returns"] as JsonArray ?? new JsonArray()).Select(r => (Day: (string)r!["returnDate"]!, Paise: Js.Whole(r["totalPaise"]), Pays: new List<(string Mode, long Paise)>())));
 
         void Add(JsonObject o, string key, long add) => o[key] = Js.Whole(o[key]) + add;
         var byDay = new Dictionary<string, JsonObject>();

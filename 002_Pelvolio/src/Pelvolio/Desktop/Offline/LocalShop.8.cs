@@ -62,10 +62,6 @@ public sealed partial class LocalShop
         return stats;
     }
 
-    /// <summary>This computer's list of notes held here.</summary>
-    private JsonArray PendingList(string name) =>
-        Db.Read(t => t.Kv("pending:" + name) as JsonArray) ?? new JsonArray();
-
     /// <summary>
     /// Save a sales return with the screen closed — the same numbers the server would compute.
     /// </summary>
@@ -260,10 +256,4 @@ public sealed partial class LocalShop
 
         long MineSum(Func<JsonNode, long> pick) => mine.Sum(pick);
     }
-
-    private static JsonObject Summarise(GstBillResult r) => new()
-    {
-        ["grossPaise"] = r.GrossPaise, ["discountPaise"] = r.DiscountPaise, ["taxablePaise"] = r.TaxablePaise, ["cgstPaise"] = r.CgstPaise,
-        ["sgstPaise"] = r.SgstPaise, ["igstPaise"] = r.IgstPaise, ["cessPaise"] = r.CessPaise, ["roundOffPaise"] = r.RoundOffPaise, ["totalPaise"] = r.TotalPaise,
-    };
 }

@@ -50,6 +50,16 @@ public sealed partial class LocalShop
     private static readonly string[] ReportKeys = ["bills", "cancelled", "taxablePaise",
         "taxPaise", "salesPaise", "paidAtCounterPaise", "returnsPaise", "netPaise"];
 
+    /// <summary>This computer's list of notes held here.</summary>
+    private JsonArray PendingList(string name) =>
+        Db.Read(t => t.Kv("pending:" + name) as JsonArray) ?? new JsonArray();
+
+    private static JsonObject Summarise(GstBillResult r) => new()
+    {
+        ["grossPaise"] = r.GrossPaise, ["discountPaise"] = r.DiscountPaise, ["taxablePaise"] = r.TaxablePaise, ["cgstPaise"] = r.CgstPaise,
+        ["sgstPaise"] = r.SgstPaise, ["igstPaise"] = r.IgstPaise, ["cessPaise"] = r.CessPaise, ["roundOffPaise"] = r.RoundOffPaise, ["totalPaise"] = r.TotalPaise,
+    };
+
     private sealed record Loaded(
         long Writes,
         System.Text.Json.Nodes.JsonObject Detail,

@@ -162,7 +162,7 @@ public sealed partial class LocalShop
     {
         var scope = Scope();
         return Db.Read(t => t.Rows("SELECT doc, pending FROM invoices ORDER BY id",
-                r => (JsonNode.Parse(r.GetString(0))!.AsObject(), r.GetInt64(1) == 1)))
+                r => (doc: JsonNode.Parse(r.GetString(0))!.AsObject(), pending: r.GetInt64(1) == 1)))
             .Where(i => scope is null || (string?)i.doc["branchId"] is { } b && scope.Contains(b)).ToList();
     }
 

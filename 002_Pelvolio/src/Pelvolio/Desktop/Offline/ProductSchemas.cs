@@ -233,7 +233,7 @@ public static class ProductSchemas
     public static readonly Z Create = Z.Object([
             ("id", Z.Uuid().Optional()),
             .. Shape(true),
-            ("variants", Z.Array(Variant, min: 1, message: "Add at least one variant", max: 200)),
+            ("variants", Z.Array(Variant, min: 1, minMessage: "Add at least one variant", max: 200)),
             ("openingQty", Z.Array(PositiveQty().Nullable(), max: 200).Optional()),
             ("openingBatch", Z.Object([
                 ("batchNo", Z.String(c => c.Trim().Max(30)).Optional()),

@@ -70,6 +70,11 @@ public sealed class ShopCopy
     "INSERT INTO parties (id, doc, pending) VALUES ($1, $2, 0) ON CONFLICT (id) DO UPDATE SET doc = excluded.doc, pending = 0",
     (string)party["id"]!, party));
 
+  /// <summary>An outbox row as it is sent: the path without its leading '/', the body as
+  /// ReturnForServer gives it (a DELETE keeps none), and the row's key as the Idempotency-Key.</summary>
+  public (string Url, JsonNode Body, string Version) Path(OutboxRow r) =>
+    (r.Path.TrimStart('/'), ReturnForServer(r.Body) ?? new JsonObject(), r.Key);
+
   public void DropPending(string list, string id) => Db.Write(t =>
   {
     if (t.Kv("pending:" + list) is not JsonArray all) return;

@@ -22,7 +22,7 @@ public static class StockSchemas
     static Z Qty(Regex pattern) => Z.String(c => c.Trim().Regex(pattern, "Up to 3 decimals, e.g. 1.250"));
     static Z Note => Z.String(c => c.Trim().Max(300)).Optional();
 
-    static Z Lines(Z line) => Z.Array(line, min: 1, minMsg: "Add at least one item", max: 500, maxMsg: "Max 500 items at once")
+    static Z Lines(Z line) => Z.Array(line, min: 1, minMessage: "Add at least one item", max: 500, maxMessage: "Max 500 items at once")
         .SuperRefine((list, add) =>
         {
             // Items with no readable variantId all map to null, so a second such item is also

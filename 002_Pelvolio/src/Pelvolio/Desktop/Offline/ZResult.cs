@@ -6,7 +6,7 @@ namespace Pelvolio.Desktop.Offline;
 /// The outcome of reading an optional text field. <see cref="Halted"/> means the form is valid
 /// so far but the save must stop without writing.
 /// </summary>
-public readonly record struct ZResult(
+public record struct ZResult(
     bool Issues, bool Aborted, bool Present, JsonNode? Value, bool Halted = false)
 {
     public static ZResult Good(JsonNode? value) => new(false, false, true, value);

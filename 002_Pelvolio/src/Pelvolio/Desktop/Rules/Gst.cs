@@ -118,16 +118,16 @@ public static class Gst
 
         return new GstBillResult(
             Lines: lineResults,
-            BillGrossPaise: lineResults.Sum(l => l.GrossPaise),
-            BillDiscountPaise: lineResults.Sum(l => l.DiscountPaise) + lineResults.Sum(l => l.BillDiscountSharePaise),
-            BillTaxablePaise: lineResults.Sum(l => l.TaxablePaise),
-            BillCgstPaise: lineResults.Sum(l => l.CgstPaise),
-            BillSgstPaise: lineResults.Sum(l => l.SgstPaise),
-            BillIgstPaise: lineResults.Sum(l => l.IgstPaise),
-            BillCessPaise: lineResults.Sum(l => l.CessPaise),
+            GrossPaise: lineResults.Sum(l => l.GrossPaise),
+            DiscountPaise: lineResults.Sum(l => l.DiscountPaise) + lineResults.Sum(l => l.BillDiscountSharePaise),
+            TaxablePaise: lineResults.Sum(l => l.TaxablePaise),
+            CgstPaise: lineResults.Sum(l => l.CgstPaise),
+            SgstPaise: lineResults.Sum(l => l.SgstPaise),
+            IgstPaise: lineResults.Sum(l => l.IgstPaise),
+            CessPaise: lineResults.Sum(l => l.CessPaise),
             RoundOffPaise: grandTotal - totalPreRound,
-            GrandTotalPaise: grandTotal,
-            RateBreakdown: rateBreakdown,
+            TotalPaise: grandTotal,
+            TaxSummary: rateBreakdown,
             EngineVersion: EngineVersion
         );
     }

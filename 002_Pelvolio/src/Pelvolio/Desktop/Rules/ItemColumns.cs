@@ -261,11 +261,11 @@ public static class ItemColumns
         var show = GateOpen(s, entry.Gate) && (entry.Fixed || row.On);
         return new ItemFieldView(
             Key: key,
-            Show: show,
-            Fixed: entry.Fixed,
+            On: show,
+            Always: entry.Fixed,
             Label: row.Label.Length > 0 ? row.Label : entry.Label,
-            Default: entry.Label,
-            Renamed: row.Label != "",
+            DefaultLabel: entry.Label,
+            Custom: row.Label != "",
             Required: show && (entry.Fixed || row.Required),
             Print: show && entry.Catalogue && row.Print);
     }

@@ -28,8 +28,14 @@ internal static class Js
     /// <summary>
     /// The node's JSON text read as an integer; <c>0</c> when there is no node.
     /// </summary>
-    public static long Whole(System.Text.Json.Nodes.JsonNode? n)
+    public static long Whole(this System.Text.Json.Nodes.JsonNode? n)
         => n != null ? long.Parse(n.ToJsonString(), CultureInfo.InvariantCulture) : 0;
+
+    /// <summary>
+    /// The node's ISO text as an exact instant.
+    /// </summary>
+    public static DateTimeOffset DateTime(System.Text.Json.Nodes.JsonNode? n)
+        => DateTimeOffset.Parse((string)n!, CultureInfo.InvariantCulture);
 
     /// <summary>
     /// <see cref="Whole"/>, or <c>null</c> when there is no node.

@@ -55,6 +55,10 @@ public sealed class PricingError(string Code, string message,
     /// </summary>
     public string Code { get; } = Code;
 
+    /// <summary>The pricer's form: the first field's message stands as the message.</summary>
+    public PricingError(string code, IReadOnlyList<KeyValuePair<string, string>> fields)
+        : this(code, fields.Count > 0 ? fields[0].Value : code, fields) { }
+
     /// <summary>
     /// A null Fields argument becomes an empty list, so consumers can enumerate field errors
     /// without a null check; each pair is (Field, Message).

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ZenroZo.Application;
 using ZenroZo.Desktop.Bills;
-using ZenroZo.Desktop.Controls;
 using ZenroZo.Desktop.Items;
 using ZenroZo.Desktop.Shell;
 

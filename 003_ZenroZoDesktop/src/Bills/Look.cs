@@ -1,5 +1,4 @@
 using ZenroZo.Application;
-using ZenroZo.Application.Suppliers;
 using ZenroZo.Desktop.Items;
 using ZenroZo.Desktop.Ui;
 using System.Text.Json.Nodes;

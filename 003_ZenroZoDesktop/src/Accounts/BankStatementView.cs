@@ -115,7 +115,7 @@ public sealed class BankStatementView : UserControl
     {
         RenderHeader();
         var s = _view?["summary"];
-        _tabs.Content = GridKit.Tabs<string>(
+        _tabs.Content = GridKit.Tabs(
             [("open", "bs.t.open"), ("matched", "bs.t.matched"), ("ignored", "bs.t.ignored"), ("all", "bs.t.all"), ("only", "bs.t.only")],
             _tab,
             s is null ? null : new JsonObject { ["open"] = Js.Whole(s["open"]), ["matched"] = Js.Whole(s["matched"]), ["ignored"] = Js.Whole(s["ignored"]), ["all"] = Js.Whole(s["lines"]), ["only"] = _view?["pelvolioOnly"]?.AsArray().Count ?? 0 },

@@ -72,9 +72,9 @@ public sealed class CashBankView : UserControl
         }
         var t = _overview?["totals"];
         var stats = GridKit.Stats([
-            GridKit.Stat("Icon.Wallet", GridKit.T("cb.cash"), t is null ? null : Money(t, "cashPaise"), wrap: true),
-            GridKit.Stat("Icon.Landmark", GridKit.T("cb.bank"), t is null ? null : Money(t, "bankPaise"), wrap: true),
-            GridKit.Stat("Icon.Building2", GridKit.T("cb.all"), t is null ? null : Money(t, "allPaise"), wrap: true)]);
+            GridKit.Stat("Icon.Wallet", GridKit.T("cb.cash"), t is null ? null : Money(t, "cashPaise")),
+            GridKit.Stat("Icon.Landmark", GridKit.T("cb.bank"), t is null ? null : Money(t, "bankPaise")),
+            GridKit.Stat("Icon.Building2", GridKit.T("cb.all"), t is null ? null : Money(t, "allPaise"))]);
         stats.VerticalAlignment = VerticalAlignment.Center;
         _header.SetStats(stats, stats.Children.Count);
     }

@@ -151,11 +151,11 @@ public sealed class HeldView : UserControl
         var amount = _held.Sum(RegisterRules.HeldAmount);
         var stats = GridKit.Stats(new()
         {
-            GridKit.Stat("Icon.PauseCircle", T("hb.count"), GridKit.Count(_held.Count), count: true),
-            GridKit.Stat("Icon.IndianRupee", T("hb.amount"), MedicineRules.Rupees(amount), count: true),
+            GridKit.Stat("Icon.PauseCircle", T("hb.count"), GridKit.Count(_held.Count)),
+            GridKit.Stat("Icon.IndianRupee", T("hb.amount"), MedicineRules.Rupees(amount)),
             GridKit.Stat("Icon.CalendarClock", T("hb.oldest"),
-                oldest.Length == 0 ? "—" : RegisterRules.Ago(oldest, DateTimeOffset.Now), count: true),
-            GridKit.Stat("Icon.Pill", T("hb.lines"), GridKit.Count(_held.Sum(h => h["lines"]?.AsArray().Count ?? 0)), count: true),
+                oldest.Length == 0 ? "—" : RegisterRules.Ago(oldest, DateTimeOffset.Now)),
+            GridKit.Stat("Icon.Pill", T("hb.lines"), GridKit.Count(_held.Sum(h => h["lines"]?.AsArray().Count ?? 0))),
         });
         stats.VerticalAlignment = S.VerticalAlignment.Center;
         // The header is rebuilt on every render, so its children are cleared first. Otherwise the

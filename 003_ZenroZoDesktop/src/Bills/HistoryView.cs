@@ -334,12 +334,12 @@ public sealed class HistoryView : UserControl
         _stats.Content = GridKit.Stats(
         [
             GridKit.Stat("Icon.ReceiptText", GridKit.T("bh.bills"), s is null ? null : GridKit.Count(Js.Whole(s["bills"])),
-                active: _status == "final" && _modeKey == "all", onPress: async () => await SetStatus("final"), first: true),
-            GridKit.Stat("Icon.IndianRupee", GridKit.T("bh.sales"), s is null ? null : MedicineRules.Rupees(Js.Whole(s["totalPaise"])), first: true),
-            GridKit.Stat("Icon.Wallet", GridKit.T("nb.cash"), Mode("cash"), active: _modeKey == "cash", onPress: async () => await SetMode(_modeKey == "cash" ? "all" : "cash"), first: true),
-            GridKit.Stat("Icon.Smartphone", GridKit.T("nb.upi"), Mode("upi"), active: _modeKey == "upi", onPress: async () => await SetMode(_modeKey == "upi" ? "all" : "upi"), first: true),
-            GridKit.Stat("Icon.CreditCard", GridKit.T("nb.card"), Mode("card"), active: _modeKey == "card", onPress: async () => await SetMode(_modeKey == "card" ? "all" : "card"), first: true),
-            GridKit.Stat("Icon.Ban", GridKit.T("bh.cancelled"), s is null ? null : GridKit.Count(Js.Whole(s["cancelled"])), active: _status == "cancelled", onPress: async () => await SetStatus(_status == "cancelled" ? "all" : "cancelled"), first: true),
+                on: _status == "final" && _modeKey == "all", open: async () => await SetStatus("final")),
+            GridKit.Stat("Icon.IndianRupee", GridKit.T("bh.sales"), s is null ? null : MedicineRules.Rupees(Js.Whole(s["totalPaise"]))),
+            GridKit.Stat("Icon.Wallet", GridKit.T("nb.cash"), Mode("cash"), on: _modeKey == "cash", open: async () => await SetMode(_modeKey == "cash" ? "all" : "cash")),
+            GridKit.Stat("Icon.Smartphone", GridKit.T("nb.upi"), Mode("upi"), on: _modeKey == "upi", open: async () => await SetMode(_modeKey == "upi" ? "all" : "upi")),
+            GridKit.Stat("Icon.CreditCard", GridKit.T("nb.card"), Mode("card"), on: _modeKey == "card", open: async () => await SetMode(_modeKey == "card" ? "all" : "card")),
+            GridKit.Stat("Icon.Ban", GridKit.T("bh.cancelled"), s is null ? null : GridKit.Count(Js.Whole(s["cancelled"])), on: _status == "cancelled", open: async () => await SetStatus(_status == "cancelled" ? "all" : "cancelled")),
         ]);
     }
 

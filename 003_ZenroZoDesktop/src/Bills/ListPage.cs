@@ -21,7 +21,7 @@ public static class ListPage
 {
     /// <summary>Page title with its stats.</summary>
     public static DockPanel Header(string title, IList<FrameworkElement> stats,
-        FrameworkElement? action)
+        FrameworkElement? action = null)
     {
         var parts = new DockPanel { Margin = new(0, 0, 0, 8) };
         parts.Children.Add(GridKit.Docked(

@@ -136,14 +136,11 @@ public sealed class PaymentsInView : UserControl
                 () => _shell.Navigate("/bills/udhaar")), Dock.Right, new Thickness(12, 0, 0, 0)));
 
         var stats = GridKit.Stats([
-            GridKit.Stat("Icon.ReceiptText", GridKit.T("pi.receipts"), s is null ? null : GridKit.Count(Js.Whole(s["inCount"])),
-                K: true),
-            GridKit.Stat("Icon.IndianRupee", GridKit.T("pi.received"), s is null ? null : MedicineRules.Rupees(Js.Whole(s!["inPaise"])),
-                K: true),
+            GridKit.Stat("Icon.ReceiptText", GridKit.T("pi.receipts"), s is null ? null : GridKit.Count(Js.Whole(s["inCount"]))),
+            GridKit.Stat("Icon.IndianRupee", GridKit.T("pi.received"), s is null ? null : MedicineRules.Rupees(Js.Whole(s!["inPaise"]))),
             GridKit.Stat("Icon.Wallet", GridKit.T("pi.toCollect"), _dues is null ? null : MedicineRules.Rupees(Js.Whole(_dues["totalPaise"])),
-                false, () => _shell.Navigate("/bills/udhaar"), K: true),
-            GridKit.Stat("Icon.Users", GridKit.T("pi.owing"), _dues is null ? null : GridKit.Count(Js.Whole(_dues["count"])),
-                K: true),
+                false, () => _shell.Navigate("/bills/udhaar")),
+            GridKit.Stat("Icon.Users", GridKit.T("pi.owing"), _dues is null ? null : GridKit.Count(Js.Whole(_dues["count"]))),
         ]);
         stats.VerticalAlignment = VerticalAlignment.Center;
         _header.Children.Add(stats);

@@ -132,9 +132,9 @@ public sealed class UdhaarView : UserControl
             ? Outline("Icon.Wallet", T("pl.title"), () => _shell.Navigate("/purchases"), 28)
             : Outline("Icon.Wallet", T("pi.title"), () => _shell.Navigate("/bills/payments"), 28), Dock.Right, new(12, 0, 0, 0)));
         var stats = Stats([
-            Stat("Icon.Users", T(_suppliers ? "po.suppliers" : "ud.customers"), due is null ? null : Count(Js.Whole(due["count"])), live: true),
-            Stat("Icon.ReceiptText", T(_suppliers ? "po.bills" : "ud.bills"), due is null ? null : Count(Js.Whole(due["unpaidBills"]?["count"])), live: true),
-            Stat("Icon.IndianRupee", T(_suppliers ? "po.total" : "ud.total"), due is null ? null : MedicineRules.Rupees(Js.Whole(due["totalPaise"])), live: true),
+            Stat("Icon.Users", T(_suppliers ? "po.suppliers" : "ud.customers"), due is null ? null : Count(Js.Whole(due["count"]))),
+            Stat("Icon.ReceiptText", T(_suppliers ? "po.bills" : "ud.bills"), due is null ? null : Count(Js.Whole(due["unpaidBills"]?["count"]))),
+            Stat("Icon.IndianRupee", T(_suppliers ? "po.total" : "ud.total"), due is null ? null : MedicineRules.Rupees(Js.Whole(due["totalPaise"]))),
             Stat("Icon.CalendarClock", T("ud.old"), due is null ? null : MedicineRules.Rupees(over60), _ageKey == "30", () => { if (_age is not null) ListPage.Set(_age, _ageKey == "30" ? "all" : "30"); }, true),
         ]);
         stats.VerticalAlignment = VerticalAlignment.Center;

@@ -24,8 +24,8 @@ public static class GridKit
     public static readonly SolidColorBrush Orange = Hex("#b4530a");
     public static readonly SolidColorBrush Amber = Hex("#9a6700");
 
-    public static Brush B(string key) => (Brush)Application.Current.FindResource(key);
-    public static Geometry Shape(string icon) => (Geometry)Application.Current.FindResource(icon);
+    public static Brush B(string key) => (Brush)System.Windows.Application.Current.FindResource(key);
+    public static Geometry Shape(string icon) => (Geometry)System.Windows.Application.Current.FindResource(icon);
     public static SolidColorBrush Hex(string hex)
     {
         var b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
@@ -85,7 +85,7 @@ public static class GridKit
 
     public static TextBlock Right(TextBlock t) { t.TextAlignment = TextAlignment.Right; return t; }
 
-    public static T Docked<T>(T e, Dock side, Thickness? margin = null) where T : FrameworkElement
+    public static T Docked<T>(T e, Dock side = Dock.Left, Thickness? margin = null) where T : FrameworkElement
     {
         DockPanel.SetDock(e, side);
         if (margin is { } m) e.Margin = m;
@@ -104,11 +104,11 @@ public static class GridKit
     /// </summary>
     public static Button Press(UIElement content, Brush back, Brush? border,
         System.Action go, double height = 28, Thickness? padding = null,
-        string? name = null, double radius = -1)
+        string? name = null, double radius = -1, double minWidth = 0)
     {
         var face = new Border
         {
-            Child = content,
+            Child = content, MinWidth = minWidth,
             Background = back,
             BorderBrush = border ?? Brushes.Transparent,
             BorderThickness = new Thickness(border is null ? 0 : 1),
@@ -178,13 +178,13 @@ public static class GridKit
     }
 
     /// <summary>The heading row.</summary>
-    public static Grid Heads(GridLength[] columns, string[] heads, ISet<int> right)
+    public static Grid Heads(GridLength[] columns, string[] heads, HashSet<int>? right = null)
     {
         var row = RowGrid(columns);
         for (var i = 0; i < heads.Length; i++)
         {
             var t = Words(heads[i].ToUpper(CultureInfo.InvariantCulture), 11, B("Ink2"), FontWeights.Medium);
-            if (right.Contains(i)) t.TextAlignment = TextAlignment.Right;
+            if (right?.Contains(i) == true) t.TextAlignment = TextAlignment.Right;
             // A "#" heading is centred even when its column is listed as right aligned, since this
             // check comes last.
             if (heads[i] == "#") t.TextAlignment = TextAlignment.Center;
@@ -267,7 +267,7 @@ public static class GridKit
         }
     }
 
-    public static UIElement Empty(string title, string hint)
+    public static UIElement Empty(string title, string? hint = null)
     {
         var box = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 24, 0, 24) };
         box.Children.Add(Art("medicine-jar", 96));
@@ -285,8 +285,8 @@ public static class GridKit
     /// The headline cards: an icon in a soft disc, the count in bold, the
     /// label beside it. A card with an action is a button.
     /// </summary>
-    public static FrameworkElement Stat(string icon, string title, string? value,
-        bool on, System.Action? open, bool small = false)
+    public static FrameworkElement Stat(string icon, string title, string? value = null,
+        bool on = false, System.Action? open = null, bool small = false)
     {
         var pad = small ? 8 : 12;
         var face = new DockPanel();
@@ -609,7 +609,7 @@ public static class GridKit
     }
 
     /// <summary>A sub-list that shows the whole thing, taking room in proportion.</summary>
-    public static Border MiniTable(double[] widths, string[] heads, ISet<int> right,
+    public static Border MiniTable(double[] widths, string[] heads, HashSet<int> right,
         IEnumerable<FrameworkElement[]>? lines)
     {
         Grid Row()

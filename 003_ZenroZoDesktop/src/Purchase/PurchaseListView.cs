@@ -156,10 +156,10 @@ public sealed class PurchaseListView : UserControl
                 GridKit.Primary("Icon.Plus", GridKit.T("pu.title"), () => _shell.Navigate("/purchases/new")),
                 Dock.Right, new Thickness(12, 0, 0, 0)));
         var stats = GridKit.Stats([
-            GridKit.Stat("Icon.ReceiptText", GridKit.T("pl.bills"), s == null ? null : GridKit.Count(Js.Whole(s["bills"])), count: true),
-            GridKit.Stat("Icon.IndianRupee", GridKit.T("pl.amount"), Rp("totalPaise"), count: true),
-            GridKit.Stat("Icon.Wallet", GridKit.T("pl.paid"), Rp("paidPaise"), count: true),
-            GridKit.Stat("Icon.Undo2", GridKit.T("pl.due"), Rp("duePaise"), onClick: () => _shell.Navigate("/purchases/payments"), count: true),
+            GridKit.Stat("Icon.ReceiptText", GridKit.T("pl.bills"), s == null ? null : GridKit.Count(Js.Whole(s["bills"]))),
+            GridKit.Stat("Icon.IndianRupee", GridKit.T("pl.amount"), Rp("totalPaise")),
+            GridKit.Stat("Icon.Wallet", GridKit.T("pl.paid"), Rp("paidPaise")),
+            GridKit.Stat("Icon.Undo2", GridKit.T("pl.due"), Rp("duePaise"), open: () => _shell.Navigate("/purchases/payments")),
         ]);
         stats.VerticalAlignment = VerticalAlignment.Center;
         _header.Children.Add(stats);

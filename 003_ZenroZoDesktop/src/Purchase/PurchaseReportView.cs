@@ -209,7 +209,7 @@ public sealed class PurchaseReportView : UserControl
         var stats = GridKit.Stats(
         [
             GridKit.Stat("Icon.ReceiptText", GridKit.T("rp.bills"),
-                totals is null ? null : Num(totals, "bills"), neg: false),
+                totals is null ? null : Num(totals, "bills")),
             GridKit.Stat("Icon.Rows3", GridKit.T("rp.lines"),
                 totals is null ? null : Num(totals, "lines")),
             GridKit.Stat("Icon.Layers", GridKit.T("rp.taxable"),

@@ -188,10 +188,10 @@ public sealed class PurchaseReturnView : UserControl
         _header.Children.Add(Docked(Outline("Icon.History", T("pl.title"), () => _shell.Navigate("/purchases"), 28), Dock.Right, new Thickness(12, 0, 0, 0)));
         string? Money(string k) => s is null ? null : MedicineRules.Rupees(Js.Whole(s[k]));
         var stats = Stats([
-            Stat("Icon.Undo2", T("sr.count"), s is null ? null : Count(Js.Whole(s["notes"])), empty: true),
-            Stat("Icon.IndianRupee", T("sr.amount"), Money("totalPaise"), empty: true),
-            Stat("Icon.Wallet", T("pr.moneyBack"), Money("refundedPaise"), empty: true),
-            Stat("Icon.BookOpenText", T("pr.khata"), Money("adjustedPaise"), empty: true)
+            Stat("Icon.Undo2", T("sr.count"), s is null ? null : Count(Js.Whole(s["notes"]))),
+            Stat("Icon.IndianRupee", T("sr.amount"), Money("totalPaise")),
+            Stat("Icon.Wallet", T("pr.moneyBack"), Money("refundedPaise")),
+            Stat("Icon.BookOpenText", T("pr.khata"), Money("adjustedPaise"))
         ]);
         stats.VerticalAlignment = VerticalAlignment.Center;
         _header.Children.Add(stats);

@@ -116,20 +116,20 @@ public static class GstScreens
         [
             new Report("bills", credit ? "gr.t.notes" : "gr.t.bills", view, "period", "thisMonth",
                 Load: async (api, a) => GstRules.RegisterDocs(await Docs(api, a)),
-                Columns: cols,
+                Cols: cols,
                 Stats: [.. TaxStats, new("gr.c.value", "totalPaise", "money", "Icon.IndianRupee")],
                 Search: ["no", "party", "gstin", "against", "rates"],
-                IndexTitle: "gr.s.bills"),
+                SearchHint: "gr.s.bills"),
             new Report("rates", "gr.t.rates", view, "period", "thisMonth",
                 Load: async (api, a) => GstRules.RegisterRates(await Docs(api, a)),
-                Columns:
+                Cols:
                 [
                     Tx("gr.c.rate", "rate", 12, bold: true),
                     new Col(credit ? "gr.c.notes" : "gr.c.bills", 10,
                         (JsonNode r) => GridKit.Count(Js.Whole(r["docs"])), true),
                     .. TaxCols(width: 12),
                 ],
-                Stats: TaxStats, Search: ["rate"], IndexTitle: "gr.s.rate"),
+                Stats: TaxStats, Search: ["rate"], SearchHint: "gr.s.rate"),
         ];
         return new ReportHubView(shell, noun, rs);
     }
@@ -141,12 +141,12 @@ public static class GstScreens
         [
             new Report("summary", "gr.t.summary", "purchase.view", "return", "",
                 Load: async (api, a) => GstRules.InOutRows(await Summary(api, a)),
-                Columns: [Tx("gr.c.particulars", "what", 30), .. TaxCols(taxable: true, total: true, sum: false, width: 10)],
-                Stats: [], Search: ["what"], IndexTitle: "gr.s.any",
+                Cols: [Tx("gr.c.particulars", "what", 30), .. TaxCols(taxable: true, total: true, sum: false, width: 10)],
+                Stats: [], Search: ["what"], SearchHint: "gr.s.any",
                 NoIndex: true),
             new Report("rates", "gr.t.rates", "purchase.view", "return", "",
                 Load: async (api, a) => GstRules.InOutRates(await Summary(api, a)),
-                Columns:
+                Cols:
                 [
                     Tx("gr.c.rate", "rate", 10, bold: true),
                     M("gr.c.salesTaxable", "outTaxablePaise", 16),
@@ -161,7 +161,7 @@ public static class GstScreens
                     new StatDef("gr.c.inputTax", "inTaxPaise", "money", "Icon.ArrowDownLeft"),
                     new StatDef("gr.c.diff", "diffPaise", "money", "Icon.Wallet"),
                 ],
-                Search: ["rate"], IndexTitle: "gr.s.rate"),
+                Search: ["rate"], SearchHint: "gr.s.rate"),
         ]);
 
     /// <summary>GSTR-3B — the monthly summary return, laid out like the government form.</summary>
@@ -170,26 +170,26 @@ public static class GstScreens
         [
             new Report("t31", "gr.t.31", "purchase.view", "return", "",
                 Load: async (api, a) => GstRules.T31Rows(await Summary(api, a)),
-                Columns: [No, Tx("gr.c.nature", "what", 38), .. TaxCols(taxable: true, total: false, sum: false, width: 11)],
-                Stats: [], Search: ["what"], IndexTitle: "gr.s.any",
+                Cols: [No, Tx("gr.c.nature", "what", 38), .. TaxCols(taxable: true, total: false, sum: false, width: 11)],
+                Stats: [], Search: ["what"], SearchHint: "gr.s.any",
                 NoIndex: true),
             new Report("t32", "gr.t.32", "purchase.view", "return", "",
                 Load: async (api, a) => GstRules.T32Rows(await Summary(api, a)),
-                Columns: [Tx("gr.c.place", "place", 40, bold: true), M("gr.c.taxable", "taxablePaise", 30), M("gr.c.igst", "igstPaise", 30)],
-                Stats: [], Search: ["place"], IndexTitle: "gr.s.any"),
+                Cols: [Tx("gr.c.place", "place", 40, bold: true), M("gr.c.taxable", "taxablePaise", 30), M("gr.c.igst", "igstPaise", 30)],
+                Stats: [], Search: ["place"], SearchHint: "gr.s.any"),
             new Report("t4", "gr.t.4", "purchase.view", "return", "",
                 Load: async (api, a) => GstRules.T4Rows(await Summary(api, a)),
-                Columns: [No, Tx("gr.c.details", "what", 50), .. TaxCols(taxable: false, total: false, sum: false, width: 11)],
-                Stats: [], Search: ["what"], IndexTitle: "gr.s.any",
+                Cols: [No, Tx("gr.c.details", "what", 50), .. TaxCols(taxable: false, total: false, sum: false, width: 11)],
+                Stats: [], Search: ["what"], SearchHint: "gr.s.any",
                 NoIndex: true),
             new Report("t5", "gr.t.5", "purchase.view", "return", "",
                 Load: async (api, a) => GstRules.T5Rows(await Summary(api, a)),
-                Columns: [Tx("gr.c.nature", "what", 60), M("gr.c.inter", "interPaise", 20, sum: false), M("gr.c.intra", "intraPaise", 20, sum: false)],
-                Stats: [], Search: ["what"], IndexTitle: "gr.s.any",
+                Cols: [Tx("gr.c.nature", "what", 60), M("gr.c.inter", "interPaise", 20, sum: false), M("gr.c.intra", "intraPaise", 20, sum: false)],
+                Stats: [], Search: ["what"], SearchHint: "gr.s.any",
                 NoIndex: true),
             new Report("t61", "gr.t.61", "purchase.view", "return", "",
                 Load: async (api, a) => GstRules.T61Rows(await Summary(api, a)),
-                Columns:
+                Cols:
                 [
                     Tx("gr.c.head", "head", 14, bold: true),
                     M("gr.c.payable", "payablePaise", 15),
@@ -199,7 +199,7 @@ public static class GstScreens
                     M("gr.c.byCess", "byCessPaise", 13),
                     M("gr.c.cash", "cashPaise", 16, bold: true),
                 ],
-                Stats: [], Search: ["head"], IndexTitle: "gr.s.any",
+                Stats: [], Search: ["head"], SearchHint: "gr.s.any",
                 NoIndex: true),
         ]);
 
@@ -210,7 +210,7 @@ public static class GstScreens
         [
             new Report("pay", "gr.t.pay", "purchase.view", "return", "",
                 Load: async (api, a) => GstRules.EstimateRows(await Summary(api, a)),
-                Columns:
+                Cols:
                 [
                     Tx("gr.c.head", "head", 16, bold: true),
                     M("gr.c.outputTax", "outputPaise", 17, sum: false),
@@ -219,11 +219,11 @@ public static class GstScreens
                     M("gr.c.cash", "cashPaise", 17, sum: false, bold: true),
                     M("gr.c.left", "leftPaise", 16, sum: false),
                 ],
-                Stats: [], Search: ["head"], IndexTitle: "gr.s.any",
+                Stats: [], Search: ["head"], SearchHint: "gr.s.any",
                 NoIndex: true),
             new Report("credit", "gr.t.creditUse", "purchase.view", "return", "",
                 Load: async (api, a) => GstRules.CreditUseRows(await Summary(api, a)),
-                Columns:
+                Cols:
                 [
                     Tx("gr.c.credit", "credit", 18, bold: true),
                     M("gr.c.available", "havePaise", 14),
@@ -235,7 +235,7 @@ public static class GstScreens
                 ],
                 Stats: [new StatDef("gr.c.available", "havePaise", "money", "Icon.Landmark"),
                         new StatDef("gr.c.left", "leftPaise", "money", "Icon.Wallet")],
-                Search: ["credit"], IndexTitle: "gr.s.any",
+                Search: ["credit"], SearchHint: "gr.s.any",
                 NoIndex: true),
         ]);
 
@@ -267,10 +267,10 @@ public static class GstScreens
         Report Tab(string key, string label, Col[] cols, string[] search) =>
             new(key, label, null, "return", "",
                 Load: async (api, a) => GstRules.Gstr1Table(await Gstr1(api, a), key),
-                Columns: cols,
+                Cols: cols,
                 Stats: key == "docs" ? [] : TaxStats,
                 Search: search,
-                IndexTitle: "gr.s.any");
+                SearchHint: "gr.s.any");
 
         // Every tab loads the same GSTR-1 build and picks out its own table by key, so the keys
         // must match the ones GstRules.Gstr1Table knows.
@@ -347,9 +347,9 @@ public static class GstScreens
         // The button's action reads hub.Asked() when it is clicked, not when the hub is built, so
         // the export uses whatever period is chosen at that moment; this is why hub is assigned
         // before the lambda can run.
-        hub = new ReportHubView(shell, "gr.gstr1", rs, ask: ask =>
+        hub = new ReportHubView(shell, "gr.gstr1", rs, actions: ask =>
             GridKit.Outline("Icon.Download", GridKit.T("gr.downloadJson"),
-                () => Download(shell, hub.Asked()), width: 28));
+                () => Download(shell, hub.Asked()), height: 28));
         return hub;
     }
 
@@ -437,10 +437,10 @@ public static class GstScreens
         new(key, label, "purchase.view", "return", "",
             Load: async (api, a) => GstRules.Gstr2Table(
                 await api.Get("/reports/gstr2", ("from", a.From), ("to", a.To)), key),
-            Columns: cols,
+            Cols: cols,
             Stats: key == "nil" ? [] : TaxStats,
             Search: search,
-            IndexTitle: "gr.s.any",
+            SearchHint: "gr.s.any",
             NoIndex: noIndex);
 
     // ---------- master data --------------------------------------------------------------
@@ -496,7 +496,7 @@ public static class GstScreens
                             : r.Bp == 0 ? GridKit.T("gr.m.nil") : "",
                     }).ToList();
                 },
-                Columns:
+                Cols:
                 [
                     Tx("gr.c.rate", "rate", 14, bold: true),
                     Tx("gr.c.cgstRate", "cgst", 14),
@@ -507,7 +507,7 @@ public static class GstScreens
                     new Col("gr.c.note", 30, (JsonNode r) => r["note"]?.ToString() ?? ""),
                 ],
                 Stats: [new StatDef("gr.c.medicines", "medicines", "count", "Icon.Pill")],
-                Search: ["rate", "note"], IndexTitle: "gr.s.rate"),
+                Search: ["rate", "note"], SearchHint: "gr.s.rate"),
         ]);
 
     /// <summary>The place register — all states & UTs, the tax a sale there carries and
@@ -540,7 +540,7 @@ public static class GstScreens
                         ["_strong"] = x.Code == home ? 1 : null,
                     }).ToList();
                 },
-                Columns:
+                Cols:
                 [
                     new Col("gr.c.code", 10, (JsonNode r) => Text(r, "code"), Bold: true,
                         MarkBg: r => (string)r["code"]! == home ? GridKit.B("MedStrong") : null),
@@ -555,7 +555,7 @@ public static class GstScreens
                         MarkBg: r => (string)r["code"]! == home ? GridKit.B("MedStrong") : null),
                 ],
                 Stats: [],
-                Search: ["code", "name", "kind", "tax"], IndexTitle: "gr.s.place",
+                Search: ["code", "name", "kind", "tax"], SearchHint: "gr.s.place",
                 NoIndex: true),
         ];
         return new ReportHubView(shell, "gr.place", rs);

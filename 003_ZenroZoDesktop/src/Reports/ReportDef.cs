@@ -4,13 +4,14 @@ namespace ZenroZo.Desktop.Reports;
 
 /// <summary>One report column: header, width and the code that turns a row into cell text.
 /// `Sum` is an optional footer total (title + format) under the column.
-/// `Tone` styles a cell.</summary>
+/// `Tone` styles a cell; `MarkBg` paints a marked row's cell.</summary>
 public sealed record Col(
     string Head, double Width,
     Func<System.Text.Json.Nodes.JsonNode?, string> Show,
     bool Right = false, bool Bold = false,
     Func<System.Text.Json.Nodes.JsonNode?, Brush>? Tone = null,
-    (string Title, string Fmt)? Sum = null);
+    (string Title, string Fmt)? Sum = null,
+    Func<System.Text.Json.Nodes.JsonNode?, Brush?>? MarkBg = null);
 
 /// <summary>Summary-strip tile: title, row key, format and icon.</summary>
 public sealed record StatDef(string Title, string Key, string Fmt, string Icon);

@@ -172,7 +172,7 @@ public sealed class ReportHubView : UserControl
         _columns = [new GridLength(_report.NoIndex ? 0 : 32),
             .. _report.Cols.Select(static c => new GridLength(c.Width, GridUnitType.Star))];
         _tabs.Content = Tabs(_reports.Select(r => (r.Key, r.Label)).ToArray(),
-            _report.Key, onPick: key => Open(key));
+            _report.Key, null, key => Open(key));
         // Numeric columns' heads flush right like their cells.
         var numeric = new HashSet<int>(_report.Cols
             .Select((c, i) => (c, i)).Where(x => x.c.Right).Select(x => x.i + 1));
@@ -210,11 +210,11 @@ public sealed class ReportHubView : UserControl
         // rather than a zero.
         bool got = _all != null;
         var stat = new List<FrameworkElement> { GridKit.Stat("Icon.Rows3", T("rp.rows"),
-            got ? Count(rows.Count) : null, plain: true) };
+            got ? Count(rows.Count) : null) };
         // Each stat sums its key over the shown rows.
         foreach (var s in _report.Stats)
             stat.Add(Stat(s.Icon, T(s.Title),
-                got ? Write(s.Fmt, ReportRules.Sum(rows, s.Key)) : null, plain: true));
+                got ? Write(s.Fmt, ReportRules.Sum(rows, s.Key)) : null));
         // The screen's own controls sit apart from the cards - 12 px.
         if (_actions != null) _header.Children.Add(Docked(
             _actions(Asked()), Dock.Right, new Thickness(12, 0, 0, 0)));
@@ -304,8 +304,11 @@ public sealed class ReportHubView : UserControl
             for (int c = 0; c < _report.Cols.Length; c++)
             {
                 var col = _report.Cols[c];
-                line.Children.Add(ListPage.Text(col.Show(rows[i]), c + 1, total, col.Tone?.Invoke(rows[i]),
-                    col.Bold || strong ? FontWeights.SemiBold : null, col.Right, true));
+                var cell = ListPage.Text(col.Show(rows[i]), c + 1, total, col.Tone?.Invoke(rows[i]),
+                    col.Bold || strong ? FontWeights.SemiBold : null, col.Right, true);
+                // A marked cell takes its fill, with white words over it.
+                if (col.MarkBg?.Invoke(rows[i]) is { } bg) { cell.Background = bg; ((TextBlock)cell.Child).Foreground = System.Windows.Media.Brushes.White; }
+                line.Children.Add(cell);
             }
             _rows.Children.Add(new Border {
                 Child = line, Background = strong ? B("Paper") : null,

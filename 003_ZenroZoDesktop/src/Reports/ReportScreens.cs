@@ -61,8 +61,8 @@ public static class ReportScreens {
 	static Task<JsonNode> SalesOf(ShopServer api, Ask a) => api.Get("/reports/sales", ("from", a.From), ("to", a.To));
 
 	static Col[] SalesDayCols => [
-		new("rp.c.bills", 7, r => Num(r, "bills"), true, Tag: ("bills", "count")),
-		new("rp.c.cancelled", 8, r => Num(r, "cancelled"), true, Tag: ("cancelled", "count")),
+		new("rp.c.bills", 7, r => Num(r, "bills"), true, Sum: ("bills", "count")),
+		new("rp.c.cancelled", 8, r => Num(r, "cancelled"), true, Sum: ("cancelled", "count")),
 		SumCol("rp.taxable", "taxablePaise", 11, false),
 		SumCol("rp.c.gst", "taxPaise", 10, false),
 		SumCol("rp.c.sales", "salesPaise", 11, false),
@@ -95,7 +95,7 @@ public static class ReportScreens {
 			}, [
 				new Col("rp.c.customer", 28, r => Text(r, "name"), Bold: true),
 				new Col("rp.c.mobile", 14, r => Text(r, "phone")),
-				new Col("rp.c.bills", 9, r => Num(r, "bills"), true, Tag: ("bills", "count")),
+				new Col("rp.c.bills", 9, r => Num(r, "bills"), true, Sum: ("bills", "count")),
 				SumCol("rp.c.sales", "totalPaise", 14, bold: true),
 				SumCol("rp.c.paid", "paidPaise", 14),
 				new Col("rp.c.due", 14, r => Js.Whole(r["balancePaise"]) > 0 ? Money(r, "balancePaise") : "—",
@@ -113,9 +113,9 @@ public static class ReportScreens {
 				SumCol("rp.taxable", "taxablePaise", 12, false),
 				SumCol("rp.c.amount", "amountPaise", 12, bold: true),
 				..!cost ? System.Array.Empty<Col>() : new Col[] {
-					new("rp.c.cost", 11, r => Null(r, "costPaise") ? "—" : Money(r, "costPaise"), true, Tag: ("costPaise", "money")),
+					new("rp.c.cost", 11, r => Null(r, "costPaise") ? "—" : Money(r, "costPaise"), true, Sum: ("costPaise", "money")),
 					new("rp.c.profit", 11, r => Null(r, "profitPaise") ? "—" : Money(r, "profitPaise"), true,
-						Tone: r => Js.Whole(r["profitPaise"]) < 0 ? Red : null, Tag: ("profitPaise", "money"))
+						Tone: r => Js.Whole(r["profitPaise"]) < 0 ? Red : null, Sum: ("profitPaise", "money"))
 				}
 			],
 			[new("rp.c.amount", "amountPaise", "money", "Icon.IndianRupee"), new("rp.taxable", "taxablePaise", "money", "Icon.Layers"),
@@ -145,10 +145,10 @@ public static class ReportScreens {
 	static Func<ShopServer, Ask, Task<Loaded>> Grouped(string by) =>
 		async (api, a) => Of(await api.Get("/purchases/report", ("by", by), ("from", a.From), ("to", a.To), ("limit", "500")), "items");
 
-	static readonly Col PBills = new("rp.c.bills", 7, r => Num(r, "bills"), true, Tag: ("bills", "count"));
-	static readonly Col PLines = new("rp.lines", 7, r => Num(r, "lines"), true, Tag: ("lines", "count"));
-	static readonly Col PQty = new("rp.qty", 8, r => Qty(r, "qty"), true, Tag: ("qty", "qty"));
-	static readonly Col PFree = new("rp.free", 7, r => Qty(r, "freeQty"), true, Tag: ("freeQty", "qty"));
+	static readonly Col PBills = new("rp.c.bills", 7, r => Num(r, "bills"), true, Sum: ("bills", "count"));
+	static readonly Col PLines = new("rp.lines", 7, r => Num(r, "lines"), true, Sum: ("lines", "count"));
+	static readonly Col PQty = new("rp.qty", 8, r => Qty(r, "qty"), true, Sum: ("qty", "qty"));
+	static readonly Col PFree = new("rp.free", 7, r => Qty(r, "freeQty"), true, Sum: ("freeQty", "qty"));
 	static readonly Col PTaxable = SumCol("rp.taxable", "taxablePaise", 12, false);
 	static readonly Col PGst = SumCol("rp.c.gst", "gstPaise", 10, false);
 	static readonly Col PTotal = SumCol("rp.c.total", "totalPaise", 12, bold: true);
@@ -169,8 +169,8 @@ public static class ReportScreens {
 	/// three stats.
 	/// </summary>
 	static Report PReport(string key, string label, string by, Col[] cols, string[] search, string hint, string period = "thisMonth") =>
-		new(key, label, Permission: "purchase.view", Filter: "period", Period: period, Load: Grouped(by),
-			Cols: cols, Stats: PStats, Search: search, Hint: hint);
+		new(key, label, Permission: "purchase.view", Dates: "period", Period: period, Load: Grouped(by),
+			Cols: cols, Stats: PStats, Search: search, SearchHint: hint);
 
 	public static ReportHubView Purchase(ShellView shell) => new(shell, "rp.purchase", [
 		PReport("day", "rp.t.day", "day", [new Col("rp.c.date", 14, r => Day(r, "date"), false, true), PBills, PLines, PQty, PFree, PTaxable, PGst, PTotal], ["date"], "rp.s.date"),
@@ -254,7 +254,7 @@ public static class ReportScreens {
 		// Built once and spread into several inventory reports. The array is empty without cost
 		// permission.
 		var value = !cost ? System.Array.Empty<Col>() : new Col[] {
-			new("rp.c.value", 11, r => Null(r, "valuePaise") ? "—" : Money(r, "valuePaise"), true, Tag: ("valuePaise", "money"))
+			new("rp.c.value", 11, r => Null(r, "valuePaise") ? "—" : Money(r, "valuePaise"), true, Sum: ("valuePaise", "money"))
 		};
 		var valueStats = !cost ? System.Array.Empty<StatDef>() : new[] {
 			new StatDef("rp.c.value", "valuePaise", "money", "Icon.IndianRupee")

@@ -60,8 +60,8 @@ public sealed class BranchesView : UserControl
         var limit = _limit is { } l && l.GetValueKind() == System.Text.Json.JsonValueKind.Number ? Js.Whole(l).ToString(CultureInfo.InvariantCulture) : null;
         _head.Content = ListPage.Header(GridKit.T("st.branches"),
         [
-            GridKit.Stat("Icon.Building2", GridKit.T("br.open"), _loaded ? _branches.Count(b => (bool?)b["active"] != false).ToString(CultureInfo.InvariantCulture) : null, subtle: true),
-            GridKit.Stat("Icon.Building2", GridKit.T("br.limit"), _loaded ? limit ?? GridKit.T("br.noLimit") : null, subtle: true),
+            GridKit.Stat("Icon.Building2", GridKit.T("br.open"), _loaded ? _branches.Count(b => (bool?)b["active"] != false).ToString(CultureInfo.InvariantCulture) : null),
+            GridKit.Stat("Icon.Building2", GridKit.T("br.limit"), _loaded ? limit ?? GridKit.T("br.noLimit") : null),
         ], CanEdit ? GridKit.Primary("Icon.Plus", GridKit.T("br.add"), () => { _picked = null; Render(); }) : null);
     }
 

@@ -77,7 +77,7 @@ public static class SettingsKit
     /// <summary>A table card: a head band over the scrolling rows, clipped to the card. The head
     /// band is inset by the scroll bar's width while that bar shows, so its cells line up with the
     /// rows. <paramref name="foot"/> is an optional footer under the rows.</summary>
-    public static Border Table(GridLength[] cols, string[] heads, ISet<int>? right, StackPanel rows,
+    public static Border Table(GridLength[] cols, string[] heads, HashSet<int>? right, StackPanel rows,
                                UIElement? foot = null)
     {
         // The footer is docked before the band and the scroller because a DockPanel sizes children

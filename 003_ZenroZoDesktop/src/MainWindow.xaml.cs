@@ -129,7 +129,7 @@ public partial class MainWindow : Window
     }
 
     // The sign-in page, with the words why it shows when there are any.
-    private void ShowLogin(string? said = null)
+    private LoginView ShowLogin(string? said = null)
     {
         var login = new LoginView(_api, _server.IsLoopback);
         if (said is not null)
@@ -140,6 +140,49 @@ public partial class MainWindow : Window
         login.SignedIn = () => Open(login);
         Body.Content = login;
         MarkReady();
+        return login;
+    }
+
+    // Where a sign-in becomes a shop: the pharmacy is read from the server (made from the store
+    // form first when the account holds none), kept on this PC and opened. A stored sign-in that
+    // cannot reach the server opens the kept shop from its copy, else the problem page; from the
+    // sign-in page the failure goes back to that page, which says it.
+    private async Task Open(LoginView? login)
+    {
+        ShopSession? session;
+        try
+        {
+            session = await ShopSession.Load(_api);
+        }
+        catch (Exception e) when (login is null && e is ServerError or HttpRequestException or TaskCanceledException)
+        {
+            // A sign-in the server refused has already gone back to the sign-in page.
+            if (!_api.SignedIn) return;
+            if (KeptOffline() is { } kept) OpenShop(kept); else ShowProblem();
+            return;
+        }
+        if (session is null)
+        {
+            (login ?? ShowLogin()).AskStore(async store =>
+            {
+                if (await ShopSession.Load(_api, store) is { } made) Keep(made);
+            });
+            return;
+        }
+        Keep(session);
+
+        void Keep(ShopSession s)
+        {
+            try
+            {
+                _here.Keep(s);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                // Unkept, the shop only can't reopen without the server next time.
+            }
+            OpenShop(s);
+        }
     }
 
     // The shop kept from its last sitting, when the copy can seal a sale
@@ -205,7 +248,7 @@ public partial class MainWindow : Window
         });
         // Kept only after the shell exists, so the first Changed event has a shell to update.
         _sync = sync;
-        _ = sync.Start();
+        sync.Start();
     }
 
     // The window, on the shop that was chosen. Replaced by each redraw.

@@ -27,7 +27,7 @@ public static class Texts
 
     /// Pick a person's words SCREEN-FIRST, falling back to their own setting only
     /// when the screen has nothing of its own.
-    public static bool HindiFor(string? pickedHere, string? theirs) => (pickedHere ?? theirs) == "hi";
+    public static bool HindiFor(string? pickedHere, string? theirs = null) => (pickedHere ?? theirs) == "hi";
 
     public static bool Has(string key) => En.ContainsKey(key);
 

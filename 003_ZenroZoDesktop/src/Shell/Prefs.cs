@@ -15,8 +15,23 @@ public sealed class Prefs
 {
     private readonly string? _file;
     private bool _sidebar;
-    private IReadOnlyList<string> _quick;
+    private IReadOnlyList<string>? _quick;
     private string? _lang;
+
+    /// <summary>Reads the saved choices; a missing or unreadable file gives the defaults, and a
+    /// null file keeps nothing.</summary>
+    public Prefs(string? file)
+    {
+        _file = file;
+        var saved = new Saved();
+        try
+        {
+            if (file is not null && File.Exists(file))
+                saved = JsonSerializer.Deserialize<Saved>(File.ReadAllText(file)) ?? saved;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
+        (_sidebar, _quick, _lang) = (saved.Sidebar, saved.Quick, saved.Lang);
+    }
 
     /// <summary>The interface language — a culture name, or null for the default.</summary>
     public string? Lang
@@ -86,8 +101,9 @@ public sealed class Prefs
         set { _sidebar = value; Save(); }
     }
 
-    /// <summary>The operator's own doors first — written the moment they change.</summary>
-    public IReadOnlyList<string> Quick
+    /// <summary>The operator's own doors first — written the moment they change; null for the
+    /// default set.</summary>
+    public IReadOnlyList<string>? Quick
     {
         get => _quick;
         set { _quick = value; Save(); }

@@ -37,6 +37,7 @@ public sealed class InvoiceView : UserControl
     private readonly Shell.ShellView _shell;
     private readonly ShopServer _api;
     private readonly string _invoiceId;
+    public string InvoiceId => _invoiceId;
     private readonly JsonObject _batches;
 
     private readonly TextBlock _title = GridKit.Words(GridKit.T("iv.loading"), 15, GridKit.B("Ink"), FontWeights.Bold);

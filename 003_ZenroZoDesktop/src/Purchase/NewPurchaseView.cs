@@ -14,6 +14,7 @@ using ZenroZo.Desktop.Shell;
 using ZenroZo.Desktop.Ui;
 using Pelvolio.Desktop.BillReader;
 using Icon = ZenroZo.Desktop.Ui.Icon;
+using BillLine = Pelvolio.Desktop.BillReader.BillLine;
 using TextBox = System.Windows.Controls.TextBox;
 
 namespace ZenroZo.Desktop.Purchase;
@@ -84,6 +85,70 @@ public sealed class NewPurchaseView : UserControl
     private string? _branchId;
     private bool _busy;
     private int _askFind, _askPrice;
+
+    /// <param name="import">"excel" or "pdf" when a page sent us here to import a bill.</param>
+    public NewPurchaseView(ShellView shell, string? import = null)
+    {
+        _shell = shell; _api = shell.Api; _import = import; Focusable = true;
+        _typing = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
+        _pricing = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+        _typing.Tick += OnTypingTick;
+        _pricing.Tick += OnPricingTick;
+
+        _supplier = new ComboBox { Width = 240, Height = 26, FontSize = 12.5, VerticalContentAlignment = VerticalAlignment.Center };
+        AutomationProperties.SetName(_supplier, GridKit.T("pl.supplier"));
+        _supplier.PreviewKeyDown += OnSupplierKey;
+        _billNo = Box(GridKit.T("pu.k.billNo"), 130);
+        _billNo.PreviewKeyDown += OnBillNoKey;
+        _billDate = new DatePicker { Height = 26, Width = 130, VerticalContentAlignment = VerticalAlignment.Center };
+        AutomationProperties.SetName(_billDate, GridKit.T("pu.billDate"));
+        _gst = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(10, 0, 0, 0) };
+        _rates = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(10, 0, 0, 0) };
+
+        _adding = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8), Visibility = Visibility.Collapsed };
+        _newName = Box(GridKit.T("pu.newName"), 200);
+        _newPhone = Box(GridKit.T("pu.newPhone"), 130);
+        _newGstin = Box(GridKit.T("pu.newGstin"), 160);
+        _newGstin.CharacterCasing = CharacterCasing.Upper;
+        _said = new ContentControl { Focusable = false };
+
+        _search = new TextBox();
+        _search.TextChanged += OnSearchChanged;
+        _search.PreviewKeyDown += OnSearchKey;
+        _matches = new StackPanel();
+        _rows = new StackPanel();
+
+        _billDisc = Box(GridKit.T("pu.billDisc"), 80);
+        _billDisc.PreviewKeyDown += OnBillDiscKey;
+        _billDisc.TextChanged += OnCostChanged;
+        _other = Box(GridKit.T("pu.other"), 80);
+        _other.PreviewKeyDown += OnOtherKey;
+        _other.TextChanged += OnCostChanged;
+        _due = new DatePicker { Height = 26, Width = 130, VerticalContentAlignment = VerticalAlignment.Center };
+        AutomationProperties.SetName(_due, GridKit.T("pu.due"));
+
+        // The way to pay is one stop for the keyboard: the arrows walk the modes.
+        _modes = new StackPanel { Orientation = Orientation.Horizontal };
+        _payStop = new Border
+        {
+            Child = _modes, Focusable = true, CornerRadius = new CornerRadius(16), BorderThickness = new Thickness(2),
+            BorderBrush = Brushes.Transparent, FocusVisualStyle = null, VerticalAlignment = VerticalAlignment.Center,
+        };
+        AutomationProperties.SetName(_payStop, GridKit.T("pu.paid"));
+        _payStop.GotKeyboardFocus += OnPayStopFocus;
+        _payStop.LostKeyboardFocus += OnPayStopBlur;
+        _payStop.PreviewKeyDown += OnPayStopKey;
+
+        _total = GridKit.Words("—", 20, GridKit.B("MedStrong"), FontWeights.Bold);
+        _error = GridKit.Words("", 12.5, GridKit.B("Danger"));
+        _error.Visibility = Visibility.Collapsed;
+
+        Ocr = () => new PaddleOcr();
+        PreviewKeyDown += OnKey;
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+        Content = Build();
+    }
 
     /// <summary>A box shaped like the bill's, label over the box.</summary>
     private static TextBox Box(string name, double width)
@@ -700,9 +765,9 @@ public sealed class NewPurchaseView : UserControl
             // Cached once in the host and passed in.
             var component = Ocr;
             if (PurchaseRules.FileKind(path) == "pdf")
-                (read, head) = await Task.Run(() =>
+                (read, head) = await Task.Run(async () =>
                 {
-                    var from = PdfBill.Read(bytes, component);
+                    var from = await PdfBill.Read(bytes, component);
                     return (from.Lines, from.Head);
                 });
             else

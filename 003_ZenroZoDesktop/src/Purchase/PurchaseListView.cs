@@ -172,7 +172,7 @@ public sealed class PurchaseListView : UserControl
         // ever listed.
         return [
             ("q", _q.Length > 0 ? _q : null),
-            ("partyId", _party), ("from", dates.from), ("to", dates.to),
+            ("partyId", _party), ("from", dates.From), ("to", dates.To),
             ("status", "final"),
         ];
     }

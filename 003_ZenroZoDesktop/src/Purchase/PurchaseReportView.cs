@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using ZenroZo.Application;
 using ZenroZo.Desktop.Bills;
 using ZenroZo.Desktop.Items;
-using ZenroZo.Desktop.Properties;
 using ZenroZo.Desktop.Shell;
 using Brushes = System.Windows.Media.Brushes;
 

@@ -8,7 +8,7 @@ namespace ZenroZo.Desktop;
 /// instead of throwing. 0 for a missing or unreadable figure.
 public static class Js
 {
-    public static long Whole(JsonNode? n)
+    public static long Whole(this JsonNode? n)
     {
         if (n is null) return 0;
         // A string value is parsed as it is; a number is read back from its JSON text, e.g. 12.9

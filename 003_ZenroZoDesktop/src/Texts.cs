@@ -31,14 +31,14 @@ public static class Texts
 
     public static bool Has(string key) => En.ContainsKey(key);
 
-    public static string T(string key, IReadOnlyDictionary<string, object>? values = null)
+    public static string T(string key, Dictionary<string, object?>? values = null)
     {
         // Lookup order is Hindi, then English, then the key itself, so a missing text shows its
         // key rather than blank.
         string s = Hindi ? Hi.GetValueOrDefault(key) ?? En.GetValueOrDefault(key, key) : En.GetValueOrDefault(key, key);
         // Values are formatted invariantly; a placeholder without a value stays as "{name}" in the
         // text.
-        foreach (var (k, v) in values ?? new Dictionary<string, object>())
+        foreach (var (k, v) in values ?? new Dictionary<string, object?>())
             s = s.Replace("{" + k + "}", Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture), StringComparison.Ordinal);
         return s;
     }

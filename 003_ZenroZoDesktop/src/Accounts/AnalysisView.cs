@@ -62,7 +62,7 @@ public sealed class AnalysisView : UserControl
         foreach (var (label, path) in new[] { ("an.slowStock", "/reports/inventory"),
             ("an.topCustomers", "/reports/sales"), ("an.topItems", "/reports/sales") })
             bar.AddRight(GridKit.Outline("Icon.ArrowRight", GridKit.T(label), () => _shell.Navigate(path)));
-        bar.SetStats(_against);
+        bar.SetStats(_against, 1);
         _body.Margin = new Thickness(0, 0, 8, 0);
         return ListPage.Screen(bar, new ScrollViewer { Content = _body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
     }

@@ -57,11 +57,11 @@ public sealed class BankStatementView : UserControl
 
         var s = _view?["summary"];
         static string? N(JsonNode? j, string k) => j is null ? null : GridKit.Count(Js.Whole(j[k]));
-        var stats = GridKit.Stats(
+        var stats = GridKit.Stats([
             GridKit.Stat("Icon.FileUp", GridKit.T("bs.lines"), N(s, "lines")),
             GridKit.Stat("Icon.Link2Off", GridKit.T("bs.open"), N(s, "open"), _tab == "open", () => Open("open")),
             GridKit.Stat("Icon.Link2", GridKit.T("bs.matched"), N(s, "matched"), _tab == "matched", () => Open("matched")),
-            GridKit.Stat("Icon.Landmark", GridKit.T("bs.bankBalance"), s is null ? null : s["bankClosingPaise"] is null ? "—" : MedicineRules.Rupees(Js.Whole(s["bankClosingPaise"]))));
+            GridKit.Stat("Icon.Landmark", GridKit.T("bs.bankBalance"), s is null ? null : s["bankClosingPaise"] is null ? "—" : MedicineRules.Rupees(Js.Whole(s["bankClosingPaise"])))]);
         stats.VerticalAlignment = VerticalAlignment.Center;
         _header.SetStats(stats, stats.Children.Count);
     }

@@ -166,7 +166,7 @@ public sealed class CashBankView : UserControl
                 // value reads as never closed.
                 var last = ((string?)drawer["lastCloseDate"]) is { Length: >= 10 } d
                     ? GridKit.T("cb.lastClose", ("date", InvoiceRules.Dmy(d[..10]))) : GridKit.T("cb.neverClosed");
-                var span = ListPage.Text(last, 2, acc.Length, GridKit.B("Ink2"), mono: true); Grid.SetColumnSpan(span, 3);
+                var span = ListPage.Text(last, 2, acc.Length, GridKit.B("Ink2")); Grid.SetColumnSpan(span, 3);
                 row.Children.Add(span);
                 row.Children.Add(ListPage.Text(Money(drawer, "cashPaise"), 5, acc.Length,
                     null, FontWeights.SemiBold, right: true));
@@ -190,7 +190,7 @@ public sealed class CashBankView : UserControl
                 }
                 var bal = Js.Whole(a["balancePaise"]);
                 row.Children.Add(ListPage.Text((++r).ToString(System.Globalization.CultureInfo.InvariantCulture), 0, acc.Length, GridKit.B("Ink2")));
-                row.Children.Add(ListPage.Text(name, 1, acc.Length, null, FontWeights.SemiBold, mono: true));
+                row.Children.Add(ListPage.Text(name, 1, acc.Length, null, FontWeights.SemiBold));
                 row.Children.Add(ListPage.Text((string?)a["bankName"] ?? "—", 2, acc.Length));
                 row.Children.Add(ListPage.Text(AccountRules.MaskNo((string?)a["accountNo"]), 3, acc.Length));
                 row.Children.Add(ListPage.Text((string?)a["ifsc"] ?? "—", 4, acc.Length));
@@ -244,7 +244,7 @@ public sealed class CashBankView : UserControl
                 // and stays muted even when cancelled.
                 var tb = ListPage.Text(cells[c], c, move.Length,
                     c == 6 ? tone : c == 0 ? GridKit.B("Ink2") : cancelled ? GridKit.B("Ink3") : null,
-                    c is 2 or 6 ? FontWeights.SemiBold : null, right: c == 6, mono: c is 3 or 5);
+                    c is 2 or 6 ? FontWeights.SemiBold : null, right: c == 6);
                 if (cancelled && tb.Child is TextBlock text)
                 {
                     text.TextDecorations = TextDecorations.Strikethrough;
@@ -338,12 +338,12 @@ public sealed class CashBankView : UserControl
                 return;
             }
             var stack = new StackPanel();
-            stack.Children.Add(AccKit.Lines((GridKit.T("cb.opening", ("date", InvoiceRules.Dmy((string?)b["from"] ?? ""))),
+            stack.Children.Add(AccKit.Lines([(GridKit.T("cb.opening", ("date", InvoiceRules.Dmy((string?)b["from"] ?? ""))),
                     Money(b, "openingPaise"), null, false),
                 (GridKit.T("cb.in"), Money(b, "inPaise"), GridKit.B("Sales"), false),
                 (GridKit.T("cb.out"), Money(b, "outPaise"), GridKit.Hex("#b3261e"), false),
                 (GridKit.T("cb.closing", ("date", InvoiceRules.Dmy((string?)b["to"] ?? ""))), Money(b, "closingPaise"),
-                    GridKit.B("MedStrong"), true)));
+                    GridKit.B("MedStrong"), true)]));
             var moves = b["entries"]?.AsArray().Select(n => n!).ToList() ?? [];
             var list = new StackPanel { Margin = new(0, 8, 0, 0) };
             foreach (var m in moves)

@@ -326,7 +326,7 @@ public sealed class DayCloseView : UserControl
             line.Children.Add(ListPage.Text(MedicineRules.Rupees(Js.Whole(r["expectedCashPaise"])), 1, 6, right: true));
             line.Children.Add(ListPage.Text(MedicineRules.Rupees(Js.Whole(r["countedCashPaise"])), 2, 6, right: true));
             line.Children.Add(ListPage.Text(AccountRules.Signed(difference), 3, 6, difference != 0 ? GridKit.Hex("#b3261e") : null, right: true));
-            line.Children.Add(ListPage.Text((string?)r["varianceReason"] ?? "—", 4, 6, GridKit.B("Ink2"), small: true));
+            line.Children.Add(ListPage.Text((string?)r["varianceReason"] ?? "—", 4, 6, GridKit.B("Ink2")));
             line.Children.Add(ListPage.Text((string?)r["closedBy"] ?? "—", 5, 6, GridKit.B("Ink2")));
             grid3.Children.Add(GridKit.Line(line, false, InvoiceRules.Dmy(day), () =>
                 _date.SelectedDate = DateTime.ParseExact(day, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)));
@@ -386,7 +386,7 @@ public sealed class DayCloseView : UserControl
         var problem = AccKit.Problem();
         async void Save()
         {
-            AccKit.Say(problem);
+            AccKit.Say(problem, null);
             long now = Counted();
             long difference = now - ExpectedCash();
             long? o = AccountRules.PaiseOfText(outBox.Text.Trim().Length == 0 ? "0" : outBox.Text);

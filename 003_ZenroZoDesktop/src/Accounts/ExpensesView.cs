@@ -25,7 +25,7 @@ public sealed class ExpensesView : UserControl
     readonly ContentControl _foot = new() { Focusable = false };
     readonly ComboBox _headFilter, _period, _head, _mode;
     readonly DatePicker _date;
-    readonly TextBox _amount = AccKit.Box(GridKit.T("ex.amount"), 14, numeric: true), _paidTo = AccKit.Box(GridKit.T("ex.paidTo"), 80), _note = AccKit.Box(GridKit.T("ex.note"), 300);
+    readonly TextBox _amount = AccKit.Box(GridKit.T("ex.amount"), 14, money: true), _paidTo = AccKit.Box(GridKit.T("ex.paidTo"), 80), _note = AccKit.Box(GridKit.T("ex.note"), 300);
     readonly TextBlock _problem = AccKit.Problem();
     readonly Button _save;
     List<JsonNode>? _items;
@@ -87,7 +87,7 @@ public sealed class ExpensesView : UserControl
         return Z.Screen(_header,
             // 3:1:1:auto — "All heads" would clip in a narrower column.
             Z.Filters((GridKit.SearchBox(_search, GridKit.T("ex.search")), new(3, GridUnitType.Star)), (_headFilter, new(1, GridUnitType.Star)), (_period, new(1, GridUnitType.Star)), (clear, GridLength.Auto)),
-            _said, Z.Body(list, form, formMin: 300));
+            _said, Z.Body(list, form, sideWidth: 300));
     }
 
     List<JsonNode> Shown()
@@ -142,7 +142,7 @@ public sealed class ExpensesView : UserControl
         if (_tab == "list")
         {
             var cols = new GridLength[] { new(32), new(86), new(15, GridUnitType.Star), new(17, GridUnitType.Star), new(66), new(22, GridUnitType.Star), new(12, GridUnitType.Star), new(104), new(34) };
-            _heads.Content = GridKit.Heads(cols, ["#", GridKit.T("rp.c.date"), GridKit.T("ex.head"), GridKit.T("ex.paidTo"), GridKit.T("rp.c.mode"), GridKit.T("ex.note"), GridKit.T("ex.by"), GridKit.T("rp.c.amount"), ""], numeric: [7]);
+            _heads.Content = GridKit.Heads(cols, ["#", GridKit.T("rp.c.date"), GridKit.T("ex.head"), GridKit.T("ex.paidTo"), GridKit.T("rp.c.mode"), GridKit.T("ex.note"), GridKit.T("ex.by"), GridKit.T("rp.c.amount"), ""], right: [7]);
             for (int i = 0; i < shown.Count; i++)
             {
                 var e = shown[i];
@@ -154,7 +154,7 @@ public sealed class ExpensesView : UserControl
                 var vals = new[] { (i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), Bills.InvoiceRules.Dmy((string?)e["expenseDate"] ?? ""), AccountRules.HeadWord((string?)e["category"]), (string?)e["paidTo"] ?? "—", AccountRules.ModeWord((string?)e["mode"]), dead ? GridKit.T("ex.cancelledWord") + ": " + (string?)e["cancelReason"] : (string?)e["note"] ?? "—", (string?)e["createdBy"] ?? "—", MedicineRules.Rupees(Js.Whole(e["amountPaise"])) };
                 for (int c = 0; c < vals.Length; c++)
                 {
-                    var t = Z.Text(vals[c], c, cols.Length, c == 0 ? GridKit.B("Ink2") : muted, (c == 2 || c == 7) && !dead ? FontWeights.SemiBold : null, num: c == 7, rt: c == 5);
+                    var t = Z.Text(vals[c], c, cols.Length, c == 0 ? GridKit.B("Ink2") : muted, (c == 2 || c == 7) && !dead ? FontWeights.SemiBold : null, right: c == 7 || c == 5);
                     // The reason column stays unstruck so the reason can still be read.
                     if (dead && c != 5) if (t.Child is TextBlock tb) tb.TextDecorations = TextDecorations.Strikethrough;
                     g.Children.Add(t);
@@ -178,7 +178,7 @@ public sealed class ExpensesView : UserControl
         else
         {
             var cols = new GridLength[] { new(32), new(50, GridUnitType.Star), new(20, GridUnitType.Star), new(120) };
-            _heads.Content = GridKit.Heads(cols, ["#", GridKit.T("ex.head"), GridKit.T("ex.entries"), GridKit.T("rp.c.amount")], numeric: [2, 3]);
+            _heads.Content = GridKit.Heads(cols, ["#", GridKit.T("ex.head"), GridKit.T("ex.entries"), GridKit.T("rp.c.amount")], right: [2, 3]);
             // Groups by head code, with a missing head as "", and puts the biggest spend first.
             // For example, rent 5000 and 1200 with a light bill of 800 give rent first at 6200
             // over two entries.
@@ -189,8 +189,8 @@ public sealed class ExpensesView : UserControl
                 var g = GridKit.RowGrid(cols);
                 g.Children.Add(Z.Text((i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), 0, cols.Length, GridKit.B("Ink2")));
                 g.Children.Add(Z.Text(AccountRules.HeadWord(head), 1, cols.Length, null, FontWeights.SemiBold));
-                g.Children.Add(Z.Text(count.ToString(System.Globalization.CultureInfo.InvariantCulture), 2, cols.Length, null, null, num: true));
-                g.Children.Add(Z.Text(MedicineRules.Rupees(amount), 3, cols.Length, null, FontWeights.SemiBold, num: true));
+                g.Children.Add(Z.Text(count.ToString(System.Globalization.CultureInfo.InvariantCulture), 2, cols.Length, null, null, right: true));
+                g.Children.Add(Z.Text(MedicineRules.Rupees(amount), 3, cols.Length, null, FontWeights.SemiBold, right: true));
                 _rows.Children.Add(new Border { Child = g, BorderBrush = GridKit.GridLine, BorderThickness = new(0, 0, 0, 1) });
             }
             if (buckets.Count > 0)
@@ -207,8 +207,8 @@ public sealed class ExpensesView : UserControl
     {
         var g = GridKit.RowGrid(cols);
         g.Children.Add(Z.Text(GridKit.T("rp.total"), 1, cols.Length, null, FontWeights.SemiBold));
-        if (countAt >= 0) g.Children.Add(Z.Text(count, countAt, cols.Length, null, FontWeights.SemiBold, num: true));
-        g.Children.Add(Z.Text(money, moneyAt, cols.Length, null, FontWeights.SemiBold, num: true));
+        if (countAt >= 0) g.Children.Add(Z.Text(count, countAt, cols.Length, null, FontWeights.SemiBold, right: true));
+        g.Children.Add(Z.Text(money, moneyAt, cols.Length, null, FontWeights.SemiBold, right: true));
         return new Border { Child = g, Background = GridKit.B("Band"), BorderBrush = GridKit.B("Line"), BorderThickness = new(0, 1, 0, 1) };
     }
 

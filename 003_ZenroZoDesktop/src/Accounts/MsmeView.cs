@@ -128,8 +128,8 @@ public sealed class MsmeView : UserControl
                 var intr = Js.Whole(h["interestPaise"]);
                 var risk = (bool?)h["atRisk43b"] == true;
                 row.Children.Add(ListPage.Text((++n).ToString(CultureInfo.InvariantCulture), 0, w.Length, GridKit.B("Ink2")));
-                row.Children.Add(ListPage.Text((string?)s["name"] ?? "", 1, w.Length, null, FontWeights.SemiBold, ell: true));
-                row.Children.Add(ListPage.Text(((string?)h["ref"] ?? "—") + " · " + InvoiceRules.Dmy((string?)h["date"] ?? ""), 2, w.Length, null, null, ell: true));
+                row.Children.Add(ListPage.Text((string?)s["name"] ?? "", 1, w.Length, null, FontWeights.SemiBold, tip: true));
+                row.Children.Add(ListPage.Text(((string?)h["ref"] ?? "—") + " · " + InvoiceRules.Dmy((string?)h["date"] ?? ""), 2, w.Length, null, null, tip: true));
                 row.Children.Add(ListPage.Text(InvoiceRules.Dmy((string?)h["dueDate"] ?? ""), 3, w.Length, null, FontWeights.Medium));
                 // Late bills show days late in red. Otherwise days left are shown, turning amber
                 // at seven days or fewer.
@@ -172,12 +172,12 @@ public sealed class MsmeView : UserControl
         var pay = AccKit.Wide(GridKit.Primary("Icon.IndianRupee", GridKit.T("ms.pay"), () => _shell.Navigate("/purchases/payments")));
         pay.Margin = new Thickness(0, 8, 0, 0);
         var pane = AccKit.Pane((string?)s["name"] ?? "", [
-            AccKit.Lines(
+            AccKit.Lines([
                 (GridKit.T("ms.udyam"), (string?)s["udyam"] ?? "—", null, false),
                 (GridKit.T("ms.kind"), (cat == null ? "—" : GridKit.T("ms.cat." + cat)) + " · " + (act == null ? "—" : GridKit.T("ms.act." + act)), null, false),
                 (GridKit.T("ms.payWithin"), GridKit.T("ms.daysWord", ("n", Js.Whole(s["dueDays"]))), null, false),
                 (GridKit.T("ms.openCol"), MedicineRules.Rupees(Js.Whole(s["openPaise"])), GridKit.B("MedStrong"), true),
-                (GridKit.T("ms.overdue"), MedicineRules.Rupees(Js.Whole(s["overduePaise"])), GridKit.Hex("#b3261e"), false)),
+                (GridKit.T("ms.overdue"), MedicineRules.Rupees(Js.Whole(s["overduePaise"])), GridKit.Hex("#b3261e"), false)]),
             pay]);
         pane.Margin = new Thickness(0, 0, 0, 8);
         _supplier.Content = pane;

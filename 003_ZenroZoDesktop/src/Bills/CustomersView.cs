@@ -44,8 +44,8 @@ public sealed class CustomersView : UserControl
     {
         _shell = shell;
         _api = shell.Api;
-        _who = AccKit.Combo(GridKit.T("cu.who"), (["all", GridKit.T("cu.w.all")], ["receive", GridKit.T("cu.w.receive")],
-            ["archived", GridKit.T("cu.w.archived")]), "all");
+        _who = AccKit.Combo(GridKit.T("cu.who"), [("all", GridKit.T("cu.w.all")), ("receive", GridKit.T("cu.w.receive")),
+            ("archived", GridKit.T("cu.w.archived"))], "all");
         Content = Build();
 
         // The search is debounced. Each keystroke restarts the 250 ms timer, so only a pause in
@@ -311,13 +311,13 @@ public sealed class CustomersView : UserControl
     Border Form(JsonNode? c)
     {
         bool money = Can("party.balance.manage");
-        var name = AccKit.Box(GridKit.T("cu.name"), 120), phone = AccKit.Box(GridKit.T("bh.colMobile"), 16),
+        TextBox name = AccKit.Box(GridKit.T("cu.name"), 120), phone = AccKit.Box(GridKit.T("bh.colMobile"), 16),
              gstin = AccKit.Box("GSTIN", 15), address = AccKit.Box(GridKit.T("cu.address"), 250),
              city = AccKit.Box(GridKit.T("cu.city"), 60), pin = AccKit.Box(GridKit.T("bp.pincode"), 6),
              limit = AccKit.Box(GridKit.T("cu.limitRs"), 14, true), opening = AccKit.Box(GridKit.T("cu.openingRs"), 14, true),
              notes = AccKit.Box(GridKit.T("cu.notes"), 500);
         gstin.CharacterCasing = CharacterCasing.Upper;
-        var tier = AccKit.Combo(GridKit.T("cu.price"), ([ "retail", GridKit.T("bp.retail")], [ "wholesale", GridKit.T("bp.wholesale")]), (string?)c?["priceTier"] ?? "retail");
+        var tier = AccKit.Combo(GridKit.T("cu.price"), [("retail", GridKit.T("bp.retail")), ("wholesale", GridKit.T("bp.wholesale"))], (string?)c?["priceTier"] ?? "retail");
         var active = new SwitchRow(GridKit.T("cu.active"), GridKit.T("cu.activeHint"), (bool?)c?["active"] != false);
         name.Text = (string?)c?["name"] ?? ""; phone.Text = (string?)c?["phone"] ?? ""; gstin.Text = (string?)c?["gstin"] ?? "";
         address.Text = (string?)c?["billingAddress"] ?? ""; city.Text = (string?)c?["city"] ?? ""; pin.Text = (string?)c?["pincode"] ?? "";

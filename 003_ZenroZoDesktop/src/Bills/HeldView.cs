@@ -149,14 +149,14 @@ public sealed class HeldView : UserControl
         // The header count, amount, oldest wait and lines always cover every hold, not just the
         // rows left after searching.
         var amount = _held.Sum(RegisterRules.HeldAmount);
-        var stats = GridKit.Stats(new()
-        {
+        var stats = GridKit.Stats(
+        [
             GridKit.Stat("Icon.PauseCircle", T("hb.count"), GridKit.Count(_held.Count)),
             GridKit.Stat("Icon.IndianRupee", T("hb.amount"), MedicineRules.Rupees(amount)),
             GridKit.Stat("Icon.CalendarClock", T("hb.oldest"),
                 oldest.Length == 0 ? "—" : RegisterRules.Ago(oldest, DateTimeOffset.Now)),
             GridKit.Stat("Icon.Pill", T("hb.lines"), GridKit.Count(_held.Sum(h => h["lines"]?.AsArray().Count ?? 0))),
-        });
+        ]);
         stats.VerticalAlignment = S.VerticalAlignment.Center;
         // The header is rebuilt on every render, so its children are cleared first. Otherwise the
         // title, button and stats would pile up with each keystroke in the search box.
@@ -242,7 +242,7 @@ public sealed class HeldView : UserControl
             T("bh.medicine"), T("bh.qty"), T("nb.colRate"),
         ],
         right: [1, 2],
-        rows: (h["lines"]?.AsArray() ?? new JsonArray()).Select(l => (FrameworkElement[])
+        lines: (h["lines"]?.AsArray() ?? new JsonArray()).Select(l => (FrameworkElement[])
         [
             GridKit.Words((string?)l["label"]! ?? ""),
             GridKit.Words(RegisterRules.HeldQty(l)),
@@ -268,7 +268,7 @@ public sealed class HeldView : UserControl
                 GridKit.Outline("Icon.X", T("ct.cancel"), () => { _asking = null; RenderSide(); }, 28), Dock.Right, new(8, 0, 0, 0)));
             actions.Children.Add(GridKit.Press(
                 GridKit.IconText("Icon.Trash2", T("hb.delete"), Brushes.White), GridKit.B("Danger"), null,
-                () => Delete(h), 28, badge: T("hb.delete") + ": yes"));
+                () => Delete(h), 28, name: T("hb.delete") + ": yes"));
             ask.Children.Add(actions);
             foot = ask;
         }

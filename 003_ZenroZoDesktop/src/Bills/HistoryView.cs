@@ -456,7 +456,7 @@ public sealed class HistoryView : UserControl
                     return;
                 _cursors.RemoveAt(_cursors.Count - 1);
                 await Load();
-            }, 28, new Thickness(7, 0, 7, 0), tip: GridKit.T("md.prev"));
+            }, 28, new Thickness(7, 0, 7, 0), name: GridKit.T("md.prev"));
         prev.IsEnabled = pages > 1;
         prev.Opacity = pages > 1 ? 1 : 0.4;
         // The cursor is read once per render and captured by the Next handler. A click therefore
@@ -469,7 +469,7 @@ public sealed class HistoryView : UserControl
                     return;
                 _cursors.Add(next);
                 await Load();
-            }, 28, new Thickness(7, 0, 7, 0), tip: GridKit.T("md.next"));
+            }, 28, new Thickness(7, 0, 7, 0), name: GridKit.T("md.next"));
         nextBtn.IsEnabled = next != null;
         nextBtn.Opacity = next != null ? 1 : 0.4;
         pager.Children.Add(prev);

@@ -163,13 +163,15 @@ public static class ListPage
 
     /// <summary>One line of text in a grid row.</summary>
     public static Border Text(string text, int column, int columns, Brush? brush = null,
-        FontWeight? weight = null, bool right = false, bool tip = false)
+        FontWeight? weight = null, bool right = false, bool tip = false, bool wrap = false)
     {
         var words = GridKit.Words(text, 12.5, brush ?? GridKit.B("Ink"), weight);
         if (right) words.TextAlignment = TextAlignment.Right;
         if (tip) words.ToolTip = text;
-        // Every cell has a fixed row height of 30.
-        return GridKit.Cell(words, column, 30, columns, 7);
+        // Every cell has a row height of 30; a wrapping one grows to hold its lines.
+        var cell = GridKit.Cell(words, column, 30, columns, 7);
+        if (wrap) { words.TextWrapping = TextWrapping.Wrap; cell.Height = double.NaN; cell.MinHeight = 30; }
+        return cell;
     }
 
     // ---- the filters --------------------------------------------------------

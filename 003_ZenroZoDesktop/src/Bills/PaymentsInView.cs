@@ -212,7 +212,7 @@ public sealed class PaymentsInView : UserControl
             if (void_) receipt.TextDecorations = TextDecorations.Strikethrough;
             g.Children.Add(GridKit.Cell(receipt, c++, 30, n));
             g.Children.Add(ListPage.Text(ListPage.When(r["createdAt"]), c++, n, GridKit.B("Ink2")));
-            g.Children.Add(ListPage.Text((string?)r["partyName"] ?? "—", c++, n, ink, bold: true));
+            g.Children.Add(ListPage.Text((string?)r["partyName"] ?? "—", c++, n, ink, weight: FontWeights.SemiBold));
             g.Children.Add(ListPage.Text(InvoiceRules.PayText((string?)r["mode"]), c++, n, ink));
             g.Children.Add(ListPage.Text((string?)r["reference"] is { Length: > 0 } rf ? rf : "—", c++, n, GridKit.B("Ink2")));
             g.Children.Add(ListPage.Text(MedicineRules.Rupees(Js.Whole(r["amountPaise"])), c++, n, ink,

@@ -359,13 +359,13 @@ public sealed class ReturnView : UserControl
     }
 
     private void RenderStats(JsonNode s)
-        => _stats.Content = GridKit.Stats(new()
-        {
+        => _stats.Content = GridKit.Stats(
+        [
             GridKit.Stat("Icon.Undo2", T("sr.count"), s == null ? null : GridKit.Count(Js.Whole(s["notes"])), false, null, true),
             GridKit.Stat("Icon.IndianRupee", T("sr.amount"), Rupees(s, "totalPaise"), false, null, true),
             GridKit.Stat("Icon.Wallet", T("sr.paidBack"), Rupees(s, "refundedPaise"), false, null, true),
             GridKit.Stat("Icon.BookOpenText", T("sr.toKhata"), Rupees(s, "toKhataPaise"), false, null, true),
-        });
+        ]);
 
     private static string Rupees(JsonNode s, string k) => s == null ? null : MedicineRules.Rupees(Js.Whole(s[k]));
 
@@ -458,12 +458,12 @@ public sealed class ReturnView : UserControl
         {
             JsonNode inv = _found[i];
             int n = FindColumns.Length; Grid g = GridKit.RowGrid(FindColumns); int at = 0;
-            g.Children.Add(GridKit.Cell(GridKit.Words((string)inv["invoiceNo"] ?? "", 12.5, GridKit.B("Ink"), FontWeights.SemiBold), at++, item: 30, columns: n));
-            g.Children.Add(GridKit.Cell(GridKit.Words(HistoryRules.BillTime((string)inv["createdAt"] ?? "", now), 12.5, GridKit.B("Ink2")), at++, item: 30, columns: n));
-            g.Children.Add(GridKit.Cell(GridKit.Words(((string)inv["customerName"] is { Length: > 0 } c ? c : T("iv.walkIn")), 12.5), at++, item: 30, columns: n));
-            g.Children.Add(GridKit.Cell(GridKit.Words(((string)inv["customerPhone"] is { Length: > 0 } ph ? ph : "—"), 12.5, GridKit.B("Ink2")), at++, item: 30, columns: n));
-            g.Children.Add(GridKit.Cell(GridKit.Words(HistoryRules.ModesWord(inv), 12.5), at++, item: 30, columns: n));
-            g.Children.Add(GridKit.Cell(GridKit.Right(GridKit.Words(MedicineRules.Rupees(Js.Whole(inv["totalPaise"])), 12.5, GridKit.B("Ink"), FontWeights.SemiBold)), at, item: 30, columns: n));
+            g.Children.Add(GridKit.Cell(GridKit.Words((string)inv["invoiceNo"] ?? "", 12.5, GridKit.B("Ink"), FontWeights.SemiBold), at++, height: 30, columns: n));
+            g.Children.Add(GridKit.Cell(GridKit.Words(HistoryRules.BillTime((string)inv["createdAt"] ?? "", now), 12.5, GridKit.B("Ink2")), at++, height: 30, columns: n));
+            g.Children.Add(GridKit.Cell(GridKit.Words(((string)inv["customerName"] is { Length: > 0 } c ? c : T("iv.walkIn")), 12.5), at++, height: 30, columns: n));
+            g.Children.Add(GridKit.Cell(GridKit.Words(((string)inv["customerPhone"] is { Length: > 0 } ph ? ph : "—"), 12.5, GridKit.B("Ink2")), at++, height: 30, columns: n));
+            g.Children.Add(GridKit.Cell(GridKit.Words(HistoryRules.ModesWord(inv), 12.5), at++, height: 30, columns: n));
+            g.Children.Add(GridKit.Cell(GridKit.Right(GridKit.Words(MedicineRules.Rupees(Js.Whole(inv["totalPaise"])), 12.5, GridKit.B("Ink"), FontWeights.SemiBold)), at, height: 30, columns: n));
             string id = (string)inv["id"] ?? "";
             _rows.Children.Add(GridKit.Line(g, i == _hi, (string)inv["invoiceNo"] ?? "", async () => await OpenBill(id)));
         }
@@ -608,14 +608,14 @@ public sealed class ReturnView : UserControl
             int column = 0;
             TextBlock num = GridKit.Words((++at).ToString(CultureInfo.InvariantCulture), 12.5, GridKit.B("Ink2"));
             num.TextAlignment = TextAlignment.Center;
-            grid.Children.Add(GridKit.Cell(num, column++, item: 30, columns: n));
+            grid.Children.Add(GridKit.Cell(num, column++, height: 30, columns: n));
             TextBlock name = GridKit.Words(label, 12.5, ink, FontWeights.Medium);
             name.ToolTip = label;                                       // a long name is cut off
-            grid.Children.Add(GridKit.Cell(name, column++, item: 30, columns: n));
-            grid.Children.Add(GridKit.Cell(GridKit.Words(InvoiceRules.UnitWord((string)line["unit"] ?? ""), 12.5, ink), column++, item: 30, columns: n));
-            grid.Children.Add(GridKit.Cell(GridKit.Right(GridKit.Words(InvoiceRules.QtyShort((string)line["qty"]), 12.5, ink)), column++, item: 30, columns: n));
-            grid.Children.Add(GridKit.Cell(GridKit.Right(GridKit.Words(row.Done > 0 ? ReturnRules.FromMilli(row.Done) : "—", 12.5, GridKit.B("Ink2"))), column++, item: 30, columns: n));
-            grid.Children.Add(GridKit.Cell(GridKit.Right(GridKit.Words(ReturnRules.FromMilli(row.Left), 12.5, ink, FontWeights.SemiBold)), column++, item: 30, columns: n));
+            grid.Children.Add(GridKit.Cell(name, column++, height: 30, columns: n));
+            grid.Children.Add(GridKit.Cell(GridKit.Words(InvoiceRules.UnitWord((string)line["unit"] ?? ""), 12.5, ink), column++, height: 30, columns: n));
+            grid.Children.Add(GridKit.Cell(GridKit.Right(GridKit.Words(InvoiceRules.QtyShort((string)line["qty"]), 12.5, ink)), column++, height: 30, columns: n));
+            grid.Children.Add(GridKit.Cell(GridKit.Right(GridKit.Words(row.Done > 0 ? ReturnRules.FromMilli(row.Done) : "—", 12.5, GridKit.B("Ink2"))), column++, height: 30, columns: n));
+            grid.Children.Add(GridKit.Cell(GridKit.Right(GridKit.Words(ReturnRules.FromMilli(row.Left), 12.5, ink, FontWeights.SemiBold)), column++, height: 30, columns: n));
 
             TextBlock rowTotal = GridKit.Right(GridKit.Words("—", 12.5, GridKit.B("Ink"), FontWeights.SemiBold));
             Border band = new() { Visibility = Visibility.Collapsed, Padding = new Thickness(8, 2, 8, 3), BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 0, 0, 1),
@@ -626,9 +626,9 @@ public sealed class ReturnView : UserControl
             if (spent)
             {
                 // Everything has come back: nothing left to enter against.
-                grid.Children.Add(GridKit.Cell(GridKit.Words(T("sr.allReturned"), 12, GridKit.B("Ink2")), column++, item: 30, columns: n));
-                grid.Children.Add(GridKit.Cell(new Border(), column++, item: 30, columns: n));
-                grid.Children.Add(GridKit.Cell(rowTotal, column, item: 30, columns: n));
+                grid.Children.Add(GridKit.Cell(GridKit.Words(T("sr.allReturned"), 12, GridKit.B("Ink2")), column++, height: 30, columns: n));
+                grid.Children.Add(GridKit.Cell(new Border(), column++, height: 30, columns: n));
+                grid.Children.Add(GridKit.Cell(rowTotal, column, height: 30, columns: n));
                 _rows.Children.Add(back);
                 _rows.Children.Add(band);
                 continue;
@@ -659,7 +659,7 @@ public sealed class ReturnView : UserControl
             DockPanel qty = new();
             qty.Children.Add(GridKit.Docked(all, Dock.Right, new Thickness(4, 0, 0, 0)));
             qty.Children.Add(box);
-            grid.Children.Add(GridKit.Cell(qty, column++, item: 30, columns: n, left: 4));
+            grid.Children.Add(GridKit.Cell(qty, column++, height: 30, columns: n, pad: 4));
 
             StackPanel condition = new() { Orientation = Orientation.Horizontal };
             void ConditionRow()
@@ -671,9 +671,9 @@ public sealed class ReturnView : UserControl
             ConditionRow();
             // Stored so a reason change can redraw this line's condition buttons from outside.
             _conds[id] = ConditionRow;
-            grid.Children.Add(GridKit.Cell(condition, column++, item: 30, columns: n, left: 4));
+            grid.Children.Add(GridKit.Cell(condition, column++, height: 30, columns: n, pad: 4));
 
-            grid.Children.Add(GridKit.Cell(rowTotal, column, item: 30, columns: n));
+            grid.Children.Add(GridKit.Cell(rowTotal, column, height: 30, columns: n));
             _lines[id] = (box, rowTotal, band, back);
 
             _rows.Children.Add(back);

@@ -181,15 +181,15 @@ public sealed class UdhaarView : UserControl
             var n = Words((i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), 12.5, B("Ink2"));
             n.TextAlignment = TextAlignment.Center;
             r.Children.Add(Cell(n, c++, 30, cols));
-            r.Children.Add(ListPage.Text(RegisterRules.OpenLabel(l.Kind, l.Label), c++, cols, number: false, weight: FontWeights.SemiBold));
-            r.Children.Add(ListPage.Text(RegisterRules.Dmy(l.Date), c++, cols, B("Ink2"), number: false));
-            r.Children.Add(ListPage.Text((string?)l.Customer["name"] ?? "", c++, cols, number: false, ellipsis: true));
-            r.Children.Add(ListPage.Text((string?)l.Customer["phone"] is { Length: > 0 } p ? p : "—", c++, cols, B("Ink2"), number: false));
-            r.Children.Add(ListPage.Text(MedicineRules.Rupees(l.TotalPaise), c++, cols, number: true));
-            r.Children.Add(ListPage.Text(MedicineRules.Rupees(l.DuePaise), c++, cols, weight: FontWeights.SemiBold, number: true));
+            r.Children.Add(ListPage.Text(RegisterRules.OpenLabel(l.Kind, l.Label), c++, cols, weight: FontWeights.SemiBold));
+            r.Children.Add(ListPage.Text(RegisterRules.Dmy(l.Date), c++, cols, B("Ink2")));
+            r.Children.Add(ListPage.Text((string?)l.Customer["name"] ?? "", c++, cols, tip: true));
+            r.Children.Add(ListPage.Text((string?)l.Customer["phone"] is { Length: > 0 } p ? p : "—", c++, cols, B("Ink2")));
+            r.Children.Add(ListPage.Text(MedicineRules.Rupees(l.TotalPaise), c++, cols, right: true));
+            r.Children.Add(ListPage.Text(MedicineRules.Rupees(l.DuePaise), c++, cols, weight: FontWeights.SemiBold, right: true));
             // Ages past 60 days show in the danger colour, past 30 in amber and bold.
             r.Children.Add(ListPage.Text(l.Days.ToString(System.Globalization.CultureInfo.InvariantCulture), c++, cols,
-                l.Days > 60 ? B("Danger") : l.Days > 30 ? Amber : B("Ink2"), l.Days > 30 ? FontWeights.SemiBold : null, number: true));
+                l.Days > 60 ? B("Danger") : l.Days > 30 ? Amber : B("Ink2"), l.Days > 30 ? FontWeights.SemiBold : null, right: true));
 
             var key = l.Key;
             var line = Line(r, key == _picked, RegisterRules.OpenLabel(l.Kind, l.Label), () => Pick(key));

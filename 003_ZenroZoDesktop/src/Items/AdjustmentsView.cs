@@ -146,7 +146,7 @@ public sealed class AdjustmentsView : UserControl
         filters.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.2, GridUnitType.Star) });
         filters.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        StackPanel search = GridKit.SearchBox(_search, GridKit.T("sa.search"));
+        Grid search = GridKit.SearchBox(_search, GridKit.T("sa.search"));
         search.Margin = new Thickness(0, 0, 8, 0);
         filters.Children.Add(search);
 

@@ -229,7 +229,7 @@ public sealed class CompaniesView : UserControl
         var items = new List<FrameworkElement>
         {
             Stat("Icon.Building2", T("co.companies"), Figure(sm, "companies"), "all"),
-            Stat("Icon.Pill", T("co.medicines"), Figure(sm, "medicines"), open: null),
+            Stat("Icon.Pill", T("co.medicines"), Figure(sm, "medicines"), show: null),
             Stat("Icon.TriangleAlert", T("co.reorder"), Figure(sm, "reorder"), "reorder"),
             Stat("Icon.CalendarClock", T("co.expiring"), Figure(sm, "expiring"), "expiring"),
         };

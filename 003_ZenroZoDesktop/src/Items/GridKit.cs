@@ -92,6 +92,11 @@ public static class GridKit
         return e;
     }
 
+    public static GridLength Star(double share) => new(share, GridUnitType.Star);
+
+    /// <summary>A holder that takes no focus of its own.</summary>
+    public static ContentControl Inert() => new() { Focusable = false };
+
     public static T At<T>(T e, int column) where T : UIElement
     {
         Grid.SetColumn(e, column);

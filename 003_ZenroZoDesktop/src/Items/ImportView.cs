@@ -368,15 +368,15 @@ public sealed class ImportView : UserControl
                 var line = GridKit.Words(_sheet!.LineOf(row).ToString(CultureInfo.InvariantCulture),
                     12.5, GridKit.B("Ink2"));
                 line.TextAlignment = TextAlignment.Right;
-                grid.Children.Add(GridKit.Cell(line, 0));
+                grid.Children.Add(GridKit.Cell(line, 0, 32, MedicineColumns.Length));
                 grid.Children.Add(GridKit.Cell(GridKit.Words((string?)m!["name"] ?? "",
-                    13, bad ? GridKit.B("Danger") : GridKit.B("Ink"), FontWeights.Medium), 1));
-                grid.Children.Add(GridKit.Cell(GridKit.Words((string?)m["brand"] ?? "—", 13, GridKit.B("Ink2")), 2));
-                grid.Children.Add(GridKit.Cell(GridKit.Words((string?)m["category"] ?? "—", 13, GridKit.B("Ink2")), 3));
+                    13, bad ? GridKit.B("Danger") : GridKit.B("Ink"), FontWeights.Medium), 1, 32, MedicineColumns.Length));
+                grid.Children.Add(GridKit.Cell(GridKit.Words((string?)m["brand"] ?? "—", 13, GridKit.B("Ink2")), 2, 32, MedicineColumns.Length));
+                grid.Children.Add(GridKit.Cell(GridKit.Words((string?)m["category"] ?? "—", 13, GridKit.B("Ink2")), 3, 32, MedicineColumns.Length));
                 // The rate comes in hundredths of a percent: 1800 shows as "18%", 1250 as "12.5%".
                 // When there is no rate, a dash is shown.
                 grid.Children.Add(GridKit.Cell(GridKit.Right(GridKit.Words(m["gstRateBp"] is {} g
-                    ? (GridKit.N(g) / 100m).ToString("0.##", CultureInfo.InvariantCulture) + "%" : "—", 13)), 4));
+                    ? (GridKit.N(g) / 100m).ToString("0.##", CultureInfo.InvariantCulture) + "%" : "—", 13)), 4, 32, MedicineColumns.Length));
                 // Missing prices stay null, not 0, so an absent price shows "—" rather than a zero
                 // amount.
                 var min = m["minSalePaise"] is {} a ? Js.Whole(a) : (long?)null;
@@ -387,7 +387,7 @@ public sealed class ImportView : UserControl
                     min.HasValue
                         ? (min != max ? MedicineRules.Rupees(min.Value) + " – " + MedicineRules.Rupees(max ?? min.Value)
                                       : MedicineRules.Rupees(min.Value))
-                        : "—", 13)), 5));
+                        : "—", 13)), 5, 32, MedicineColumns.Length));
                 _rows.Children.Add(new Border
                 {
                     BorderBrush = GridKit.GridLine,

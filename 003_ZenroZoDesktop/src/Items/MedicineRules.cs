@@ -138,5 +138,5 @@ public static class MedicineRules
         decimal.TryParse(q, NumberStyles.Float, CultureInfo.InvariantCulture, out var n)
             ? n.ToString("0.###", CultureInfo.InvariantCulture) : "0";
 
-    public static string Rupees(long paise) => Money.Rupee(paise);
+    public static string Rupees(this long paise) => Money.Rupee(paise);
 }

@@ -258,7 +258,7 @@ public sealed class OrderList(Prefs prefs, string businessId)
                 inner.Children.Add(GridKit.Docked(GridKit.Words((string?)item["unit"] ?? "", 11, GridKit.B("Ink2")), Dock.Right, new Thickness(4, 0, 0, 0)));
                 inner.Children.Add(qty);
                 grid.Children.Add(GridKit.Cell(inner, 4, 30, cols.Length, 4));
-                var removeCell = GridKit.Cell(GridKit.Press(new Icon { Data = GridKit.Shape("Icon.X"), Size = 13, Foreground = GridKit.B("Ink2") }, Brushes.Transparent, hit: 22, margin: new Thickness(3, 0, 3, 0), label: GridKit.T("or.remove") + ": " + (string?)item["label"], onClick: () => { list.Remove(id); Fill(); }), 5, 30, cols.Length);
+                var removeCell = GridKit.Cell(GridKit.Press(new Icon { Data = GridKit.Shape("Icon.X"), Size = 13, Foreground = GridKit.B("Ink2") }, Brushes.Transparent, null, () => { list.Remove(id); Fill(); }, 22, new Thickness(3, 0, 3, 0), name: GridKit.T("or.remove") + ": " + (string?)item["label"]), 5, 30, cols.Length);
                 removeCell.Padding = new Thickness(0);
                 grid.Children.Add(removeCell);
                 rows.Children.Add(new Border { Child = grid, BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 0, 0, 1) });

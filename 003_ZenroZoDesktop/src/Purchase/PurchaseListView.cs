@@ -118,7 +118,7 @@ public sealed class PurchaseListView : UserControl
             // Resetting the period through the combo runs its own callback, which reloads. A
             // cleared search reloads through the typing timer.
             _search.Text = ""; ListPage.Set(_period, _bySupplier ? "all" : "month");
-        }, size: 26);
+        }, height: 26);
 
         _list = GridKit.ListCard(
             new Border(),
@@ -240,12 +240,12 @@ public sealed class PurchaseListView : UserControl
             row.Children.Add(GridKit.Cell(number, at++, 30, n, 7));
             row.Children.Add(ListPage.Text((string?)r["supplierInvoiceNo"] ?? "", at++, n, null, FontWeights.SemiBold));
             row.Children.Add(ListPage.Text(RegisterRules.Dmy((string?)r["supplierInvoiceDate"] ?? ""), at++, n, GridKit.B("Ink2")));
-            row.Children.Add(ListPage.Text((string?)r["supplierName"] ?? "", at++, n, clip: true));
+            row.Children.Add(ListPage.Text((string?)r["supplierName"] ?? "", at++, n, tip: true));
             row.Children.Add(ListPage.Text(MedicineRules.Rupees(Js.Whole(r["totalPaise"])), at++, n, null, FontWeights.SemiBold, right: true));
             row.Children.Add(ListPage.Text(MedicineRules.Rupees(Js.Whole(r["paidPaise"])), at++, n, right: true));
             row.Children.Add(ListPage.Text(MedicineRules.Rupees(Js.Whole(r["balancePaise"])), at++, n, due ? GridKit.Amber : null, due ? FontWeights.SemiBold : null, right: true));
             row.Children.Add(ListPage.Text(due ? GridKit.T("pl.statusDue") : GridKit.T("pl.statusPaid"), at++, n, due ? GridKit.Amber : GridKit.B("Sales"), FontWeights.Medium));
-            row.Children.Add(ListPage.Text((string?)r["createdBy"] ?? "—", at, n, GridKit.B("Ink2"), clip: true));
+            row.Children.Add(ListPage.Text((string?)r["createdBy"] ?? "—", at, n, GridKit.B("Ink2"), tip: true));
             var id = (string)r["id"]!;
             _rows.Children.Add(GridKit.Line(row, id == _picked, (string?)r["supplierInvoiceNo"] ?? "", () => Pick(id)));
         }

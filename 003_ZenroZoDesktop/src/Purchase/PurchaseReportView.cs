@@ -269,7 +269,7 @@ public sealed class PurchaseReportView : UserControl
             {
                 var c = _report.Cols[j];
                 grid.Children.Add(ListPage.Text(c.Show(rows[i]), j + 1, last,
-                    bold: c.Bold ? FontWeights.SemiBold : null,
+                    weight: c.Bold ? FontWeights.SemiBold : null,
                     right: c.RightAlign));
             }
             _rows.Children.Add(new Border
@@ -295,7 +295,7 @@ public sealed class PurchaseReportView : UserControl
                 // Columns such as the average rate or last date have no meaningful sum, so they
                 // leave Total null and show nothing here.
                 grid.Children.Add(ListPage.Text(j == 0 ? GridKit.T("rp.periodTotal") : c.Total?.Invoke(totals) ?? "",
-                    j + 1, last, bold: FontWeights.SemiBold, right: c.RightAlign, dim: false));
+                    j + 1, last, weight: FontWeights.SemiBold, right: c.RightAlign));
             }
             _rows.Children.Add(new Border
             {

@@ -338,7 +338,7 @@ public sealed class PurchaseReturnView : UserControl
             var grid = RowGrid(LineColumns);
             var no = Words((++idx).ToString(CultureInfo.InvariantCulture), 12.5, B("Ink2")); no.TextAlignment = TextAlignment.Center;
             grid.Children.Add(Cell(no, 0, 30, 8, 7));
-            grid.Children.Add(ListPage.Text(label, 1, 8, null, FontWeights.Medium, clip: true));
+            grid.Children.Add(ListPage.Text(label, 1, 8, null, FontWeights.Medium, tip: true));
             grid.Children.Add(ListPage.Text(InvoiceRules.UnitWord((string?)row.Line["unit"] ?? ""), 2, 8));
             grid.Children.Add(ListPage.Text(InvoiceRules.QtyShort((string?)row.Line["qty"]), 3, 8, right: true));
             grid.Children.Add(ListPage.Text(row.Done > 0 ? ReturnRules.FromMilli(row.Done) : "—", 4, 8, B("Ink2"), right: true));

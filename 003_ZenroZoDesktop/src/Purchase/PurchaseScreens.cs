@@ -16,7 +16,7 @@ public static class PurchaseScreens
     /// <summary>
     /// A null hint shows the title alone; an empty string still adds a blank second line.
     /// </summary>
-    public static UIElement Empty(string title, string? hint)
+    public static UIElement Empty(string title, string? hint = null)
     {
         var v = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 24, 0, 24) };
         v.Children.Add(GridKit.Art("company-stock", 96));
@@ -48,7 +48,7 @@ public static class PurchaseScreens
         head.Children.Add(GridKit.Docked(new Border { CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 1, 8, 2), VerticalAlignment = VerticalAlignment.Top,
             Background = due > 0 ? GridKit.Hex("#fbf1d3") : GridKit.B("SalesSoft"),
             Child = GridKit.Words(due > 0 ? GridKit.T("pl.statusDue") : GridKit.T("pl.statusPaid"), 12, due > 0 ? GridKit.Amber : GridKit.B("Sales"), FontWeights.SemiBold) }, Dock.Right));
-        head.Children.Add(GridKit.Words(p["partySnapshot"]?["name"]?.GetValue<string>() ?? "", size: 12, color: GridKit.B("Ink2")));
+        head.Children.Add(GridKit.Words(p["partySnapshot"]?["name"]?.GetValue<string>() ?? "", size: 12, brush: GridKit.B("Ink2")));
         v.Children.Add(head);
 
         var facts = new List<(string, TextBlock)>

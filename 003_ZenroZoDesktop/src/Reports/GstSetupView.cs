@@ -124,7 +124,7 @@ public sealed class GstSetupView : UserControl
             var sel = t == _type;
             var b = Press(Words(T("gr." + "su." + t), 13, sel ? B("MedStrong") : B("Ink2"), FontWeights.Medium),
                 sel ? B("MedSoft") : B("Paper"), sel ? B("MedStrong") : B("LineStrong"), () => { _type = t; RenderTypes(); }, height: 28, padding: new Thickness(12, 0, 12, 0),
-                automationName: T("gr." + "su." + t));
+                name: T("gr." + "su." + t));
             // Without edit rights the type stays visible but cannot change, matching the disabled
             // inputs set in Build.
             b.IsEnabled = CanEdit;

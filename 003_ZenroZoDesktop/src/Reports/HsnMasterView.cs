@@ -227,7 +227,7 @@ public sealed class HsnMasterView : UserControl
                     tr.Children.Add(ListPage.Text(cells[i], i, _columns.Length,
                         i == 0 ? GridKit.B("Ink2") : null,
                         i is 1 ? FontWeights.SemiBold : null,
-                        shrink: i == 3, ellipsis: i == 5));
+                        tip: i == 5));
                 }
 
                 _rows.Children.Add(new Border
@@ -285,7 +285,7 @@ public sealed class HsnMasterView : UserControl
 
         tr.Children.Add(ListPage.Text(n.ToString(CultureInfo.InvariantCulture),
             0, width, GridKit.B("Ink2")));
-        tr.Children.Add(ListPage.Text(name, 1, width, weight: FontWeights.SemiBold, ellipsis: true));
+        tr.Children.Add(ListPage.Text(name, 1, width, weight: FontWeights.SemiBold, tip: true));
 
         TextBox hsn = new()
         {

@@ -99,7 +99,7 @@ public sealed class BranchesView : UserControl
             box.Children.Add(ListPage.Text((i + 1).ToString(CultureInfo.InvariantCulture), 0, Cols.Length, GridKit.B("Ink2")));
             box.Children.Add(ListPage.Text((string?)branch["name"] ?? "", 1, Cols.Length, shut ? GridKit.B("Ink2") : null, FontWeights.SemiBold));
             var address = (string?)branch["address"];
-            box.Children.Add(ListPage.Text(address is { Length: > 0 } ? address : "—", 2, Cols.Length, shut ? GridKit.B("Ink2") : null, aux: true));
+            box.Children.Add(ListPage.Text(address is { Length: > 0 } ? address : "—", 2, Cols.Length, shut ? GridKit.B("Ink2") : null));
             box.Children.Add(ListPage.Text((bool?)branch["isDefault"] == true ? GridKit.T("br.main")
                 : shut ? GridKit.T("br.closed") : GridKit.T("br.isOpen"), 3, Cols.Length, shut ? GridKit.B("Ink2") : null));
 
@@ -151,7 +151,7 @@ public sealed class BranchesView : UserControl
                     if (!main) body["active"] = open.On;
                     await _api.Patch($"/branches/{(string)branch["id"]!}", body);
                 }
-                ListPage.Say(_said, GridKit.T(branch is null ? "br.added" : "br.saved", ["name", nameBox.Text.Trim()]));
+                ListPage.Say(_said, GridKit.T(branch is null ? "br.added" : "br.saved", ("name", nameBox.Text.Trim())));
                 _picked = null;
                 // Reloading from the server replaces the list and the counts, and Render rebuilds
                 // the side form. With _picked cleared, the pane returns to the empty add form.

@@ -20,7 +20,7 @@ public sealed class BusinessProfileView : UserControl
 
     private readonly TextBox _name = AccKit.Box(GridKit.T("bp.name"), 80), _phone = AccKit.Box(GridKit.T("bp.phone"), 20), _email = AccKit.Box(GridKit.T("bp.email"), 120),
         _address1 = AccKit.Box(GridKit.T("bp.address1"), 200), _address2 = AccKit.Box(GridKit.T("bp.address2"), 200), _city = AccKit.Box(GridKit.T("bp.city"), 60),
-        _pincode = AccKit.Box(GridKit.T("bp.pincode"), 6), _discount = AccKit.Box(GridKit.T("bp.discount"), 6, number: true);
+        _pincode = AccKit.Box(GridKit.T("bp.pincode"), 6), _discount = AccKit.Box(GridKit.T("bp.discount"), 6, money: true);
     private readonly ComboBox _tier = AccKit.Combo(GridKit.T("bp.tier"), [("retail", GridKit.T("bp.retail")), ("wholesale", GridKit.T("bp.wholesale"))], "retail");
     private readonly SwitchRow _roundOff = new(GridKit.T("bp.roundOff"), GridKit.T("bp.roundOffHint"), true);
     private readonly StackPanel _gst = new();

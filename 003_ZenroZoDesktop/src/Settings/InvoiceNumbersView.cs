@@ -141,13 +141,13 @@ public sealed class InvoiceNumbersView : UserControl
         // box, since only the default flag can still change; otherwise an unparsable, zero or
         // negative start falls back to 1, so "INV" with "abc" previews as "INV1".
         string FirstNo() => $"{prefix.Text.Trim()}{(locked && series != null ? Js.Whole(series["nextNumber"]) : long.TryParse(start.Text.Trim(), out long from) && from > 0 ? from : 1)}";
-        void Preview() => first.Text = GridKit.T("inv.firstWill", new("no", (object)FirstNo()));
+        void Preview() => first.Text = GridKit.T("inv.firstWill", ("no", (object)FirstNo()));
         prefix.TextChanged += (_, _) => Preview(); start.TextChanged += (_, _) => Preview(); Preview();
         TextBlock problem = AccKit.Problem();
         WpfButton? save = null;
         async void Save()
         {
-            AccKit.Say(problem);
+            AccKit.Say(problem, null);
             if (!SettingsRules.PrefixRe.IsMatch(prefix.Text.Trim())) { AccKit.Say(problem, GridKit.T("inv.err.prefix")); return; }
             // NumberStyles.None rejects signs, spaces and separators, and the six-digit cap
             // matches the box limit, so "000001" passes and "1,000" or "1234567" fail.
@@ -168,7 +168,7 @@ public sealed class InvoiceNumbersView : UserControl
                         ["prefix"] = prefix.Text.Trim(), ["startNumber"] = from, ["isDefault"] = main.On });
                 // FirstNo is read before Load replaces the form, so the message quotes the number
                 // shown when Save was pressed.
-                ListPage.Say(_said, GridKit.T(series == null ? "inv.added" : "inv.saved", new("first", (object)FirstNo())));
+                ListPage.Say(_said, GridKit.T(series == null ? "inv.added" : "inv.saved", ("first", (object)FirstNo())));
                 // Clearing the pick makes the reloaded side panel open a blank add form instead of
                 // the edited series.
                 _picked = null; await Load();

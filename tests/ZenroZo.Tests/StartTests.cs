@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using ZenroZo.Desktop.Shell;
 
 namespace ZenroZo.Tests;
@@ -39,5 +40,23 @@ public class StartTests
             Assert.True(new Prefs(file).Sidebar);
         }
         finally { Directory.Delete(Path.GetDirectoryName(file)!, true); }
+    }
+
+    /// <summary>A key the code fetches and the theme lacks ends the program where it is fetched.</summary>
+    [Fact]
+    public void Theme_holds_every_key_the_code_fetches()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "ZenroZo.sln"))) root = root.Parent!;
+        var src = Path.Combine(root.FullName, "003_ZenroZoDesktop", "src");
+        var theme = Regex.Matches(File.ReadAllText(Path.Combine(src, "App.xaml")), "x:Key=\"([^\"]+)\"")
+            .Select(m => m.Groups[1].Value).ToHashSet();
+        var code = string.Join("\n", Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories).Select(File.ReadAllText));
+        var xaml = string.Join("\n", Directory.GetFiles(src, "*.xaml", SearchOption.AllDirectories).Select(File.ReadAllText));
+        var fetched = Regex.Matches(code, "\"(Icon\\.[A-Za-z0-9]+)\"|(?:FindResource|\\bB|Shape)\\(\"([A-Za-z0-9]+)\"\\)")
+            .Concat(Regex.Matches(xaml, "(?:Dynamic|Static)Resource ([A-Za-z0-9.]+)"))
+            .Select(m => m.Groups.Values.Skip(1).First(g => g.Success).Value).ToHashSet();
+        Assert.NotEmpty(fetched);
+        Assert.Empty(fetched.Except(theme));
     }
 }

@@ -37,6 +37,7 @@ public sealed class InvoiceView : UserControl
     private readonly Shell.ShellView _shell;
     private readonly ShopServer _api;
     private readonly string _invoiceId;
+    public string InvoiceId => _invoiceId;
     private readonly JsonObject _batches;
 
     private readonly TextBlock _title = GridKit.Words(GridKit.T("iv.loading"), 15, GridKit.B("Ink"), FontWeights.Bold);
@@ -97,8 +98,8 @@ public sealed class InvoiceView : UserControl
                 // design 0.
                 e.Handled = true;
                 var designs = InvoiceDocument.DesignsFor(_template);
-                var i = Array.FindIndex(designs, d => d.key == Design);
-                PickDesign(designs[(i + (e.Key == Key.Right ? 1 : designs.Length - 1)) % designs.Length].key);
+                var i = Array.FindIndex(designs, d => d.Key == Design);
+                PickDesign(designs[(i + (e.Key == Key.Right ? 1 : designs.Length - 1)) % designs.Length].Key);
             }
         };
         // Focus comes first so PreviewKeyDown receives keys at once, even while the bill is still
@@ -140,7 +141,7 @@ public sealed class InvoiceView : UserControl
             // A kept design key that this template no longer offers falls back to the template's
             // first design. Designs are kept per template key, so each template remembers its own
             // look.
-            return designs.Any(d => d.key == kept) ? kept! : designs[0].key;
+            return designs.Any(d => d.Key == kept) ? kept! : designs[0].Key;
         }
     }
 

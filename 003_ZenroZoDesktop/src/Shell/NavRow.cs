@@ -61,9 +61,9 @@ public class NavRow : Button
         _row.HorizontalAlignment = _slim ? HorizontalAlignment.Center : HorizontalAlignment.Stretch;
         _picture.Width = _picture.Height = _nested ? 16 : 18;
         _label.FontWeight = _active || _group ? FontWeights.SemiBold : FontWeights.Normal;
-        _label.SetResourceReference(TextBlock.ForegroundProperty, _active ? "OnMedFull" : "OnMed");
-        if (_active) _face.SetResourceReference(Border.BackgroundProperty, "MedStrong");
-        else if (IsMouseOver || IsKeyboardFocused) _face.SetResourceReference(Border.BackgroundProperty, "MedSoft");
+        _label.SetResourceReference(TextBlock.ForegroundProperty, _active ? "MedStrong" : "OnMed");
+        if (_active) _face.SetResourceReference(Border.BackgroundProperty, "MedSoft");
+        else if (IsMouseOver || IsKeyboardFocused) _face.SetResourceReference(Border.BackgroundProperty, "MedTint");
         else _face.Background = Brushes.Transparent;
     }
 }

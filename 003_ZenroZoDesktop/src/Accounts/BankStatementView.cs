@@ -34,6 +34,14 @@ public sealed class BankStatementView : UserControl
         return dialog.ShowDialog() == true ? dialog.FileName : null;
     };
 
+    public BankStatementView(ShellView shell)
+    {
+        _shell = shell;
+        _api = shell.Api;
+        Content = Build();
+        Loaded += async (_, _) => await LoadAccounts();
+    }
+
     private bool Manage => _shell.Info?.Can("bank.manage") ?? false;
     private string Acc => _account is null ? "" : AccKit.Picked(_account);
 

@@ -1,4 +1,5 @@
 using Pelvolio.Desktop.BillReader;
+using SkiaSharp;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
@@ -70,6 +71,28 @@ public class PurchaseTests
 
         Assert.True(page.Scanned);
         Assert.Empty(page.Boxes);
+    }
+
+    // A photo of a bill line: the recognizer finds each run of text where it stands.
+    [Fact]
+    public void PaddleOcrReadsAPicture()
+    {
+        using var bitmap = new SKBitmap(new SKImageInfo(600, 120, SKColorType.Bgra8888, SKAlphaType.Opaque));
+        using (var canvas = new SKCanvas(bitmap))
+        {
+            canvas.Clear(SKColors.White);
+            using var font = new SKFont(SKTypeface.Default, 26);
+            using var ink = new SKPaint { Color = SKColors.Black };
+            canvas.DrawText("Invoice No: INV-1042", 10, 50, font, ink);
+            canvas.DrawText("Qty", 420, 50, font, ink);
+        }
+        using var ocr = new PaddleOcr();
+
+        var boxes = ocr.Page(new Picture(600, 120, bitmap.Bytes)).OrderBy(b => b.X).ToList();
+
+        Assert.Equal(["Invoice No: INV-1042", "Qty"], boxes.Select(b => b.Text));
+        Assert.InRange(boxes[1].X, 400, 425);
+        Assert.InRange(boxes[1].Y, 10, 35);
     }
 
     [Fact]

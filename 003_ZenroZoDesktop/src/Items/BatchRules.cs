@@ -64,3 +64,10 @@ public static class BatchRules
            && int.TryParse(mfg[..2], CultureInfo.InvariantCulture, out int m) && m is >= 1 and <= 12
             ? Months[m - 1] + " " + mfg[3..] : null;
 }
+
+/// <summary>The expiry windows' keys as constants, so the rules can switch on them; the same
+/// strings as BatchRules.Windows.</summary>
+public static class Win
+{
+    public const string All = "all", Expired = "expired", D30 = "d30", D90 = "d90", D180 = "d180", Later = "later";
+}

@@ -92,7 +92,7 @@ public sealed class LabelsView : UserControl
             // The selected item's tag holds the size key; with nothing selected or no match, 38 ×
             // 25 mm is used.
             var (size, w, h) = LabelRules.Sizes.FirstOrDefault(
-                s => s.Size == (_size.SelectedItem as ComboBoxItem)?.Tag as string);
+                s => s.Name == (_size.SelectedItem as ComboBoxItem)?.Tag as string);
             return size is null ? (38, 25) : (w, h);
         }
     }

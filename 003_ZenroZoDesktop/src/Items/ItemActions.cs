@@ -358,7 +358,9 @@ public static class ItemActions
     }
 
     /// <summary>What to tell the user about a failed call.</summary>
-    public static string Problem(Exception e) => AccKit.Refusal(e);
+    public static string Problem(Exception e) => e is ServerError s
+        ? s.Fields.Count > 0 ? s.Fields.Values.First() : s.Message
+        : T("ia.noServer");
 
     /// <summary>A small window over the shell with the body inside; it stays open beside the screen.</summary>
     public static Window Dialog(ShellView shell, string title, UIElement body, double width)

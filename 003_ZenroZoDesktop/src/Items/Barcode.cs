@@ -9,6 +9,8 @@ public static class Barcode
     /// <summary>The bars of a code, or null when Code 128 can't carry it (empty, too long, not ASCII).</summary>
     public static Bars? BarsFor(string code)
     {
+        // ZXing draws an empty code as start, check and stop alone: no code to scan.
+        if (code.Length == 0) return null;
         try { return new Bars(string.Concat(new ZXing.OneD.Code128Writer().encode(code).Select(b => b ? '1' : '0'))); }
         catch (ArgumentException) { return null; }
     }

@@ -230,7 +230,7 @@ public sealed class NewBillView : UserControl
         _rxPart.Children.Add(ListPage.Filters((Hinted(_rxNo), star), (_rxDate, star)));
         body.Children.Add(_rxPart);
 
-        body.Children.Add(ListPage.Filters((Words(T("nb.billDisc"), 12.5, B("Ink2")), star), (Hinted(_billDisc), star)));
+        body.Children.Add(ListPage.Filters((Words(T("nb.billDisc"), 12.5, B("Ink2")), star), (_billDisc, star)));
         body.Children.Add(Words(T("nb.pay"), 12.5, B("Ink2")));
         body.Children.Add(_modes);
         _splitPart.Children.Add(ListPage.Filters((Hinted(_cash), star), (Hinted(_upi), star), (Hinted(_card), star)));
@@ -447,6 +447,8 @@ public sealed class NewBillView : UserControl
             await Find();
         }
         if (_hi < _found.Count) Add(_found[_hi], scanned);
+        // Nothing found: the next scan replaces the code instead of joining it.
+        else _search.SelectAll();
     }
 
     // ---- the lines ---------------------------------------------------------

@@ -44,6 +44,41 @@ public sealed class BillDesignView : UserControl
         return dialog.ShowDialog() == true ? dialog.FileName : null;
     };
 
+    public BillDesignView(ShellView shell)
+    {
+        _shell = shell;
+        _api = shell.Api;
+        // Each box's label key and length, in the order of Keys.
+        (string Label, int Max)[] boxes =
+        [
+            ("bd.ownerName", 80), ("bd.pan", 10), ("bd.fssai", 14), ("bd.udyam", 19), ("bd.dl20", 40), ("bd.dl21", 40),
+            ("bd.phone", 20), ("bd.upiId", 80), ("bd.accountName", 80), ("bd.bankName", 80), ("bd.accountNo", 20),
+            ("bd.ifsc", 11), ("bd.branch", 80), ("bd.footer", 200), ("bd.terms", 500),
+        ];
+        for (var i = 0; i < Keys.Length; i++)
+        {
+            var box = AccKit.Box(GridKit.T(boxes[i].Label), boxes[i].Max);
+            box.TextChanged += (_, _) => Changed();
+            _boxes[Keys[i]] = box;
+        }
+        _showSignature = new SwitchRow(GridKit.T("bd.showSignature"), null, false);
+        _showQr = new SwitchRow(GridKit.T("bd.showQr"), GridKit.T("bd.showQrHint"), false);
+        _showBank = new SwitchRow(GridKit.T("bd.showBank"), null, false);
+        foreach (var s in new[] { _showSignature, _showQr, _showBank }) s.Changed += _ => Changed();
+        _validTill = new DatePicker { Height = 26, FontSize = 12.5 };
+        AutomationProperties.SetName(_validTill, GridKit.T("bd.dlValidTill"));
+        _validTill.SelectedDateChanged += (_, _) => Changed();
+        // The saved printFormat values, named as the printed templates they pick.
+        _paper = AccKit.Combo(GridKit.T("bd.paper"),
+            [.. new[] { "a4", "a5", "80mm", "58mm" }.Select(f => (f, InvoiceRules.Template(InvoiceRules.FromShop(f)).Name))], "80mm");
+        _paper.SelectionChanged += (_, _) => Changed();
+        _logo = new Picture(this, "logo", GridKit.T("bd.logo"));
+        _signature = new Picture(this, "signature", GridKit.T("bd.signature"));
+        _save = new SaveLine(() => _ = Save());
+        Content = Build();
+        Loaded += async (_, _) => await Fill();
+    }
+
     /// <summary>
     /// When there is no account info, editing is treated as not allowed.
     /// </summary>
@@ -247,9 +282,9 @@ public sealed class BillDesignView : UserControl
             }
             try
             {
-                // The address from the server is appended to the API endpoint, so it is expected
-                // to start with a path.
-                var bytes = await new HttpClient().GetByteArrayAsync(new Uri($"{_view._api.Endpoint}{url}", UriKind.Absolute));
+                // The address from the server is a path under the API, fetched as the product
+                // pictures are.
+                var bytes = await _view._api.Image(url);
                 var image = new BitmapImage();
                 image.BeginInit();
                 image.StreamSource = new MemoryStream(bytes);

@@ -76,7 +76,7 @@ public sealed class InvoiceNumbersView : UserControl
         {
             // Branches come from the main record so rows can show names; a branch id not found
             // there renders as "—".
-            JsonNode m = await _api.Get(); _branches = m["branches"]?.AsArray().Select(n => n).ToList() ?? [];
+            JsonNode m = await _api.Get(""); _branches = m["branches"]?.AsArray().Select(n => n).ToList() ?? [];
             // Newest financial year first, compared as ordinal strings, then in the order of
             // SettingsRules.DocTypes; an unknown doc type gets index -1 and sorts before the known
             // ones within its year.

@@ -36,6 +36,17 @@ public sealed class PlanView : UserControl
 
     private string Web => SettingsRules.BillingWeb(_shell.HelpPage);
 
+    public PlanView(ShellView shell)
+    {
+        _shell = shell;
+        _api = shell.Api;
+        _head = new ContentControl { Focusable = false };
+        _body = new StackPanel();
+        _problem = AccKit.Problem();
+        Content = Build();
+        Loaded += OnLoaded;
+    }
+
     private UIElement Build()
     {
         // Without "business.view" only a no-access card is built. The header is then never set,

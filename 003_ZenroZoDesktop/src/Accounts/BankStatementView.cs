@@ -34,6 +34,14 @@ public sealed class BankStatementView : UserControl
         return dialog.ShowDialog() == true ? dialog.FileName : null;
     };
 
+    public BankStatementView(ShellView shell)
+    {
+        _shell = shell;
+        _api = shell.Api;
+        Content = Build();
+        Loaded += async (_, _) => await LoadAccounts();
+    }
+
     private bool Manage => _shell.Info?.Can("bank.manage") ?? false;
     private string Acc => _account is null ? "" : AccKit.Picked(_account);
 
@@ -57,11 +65,11 @@ public sealed class BankStatementView : UserControl
 
         var s = _view?["summary"];
         static string? N(JsonNode? j, string k) => j is null ? null : GridKit.Count(Js.Whole(j[k]));
-        var stats = GridKit.Stats(
+        var stats = GridKit.Stats([
             GridKit.Stat("Icon.FileUp", GridKit.T("bs.lines"), N(s, "lines")),
             GridKit.Stat("Icon.Link2Off", GridKit.T("bs.open"), N(s, "open"), _tab == "open", () => Open("open")),
             GridKit.Stat("Icon.Link2", GridKit.T("bs.matched"), N(s, "matched"), _tab == "matched", () => Open("matched")),
-            GridKit.Stat("Icon.Landmark", GridKit.T("bs.bankBalance"), s is null ? null : s["bankClosingPaise"] is null ? "—" : MedicineRules.Rupees(Js.Whole(s["bankClosingPaise"]))));
+            GridKit.Stat("Icon.Landmark", GridKit.T("bs.bankBalance"), s is null ? null : s["bankClosingPaise"] is null ? "—" : MedicineRules.Rupees(Js.Whole(s["bankClosingPaise"])))]);
         stats.VerticalAlignment = VerticalAlignment.Center;
         _header.SetStats(stats, stats.Children.Count);
     }
@@ -115,7 +123,7 @@ public sealed class BankStatementView : UserControl
     {
         RenderHeader();
         var s = _view?["summary"];
-        _tabs.Content = GridKit.Tabs<string>(
+        _tabs.Content = GridKit.Tabs(
             [("open", "bs.t.open"), ("matched", "bs.t.matched"), ("ignored", "bs.t.ignored"), ("all", "bs.t.all"), ("only", "bs.t.only")],
             _tab,
             s is null ? null : new JsonObject { ["open"] = Js.Whole(s["open"]), ["matched"] = Js.Whole(s["matched"]), ["ignored"] = Js.Whole(s["ignored"]), ["all"] = Js.Whole(s["lines"]), ["only"] = _view?["pelvolioOnly"]?.AsArray().Count ?? 0 },

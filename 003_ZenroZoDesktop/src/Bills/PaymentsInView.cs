@@ -136,14 +136,11 @@ public sealed class PaymentsInView : UserControl
                 () => _shell.Navigate("/bills/udhaar")), Dock.Right, new Thickness(12, 0, 0, 0)));
 
         var stats = GridKit.Stats([
-            GridKit.Stat("Icon.ReceiptText", GridKit.T("pi.receipts"), s is null ? null : GridKit.Count(Js.Whole(s["inCount"])),
-                K: true),
-            GridKit.Stat("Icon.IndianRupee", GridKit.T("pi.received"), s is null ? null : MedicineRules.Rupees(Js.Whole(s!["inPaise"])),
-                K: true),
+            GridKit.Stat("Icon.ReceiptText", GridKit.T("pi.receipts"), s is null ? null : GridKit.Count(Js.Whole(s["inCount"]))),
+            GridKit.Stat("Icon.IndianRupee", GridKit.T("pi.received"), s is null ? null : MedicineRules.Rupees(Js.Whole(s!["inPaise"]))),
             GridKit.Stat("Icon.Wallet", GridKit.T("pi.toCollect"), _dues is null ? null : MedicineRules.Rupees(Js.Whole(_dues["totalPaise"])),
-                false, () => _shell.Navigate("/bills/udhaar"), K: true),
-            GridKit.Stat("Icon.Users", GridKit.T("pi.owing"), _dues is null ? null : GridKit.Count(Js.Whole(_dues["count"])),
-                K: true),
+                false, () => _shell.Navigate("/bills/udhaar")),
+            GridKit.Stat("Icon.Users", GridKit.T("pi.owing"), _dues is null ? null : GridKit.Count(Js.Whole(_dues["count"]))),
         ]);
         stats.VerticalAlignment = VerticalAlignment.Center;
         _header.Children.Add(stats);
@@ -215,7 +212,7 @@ public sealed class PaymentsInView : UserControl
             if (void_) receipt.TextDecorations = TextDecorations.Strikethrough;
             g.Children.Add(GridKit.Cell(receipt, c++, 30, n));
             g.Children.Add(ListPage.Text(ListPage.When(r["createdAt"]), c++, n, GridKit.B("Ink2")));
-            g.Children.Add(ListPage.Text((string?)r["partyName"] ?? "—", c++, n, ink, bold: true));
+            g.Children.Add(ListPage.Text((string?)r["partyName"] ?? "—", c++, n, ink, weight: FontWeights.SemiBold));
             g.Children.Add(ListPage.Text(InvoiceRules.PayText((string?)r["mode"]), c++, n, ink));
             g.Children.Add(ListPage.Text((string?)r["reference"] is { Length: > 0 } rf ? rf : "—", c++, n, GridKit.B("Ink2")));
             g.Children.Add(ListPage.Text(MedicineRules.Rupees(Js.Whole(r["amountPaise"])), c++, n, ink,

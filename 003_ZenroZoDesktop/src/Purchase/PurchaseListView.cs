@@ -118,7 +118,7 @@ public sealed class PurchaseListView : UserControl
             // Resetting the period through the combo runs its own callback, which reloads. A
             // cleared search reloads through the typing timer.
             _search.Text = ""; ListPage.Set(_period, _bySupplier ? "all" : "month");
-        }, size: 26);
+        }, height: 26);
 
         _list = GridKit.ListCard(
             new Border(),
@@ -156,10 +156,10 @@ public sealed class PurchaseListView : UserControl
                 GridKit.Primary("Icon.Plus", GridKit.T("pu.title"), () => _shell.Navigate("/purchases/new")),
                 Dock.Right, new Thickness(12, 0, 0, 0)));
         var stats = GridKit.Stats([
-            GridKit.Stat("Icon.ReceiptText", GridKit.T("pl.bills"), s == null ? null : GridKit.Count(Js.Whole(s["bills"])), count: true),
-            GridKit.Stat("Icon.IndianRupee", GridKit.T("pl.amount"), Rp("totalPaise"), count: true),
-            GridKit.Stat("Icon.Wallet", GridKit.T("pl.paid"), Rp("paidPaise"), count: true),
-            GridKit.Stat("Icon.Undo2", GridKit.T("pl.due"), Rp("duePaise"), onClick: () => _shell.Navigate("/purchases/payments"), count: true),
+            GridKit.Stat("Icon.ReceiptText", GridKit.T("pl.bills"), s == null ? null : GridKit.Count(Js.Whole(s["bills"]))),
+            GridKit.Stat("Icon.IndianRupee", GridKit.T("pl.amount"), Rp("totalPaise")),
+            GridKit.Stat("Icon.Wallet", GridKit.T("pl.paid"), Rp("paidPaise")),
+            GridKit.Stat("Icon.Undo2", GridKit.T("pl.due"), Rp("duePaise"), open: () => _shell.Navigate("/purchases/payments")),
         ]);
         stats.VerticalAlignment = VerticalAlignment.Center;
         _header.Children.Add(stats);
@@ -172,7 +172,7 @@ public sealed class PurchaseListView : UserControl
         // ever listed.
         return [
             ("q", _q.Length > 0 ? _q : null),
-            ("partyId", _party), ("from", dates.from), ("to", dates.to),
+            ("partyId", _party), ("from", dates.From), ("to", dates.To),
             ("status", "final"),
         ];
     }
@@ -240,12 +240,12 @@ public sealed class PurchaseListView : UserControl
             row.Children.Add(GridKit.Cell(number, at++, 30, n, 7));
             row.Children.Add(ListPage.Text((string?)r["supplierInvoiceNo"] ?? "", at++, n, null, FontWeights.SemiBold));
             row.Children.Add(ListPage.Text(RegisterRules.Dmy((string?)r["supplierInvoiceDate"] ?? ""), at++, n, GridKit.B("Ink2")));
-            row.Children.Add(ListPage.Text((string?)r["supplierName"] ?? "", at++, n, clip: true));
+            row.Children.Add(ListPage.Text((string?)r["supplierName"] ?? "", at++, n, tip: true));
             row.Children.Add(ListPage.Text(MedicineRules.Rupees(Js.Whole(r["totalPaise"])), at++, n, null, FontWeights.SemiBold, right: true));
             row.Children.Add(ListPage.Text(MedicineRules.Rupees(Js.Whole(r["paidPaise"])), at++, n, right: true));
             row.Children.Add(ListPage.Text(MedicineRules.Rupees(Js.Whole(r["balancePaise"])), at++, n, due ? GridKit.Amber : null, due ? FontWeights.SemiBold : null, right: true));
             row.Children.Add(ListPage.Text(due ? GridKit.T("pl.statusDue") : GridKit.T("pl.statusPaid"), at++, n, due ? GridKit.Amber : GridKit.B("Sales"), FontWeights.Medium));
-            row.Children.Add(ListPage.Text((string?)r["createdBy"] ?? "—", at, n, GridKit.B("Ink2"), clip: true));
+            row.Children.Add(ListPage.Text((string?)r["createdBy"] ?? "—", at, n, GridKit.B("Ink2"), tip: true));
             var id = (string)r["id"]!;
             _rows.Children.Add(GridKit.Line(row, id == _picked, (string?)r["supplierInvoiceNo"] ?? "", () => Pick(id)));
         }

@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using ZenroZo.Application;
 using ZenroZo.Desktop.Bills;
 using ZenroZo.Desktop.Items;
-using ZenroZo.Desktop.Properties;
 using ZenroZo.Desktop.Shell;
 using Brushes = System.Windows.Media.Brushes;
 
@@ -210,7 +209,7 @@ public sealed class PurchaseReportView : UserControl
         var stats = GridKit.Stats(
         [
             GridKit.Stat("Icon.ReceiptText", GridKit.T("rp.bills"),
-                totals is null ? null : Num(totals, "bills"), neg: false),
+                totals is null ? null : Num(totals, "bills")),
             GridKit.Stat("Icon.Rows3", GridKit.T("rp.lines"),
                 totals is null ? null : Num(totals, "lines")),
             GridKit.Stat("Icon.Layers", GridKit.T("rp.taxable"),
@@ -270,7 +269,7 @@ public sealed class PurchaseReportView : UserControl
             {
                 var c = _report.Cols[j];
                 grid.Children.Add(ListPage.Text(c.Show(rows[i]), j + 1, last,
-                    bold: c.Bold ? FontWeights.SemiBold : null,
+                    weight: c.Bold ? FontWeights.SemiBold : null,
                     right: c.RightAlign));
             }
             _rows.Children.Add(new Border
@@ -296,7 +295,7 @@ public sealed class PurchaseReportView : UserControl
                 // Columns such as the average rate or last date have no meaningful sum, so they
                 // leave Total null and show nothing here.
                 grid.Children.Add(ListPage.Text(j == 0 ? GridKit.T("rp.periodTotal") : c.Total?.Invoke(totals) ?? "",
-                    j + 1, last, bold: FontWeights.SemiBold, right: c.RightAlign, dim: false));
+                    j + 1, last, weight: FontWeights.SemiBold, right: c.RightAlign));
             }
             _rows.Children.Add(new Border
             {

@@ -54,7 +54,10 @@ public sealed partial class GstExportView
                 R(W(r, "taxablePaise")), .. Heads4(r), R(W(r, "totalPaise"))]),
         ];
 
-    static IEnumerable<string[]> Gstr3b(JsonNode s) =>
+    static IEnumerable<string[]> Gstr3b(JsonNode s)
+    {
+        var t61 = GstRules.T61Rows(s);
+        return
         [
             ["Table", "No", "Details", .. TaxHeads],
             .. GstRules.T31Rows(s).Select(r => (string[])["3.1", (string?)r["no"] ?? "", (string?)r["what"] ?? "", R(W(r, "taxablePaise")), .. Heads4(r)]),
@@ -62,8 +65,11 @@ public sealed partial class GstExportView
             .. GstRules.T4Rows(s).Select(r => (string[])["4", (string?)r["no"] ?? "", (string?)r["what"] ?? "", "", .. Heads4(r)]),
             // Table 5 has two columns of its own: inter-state, then intra-state.
             .. GstRules.T5Rows(s).Select(r => (string[])["5", "", (string?)r["what"] ?? "", R(W(r, "interPaise")), R(W(r, "intraPaise")), "", "", ""]),
-            .. GstRules.T61Rows(s).Select(r => (string[])["6.1", (string?)r["head"] ?? "", "Payable / in cash", R(W(r, "payablePaise")), R(W(r, "cashPaise")), "", "", ""]),
+            // 6.1 per head, the heads across as in the rows above.
+            .. new[] { ("payablePaise", "Tax payable"), ("cashPaise", "Paid in cash") }
+                .Select(k => (string[])["6.1", "", k.Item2, "", .. t61.Select(r => R(W(r, k.Item1)))]),
         ];
+    }
 
     static IEnumerable<string[]> Gstr2(JsonNode answer) =>
         [

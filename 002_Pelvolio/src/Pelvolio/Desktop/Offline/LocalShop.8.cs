@@ -72,16 +72,16 @@ public sealed partial class LocalShop
         var input = ReturnInput.Parse(body);
         // Saving the same return id again hands back the held note, so a retried save never makes
         // a second note or uses a second number.
-        var held = PendingList("returns").FirstOrDefault(n => (string?)n?["id"] == input.Id);
+        var held = PendingList("returns").FirstOrDefault(n => (string?)n?["id"] == id);
         if (held != null) return new JsonObject { ["creditNote"] = held.DeepClone() };
-        var invDoc = Db.Read(t => t.Kv("bill:" + input.InvoiceId)?.ToJsonString());
+        var invDoc = Db.Read(t => StoredInvoice(t, input.InvoiceId));
         var inv = invDoc != null ? JsonNode.Parse(invDoc)!.AsObject() : null;
         var scope = Scope();
         var branchId = (string?)inv?["branchId"];
 
         // A bill on a branch outside this user's scope is reported the same way as a missing bill.
         if (inv == null || branchId == null || (scope != null && !scope.Contains(branchId)))
-            throw Invalid(("invoiceId", "Bill not found"));
+            throw NotFound();
         if ((string)inv["status"]! == "cancelled") throw Invalid(("invoiceId", "This bill is cancelled — nothing to return"));
 
         var invLines = inv["lines"]!.AsArray().Select(x => x!.AsObject()).ToList();
@@ -120,11 +120,8 @@ public sealed partial class LocalShop
 
         var business = l.Detail["business"]!; var s = Settings.WithDefaults(business["settings"], (string)business["businessType"]!);
         var thisMilli = priced.ToDictionary(p => (string)p.line["id"]!, p => p.thisMilli);
-        // Compares whole units only: any fraction left over does not stop the bill counting as
-        // fully returned. For example, a line of 2.5 (2500 milli) with 2 (2000) returned gives 2
-        // >= 2, so it counts as done.
-        var allReturned = invLines.All(lo => (thisMilli.GetValueOrDefault((string)lo["id"]!) + Qty.ToMilli((string?)lo["returnedQty"] ?? "0")) / 1000
-            >= Qty.ToMilli((string)lo["qty"]!) / 1000);
+        // Only a bill with nothing at all left on any line is fully returned, as the screen counts it.
+        var allReturned = invLines.All(lo => FullyReturned(lo, thisMilli));
         var returns = inv["returns"] as JsonArray ?? new JsonArray();
         var returned0 = returns.Sum(r => Js.Whole(r["totalPaise"]));
         // Passes what is still left on the bill after earlier returns, so the return total can be
@@ -148,7 +145,7 @@ public sealed partial class LocalShop
         var now = _now();
         var day = Settings.IstDay(now);
         var fy = Settings.FinancialYear(now, (int?)Js.WholeOrNull(business["fyStartMonth"]) ?? 4, (string?)business["timezone"] ?? "Asia/Kolkata");
-        var device = Copy.Device; var series = Db.Read(t => (t.Kv("series") is { } kv ? JsonSerializer.Deserialize<List<DeviceSeries>>(kv, Json.Options) : null) ?? new List<DeviceSeries>()).FirstOrDefault(x => x.BranchId == branchId && x.Fy == fy && x.DocType == "credit_note");
+        var device = Copy.Device; var series = Db.Read(t => (t.Kv("series") is { } kv ? JsonSerializer.Deserialize<List<DeviceSeries>>(kv, Json.Options) : null) ?? new List<DeviceSeries>()).FirstOrDefault(x => IsCreditNoteSeries(x, branchId, fy));
 
         if (device == null || series == null)
             throw new ApiException(503, "NETWORK", "This computer has no credit note numbers for this branch yet. Connect to the internet once.", "इस कंप्यूटर के पास इस ब्रांच के क्रेडिट नोट नंबर नहीं हैं। एक बार इंटरनेट से जोड़ें।", null, null);
@@ -156,13 +153,12 @@ public sealed partial class LocalShop
         var at = Iso(now);
 
         var userName = Db.Read(t => (string?)t.Kv("userName"));
-        var shop = ShopOf(branchId);
 
         var doc = Db.Write(t =>
         {
             // The number is taken inside the same write, so it is only used up if the note is
             // saved.
-            var n = series.Allocate(t); var number = Guid.NewGuid().ToString();
+            var seq = (int?)t.Kv("seq:" + series.Id) ?? series.NextNumber;
 
             var outLines = priced.Select(p =>
             {
@@ -172,48 +168,74 @@ public sealed partial class LocalShop
 
                 return (JsonNode)new JsonObject
                 {
-                    ["invoiceLineId"] = p.line["id"]!.DeepClone(), ["productId"] = p.line["productId"]!.DeepClone(), ["name"] = p.line["name"]!.DeepClone(),
-                    ["nameHindi"] = p.line["nameHindi"]?.DeepClone(), ["batchId"] = p.line["batchId"]?.DeepClone(), ["qty"] = Qty.Format(p.input.Qty),
-                    ["unit"] = p.line["unit"]!.DeepClone(), ["unitPricePaise"] = p.line["unitPricePaise"]!.DeepClone(), ["invoiceQtyOfWhole"] = qty0.Whole,
+                    ["invoiceLineId"] = p.line["id"]!.DeepClone(), ["productId"] = p.line["productId"]?.DeepClone(), ["name"] = p.line["name"]?.DeepClone(),
+                    ["nameHindi"] = p.line["nameHindi"]?.DeepClone(), ["batchId"] = p.line["batchId"]?.DeepClone(), ["qty"] = Qty.FromMilli(p.thisMilli),
+                    ["item"] = p.line["item"]?.DeepClone(), ["disposition"] = p.input.Disposition,
+                    ["unit"] = p.line["unit"]!.DeepClone(), ["unitPricePaise"] = p.line["unitPricePaise"]?.DeepClone(), ["invoiceQtyOfWhole"] = qty0.Whole,
                     ["invoiceQtyOfNum"] = qty0.Num, ["invoiceQtyOfDen"] = qty0.Den, ["taxablePaise"] = p.amounts.TaxablePaise,
                     ["cgstPaise"] = p.amounts.CgstPaise, ["sgstPaise"] = p.amounts.SgstPaise, ["igstPaise"] = p.amounts.IgstPaise,
                     ["cessPaise"] = p.amounts.CessPaise, ["totalPaise"] = p.amounts.TotalPaise,
-                    ["remainingQty"] = Qty.Format(Math.Max(total1 - returned - p.thisMilli, 0)),
+                    ["remainingQty"] = Qty.FromMilli(Math.Max(total1 - returned - p.thisMilli, 0)),
                 };
             }).ToArray();
-            var outRefunds = input.Refunds.Select(r => (JsonNode)new JsonObject
-            { ["method"] = r.Method, ["paymentAccountId"] = r.AccountId, ["amountPaise"] = r.AmountPaise, ["reference"] = r.Reference }).ToArray();
+            var outRefunds = input.Refunds.Select(RefundOf).ToArray();
             var result = new JsonObject
             {
-                ["id"] = number, ["returnNo"] = n.No, ["returnDate"] = day, ["invoice"] = new JsonObject { ["id"] = inv["id"]!.DeepClone(), ["invoiceNo"] = inv["invoiceNo"]!.DeepClone() },
-                ["partySnapshot"] = inv["partySnapshot"]!.DeepClone(), ["placeOfSupply"] = inv["placeOfSupply"]!.DeepClone(), ["isInterState"] = inv["isInterState"]!.DeepClone(),
-                ["applyRoundOff"] = (bool?)s["roundOff"] ?? false, ["reason"] = input.Reason, ["notes"] = input.Notes, ["status"] = "submitted",
+                ["id"] = id, ["returnNo"] = $"{series.Prefix}{seq}", ["returnDate"] = day, ["invoice"] = new JsonObject { ["id"] = inv["id"]!.DeepClone(), ["invoiceNo"] = inv["invoiceNo"]!.DeepClone() },
+                ["partyId"] = partyId, ["partySnapshot"] = inv["partySnapshot"]?.DeepClone(), ["placeOfSupply"] = inv["placeOfSupply"]?.DeepClone(), ["isInterstate"] = inv["isInterstate"]?.DeepClone(),
+                ["applyRoundOff"] = (bool?)s["roundOff"] ?? false, ["reason"] = input.Reason, ["status"] = "submitted",
                 ["totalPaise"] = total0, ["roundOffPaise"] = roundOff, ["refundedPaise"] = refunded, ["knockedOffPaise"] = total0 - refunded,
                 ["lines"] = new JsonArray(outLines), ["refunds"] = new JsonArray(outRefunds),
                 ["createdByName"] = userName, ["createdAt"] = at,
             };
 
-            t.Replace("return:" + number, result); returns.Add(result.DeepClone());
+            returns.Add(result.DeepClone());
             var hit = (JsonObject?)inv["creditNote"]; if (hit != null) hit["knockedOffPaise"] = Math.Max(refunded, Js.Whole(hit["knockedOffPaise"]));
-            t.Replace("bill:" + input.InvoiceId, inv);
+            // The bill's lines count what has gone back, so a later return can't take more than is left.
+            foreach (var p in priced)
+                p.line["returnedQty"] = Qty.FromMilli(Qty.ToMilli((string?)p.line["returnedQty"] ?? "0") + p.thisMilli);
             var by = inv["returnedPaise"] is JsonNode r ? Js.Whole(r) : 0;
 
             // Only the part not paid back lowers the amount paid, and never below what has already
             // been returned. For example, paid 5000, total 1200, refund 200 gives 4000.
             if (refunded != total0 && Js.WholeOrNull(inv["paidPaise"]) is { } k) inv["paidPaise"] = Math.Max(k - (total0 - refunded), by);
-            // Credit goes to the party only when some of the total stays unpaid.
+            t.Exec("UPDATE invoices SET doc = $2 WHERE id = $1", input.InvoiceId, inv);
+
+            // Restock echo (only for good stock) and party balance echo — the server moves the ledgers on
+            // apply; this is the freshness the device shows until the next pull.
+            foreach (var p in priced)
+            {
+                // Only restocked lines of a variant that tracks stock add stock back; other
+                // dispositions move no local stock.
+                if (p.input.Disposition == "restock" && TracksStock(l, (string?)p.line["variantId"]))
+                    ShopCopy.AddDelta(t, id, "stock", device.BranchId, (string)p.line["variantId"]!, p.baseThis, false);
+            }
+            // Credit goes to the party only when some of the total stays unpaid; e.g. a 1000-paise
+            // return with 400 refunded gives -600.
             if (!string.IsNullOrEmpty(partyId) && total0 - refunded > 0)
-                Db.Bump(t, "party:" + partyId, d => d["creditNote"] = inv["creditNote"]?.DeepClone(),
-                    my: new JsonObject { ["id"] = number, ["party"] = shop, ["when"] = day, ["amount"] = total0 / 100.0, ["invoice"] = inv["invoiceNo"]!.DeepClone(), ["bill"] = inv["id"]!.DeepClone(), ["withCreditNote"] = true });
+                ShopCopy.AddDelta(t, id, "balance", partyId, "", -total0 + refunded, false);
             // The note is held here until the server has it, and reads and replays of this id use
             // this copy.
-            var pending = (JsonArray?)t.Kv("pending:returns") ?? new JsonArray(); pending.Add(result);
-            t.SetKv("pending:returns", pending);
-            // Every note is queued. The cash entry is added only when money was paid back, and the
-            // party entry only when the bill has a party.
-            t.Queue("return:" + number, "returns");
-            if (refunded > 0) t.Queue("return-cash:" + number, "returns-kin");
-            if (partyId != null) t.Queue("return-kruda:" + number, "returns+parties");
+            var pending = (JsonArray?)t.Kv("pending:returns") ?? new JsonArray(); pending.Add(result.DeepClone());
+            t.PutKv("pending:returns", pending);
+            // The counter is advanced in the same transaction as the return, so a number is never
+            // claimed without its return.
+            t.PutKv($"seq:{series.Id}", seq + 1);
+
+            var body2 = (JsonObject)body.DeepClone();
+            // Each line also carries its lineNo, so the server can find the line of a bill this
+            // computer made and it has since numbered.
+            body2["lines"] = new JsonArray(input.Lines.Select(r => (JsonNode)new JsonObject
+            { ["invoiceLineId"] = r.InvoiceLineId, ["qty"] = r.Qty, ["disposition"] = r.Disposition,
+              ["lineNo"] = byId[r.InvoiceLineId]["lineNo"]?.DeepClone() }).ToArray());
+            // The outbox row shares the return's id, and its body carries the claimed sequence and
+            // series so the server can apply the same number.
+            t.Exec("INSERT INTO outbox (id, kind, method, path, body, key, label, status, error, created_at)\n" +
+                "VALUES ($1, 'return', 'POST', $2, $3, $4, $5, 'pending', NULL, $6)",
+                id, $"/businesses/{Copy.BusinessId}/sync/returns/{id}",
+                new JsonObject { ["deviceId"] = device.Id, ["return"] = body2, ["seriesId"] = series.Id, ["returnSeq"] = seq,
+                    ["returnDate"] = day, ["at"] = at },
+                _newId(), (string)result["returnNo"]!, at);
             return result;
         });
         return new JsonObject { ["creditNote"] = doc };

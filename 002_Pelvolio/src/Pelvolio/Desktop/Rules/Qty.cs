@@ -31,6 +31,9 @@ public static partial class Qty
         return $"{(m < 0 ? "-" : "")}{a / 1000}.{a % 1000:000}";
     }
 
+    /// <summary>2500 → 2 and 500/1000: the whole units and the thousandths over.</summary>
+    public static (long Whole, long Num, long Den) Decimal(long m) => (m / 1000, m % 1000, 1000);
+
     public static bool UnitAllowsDecimal(string unit) => DecimalUnits.Contains(unit);
 
     /// <summary>

@@ -10,7 +10,8 @@ namespace ZenroZo.Infrastructure.Offline;
 /// <summary>
 /// The one seam. Every shop call still reads "server"; here a call goes to the
 /// server and, when there is no internet, is answered from this till's copy of
-/// it; a sale made then is kept and replayed when the till can reach the server again.
+/// it; a sale, or any other write the copy can make, is kept then and replayed when the till
+/// can reach the server again.
 /// Other businesses' views and signed-out calls pass through.
 /// </summary>
 public sealed class OfflineServer : IServer
@@ -39,6 +40,8 @@ public sealed class OfflineServer : IServer
     public async Task<JsonNode> Get(string path)
     {
         if (!Mine(path, out var seg, out var q)) return await server.Get(path);
+        // Pages are kept under the path with its leading '/', the form LocalShop looks them up by.
+        var key = "/" + path;
         // The server is tried first while the till thinks it is online, and also while the copy is
         // not ready, since then there is nothing local to answer from. An unreachable server flips
         // the state to offline and falls through to the copy.
@@ -53,12 +56,12 @@ public sealed class OfflineServer : IServer
                 if (seg is ["stock"]) KeepBatches(live);
                 // Routes the copy can rebuild itself are not stored whole, so that a later offline
                 // answer comes from the current copy rather than an old page.
-                if (!LocalAnswers(seg, q)) Keep(path, live);
+                if (!LocalAnswers(seg, q)) Keep(key, live);
                 return live;
             }
             catch (Exception x) when (OfflineSync.Unreachable(x)) { sync.SetOnline(false); }
         }
-        return Here(() => Answer(seg, q, path));
+        return Here(() => Answer(seg, q, key));
     }
 
     public async Task<JsonNode> Send(
@@ -89,7 +92,7 @@ public sealed class OfflineServer : IServer
         // The null-forgiving operator holds here: every path that reaches this line with a null
         // offline answer has already returned or thrown.
         var made = Here(offline!);
-        // a sale stays unsynced until the server has it; a preview is no sale
+        // a write stays unsynced until the server has it; a preview writes nothing
         if (seg is not ["sales", "invoices", "preview"]) { sync.Recount(); sync.Run(); }
         return made;
     }
@@ -153,27 +156,51 @@ public sealed class OfflineServer : IServer
     }
 
     /// <summary>The offline answer for a write to the shop's own routes, or none.</summary>
+    /// Each route is the one the LocalShop method's own outbox row queues.
     private Func<JsonNode?>? OfflineWrite(string method, string[] seg, JsonObject? body)
     {
-        if (method != "POST" || body is null) return null;
-        if (seg is ["sales", "invoices", "preview"]) return () => Local.PreviewOffline(body);
-        // Only a plain sale is made offline. A replacement invoice or one from a sales order is
-        // left to the server.
-        if (seg is ["sales", "invoices", var id, "finalize"]
-            && body["replacesInvoiceId"] is null && body["salesOrderId"] is null)
-            return () => Local.FinalizeOffline(id, body);
-        return null; // returns and invoice from an order need the server
+        if (body is null) return null;
+        return (method, seg) switch
+        {
+            ("POST", ["sales", "invoices", "preview"]) => () => Local.PreviewOffline(body),
+            // A replacement invoice or one from a sales order is left to the server.
+            ("POST", ["sales", "invoices", var id, "finalize"])
+                when body["replacesInvoiceId"] is null && body["salesOrderId"] is null => () => Local.FinalizeOffline(id, body),
+            ("POST", ["sales", "invoices", var id, "cancel"]) => () => Local.CancelInvoiceOffline(id, body),
+            ("POST", ["stock", "transfers" or "opening" or "adjustments"]) => () => Local.StockOffline(seg[1], body),
+            ("POST", ["offers"]) => () => Local.OfferOffline(null, body),
+            ("PATCH", ["offers", var id]) => () => Local.OfferOffline(id, body),
+            ("POST", ["parties"]) => () => Local.CreatePartyOffline(body),
+            ("PATCH", ["parties", var id]) => () => Local.UpdatePartyOffline(id, body),
+            ("PUT" or "DELETE", ["parties", var party, "item-rates", var variant]) => () => Local.SetRateOffline(party, variant,
+                method == "PUT", double.TryParse(body["ratePaise"]?.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var rate) ? rate : null),
+            ("POST", ["payments", var id]) => () => Local.RecordPaymentOffline(id, body),
+            ("POST", ["payments", var id, "reverse"]) => () => Local.ReversePaymentOffline(id, body),
+            // the preview has no offline twin, so a purchase is still saved online
+            ("POST", ["purchases", var id]) when id is not "preview" => () => Local.CreatePurchaseOffline(id, body),
+            ("POST", ["purchases", var id, "cancel"]) => () => Local.CancelPurchaseOffline(id, body),
+            ("POST", ["expenses", var id]) => () => Local.CreateExpenseOffline(id, body),
+            ("POST", ["expenses", var id, "cancel"]) => () => Local.CancelExpenseOffline(id, body),
+            ("POST", ["products"]) => () => Local.CreateProductOffline(body),
+            ("PATCH", ["products", var id]) => () => Local.UpdateProductOffline(id, body),
+            _ => null,
+        };
     }
 
-    /// <summary>What the server answered a finalize — keep it, so the sale's own page opens here too.</summary>
+    /// <summary>What the server answered a finalize, or for a party or product, kept in the copy, so it opens here too.</summary>
     private void AfterWrite(string[] seg, JsonNode r)
     {
         try
         {
-            // The kept invoice is written into the copy only when a copy exists. A failure to
-            // write it leaves the server's answer to the caller untouched.
-            if (seg is ["sales", "invoices", _, "finalize"] && r["invoice"] is { } invoice && Local.Ready)
+            // Written into the copy only when a copy exists. A failure to write it leaves the
+            // server's answer to the caller untouched.
+            if (!Local.Ready) return;
+            if (seg is ["sales", "invoices", _, "finalize"] && r["invoice"] is { } invoice)
                 Local.Copy.KeepServerInvoice(invoice);
+            else if (seg is ["parties"] or ["parties", _] && r["party"] is { } party)
+                Local.Copy.KeepParty(party);
+            else if (seg is ["products"] or ["products", _] && r["product"] is { } product)
+                Local.Copy.KeepServerProduct(product);
         }
         catch (Exception x) when (x is SqliteException or IOException) { /* the answer is kept on the next pull */ }
     }
@@ -185,9 +212,10 @@ public sealed class OfflineServer : IServer
     private static bool StockQuery(IReadOnlyDictionary<string, string> q) =>
         q.Keys.All(k => k is "q" or "limit" or "cursor" or "filter" or "branchId");
 
-    /// <summary>Answered from this till's copy only when the copy is all there is.</summary>
+    /// <summary>Answered from this till's copy only when the copy is all there is: the reads that take no kept page.</summary>
     private static bool LocalAnswers(string[] seg, IReadOnlyDictionary<string, string> q) =>
-        seg is ["stock"] && StockQuery(q) || seg is ["stock", "salts", "medicines"];
+        seg is ["stock"] && StockQuery(q) || seg is ["stock", "salts", "medicines"] or ["stock", "summary"]
+            or ["parties"] or ["parties", _] or ["sales", "invoices"] or ["products", _];
 
     private JsonNode Answer(string[] seg, IReadOnlyDictionary<string, string> q, string key)
     {
@@ -208,6 +236,35 @@ public sealed class OfflineServer : IServer
                     // while online.
                     try { return Local.Invoice(id); }
                     catch (ApiException) when (Kept(key) is { } yes) { return yes; }
+                case ["sales", "invoices"]:
+                    return Local.Invoices(q);
+                case ["parties"]:
+                    return Local.Parties(q);
+                case ["parties", var id]:
+                    return Local.Party(id);
+                case ["products", var id]:
+                    return Local.Product(id);
+                case ["stock", "summary"]:
+                    return Local.StockSummary(q);
+                // The rest add what was made here to the page kept while online.
+                case ["stock", "variants", var id]:
+                    return Local.StockCard(id, Kept(key));
+                case ["payments"]:
+                    return Local.PaymentsList(Kept(key), q);
+                case ["payments", var id]:
+                    return Local.Payment(id, Kept(key))!;
+                case ["expenses"]:
+                    return Local.ExpensesList(Kept(key), q);
+                case ["purchases"]:
+                    return Local.PurchasesList(Kept(key));
+                case ["purchases", var id] when id is not "report":
+                    return Local.Purchase(id, Kept(key));
+                case ["reports", "sales"]:
+                    return Local.SalesReport(Kept(key), q);
+                case ["document-series"]:
+                    return Local.SeriesList(Kept(key));
+                case ["categories"]:
+                    return Local.Categories(Kept(key));
             }
         }
         // The order is exact kept page, then a nearby kept page, then failure.

@@ -248,7 +248,8 @@ public sealed class AddMedicineView : UserControl
 
     private async Task Save()
     {
-        if (_saving) return;
+        // An edit saves over the product it read; with nothing read, the load's problem stands.
+        if (_saving || (_productId is not null && _product is null)) return;
         var f = Read();
         var (errors, warnings) = AddMedicineRules.Check(f, Today, Can("stock.adjust"));
         for (var i = 0; i < _rows.Count; i++)
@@ -272,7 +273,7 @@ public sealed class AddMedicineView : UserControl
                 var made = await _api.Post("/products", AddMedicineRules.ProductBody(f, categoryId), _key);
                 await MoreBatches(f, made["product"]);
             }
-            else await _api.Patch($"/products/{_productId}", AddMedicineRules.EditBody(f, categoryId, _product ?? new JsonObject()));
+            else await _api.Patch($"/products/{_productId}", AddMedicineRules.EditBody(f, categoryId, _product!));
             _shell.Say(T("am.saved", ("name", f.Name.Trim())));
             _shell.Navigate("/medicines");
         }
@@ -289,7 +290,7 @@ public sealed class AddMedicineView : UserControl
     {
         var kept = _categories.FirstOrDefault(c => string.Equals((string?)c["name"], name, StringComparison.OrdinalIgnoreCase));
         if ((string?)kept?["id"] is { } id) return id;
-        var made = await _api.Post("/categories", new JsonObject { ["name"] = name }, _key + "-category");
+        var made = await _api.Post("/categories", new JsonObject { ["name"] = name }, Guid.NewGuid().ToString());
         var category = made["category"]!;
         _categories.Add(category);
         return (string)category["id"]!;

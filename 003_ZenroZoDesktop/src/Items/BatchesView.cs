@@ -38,6 +38,8 @@ public sealed class BatchesView : UserControl
     private JsonNode? _data;
     private List<JsonNode> _lines = [];
     private JsonNode? _picked;
+    // A batch is known by its medicine and number, so the pick survives a reload.
+    private static string KeyOf(JsonNode b) => (string?)b["variantId"] + "|" + (string?)b["batchNo"];
 
     public BatchesView(ShellView shell)
     {
@@ -125,7 +127,7 @@ public sealed class BatchesView : UserControl
         if (ask != _ask) return;
         _data = data;
         _lines = data?["items"]?.AsArray().Select(n => n!).ToList() ?? [];
-        if (_picked is null || !_lines.Contains(_picked)) _picked = _lines.FirstOrDefault();
+        _picked = _lines.FirstOrDefault(l => _picked is not null && KeyOf(l) == KeyOf(_picked)) ?? _lines.FirstOrDefault();
         Render();
     }
 

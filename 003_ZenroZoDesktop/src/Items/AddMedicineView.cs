@@ -70,7 +70,7 @@ public sealed class AddMedicineView : UserControl
     private static void Choose(ComboBox box, object tag) =>
         box.SelectedItem = box.Items.OfType<ComboBoxItem>().FirstOrDefault(i => Equals(i.Tag, tag)) ?? box.SelectedItem;
 
-    private static object? Tag(ComboBox box) => (box.SelectedItem as ComboBoxItem)?.Tag;
+    private static object? Picked(ComboBox box) => (box.SelectedItem as ComboBoxItem)?.Tag;
 
     /// <summary>A labelled field with its own error line under it, kept by the form key Check uses.</summary>
     private StackPanel Field(string key, string label, Control box)
@@ -115,9 +115,9 @@ public sealed class AddMedicineView : UserControl
         Fill(_schedule, AddMedicineRules.Schedules.Select(s => ((object)s, s.Length == 0 ? T("am.noSchedule") : s)));
         _category.IsEditable = true;
         Choose(_gst, new MedicineForm().GstBp);
-        Choose(_unit, AddMedicineRules.UnitForForm((string)Tag(_form)!));
+        Choose(_unit, AddMedicineRules.UnitForForm((string)Picked(_form)!));
         // The unit follows the form until it is picked by hand.
-        _form.SelectionChanged += (_, _) => { if (!_unitPicked && Tag(_form) is string f) Choose(_unit, AddMedicineRules.UnitForForm(f)); };
+        _form.SelectionChanged += (_, _) => { if (!_unitPicked && Picked(_form) is string f) Choose(_unit, AddMedicineRules.UnitForForm(f)); };
         _unit.DropDownClosed += (_, _) => _unitPicked = true;
         _active.Content = T("md.active");
 
@@ -208,11 +208,11 @@ public sealed class AddMedicineView : UserControl
 
     private MedicineForm Read() => new()
     {
-        Name = _name.Text, Form = Tag(_form) as string ?? "", Company = _company.Text, Salt = _salt.Text,
-        Category = _category.Text.Trim(), Hsn = _hsn.Text, Barcode = _barcode.Text, Schedule = Tag(_schedule) as string ?? "",
+        Name = _name.Text, Form = Picked(_form) as string ?? "", Company = _company.Text, Salt = _salt.Text,
+        Category = _category.Text.Trim(), Hsn = _hsn.Text, Barcode = _barcode.Text, Schedule = Picked(_schedule) as string ?? "",
         Mrp = _mrp.Text, Sale = _sale.Text, Purchase = _purchase.Text, Wholesale = _wholesale.Text,
-        Unit = Tag(_unit) as string ?? "", Strip = _strip.Text, MinStock = _minStock.Text, Rack = _rack.Text,
-        GstBp = Tag(_gst) is int bp ? bp : 0, Active = _active.IsChecked == true,
+        Unit = Picked(_unit) as string ?? "", Strip = _strip.Text, MinStock = _minStock.Text, Rack = _rack.Text,
+        GstBp = Picked(_gst) is int bp ? bp : 0, Active = _active.IsChecked == true,
         Batches = _rows.Select(r => new BatchRow
         {
             BatchNo = r.No.Text, Qty = r.Qty.Text,

@@ -167,6 +167,7 @@ public sealed class OfflineServer : IServer
             ("POST", ["sales", "invoices", var id, "finalize"])
                 when body["replacesInvoiceId"] is null && body["salesOrderId"] is null => () => Local.FinalizeOffline(id, body),
             ("POST", ["sales", "invoices", var id, "cancel"]) => () => Local.CancelInvoiceOffline(id, body),
+            ("POST", ["sales", "returns", var id]) => () => Local.CreateReturnOffline(id, body),
             ("POST", ["stock", "transfers" or "opening" or "adjustments"]) => () => Local.StockOffline(seg[1], body),
             ("POST", ["offers"]) => () => Local.OfferOffline(null, body),
             ("PATCH", ["offers", var id]) => () => Local.OfferOffline(id, body),

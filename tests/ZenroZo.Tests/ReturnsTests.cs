@@ -14,15 +14,16 @@ public sealed class ReturnsTests : IDisposable
     public void Dispose() => ShopDb.Delete(_file);
 
     /// <summary>The copy pulled from a server that gives this PC a credit-note series and the user returns, and a cash bill of 2 on it.</summary>
-    private async Task<(ShopCopy Copy, LocalShop Shop, JsonObject Bill)> Sold()
+    private async Task<(Server Server, OfflineSync Sync, ShopCopy Copy, LocalShop Shop, JsonObject Bill)> Sold()
     {
         var server = new Server();
         server.Detail["me"]!["permissions"]!.AsArray().Add("sales.return");
         server.Series.AsArray().Add(J($"{{ 'id': 'cn1', 'branchId': '{Branch}', 'docType': 'credit_note', 'financialYear': '2026-27', 'prefix': 'CN1/', 'nextNumber': 7 }}"));
         var copy = new ShopCopy(new ShopDb(_file), "b1");
-        await new OfflineSync(copy, server).Run(pull: true);
+        var sync = new OfflineSync(copy, server);
+        await sync.Run(pull: true);
         var shop = new LocalShop(copy, () => Now);
-        return (copy, shop, shop.FinalizeOffline(Guid.NewGuid().ToString(), Sale("2", 4000))["invoice"]!.AsObject());
+        return (server, sync, copy, shop, shop.FinalizeOffline(Guid.NewGuid().ToString(), Sale("2", 4000))["invoice"]!.AsObject());
     }
 
     private static JsonObject Return(JsonNode bill, string qty, long paise) => new()
@@ -36,10 +37,12 @@ public sealed class ReturnsTests : IDisposable
     [Fact]
     public async Task Part_of_a_line_comes_back_on_a_numbered_credit_note_to_the_stock_and_is_queued()
     {
-        var (copy, shop, bill) = await Sold();
+        var (server, sync, copy, shop, bill) = await Sold();
         var id = Guid.NewGuid().ToString();
+        server.Down = true;
 
-        var note = shop.CreateReturnOffline(id, Return(bill, "1", 2000))["creditNote"]!;
+        var note = (await new OfflineServer(server, shop, sync).Send("POST", $"businesses/b1/sales/returns/{id}", Return(bill, "1", 2000)))["creditNote"]!;
+        await sync.Current;
 
         Assert.Equal(("CN1/7", 2000L, 2000L), ((string?)note["returnNo"], (long)note["totalPaise"]!, (long)note["refundedPaise"]!));
         Assert.Equal("9.000", (string?)shop.StockList(new Dictionary<string, string>())["items"]![0]!["qty"]);
@@ -50,7 +53,7 @@ public sealed class ReturnsTests : IDisposable
     [Fact]
     public async Task A_return_past_what_is_left_on_the_line_is_refused_and_one_of_a_bill_not_here_is_not_found()
     {
-        var (copy, shop, bill) = await Sold();
+        var (_, _, copy, shop, bill) = await Sold();
         shop.CreateReturnOffline(Guid.NewGuid().ToString(), Return(bill, "1", 2000));
 
         var more = Assert.Throws<ApiException>(() => shop.CreateReturnOffline(Guid.NewGuid().ToString(), Return(bill, "2", 4000)));

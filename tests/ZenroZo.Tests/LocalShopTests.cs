@@ -9,17 +9,17 @@ namespace ZenroZo.Tests;
 /// <summary>The shop's books on this PC: pulled from a server the test plays, used with it gone, sent back.</summary>
 public sealed class LocalShopTests : IDisposable
 {
-    private const string Branch = "11111111-1111-4111-8111-111111111111";
-    private const string Variant = "22222222-2222-4222-8222-222222222222";
+    internal const string Branch = "11111111-1111-4111-8111-111111111111";
+    internal const string Variant = "22222222-2222-4222-8222-222222222222";
     private static readonly DateTimeOffset Now = new(2026, 6, 15, 10, 0, 0, TimeSpan.Zero);
     private readonly string _file = Path.Combine(Path.GetTempPath(), $"zenrozo-{Guid.NewGuid()}.db");
 
     public void Dispose() => ShopDb.Delete(_file);
 
-    private static JsonNode J(string json) => JsonNode.Parse(json.Replace('\'', '"'))!;
+    internal static JsonNode J(string json) => JsonNode.Parse(json.Replace('\'', '"'))!;
 
-    /// <summary>Serves the detail, the device and the pull; while Down, every call fails as with no network.</summary>
-    private sealed class Server : IServer
+    /// <summary>Serves the detail, the device, the pull and any of Pages; while Down, every call fails as with no network.</summary>
+    internal sealed class Server : IServer
     {
         public bool Down;
         public JsonNode Detail = J($$"""
@@ -29,6 +29,7 @@ public sealed class LocalShopTests : IDisposable
               'plan': { 'status': 'active' } }
             """);
         public List<(string Method, string Path, JsonNode Body, string? Key)> Sent { get; } = [];
+        public Dictionary<string, JsonNode> Pages { get; } = [];
 
         private static readonly JsonNode Series = J($"[{{ 'id': 's1', 'branchId': '{Branch}', 'docType': 'sales_invoice', 'financialYear': '2026-27', 'prefix': 'PC1/', 'nextNumber': 41 }}]");
 
@@ -36,6 +37,7 @@ public sealed class LocalShopTests : IDisposable
         {
             if (Down) throw new HttpRequestException("no network");
             if (path == "businesses/b1") return Task.FromResult(Detail.DeepClone());
+            if (Pages.TryGetValue(path, out var page)) return Task.FromResult(page.DeepClone());
             Assert.StartsWith("businesses/b1/sync/pull?", path);
             var pull = Detail.DeepClone().AsObject();
             foreach (var (k, v) in J($$"""

@@ -1,0 +1,79 @@
+using System.Text.Json.Nodes;
+using Pelvolio.Desktop.Offline;
+using ZenroZo.Application;
+using ZenroZo.Infrastructure.Offline;
+using static ZenroZo.Tests.LocalShopTests;
+
+namespace ZenroZo.Tests;
+
+/// <summary>The shop's routes through OfflineServer: answered by the server while it is there, by LocalShop when it is gone.</summary>
+public sealed class OfflineRoutesTests : IDisposable
+{
+    private readonly string _file = Path.Combine(Path.GetTempPath(), $"zenrozo-{Guid.NewGuid()}.db");
+
+    public void Dispose() => ShopDb.Delete(_file);
+
+    private async Task<(Server Server, ShopCopy Copy, OfflineSync Sync, OfflineServer Offline)> Pulled()
+    {
+        var server = new Server();
+        foreach (var p in new[] { "party.view", "party.manage", "payment.create" })
+            server.Detail["me"]!["permissions"]!.AsArray().Add(p);
+        var copy = new ShopCopy(new ShopDb(_file), "b1");
+        var sync = new OfflineSync(copy, server);
+        await sync.Run(pull: true);
+        Assert.True(copy.Ready);
+        return (server, copy, sync, new OfflineServer(server, new LocalShop(copy), sync));
+    }
+
+    private static async Task<string> Customer(OfflineServer offline) =>
+        (string)(await offline.Send("POST", "businesses/b1/parties",
+            J("{ 'name': 'Ramesh Kumar', 'phone': '9876543210', 'openingBalancePaise': 50000 }")))["party"]!["id"]!;
+
+    [Fact]
+    public async Task Customer_added_offline_shows_in_the_parties_and_the_dues_and_goes_to_the_server_at_the_next_sync()
+    {
+        var (server, copy, sync, offline) = await Pulled();
+        server.Down = true;
+        var id = await Customer(offline);
+        await sync.Current;
+
+        var listed = Assert.Single((await offline.Get("businesses/b1/parties?kind=customer"))["items"]!.AsArray())!;
+        Assert.Equal(id, (string?)listed["id"]);
+        var due = Assert.Single((await offline.Get("businesses/b1/dues?kind=customer"))["items"]!.AsArray())!;
+        Assert.Equal((id, 50000L), ((string?)due["partyId"], (long)due["duePaise"]!));
+
+        server.Down = false;
+        await sync.Run();
+        Assert.Equal(id, (string?)Assert.Single(server.Sent, s => s.Path == "businesses/b1/parties").Body["id"]);
+        Assert.Empty(copy.Outbox());
+    }
+
+    [Fact]
+    public async Task Payment_in_offline_lowers_the_udhaar_and_heads_the_payments_page_kept_online()
+    {
+        var (server, _, sync, offline) = await Pulled();
+        server.Pages["businesses/b1/payments"] = J("{ 'items': [ { 'id': 'p0', 'amountPaise': 100 } ], 'nextCursor': null }");
+        await offline.Get("businesses/b1/payments");
+        server.Down = true;
+        var party = await Customer(offline);
+        var pay = Guid.NewGuid().ToString();
+        await offline.Send("POST", $"businesses/b1/payments/{pay}",
+            J($"{{ 'direction': 'in', 'partyId': '{party}', 'branchId': '{Branch}', 'mode': 'cash', 'amountPaise': 20000 }}"));
+        await sync.Current;
+
+        Assert.Equal(30000, (long)(await offline.Get($"businesses/b1/parties/{party}"))["party"]!["balancePaise"]!);
+        Assert.Equal(30000, (long)(await offline.Get("businesses/b1/dues?kind=customer"))["totalPaise"]!);
+        Assert.Equal([pay, "p0"], (await offline.Get("businesses/b1/payments"))["items"]!.AsArray().Select(p => (string?)p!["id"]));
+    }
+
+    [Fact]
+    public async Task Route_the_copy_does_not_serve_still_needs_the_internet()
+    {
+        var (server, _, _, offline) = await Pulled();
+        server.Down = true;
+        Assert.Equal("OFFLINE", (await Assert.ThrowsAsync<ServerError>(() => offline.Get("businesses/b1/reports/ageing"))).Code);
+        // the purchase preview is no purchase id
+        Assert.Equal("OFFLINE", (await Assert.ThrowsAsync<ServerError>(() =>
+            offline.Send("POST", "businesses/b1/purchases/preview", J("{ 'lines': [] }")))).Code);
+    }
+}

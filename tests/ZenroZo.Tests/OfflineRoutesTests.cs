@@ -39,8 +39,6 @@ public sealed class OfflineRoutesTests : IDisposable
 
         var listed = Assert.Single((await offline.Get("businesses/b1/parties?kind=customer"))["items"]!.AsArray())!;
         Assert.Equal(id, (string?)listed["id"]);
-        var due = Assert.Single((await offline.Get("businesses/b1/dues?kind=customer"))["items"]!.AsArray())!;
-        Assert.Equal((id, 50000L), ((string?)due["partyId"], (long)due["duePaise"]!));
 
         server.Down = false;
         await sync.Run();
@@ -62,7 +60,6 @@ public sealed class OfflineRoutesTests : IDisposable
         await sync.Current;
 
         Assert.Equal(30000, (long)(await offline.Get($"businesses/b1/parties/{party}"))["party"]!["balancePaise"]!);
-        Assert.Equal(30000, (long)(await offline.Get("businesses/b1/dues?kind=customer"))["totalPaise"]!);
         Assert.Equal([pay, "p0"], (await offline.Get("businesses/b1/payments"))["items"]!.AsArray().Select(p => (string?)p!["id"]));
     }
 

@@ -215,7 +215,7 @@ public sealed class OfflineServer : IServer
     /// <summary>Answered from this till's copy only when the copy is all there is: the reads that take no kept page.</summary>
     private static bool LocalAnswers(string[] seg, IReadOnlyDictionary<string, string> q) =>
         seg is ["stock"] && StockQuery(q) || seg is ["stock", "salts", "medicines"] or ["stock", "summary"]
-            or ["parties"] or ["parties", _] or ["sales", "invoices"] or ["products", _];
+            or ["parties"] or ["parties", _] or ["parties", _, "item-rates"] or ["sales", "invoices"] or ["products", _];
 
     private JsonNode Answer(string[] seg, IReadOnlyDictionary<string, string> q, string key)
     {
@@ -242,6 +242,8 @@ public sealed class OfflineServer : IServer
                     return Local.Parties(q);
                 case ["parties", var id]:
                     return Local.Party(id);
+                case ["parties", var id, "item-rates"]:
+                    return Local.PartyRates(id);
                 case ["products", var id]:
                     return Local.Product(id);
                 case ["stock", "summary"]:

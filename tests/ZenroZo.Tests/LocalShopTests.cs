@@ -11,7 +11,7 @@ public sealed class LocalShopTests : IDisposable
 {
     internal const string Branch = "11111111-1111-4111-8111-111111111111";
     internal const string Variant = "22222222-2222-4222-8222-222222222222";
-    private static readonly DateTimeOffset Now = new(2026, 6, 15, 10, 0, 0, TimeSpan.Zero);
+    internal static readonly DateTimeOffset Now = new(2026, 6, 15, 10, 0, 0, TimeSpan.Zero);
     private readonly string _file = Path.Combine(Path.GetTempPath(), $"zenrozo-{Guid.NewGuid()}.db");
 
     public void Dispose() => ShopDb.Delete(_file);
@@ -31,7 +31,7 @@ public sealed class LocalShopTests : IDisposable
         public List<(string Method, string Path, JsonNode Body, string? Key)> Sent { get; } = [];
         public Dictionary<string, JsonNode> Pages { get; } = [];
 
-        private static readonly JsonNode Series = J($"[{{ 'id': 's1', 'branchId': '{Branch}', 'docType': 'sales_invoice', 'financialYear': '2026-27', 'prefix': 'PC1/', 'nextNumber': 41 }}]");
+        public readonly JsonNode Series = J($"[{{ 'id': 's1', 'branchId': '{Branch}', 'docType': 'sales_invoice', 'financialYear': '2026-27', 'prefix': 'PC1/', 'nextNumber': 41 }}]");
 
         public Task<JsonNode> Get(string path)
         {
@@ -74,7 +74,7 @@ public sealed class LocalShopTests : IDisposable
         return (server, copy, sync, new LocalShop(copy, () => Now));
     }
 
-    private static JsonObject Sale(string qty, long? expected = null) => new()
+    internal static JsonObject Sale(string qty, long? expected = null) => new()
     {
         ["branchId"] = Branch, ["priceTier"] = "retail",
         ["lines"] = new JsonArray(new JsonObject { ["variantId"] = Variant, ["qty"] = qty, ["unit"] = "base" }),

@@ -18,7 +18,7 @@ public sealed class LocalShopTests : IDisposable
 
     internal static JsonNode J(string json) => JsonNode.Parse(json.Replace('\'', '"'))!;
 
-    /// <summary>Serves the detail, the device and the pull; while Down, every call fails as with no network.</summary>
+    /// <summary>Serves the detail, the device, the pull and any of Pages; while Down, every call fails as with no network.</summary>
     internal sealed class Server : IServer
     {
         public bool Down;
@@ -29,6 +29,7 @@ public sealed class LocalShopTests : IDisposable
               'plan': { 'status': 'active' } }
             """);
         public List<(string Method, string Path, JsonNode Body, string? Key)> Sent { get; } = [];
+        public Dictionary<string, JsonNode> Pages { get; } = [];
 
         public readonly JsonNode Series = J($"[{{ 'id': 's1', 'branchId': '{Branch}', 'docType': 'sales_invoice', 'financialYear': '2026-27', 'prefix': 'PC1/', 'nextNumber': 41 }}]");
 
@@ -36,6 +37,7 @@ public sealed class LocalShopTests : IDisposable
         {
             if (Down) throw new HttpRequestException("no network");
             if (path == "businesses/b1") return Task.FromResult(Detail.DeepClone());
+            if (Pages.TryGetValue(path, out var page)) return Task.FromResult(page.DeepClone());
             Assert.StartsWith("businesses/b1/sync/pull?", path);
             var pull = Detail.DeepClone().AsObject();
             foreach (var (k, v) in J($$"""

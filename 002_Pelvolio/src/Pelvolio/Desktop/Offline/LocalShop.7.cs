@@ -102,7 +102,8 @@ public sealed partial class LocalShop
         var all = AllInvoices();
         // Invoices are filtered by the day that Settings.IstDay gives for their timestamp, but
         // line 117 groups them by the raw invoiceDate string.
-        var bills = all.Where(i => In(Settings.IstDay(DateTimeOffset.Parse((string)i.doc["invoiceDate"]!, CultureInfo.InvariantCulture)))).Select(i => i.doc).ToList();
+        // A kept page already counts the server's bills, so only those made here are added to it.
+        var bills = all.Where(i => (kept is null || i.pending) && In(Settings.IstDay(DateTimeOffset.Parse((string)i.doc["invoiceDate"]!, CultureInfo.InvariantCulture)))).Select(i => i.doc).ToList();
         // Returns come from pending local returns when a saved copy exists, otherwise from each
         // invoice's own returns; the payment list is always empty here, so returns never move
         // received or refunded amounts by mode.

@@ -14,7 +14,7 @@ public sealed class SplashWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Width = 360; Height = 220;
         Title = "ZenroZo";
-        SetResourceReference(BackgroundProperty, "MedStrong");
+        SetResourceReference(BackgroundProperty, "MedSoft");
         var name = new TextBlock { Text = "ZenroZo", FontSize = 26, FontWeight = FontWeights.Bold,
             HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 0) };
         name.SetResourceReference(TextBlock.ForegroundProperty, "OnMedFull");

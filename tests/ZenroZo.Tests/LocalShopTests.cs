@@ -30,6 +30,8 @@ public sealed class LocalShopTests : IDisposable
             """);
         public List<(string Method, string Path, JsonNode Body, string? Key)> Sent { get; } = [];
         public Dictionary<string, JsonNode> Pages { get; } = [];
+        /// <summary>Changes the pull before it is served, for a test that needs more in the copy.</summary>
+        public Action<JsonObject>? Pull;
 
         public readonly JsonNode Series = J($"[{{ 'id': 's1', 'branchId': '{Branch}', 'docType': 'sales_invoice', 'financialYear': '2026-27', 'prefix': 'PC1/', 'nextNumber': 41 }}]");
 
@@ -49,6 +51,7 @@ public sealed class LocalShopTests : IDisposable
                   'parties': [], 'partyRates': [], 'full': true, 'invoices': [], 'serverTime': '2026-06-15T09:00:00.000Z' }
                 """).AsObject().ToList())
                 pull[k] = v?.DeepClone();
+            Pull?.Invoke(pull);
             return Task.FromResult<JsonNode>(pull);
         }
 

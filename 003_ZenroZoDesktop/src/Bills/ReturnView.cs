@@ -213,8 +213,9 @@ public sealed class ReturnView : UserControl
             {
                 JsonNode fresh = await _api.Get("");
                 // The shop's roundOff setting decides rounding in ReturnRules.Work. It is read
-                // once when the screen loads and is off if the read fails.
-                _roundOff = (bool?)fresh["business"]?["settings"]?["roundOff"] ?? false;
+                // once when the screen loads and is off if the read fails; a setting never saved is
+                // on, as the shop's defaults have it and the return is checked against.
+                _roundOff = (bool?)fresh["business"]?["settings"]?["roundOff"] ?? true;
             }
             catch (Exception e) when (e is ServerError or HttpRequestException or TaskCanceledException or InvalidOperationException)
             {

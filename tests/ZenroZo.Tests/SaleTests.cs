@@ -67,5 +67,8 @@ public sealed class SaleTests : IDisposable
         Assert.Equal([("cash", total - 10000), ("upi", 10000L)],
             inv["payments"]!.AsArray().Select(p => ((string)p!["mode"]!, (long)p["amountPaise"]!)));
         Assert.Equal("20.000", (string?)(await Hit("dolo"))["qty"]);
+        // The bill lists show its items and how it was paid.
+        var row = (await api.Get("/sales/invoices"))["items"]![0]!;
+        Assert.Equal((2L, "cash upi"), ((long)row["items"]!, string.Join(' ', row["modes"]!.AsArray().Select(m => (string?)m))));
     }
 }

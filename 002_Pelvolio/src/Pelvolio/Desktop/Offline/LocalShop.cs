@@ -223,6 +223,9 @@ public sealed partial class LocalShop
                     ["balancePaise"] = Js.Whole(i["totalPaise"]) - Js.Whole(i["paidPaise"]),
                     ["replacedByNo"] = i["replacedBy"]?["invoiceNo"]?.DeepClone(),
                     ["createdBy"] = i["createdByName"]?.DeepClone(), ["createdAt"] = i["createdAt"]?.DeepClone(),
+                    // What the bill lists show of each row, as the server's list gives it.
+                    ["items"] = i["lines"]?.AsArray().Count ?? 0, ["notes"] = i["notes"]?.DeepClone(),
+                    ["modes"] = new JsonArray((i["payments"]?.AsArray() ?? []).Select(p => (string?)p?["mode"]).Distinct().Select(m => (JsonNode?)m).ToArray()),
                 };
                 // Only rows still waiting to sync carry the offline flag. Synced rows leave it out
                 // entirely rather than setting it false.

@@ -16,7 +16,7 @@ public sealed class OfflineRoutesTests : IDisposable
     private async Task<(Server Server, ShopCopy Copy, OfflineSync Sync, OfflineServer Offline)> Pulled()
     {
         var server = new Server();
-        foreach (var p in new[] { "party.view", "party.manage", "payment.create" })
+        foreach (var p in new[] { "party.view", "party.manage", "payment.create", "party.balance.manage" })
             server.Detail["me"]!["permissions"]!.AsArray().Add(p);
         var copy = new ShopCopy(new ShopDb(_file), "b1");
         var sync = new OfflineSync(copy, server);
@@ -39,6 +39,8 @@ public sealed class OfflineRoutesTests : IDisposable
 
         var listed = Assert.Single((await offline.Get("businesses/b1/parties?kind=customer"))["items"]!.AsArray())!;
         Assert.Equal(id, (string?)listed["id"]);
+        var due = Assert.Single((await offline.Get("businesses/b1/dues?kind=customer"))["items"]!.AsArray())!;
+        Assert.Equal((id, 50000L), ((string?)due["partyId"], (long)due["duePaise"]!));
 
         server.Down = false;
         await sync.Run();
@@ -47,11 +49,13 @@ public sealed class OfflineRoutesTests : IDisposable
     }
 
     [Fact]
-    public async Task Payment_in_offline_lowers_the_udhaar_and_heads_the_payments_page_kept_online()
+    public async Task Payment_in_offline_lowers_the_udhaar_and_pages_kept_online_are_given_back()
     {
         var (server, _, sync, offline) = await Pulled();
         server.Pages["businesses/b1/payments"] = J("{ 'items': [ { 'id': 'p0', 'amountPaise': 100 } ], 'nextCursor': null }");
+        server.Pages["businesses/b1/payments/p0"] = J("{ 'payment': { 'id': 'p0', 'direction': 'in', 'amountPaise': 100, 'status': 'posted' } }");
         await offline.Get("businesses/b1/payments");
+        await offline.Get("businesses/b1/payments/p0");
         server.Down = true;
         var party = await Customer(offline);
         var pay = Guid.NewGuid().ToString();
@@ -60,7 +64,11 @@ public sealed class OfflineRoutesTests : IDisposable
         await sync.Current;
 
         Assert.Equal(30000, (long)(await offline.Get($"businesses/b1/parties/{party}"))["party"]!["balancePaise"]!);
+        Assert.Equal(30000, (long)(await offline.Get("businesses/b1/dues?kind=customer"))["totalPaise"]!);
         Assert.Equal([pay, "p0"], (await offline.Get("businesses/b1/payments"))["items"]!.AsArray().Select(p => (string?)p!["id"]));
+        // the reversal finds the payment's page kept while online
+        var undone = await offline.Send("POST", "businesses/b1/payments/p0/reverse", J("{ 'reason': 'entered twice' }"));
+        Assert.Equal("reversed", (string?)undone["payment"]!["status"]);
     }
 
     [Fact]

@@ -167,6 +167,7 @@ public sealed class OfflineServer : IServer
             ("POST", ["sales", "invoices", var id, "finalize"])
                 when body["replacesInvoiceId"] is null && body["salesOrderId"] is null => () => Local.FinalizeOffline(id, body),
             ("POST", ["sales", "invoices", var id, "cancel"]) => () => Local.CancelInvoiceOffline(id, body),
+            ("POST", ["sales", "returns", var id]) => () => Local.CreateReturnOffline(id, body),
             ("POST", ["stock", "transfers" or "opening" or "adjustments"]) => () => Local.StockOffline(seg[1], body),
             ("POST", ["offers"]) => () => Local.OfferOffline(null, body),
             ("PATCH", ["offers", var id]) => () => Local.OfferOffline(id, body),
@@ -251,6 +252,12 @@ public sealed class OfflineServer : IServer
                 // The rest add what was made here to the page kept while online.
                 case ["stock", "variants", var id]:
                     return Local.StockCard(id, Kept(key));
+                case ["dues"]:
+                    return Local.Dues(Kept(key), q);
+                case ["sales", "returns"]:
+                    return Local.ReturnsList(Kept(key));
+                case ["sales", "returns", var id]:
+                    return Local.CreditNote(id, Kept(key))!;
                 case ["payments"]:
                     return Local.PaymentsList(Kept(key), q);
                 case ["payments", var id]:

@@ -155,8 +155,10 @@ public sealed class OfflineServer : IServer
         }
     }
 
-    /// <summary>The offline answer for a write to the shop's own routes, or none.</summary>
-    /// Each route is the one the LocalShop method's own outbox row queues.
+    /// <summary>
+    /// The offline answer for a write to the shop's own routes, or none. Each route is the one the
+    /// LocalShop method's own outbox row queues.
+    /// </summary>
     private Func<JsonNode?>? OfflineWrite(string method, string[] seg, JsonObject? body)
     {
         if (body is null) return null;
@@ -249,7 +251,7 @@ public sealed class OfflineServer : IServer
                     return Local.Product(id);
                 case ["stock", "summary"]:
                     return Local.StockSummary(q);
-                // The rest add what was made here to the page kept while online.
+                // The rest take the page kept while online.
                 case ["stock", "variants", var id]:
                     return Local.StockCard(id, Kept(key));
                 case ["dues"]:

@@ -72,6 +72,19 @@ public sealed class OfflineRoutesTests : IDisposable
     }
 
     [Fact]
+    public async Task Udhaar_bills_listed_online_stay_under_the_party_in_the_dues_offline()
+    {
+        var (server, _, _, offline) = await Pulled();
+        const string party = "66666666-6666-4666-8666-666666666666", path = "businesses/b1/dues?kind=customer&bills=1";
+        server.Pages[path] = J($"{{ 'items': [ {{ 'partyId': '{party}', 'bills': [ {{ 'id': 'i1', 'duePaise': 50000 }} ] }} ] }}");
+        await offline.Get(path);
+        server.Down = true;
+        await offline.Send("POST", "businesses/b1/parties", J($"{{ 'id': '{party}', 'name': 'Ramesh Kumar', 'openingBalancePaise': 50000 }}"));
+
+        Assert.Equal("i1", (string?)(await offline.Get(path))["items"]![0]!["bills"]![0]!["id"]);
+    }
+
+    [Fact]
     public async Task Route_the_copy_does_not_serve_still_needs_the_internet()
     {
         var (server, _, _, offline) = await Pulled();

@@ -48,6 +48,8 @@ public sealed partial class LocalShop
                     ["openBills"] = w?["openBills"]?.DeepClone() ?? JsonValue.Create(0),
                     ["oldestDueDate"] = w?["oldestDueDate"]?.DeepClone(),
                     ["oldestDueDays"] = w?["oldestDueDays"]?.DeepClone(),
+                    // The open bills a page asked with bills=1 listed, for the udhaar screen's lines.
+                    ["bills"] = w?["bills"]?.DeepClone(),
                 };
             })
             .ToList();

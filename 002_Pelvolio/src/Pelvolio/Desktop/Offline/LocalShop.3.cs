@@ -77,7 +77,7 @@ public sealed partial class LocalShop
             var l = Need();
             var scope = Scope();
             var path = "/businesses/" + Copy.BusinessId + "/stock/" + kind;
-            bool Branch(string? b) => IsBranchInScope(b, scope, l) && l.Detail["branches"]!.AsArray().Any(x => (string?)x!["id"] == b && ((bool?)x["active"] ?? false));
+            bool Branch(string? b) => l.Detail["branches"]!.AsArray().Any(x => (string?)x!["id"] == b && IsOpenBranch(x, scope is null, scope ?? []));
 
             // local deltas only. The OUTBOX row always carries the ORIGINAL body.
             var deltas = new List<(string branch, string variantId, long delta)>();

@@ -550,15 +550,18 @@ public sealed class NewBillView : UserControl
         _splitPart.Visibility = _mode == "split" ? Visibility.Visible : Visibility.Collapsed;
         var total = Js.Whole(_bill?["totalPaise"]);
         var paid = Paid(total);
-        _gap.Text = _mode != "split" || _bill is null ? ""
-            : paid is null ? T("nb.err.pay")
-            : BillRules.PayGap(paid, total) != 0 ? T("nb.err.split", ("paid", Rupees(paid.Cash + paid.Upi + paid.Card)), ("total", Rupees(total)))
-            : "";
+        _gap.Text = _mode != "split" || _bill is null ? "" : PayProblem(paid, total);
         // Change is counted on the cash part only: UPI and card are paid exact.
         _cashPart.Visibility = paid is { Cash: > 0 } ? Visibility.Visible : Visibility.Collapsed;
         _change.Text = paid is not null && BillRules.Change(_received.Text, paid.Cash) is { } c
             ? T("nb.change") + " " + Rupees(c) : "—";
     }
+
+    /// <summary>What is wrong with the payment against the total, or "".</summary>
+    static string PayProblem(Split? paid, long total) =>
+        paid is null ? T("nb.err.pay")
+        : BillRules.PayGap(paid, total) != 0 ? T("nb.err.split", ("paid", Rupees(paid.Cash + paid.Upi + paid.Card)), ("total", Rupees(total)))
+        : "";
 
     // ---- save, hold, recall ------------------------------------------------
 
@@ -587,14 +590,10 @@ public sealed class NewBillView : UserControl
             await Price();
             if (_bill is null) return;
             var total = Js.Whole(_bill["totalPaise"]);
-            if (Paid(total) is not { } paid) { Fail(T("nb.err.pay")); return; }
-            if (BillRules.PayGap(paid, total) != 0)
-            {
-                Fail(T("nb.err.split", ("paid", Rupees(paid.Cash + paid.Upi + paid.Card)), ("total", Rupees(total))));
-                return;
-            }
+            var paid = Paid(total);
+            if (PayProblem(paid, total) is { Length: > 0 } why) { Fail(why); return; }
             var id = _saleId;
-            var made = await _api.Post($"/sales/invoices/{id}/finalize", Body(total, paid), id);
+            var made = await _api.Post($"/sales/invoices/{id}/finalize", Body(total, paid!), id);
             id = (string?)made["invoice"]?["id"] ?? id;
             _saleId = Guid.NewGuid().ToString();
             Unhold();

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
 using ZenroZo.Application;
@@ -18,11 +17,7 @@ public sealed partial class GstExportView
         {
             string name, text;
             if (key == "gstr1")
-            {
-                var r = await GstScreens.Gstr1(_api, ask);
-                name = (string?)r["fileName"] ?? "GSTR1.json";
-                text = r["file"]!.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
-            }
+                (name, text) = await GstScreens.Gstr1File(_api, ask);
             else
             {
                 name = $"{key}-{_period[2..]}.csv";

@@ -260,6 +260,15 @@ public static class GstScreens
         }
     }
 
+    /// <summary>The GSTR-1 upload as both exports save it: the server's file name (else
+    /// GSTR1.json) and only its "file" node, indented. The null-forgiving operator means a reply
+    /// without "file" throws a NullReferenceException, which the exports' filters do not catch.</summary>
+    public static async Task<(string Name, string Text)> Gstr1File(ShopServer api, Ask a)
+    {
+        var r = await Gstr1(api, a);
+        return ((string?)r["fileName"] ?? "GSTR1.json", r["file"]!.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+    }
+
     public static ReportHubView Gstr1(ShellView shell)
     {
         // The Documents tab has no tax values, so it shows no tax stats; its count columns add up
@@ -359,17 +368,10 @@ public static class GstScreens
         {
             // The GSTR-1 is fetched again on every download rather than reusing what a tab loaded,
             // so the file always matches the period asked at click time.
-            var r = await Gstr1(shell.Api, a);
-            var dlg = new SaveFileDialog
-            {
-                FileName = (string?)r["fileName"] ?? "GSTR1.json", Filter = "JSON|*.json",
-            };
+            var (name, text) = await Gstr1File(shell.Api, a);
+            var dlg = new SaveFileDialog { FileName = name, Filter = "JSON|*.json" };
             // A cancelled dialog ends the export quietly, with nothing written and no message.
             if (dlg.ShowDialog() != true) return;
-            // Only the "file" node is saved, indented; the null-forgiving operator means a reply
-            // without "file" throws a NullReferenceException, which the filter below does not
-            // catch.
-            string text = r["file"]!.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
             await File.WriteAllTextAsync(dlg.FileName, text);
         }
         catch (Exception e) when (e is ServerError or HttpRequestException or IOException or UnauthorizedAccessException)

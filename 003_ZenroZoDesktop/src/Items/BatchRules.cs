@@ -8,7 +8,7 @@ public static class BatchRules
 {
     /// <summary>The expiry-window keys, in the order the chips and the lists group by them — the single
     /// definition the grid's chip panel and the watchlist's list are both driven from.</summary>
-    public static readonly string[] Windows = ["all", "expired", "d30", "d90", "d180", "later"];
+    public static readonly string[] Windows = [Win.All, Win.Expired, Win.D30, Win.D90, Win.D180, Win.Later];
     /// <summary>
     /// Index is month number minus one, so FullDate and MfgText both subtract 1; the order must
     /// stay January first, and a month outside 1–12 would index out of range.
@@ -65,8 +65,7 @@ public static class BatchRules
             ? Months[m - 1] + " " + mfg[3..] : null;
 }
 
-/// <summary>The expiry windows' keys as constants, so the rules can switch on them; the same
-/// strings as BatchRules.Windows.</summary>
+/// <summary>The expiry windows' keys as constants, so the rules can switch on them.</summary>
 public static class Win
 {
     public const string All = "all", Expired = "expired", D30 = "d30", D90 = "d90", D180 = "d180", Later = "later";

@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
-using System.Windows.Media;
 using ZenroZo.Application;
 using ZenroZo.Desktop.Accounts;
 using ZenroZo.Desktop.Shell;
@@ -272,23 +270,14 @@ public static class ItemActions
         List<JsonNode> lines;
         try { lines = await AllPages(shell.Api, "/stock", filter.Query); }
         catch (Exception e) when (AccKit.Expected(e)) { shell.Say(Problem(e)); return; }
-        var shop = shell.Info?.ShopName ?? "";
-        var doc = new FlowDocument { FontFamily = new FontFamily("Segoe UI"), FontSize = 11, PagePadding = new Thickness(40) };
-        doc.Blocks.Add(new Paragraph(new Run(title)) { FontSize = 16, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 2) });
-        doc.Blocks.Add(new Paragraph(new Run(shop + " · " + BatchRules.FullDate(India.Today(DateTimeOffset.UtcNow))))
-            { Foreground = Brushes.DimGray, Margin = new Thickness(0, 0, 0, 10) });
-        var table = new Table { CellSpacing = 0, BorderBrush = Brushes.Gray, BorderThickness = new Thickness(0.5) };
-        foreach (double width in new[] { 30.0, 240, 150, 120, 70, 80 })
-            table.Columns.Add(new TableColumn { Width = new GridLength(width) });
-        var group = new TableRowGroup();
-        group.Rows.Add(OrderList.Row(true, "#", T("md.colName"), T("md.colCompany"), T("md.colSalt"), T("md.colStock"), T("md.colMrp")));
         var number = 0;
-        foreach (var l in lines)
-            group.Rows.Add(OrderList.Row(false, (++number).ToString(Inv), (string?)l["label"] ?? "", (string?)l["brand"] ?? "",
+        var doc = OrderList.Sheet(title, shell.Info?.ShopName ?? "", India.Today(DateTimeOffset.UtcNow), [30, 240, 150, 120, 70, 80],
+        [
+            ["#", T("md.colName"), T("md.colCompany"), T("md.colSalt"), T("md.colStock"), T("md.colMrp")],
+            .. lines.Select(l => new[] { (++number).ToString(Inv), (string?)l["label"] ?? "", (string?)l["brand"] ?? "",
                 Text(l["custom"]?["salt"]) ?? "", MedicineRules.Qty((string?)l["qty"]),
-                l["mrpPaise"] is { } mrp ? MedicineRules.Rupees(Js.Whole(mrp)) : "—"));
-        table.RowGroups.Add(group);
-        doc.Blocks.Add(table);
+                l["mrpPaise"] is { } mrp ? MedicineRules.Rupees(Js.Whole(mrp)) : "—" }),
+        ]);
         OrderList.PrintPage(doc, title);
     }
 

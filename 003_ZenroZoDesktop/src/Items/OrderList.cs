@@ -164,20 +164,30 @@ public sealed class OrderList(Prefs prefs, string businessId)
     /// medicine.</summary>
     public static FlowDocument Paper(string shop, string today, IEnumerable<JsonObject> items)
     {
+        var number = 0;
+        // There are six widths, one for each cell of a row. Changing the cell count means changing
+        // this list too.
+        return Sheet(GridKit.T("or.title"), shop, today, [30, 220, 120, 120, 60, 80],
+        [
+            ["#", GridKit.T("md.colName"), GridKit.T("md.colCompany"), GridKit.T("or.supplier"), GridKit.T("md.colStock"), GridKit.T("or.qty")],
+            .. items.Select(item => new[] { (++number).ToString(CultureInfo.InvariantCulture), (string?)item["label"] ?? "", (string?)item["brand"] ?? "", (string?)item["supplier"] ?? "", MedicineRules.Qty((string?)item["stock"]), $"{(string?)item["order"]} {(string?)item["unit"]}" }),
+        ]);
+    }
+
+    /// <summary>A printed list on A4: the title, the shop and date, then a bordered table whose
+    /// first row is the heading.</summary>
+    internal static FlowDocument Sheet(string title, string shop, string today, double[] widths, IEnumerable<string[]> rows)
+    {
         var document = new FlowDocument { FontFamily = new FontFamily("Segoe UI"), FontSize = 11, PagePadding = new Thickness(40) };
-        document.Blocks.Add(new Paragraph(new Run(GridKit.T("or.title"))) { FontSize = 16, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 2) });
+        document.Blocks.Add(new Paragraph(new Run(title)) { FontSize = 16, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 2) });
         document.Blocks.Add(new Paragraph(new Run(shop + " · " + BatchRules.FullDate(today))) { Foreground = Brushes.DimGray, Margin = new Thickness(0, 0, 0, 10) });
 
         var table = new Table { CellSpacing = 0, BorderBrush = Brushes.Gray, BorderThickness = new Thickness(0.5) };
-        // There are six widths, one for each cell that Paper passes to Row. Changing the cell
-        // count means changing this list too.
-        foreach (double width in new[] { 30.0, 220, 120, 120, 60, 80 })
+        foreach (var width in widths)
             table.Columns.Add(new TableColumn { Width = new GridLength(width) });
         var group = new TableRowGroup();
-        group.Rows.Add(Row(true, "#", GridKit.T("md.colName"), GridKit.T("md.colCompany"), GridKit.T("or.supplier"), GridKit.T("md.colStock"), GridKit.T("or.qty")));
-        var number = 0;
-        foreach (var item in items)
-            group.Rows.Add(Row(false, (++number).ToString(CultureInfo.InvariantCulture), (string?)item["label"] ?? "", (string?)item["brand"] ?? "", (string?)item["supplier"] ?? "", MedicineRules.Qty((string?)item["stock"]), $"{(string?)item["order"]} {(string?)item["unit"]}"));
+        var head = true;
+        foreach (var cells in rows) { group.Rows.Add(Row(head, cells)); head = false; }
         table.RowGroups.Add(group);
         document.Blocks.Add(table);
         return document;

@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Pelvolio.Desktop.Offline;
 using ZenroZo.Application;
+using ZenroZo.Desktop.Purchase;
 using ZenroZo.Infrastructure.Offline;
 using static ZenroZo.Tests.LocalShopTests;
 
@@ -16,7 +17,7 @@ public sealed class OfflineRoutesTests : IDisposable
     private async Task<(Server Server, ShopCopy Copy, OfflineSync Sync, OfflineServer Offline)> Pulled()
     {
         var server = new Server();
-        foreach (var p in new[] { "party.view", "party.manage", "payment.create", "party.balance.manage" })
+        foreach (var p in new[] { "party.view", "party.manage", "payment.create", "party.balance.manage", "purchase.manage" })
             server.Detail["me"]!["permissions"]!.AsArray().Add(p);
         var copy = new ShopCopy(new ShopDb(_file), "b1");
         var sync = new OfflineSync(copy, server);
@@ -84,15 +85,56 @@ public sealed class OfflineRoutesTests : IDisposable
         Assert.Equal("i1", (string?)(await offline.Get(path))["items"]![0]!["bills"]![0]!["id"]);
     }
 
+    /// <summary>The purchase screen's Save with no internet: the preview's total, then the purchase at it.</summary>
+    [Fact]
+    public async Task Purchase_saved_offline_after_its_preview_is_listed_with_its_stock_added()
+    {
+        var (server, _, sync, offline) = await Pulled();
+        server.Down = true;
+        var supplier = (string)(await offline.Send("POST", "businesses/b1/parties",
+            J("{ 'name': 'Medplus Distributors', 'kind': 'supplier' }")))["party"]!["id"]!;
+        var line = PurchaseRules.LineOf(J($"{{ 'variantId': '{Variant}', 'label': 'Paracetamol 500', 'unit': 'PCS' }}"));
+        line.Qty = "5"; line.Rate = "10"; line.Gst = 12;
+        var head = new PurchaseRules.Head(supplier, "INV-7", "2026-06-01", true, false, "", "", "");
+
+        var preview = await offline.Send("POST", "businesses/b1/purchases/preview", PurchaseRules.PreviewBody(head, [line]));
+        var total = (long)preview["bill"]!["totalPaise"]!;
+        Assert.Equal((5600L, 5600L), (total, (long)preview["bill"]!["lines"]![0]!["totalPaise"]!));
+        var id = Guid.NewGuid().ToString();
+        await offline.Send("POST", $"businesses/b1/purchases/{id}", PurchaseRules.SaveBody(Branch, head, [line], "cash", total), id);
+        await sync.Current;
+
+        var listed = Assert.Single((await offline.Get("businesses/b1/purchases"))["items"]!.AsArray())!;
+        Assert.Equal((id, 5600L), ((string?)listed["id"], (long)listed["totalPaise"]!));
+        Assert.Equal("15.000", (string?)(await offline.Get("businesses/b1/stock"))["items"]![0]!["qty"]);
+    }
+
+    /// <summary>What the copy can't answer (the Rx filter, units and expiring, a line's batches) comes from the page kept online.</summary>
+    [Fact]
+    public async Task Offline_reads_keep_what_only_the_page_kept_online_knows()
+    {
+        var (server, copy, _, offline) = await Pulled();
+        copy.KeepServerInvoice(J($"{{ 'id': 'i1', 'invoiceNo': 'A/1', 'invoiceDate': '2026-06-15', 'status': 'final', 'branchId': '{Branch}', 'totalPaise': 2000, 'paidPaise': 2000, 'lines': [] }}"));
+        const string rx = "businesses/b1/sales/invoices?rx=1", summary = "businesses/b1/stock/summary", card = $"businesses/b1/stock/variants/{Variant}";
+        server.Pages[rx] = J("{ 'items': [], 'nextCursor': null }");
+        server.Pages[summary] = J("{ 'items': 1, 'units': '10', 'expiring': 1 }");
+        server.Pages[card] = J("{ 'batches': [ { 'batchNo': 'B1' } ], 'history': [] }");
+        foreach (var path in new[] { rx, summary, card }) await offline.Get(path);
+        server.Down = true;
+
+        Assert.Empty((await offline.Get(rx))["items"]!.AsArray());
+        Assert.Equal(1, (int)(await offline.Get(summary))["expiring"]!);
+        Assert.Equal("B1", (string?)(await offline.Get(card))["batches"]![0]!["batchNo"]);
+        // The medicines list's cursor is the server's: offset 1 in URL-safe base64, past the one line.
+        Assert.Empty((await offline.Get("businesses/b1/stock?limit=1&cursor=MQ"))["items"]!.AsArray());
+    }
+
     [Fact]
     public async Task Route_the_copy_does_not_serve_still_needs_the_internet()
     {
         var (server, _, _, offline) = await Pulled();
         server.Down = true;
         Assert.Equal("OFFLINE", (await Assert.ThrowsAsync<ServerError>(() => offline.Get("businesses/b1/reports/ageing"))).Code);
-        // the purchase preview is no purchase id
-        Assert.Equal("OFFLINE", (await Assert.ThrowsAsync<ServerError>(() =>
-            offline.Send("POST", "businesses/b1/purchases/preview", J("{ 'lines': [] }")))).Code);
     }
 
     /// <summary>The home page's week chart, offline: the page kept online already holds the server's bills.</summary>

@@ -32,9 +32,7 @@ public sealed partial class LocalShop
         if (input["orderId"] != null)
             throw Invalid(new[] { ("orderId", "A purchase order needs the internet") });
 
-        JsonObject? party = StoredParty((string?)input["partyId"]);
-        if (party == null || !((bool?)party["active"]).GetValueOrDefault())
-            throw Invalid(new[] { ("partyId", "Choose a supplier") });
+        JsonObject party = Supplier((string?)input["partyId"]);
 
         string? invoiceDate = (string?)input["supplierInvoiceDate"];
         // Dates are compared as strings with an ordinal comparison. This works only while both
@@ -43,110 +41,7 @@ public sealed partial class LocalShop
         if (string.CompareOrdinal(invoiceDate, Settings.IstDay(_now())) > 0)
             throw Invalid(new[] { ("supplierInvoiceDate", "Bill date cannot be in the future") });
 
-        JsonNode business = loaded.Detail["business"]!;
-        string? partyState = (string?)party["stateCode"];
-        // A supplier with no state code counts as same-state, so the bill gets CGST and SGST
-        // instead of IGST.
-        bool interstate = !string.IsNullOrEmpty(partyState) && partyState != (string?)business["stateCode"];
-
-        var errors = new List<(string, string)>();
-        var lines = new List<(JsonObject Input, JsonObject Item, JsonObject Variant, string Unit, long QtyMilli, long FreeMilli, long BaseMilli)>();
-        JsonArray inputLines = input["lines"]!.AsArray();
-        for (int i = 0; i < inputLines.Count; i++)
-        {
-            JsonObject line = inputLines[i]!.AsObject();
-            if (!loaded.ByVariant.TryGetValue((string)line["variantId"]!, out var found))
-            {
-                errors.Add(($"lines.{i}.variantId", "Unknown item"));
-                continue;
-            }
-            var (item, variant) = found;
-
-            bool alt = (string?)line["unit"] == "alt";
-            if (alt && (string.IsNullOrEmpty((string?)item["altUnit"]) || string.IsNullOrEmpty((string?)item["altUnitFactor"])))
-            {
-                errors.Add(($"lines.{i}.unit", "\"" + (string?)item["name"] + "\" has no second unit"));
-                continue;
-            }
-
-            string unit = alt ? (string)item["altUnit"]! : (string)item["baseUnit"]!;
-            string qty = (string)line["qty"]!;
-            string? qtyError = Qty.Error(qty, unit, false, false);
-            if (qtyError != null)
-            {
-                errors.Add(($"lines.{i}.qty", qtyError));
-                continue;
-            }
-
-            long factorMilli = alt ? Qty.ToMilli((string)item["altUnitFactor"]!) : 1000L;
-            long qtyMilli = Qty.ToMilli(qty);
-            string? rawFree = (string?)line["freeQty"];
-            // A free quantity that is empty, zero or negative is treated as having no free
-            // quantity, and it is not validated.
-            string? free = !string.IsNullOrEmpty(rawFree) && double.Parse(rawFree, CultureInfo.InvariantCulture) > 0d ? rawFree : null;
-            if (free != null)
-            {
-                string? freeError = Qty.Error(free, unit, false, false);
-                if (freeError != null)
-                {
-                    errors.Add(($"lines.{i}.freeQty", freeError));
-                    continue;
-                }
-            }
-
-            long freeMilli = free == null ? 0L : Qty.ToMilli(free);
-            // Quantities are kept in thousandths, so the product is in millionths of the base
-            // unit. Example: 2.5 boxes of 12 is 2500 × 12000 = 30,000,000, which is 30,000
-            // thousandths, or 30 base units.
-            long baseMicro = (qtyMilli + freeMilli) * factorMilli;
-            // A base quantity needs to land on whole thousandths. A remainder here means the
-            // alternate-unit factor pushed it past three decimals, so the line is rejected instead
-            // of rounded.
-            if (baseMicro % 1000L != 0L)
-            {
-                errors.Add(($"lines.{i}.qty", "Too many decimals for this unit"));
-                continue;
-            }
-
-            long? mrp = Js.WholeOrNull(line["mrpPaise"]) ?? Js.WholeOrNull(variant["mrpPaise"]);
-            long? sale = Js.WholeOrNull(line["salePricePaise"]) ?? Js.WholeOrNull(variant["salePricePaise"]);
-            // If a line has no MRP of its own, the variant's MRP is used. When sale is null, the
-            // lifted comparison is false, so a missing selling price always passes.
-            if (mrp.HasValue && sale > mrp)
-            {
-                errors.Add(($"lines.{i}.salePricePaise", "Selling price cannot be more than MRP"));
-                continue;
-            }
-
-            // The base quantity covers paid and free units together, because stock receives both.
-            lines.Add((line, item, variant, unit, qtyMilli, freeMilli, baseMicro / 1000L));
-        }
-        if (errors.Count > 0)
-            throw Invalid(errors.ToArray());
-
-        bool ratesIncludeTax = (bool)input["ratesIncludeTax"]!;
-        GstBillResult bill = Gst.CalculateBill(new GstBillInput(
-            lines.Select(x => new GstLineInput(
-                x.QtyMilli,
-                Js.Whole(x.Input["ratePaise"]),
-                ratesIncludeTax,
-                Js.Whole(x.Input["discountBp"]),
-                Js.Whole(x.Input["gstRateBp"]),
-                0L,
-                null)).ToList(),
-            Js.Whole(input["billDiscountPaise"]),
-            (bool)input["withGst"]!,
-            interstate,
-            false));
-
-        long otherCharges = Js.Whole(input["otherChargesPaise"]);
-        long beforeRounding = bill.TotalPaise + otherCharges;
-        JsonObject settings = Settings.WithDefaults(business["settings"], (string?)business["businessType"]);
-        // Rounding is half-up to the whole rupee. For example, 12,349 paise becomes 12,300 and
-        // 12,350 becomes 12,400.
-        long totalPaise = ((bool?)settings["roundOff"]).GetValueOrDefault()
-            ? (long)Math.Floor((beforeRounding + 50L) / 100d) * 100L
-            : beforeRounding;
+        var (interstate, lines, bill, otherCharges, beforeRounding, totalPaise) = PricePurchase(loaded, input, party);
         // The client's expected total has to equal the figure worked out here. On a mismatch, the
         // reply carries the recomputed total so the screen can show it before the user saves
         // again.
@@ -197,7 +92,7 @@ public sealed partial class LocalShop
             ["supplierInvoiceNo"] = input["supplierInvoiceNo"]?.DeepClone(),
             ["supplierInvoiceDate"] = invoiceDate,
             ["withGst"] = input["withGst"]?.DeepClone(),
-            ["ratesIncludeTax"] = ratesIncludeTax,
+            ["ratesIncludeTax"] = input["ratesIncludeTax"]?.DeepClone(),
             ["isInterstate"] = interstate,
             ["grossPaise"] = bill.GrossPaise,
             ["discountPaise"] = bill.DiscountPaise,
@@ -303,6 +198,146 @@ public sealed partial class LocalShop
         });
 
         return new JsonObject { ["purchase"] = purchase, ["priceChanges"] = new JsonArray() };
+    }
+
+    /// <summary>
+    /// Preview: the purchase priced as the save will price it, nothing written. The supplier only
+    /// decides CGST and SGST or IGST, so the bill counts before one is chosen.
+    /// </summary>
+    public JsonObject PurchasePreviewOffline(JsonObject body)
+    {
+        Require("purchase.manage");
+        JsonObject input = PurchaseSchemas.Preview.Parse(body).AsObject();
+        var party = (string?)input["partyId"] is { } partyId ? Supplier(partyId) : null;
+        var (_, _, bill, otherCharges, beforeRounding, totalPaise) = PricePurchase(Need(), input, party);
+        JsonObject summary = Summarise(bill);
+        summary["otherChargesPaise"] = otherCharges;
+        summary["roundOffPaise"] = totalPaise - beforeRounding;
+        summary["totalPaise"] = totalPaise;
+        summary["lines"] = new JsonArray(bill.Lines.Select(l => (JsonNode?)new JsonObject { ["totalPaise"] = l.TotalPaise }).ToArray());
+        return new JsonObject { ["bill"] = summary };
+    }
+
+    private JsonObject Supplier(string? id) =>
+        StoredParty(id) is { } party && ((bool?)party["active"]).GetValueOrDefault()
+            ? party
+            : throw Invalid(new[] { ("partyId", "Choose a supplier") });
+
+    private sealed record PurchaseLine(JsonObject Input, JsonObject Item, JsonObject Variant, string Unit, long QtyMilli, long FreeMilli, long BaseMilli);
+
+    /// <summary>
+    /// The purchase as priced here, for the preview and the save alike: the lines checked against
+    /// the copy's items, the GST bill, the other charges and the round-off. No supplier counts as
+    /// same-state.
+    /// </summary>
+    private (bool Interstate, List<PurchaseLine> Lines, GstBillResult Bill, long OtherCharges, long BeforeRounding, long TotalPaise)
+        PricePurchase(Loaded loaded, JsonObject input, JsonObject? party)
+    {
+        JsonNode business = loaded.Detail["business"]!;
+        string? partyState = (string?)party?["stateCode"];
+        // A supplier with no state code counts as same-state, so the bill gets CGST and SGST
+        // instead of IGST.
+        bool interstate = !string.IsNullOrEmpty(partyState) && partyState != (string?)business["stateCode"];
+
+        var errors = new List<(string, string)>();
+        var lines = new List<PurchaseLine>();
+        JsonArray inputLines = input["lines"]!.AsArray();
+        for (int i = 0; i < inputLines.Count; i++)
+        {
+            JsonObject line = inputLines[i]!.AsObject();
+            if (!loaded.ByVariant.TryGetValue((string)line["variantId"]!, out var found))
+            {
+                errors.Add(($"lines.{i}.variantId", "Unknown item"));
+                continue;
+            }
+            var (item, variant) = found;
+
+            bool alt = (string?)line["unit"] == "alt";
+            if (alt && (string.IsNullOrEmpty((string?)item["altUnit"]) || string.IsNullOrEmpty((string?)item["altUnitFactor"])))
+            {
+                errors.Add(($"lines.{i}.unit", "\"" + (string?)item["name"] + "\" has no second unit"));
+                continue;
+            }
+
+            string unit = alt ? (string)item["altUnit"]! : (string)item["baseUnit"]!;
+            string qty = (string)line["qty"]!;
+            string? qtyError = Qty.Error(qty, unit, false, false);
+            if (qtyError != null)
+            {
+                errors.Add(($"lines.{i}.qty", qtyError));
+                continue;
+            }
+
+            long factorMilli = alt ? Qty.ToMilli((string)item["altUnitFactor"]!) : 1000L;
+            long qtyMilli = Qty.ToMilli(qty);
+            string? rawFree = (string?)line["freeQty"];
+            // A free quantity that is empty, zero or negative is treated as having no free
+            // quantity, and it is not validated.
+            string? free = !string.IsNullOrEmpty(rawFree) && double.Parse(rawFree, CultureInfo.InvariantCulture) > 0d ? rawFree : null;
+            if (free != null)
+            {
+                string? freeError = Qty.Error(free, unit, false, false);
+                if (freeError != null)
+                {
+                    errors.Add(($"lines.{i}.freeQty", freeError));
+                    continue;
+                }
+            }
+
+            long freeMilli = free == null ? 0L : Qty.ToMilli(free);
+            // Quantities are kept in thousandths, so the product is in millionths of the base
+            // unit. Example: 2.5 boxes of 12 is 2500 × 12000 = 30,000,000, which is 30,000
+            // thousandths, or 30 base units.
+            long baseMicro = (qtyMilli + freeMilli) * factorMilli;
+            // A base quantity needs to land on whole thousandths. A remainder here means the
+            // alternate-unit factor pushed it past three decimals, so the line is rejected instead
+            // of rounded.
+            if (baseMicro % 1000L != 0L)
+            {
+                errors.Add(($"lines.{i}.qty", "Too many decimals for this unit"));
+                continue;
+            }
+
+            long? mrp = Js.WholeOrNull(line["mrpPaise"]) ?? Js.WholeOrNull(variant["mrpPaise"]);
+            long? sale = Js.WholeOrNull(line["salePricePaise"]) ?? Js.WholeOrNull(variant["salePricePaise"]);
+            // If a line has no MRP of its own, the variant's MRP is used. When sale is null, the
+            // lifted comparison is false, so a missing selling price always passes.
+            if (mrp.HasValue && sale > mrp)
+            {
+                errors.Add(($"lines.{i}.salePricePaise", "Selling price cannot be more than MRP"));
+                continue;
+            }
+
+            // The base quantity covers paid and free units together, because stock receives both.
+            lines.Add(new PurchaseLine(line, item, variant, unit, qtyMilli, freeMilli, baseMicro / 1000L));
+        }
+        if (errors.Count > 0)
+            throw Invalid(errors.ToArray());
+
+        bool ratesIncludeTax = (bool)input["ratesIncludeTax"]!;
+        GstBillResult bill = Gst.CalculateBill(new GstBillInput(
+            lines.Select(x => new GstLineInput(
+                x.QtyMilli,
+                Js.Whole(x.Input["ratePaise"]),
+                ratesIncludeTax,
+                Js.Whole(x.Input["discountBp"]),
+                Js.Whole(x.Input["gstRateBp"]),
+                0L,
+                null)).ToList(),
+            Js.Whole(input["billDiscountPaise"]),
+            (bool)input["withGst"]!,
+            interstate,
+            false));
+
+        long otherCharges = Js.Whole(input["otherChargesPaise"]);
+        long beforeRounding = bill.TotalPaise + otherCharges;
+        JsonObject settings = Settings.WithDefaults(business["settings"], (string?)business["businessType"]);
+        // Rounding is half-up to the whole rupee. For example, 12,349 paise becomes 12,300 and
+        // 12,350 becomes 12,400.
+        long totalPaise = ((bool?)settings["roundOff"]).GetValueOrDefault()
+            ? (long)Math.Floor((beforeRounding + 50L) / 100d) * 100L
+            : beforeRounding;
+        return (interstate, lines, bill, otherCharges, beforeRounding, totalPaise);
     }
 
     /// <summary>

@@ -1,4 +1,6 @@
+using System.Buffers.Text;
 using System.Globalization;
+using System.Text;
 using System.Text.Json.Nodes;
 using Pelvolio.Desktop.Rules;
 
@@ -28,10 +30,11 @@ public sealed partial class LocalShop
                 || (filter == "low" && severity == "low")
                 || (filter == "reorder" && severity != "ok"));
         }).ToList();
-        // The cursor is the row offset into the filtered list; an empty or non-numeric cursor
+        // The cursor is the row offset into the filtered list: plain as nextCursor hands it back, or
+        // in the server's form, URL-safe base64 without padding. An empty or unreadable cursor
         // starts from 0.
         var start = q.TryGetValue("cursor", out var cursor) && cursor.Length > 0
-            ? (int)JsNumber(cursor).GetValueOrDefault()
+            ? (int)(JsNumber(cursor) ?? (Base64Url.IsValid(cursor) ? JsNumber(Encoding.UTF8.GetString(Base64Url.DecodeFromChars(cursor))) : null)).GetValueOrDefault()
             : 0;
         return new JsonObject
         {
@@ -87,6 +90,7 @@ public sealed partial class LocalShop
                 { ["branchId"] = b.Id, ["branchName"] = b.Name, ["qty"] = Qty.FromMilli(b.Qty) }).ToArray()),
             ["totalQty"] = Qty.FromMilli(branches.Sum(b => b.Qty)),
             ["history"] = kept?["history"]?.DeepClone() ?? new JsonArray(),
+            ["batches"] = kept?["batches"]?.DeepClone() ?? new JsonArray(),
         };
     }
 

@@ -37,16 +37,22 @@ public static class PurchaseSchemas
         ("mrpPaise", Paise().Optional()),
         ("salePricePaise", Paise().Optional())], false);
 
+    /// <summary>What prices a purchase: the preview sends these alone, with the supplier when one is chosen.</summary>
+    static readonly (string, Z)[] Priced = [
+        ("ratesIncludeTax", Z.Bool().Default(() => false)),
+        ("withGst", Z.Bool()),
+        ("lines", Z.Array(Line, 1, "Add at least one item", MaxLines)),
+        ("otherChargesPaise", Paise().Default(() => 0)),
+        ("billDiscountPaise", Paise().Default(() => 0))];
+
+    public static readonly Z Preview = Z.Object([("partyId", Z.Uuid().Optional()), .. Priced], false);
+
     public static readonly Z Create = Z.Object([
         ("branchId", Z.Uuid()),
         ("partyId", Z.Uuid()),
         ("supplierInvoiceNo", Z.String(c => c.Trim().Min(1, "Enter the supplier's bill number").Max(30))),
         ("supplierInvoiceDate", Z.IsoDate()),
-        ("ratesIncludeTax", Z.Bool().Default(() => false)),
-        ("withGst", Z.Bool()),
-        ("lines", Z.Array(Line, 1, "Add at least one item", MaxLines)),
-        ("otherChargesPaise", Paise().Default(() => 0)),
-        ("billDiscountPaise", Paise().Default(() => 0)),
+        .. Priced,
         ("dueDate", Z.IsoDate().Optional()),
         ("payments", Payments()),
         ("updateCost", Z.Bool().Default(() => true)),

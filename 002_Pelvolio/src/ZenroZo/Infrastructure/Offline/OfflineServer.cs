@@ -93,7 +93,7 @@ public sealed class OfflineServer : IServer
         // offline answer has already returned or thrown.
         var made = Here(offline!);
         // a write stays unsynced until the server has it; a preview writes nothing
-        if (seg is not ["sales", "invoices", "preview"]) { sync.Recount(); sync.Run(); }
+        if (seg is not (["sales", "invoices", "preview"] or ["purchases", "preview"])) { sync.Recount(); sync.Run(); }
         return made;
     }
 
@@ -179,8 +179,8 @@ public sealed class OfflineServer : IServer
                 method == "PUT", double.TryParse(body["ratePaise"]?.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var rate) ? rate : null),
             ("POST", ["payments", var id]) => () => Local.RecordPaymentOffline(id, body),
             ("POST", ["payments", var id, "reverse"]) => () => Local.ReversePaymentOffline(id, body),
-            // the preview has no offline twin, so a purchase is still saved online
-            ("POST", ["purchases", var id]) when id is not "preview" => () => Local.CreatePurchaseOffline(id, body),
+            ("POST", ["purchases", "preview"]) => () => Local.PurchasePreviewOffline(body),
+            ("POST", ["purchases", var id]) => () => Local.CreatePurchaseOffline(id, body),
             ("POST", ["purchases", var id, "cancel"]) => () => Local.CancelPurchaseOffline(id, body),
             ("POST", ["expenses", var id]) => () => Local.CreateExpenseOffline(id, body),
             ("POST", ["expenses", var id, "cancel"]) => () => Local.CancelExpenseOffline(id, body),
@@ -215,10 +215,14 @@ public sealed class OfflineServer : IServer
     private static bool StockQuery(IReadOnlyDictionary<string, string> q) =>
         q.Keys.All(k => k is "q" or "limit" or "cursor" or "filter" or "branchId");
 
+    /// <summary>The bill list's filters the copy knows; any other (rx, mode) takes the kept page, as for /stock.</summary>
+    private static bool InvoiceQuery(IReadOnlyDictionary<string, string> q) =>
+        q.Keys.All(k => k is "q" or "status" or "limit" or "cursor" or "from" or "to" or "partyId");
+
     /// <summary>Answered from this till's copy only when the copy is all there is: the reads that take no kept page.</summary>
     private static bool LocalAnswers(string[] seg, IReadOnlyDictionary<string, string> q) =>
-        seg is ["stock"] && StockQuery(q) || seg is ["stock", "salts", "medicines"] or ["stock", "summary"]
-            or ["parties"] or ["parties", _] or ["parties", _, "item-rates"] or ["sales", "invoices"] or ["products", _];
+        seg is ["stock"] && StockQuery(q) || seg is ["sales", "invoices"] && InvoiceQuery(q)
+            || seg is ["stock", "salts", "medicines"] or ["parties"] or ["parties", _] or ["parties", _, "item-rates"] or ["products", _];
 
     private JsonNode Answer(string[] seg, IReadOnlyDictionary<string, string> q, string key)
     {
@@ -239,7 +243,7 @@ public sealed class OfflineServer : IServer
                     // while online.
                     try { return Local.Invoice(id); }
                     catch (ApiException) when (Kept(key) is { } yes) { return yes; }
-                case ["sales", "invoices"]:
+                case ["sales", "invoices"] when InvoiceQuery(q):
                     return Local.Invoices(q);
                 case ["parties"]:
                     return Local.Parties(q);
@@ -249,9 +253,12 @@ public sealed class OfflineServer : IServer
                     return Local.PartyRates(id);
                 case ["products", var id]:
                     return Local.Product(id);
-                case ["stock", "summary"]:
-                    return Local.StockSummary(q);
                 // The rest take the page kept while online.
+                case ["stock", "summary"]:
+                    // Counted off the copy; what it can't count (units, expiring) stays as kept.
+                    var summary = Local.StockSummary(q);
+                    foreach (var (k, v) in Kept(key)?.AsObject() ?? []) summary.TryAdd(k, v?.DeepClone());
+                    return summary;
                 case ["stock", "variants", var id]:
                     return Local.StockCard(id, Kept(key));
                 case ["dues"]:

@@ -1,5 +1,5 @@
 // A plain stand-in for the pharmacy server, so the program's own code can run where the real one can't be
-// reached. It serves only what the program's start, sign-in, session and sync send, under the same /api/v1/
+// reached. It serves only what the program's start, sign-in, session, sync and outbox send, under the same /api/v1/
 // paths and in the server's error shape. Its state is in memory and goes when it stops. It runs on the
 // framework's own web server, bound to this machine by --urls:
 //   dotnet run --project stubs/ZenroZo.ServerStandIn -- --urls http://127.0.0.1:5080
@@ -22,7 +22,7 @@ var shops = new Dictionary<string, Shop>();
 var one = new Dictionary<string, string>
 {
     ["parties"] = "party", ["products"] = "product", ["offers"] = "offer",
-    ["payments"] = "payment", ["purchases"] = "purchase", ["expenses"] = "expense",
+    ["payments"] = "payment", ["purchases"] = "purchase", ["expenses"] = "expense", ["categories"] = "category",
 };
 
 // Every served route: the body read, the login and the business checked, then one answer under the lock.
@@ -233,6 +233,7 @@ On("GET", "businesses/{b}/sync/pull", c =>
     var s = c.Shop;
     if (!s.Devices.TryGetValue(c.Request.Query["deviceId"].ToString(), out var device))
         return Error(404, "NOT_FOUND", "This device is not registered.");
+    device["lastSyncAt"] = DateTimeOffset.UtcNow.ToString("o");
     JsonArray All(string kind) => new([.. s.List(kind).Values.Select(d => (JsonNode?)d.DeepClone())]);
     var pull = Detail(s);
     pull["shops"] = new JsonObject { [s.BranchId] = ShopBlock(s) };
@@ -254,6 +255,11 @@ On("GET", "businesses/{b}/sync/pull", c =>
     pull["serverTime"] = DateTimeOffset.UtcNow.ToString("o");
     return Results.Json(pull);
 });
+
+On("GET", "businesses/{b}/sync/devices", c => Results.Json(new JsonObject
+{
+    ["items"] = new JsonArray([.. c.Shop.Devices.Values.Select(d => (JsonNode?)d.DeepClone())]),
+}));
 
 On("POST", "businesses/{b}/sync/invoices/{id}", c =>
 {
@@ -324,7 +330,7 @@ foreach (var kind in new[] { "transfers", "opening", "adjustments" })
         return Results.Json(new JsonObject { ["documentId"] = Guid.NewGuid().ToString(), ["lines"] = lines.Count });
     });
 
-foreach (var kind in new[] { "parties", "products", "offers" })
+foreach (var kind in new[] { "parties", "products", "offers", "categories" })
 {
     On("POST", $"businesses/{{b}}/{kind}", c =>
     {
@@ -334,7 +340,13 @@ foreach (var kind in new[] { "parties", "products", "offers" })
         if (c.Shop.List(kind).TryGetValue(id, out var held)) return Results.Json(new JsonObject { [one[kind]] = held.DeepClone() });
         doc["id"] = id;
         doc["active"] ??= true;
-        if (kind == "products") Opening(c.Shop, doc);
+        // A new party owes what it opened with, as the copy makes it.
+        if (kind == "parties") doc["balancePaise"] = (long?)doc["openingBalancePaise"] ?? 0;
+        if (kind == "products")
+        {
+            Variants(doc);
+            Opening(c.Shop, doc);
+        }
         c.Shop.List(kind)[id] = doc;
         return Results.Json(new JsonObject { [one[kind]] = doc.DeepClone() });
     });
@@ -342,9 +354,15 @@ foreach (var kind in new[] { "parties", "products", "offers" })
     {
         if (c.Shop.List(kind).GetValueOrDefault(c["id"]) is not { } doc) return Error(404, "NOT_FOUND", "Not found.");
         foreach (var (key, value) in c.Body) if (key != "id") doc[key] = value?.DeepClone();
+        if (kind == "products") Variants(doc);
         return Results.Json(new JsonObject { [one[kind]] = doc.DeepClone() });
     });
 }
+
+On("GET", "businesses/{b}/categories", c => Results.Json(new JsonObject
+{
+    ["items"] = new JsonArray([.. c.Shop.List("categories").Values.Select(d => (JsonNode?)d.DeepClone())]),
+}));
 
 On("PUT", "businesses/{b}/parties/{p}/item-rates/{v}", c =>
 {
@@ -358,27 +376,36 @@ On("DELETE", "businesses/{b}/parties/{p}/item-rates/{v}", c =>
     return Results.Json(new JsonObject());
 });
 
-// Payments, purchases and expenses are kept as sent; the pull has no list to give them back in.
+// Payments, purchases and expenses are kept as sent; the pull has no list to give them back in, but it
+// gives the stock and balances they moved. A replay of one already kept moves nothing again.
 foreach (var (kind, undo, undone) in new[] { ("payments", "reverse", "reversed"), ("purchases", "cancel", "cancelled"), ("expenses", "cancel", "cancelled") })
 {
     On("POST", $"businesses/{{b}}/{kind}/{{id}}", c =>
     {
+        // A preview is the server working the bill out, which is not rebuilt here.
+        if (c["id"] == "preview") return NotServed();
+        if (c.Shop.List(kind).TryGetValue(c["id"], out var held)) return Results.Json(new JsonObject { [one[kind]] = held.DeepClone() });
         var doc = (JsonObject)c.Body.DeepClone();
         doc["id"] = c["id"];
         c.Shop.List(kind)[c["id"]] = doc;
+        Moves(c.Shop, kind, doc, 1);
         return Results.Json(new JsonObject { [one[kind]] = doc.DeepClone() });
     });
     On("POST", $"businesses/{{b}}/{kind}/{{id}}/{undo}", c =>
     {
         if (c.Shop.List(kind).GetValueOrDefault(c["id"]) is not { } doc) return Error(404, "NOT_FOUND", "Not found.");
+        // Undone once: a repeat moves nothing back a second time.
+        if ((string?)doc["status"] != undone) Moves(c.Shop, kind, doc, -1);
         doc["status"] = undone;
         return Results.Json(new JsonObject { [one[kind]] = doc.DeepClone() });
     });
 }
 
 // Everything else: the program reads 503 as the server out of reach and works from its copy.
-app.MapFallback("{*path}", () => Error(503, "NOT_SERVED", "This server does not serve that yet."));
+app.MapFallback("{*path}", NotServed);
 app.Run();
+
+static IResult NotServed() => Error(503, "NOT_SERVED", "This server does not serve that yet.");
 
 static IResult Error(int status, string code, string message, JsonObject? fields = null) => Results.Json(new JsonObject
 {
@@ -403,6 +430,47 @@ static void Opening(Shop s, JsonObject product)
     for (var i = 0; i < Math.Min(variants.Count, opening.Count); i++)
         if (opening[i]?.ToString() is { Length: > 0 } qty && (string?)variants[i]?["id"] is { } variant)
             Move(s, s.BranchId, variant, Qty.ToMilli(qty));
+}
+
+// Each variant gets an id, and is active unless sent otherwise, as the copy makes them: the copy keeps this answer.
+static void Variants(JsonObject product)
+{
+    foreach (var variant in (product["variants"] as JsonArray ?? []).OfType<JsonObject>())
+    {
+        variant["id"] ??= Guid.NewGuid().ToString();
+        variant["active"] ??= true;
+    }
+}
+
+// What a purchase or a payment moves, by the rules the copy applies to its own (sign -1 undoes it).
+// A purchase adds its base quantity, free units too, for products that track stock, and takes its
+// unpaid part off the supplier's balance; money received lowers a party's balance, money paid raises it.
+static void Moves(Shop s, string kind, JsonObject doc, int sign)
+{
+    if (kind == "payments")
+    {
+        var amount = (long)doc["amountPaise"]!;
+        Owe(s, (string?)doc["partyId"], sign * ((string?)doc["direction"] == "in" ? -amount : amount));
+    }
+    if (kind != "purchases") return;
+    foreach (var line in (doc["lines"] as JsonArray ?? []).OfType<JsonObject>())
+    {
+        var variant = (string?)line["variantId"] ?? "";
+        var product = s.List("products").Values.FirstOrDefault(p =>
+            (p["variants"] as JsonArray ?? []).Any(v => (string?)v?["id"] == variant));
+        if ((bool?)product?["trackStock"] != true) continue;
+        var factor = (string?)line["unit"] == "alt" ? Qty.ToMilli(product!["altUnitFactor"]!.ToString()) : 1000;
+        var free = line["freeQty"]?.ToString() is { Length: > 0 } f ? Math.Max(0, Qty.ToMilli(f)) : 0;
+        Move(s, (string)doc["branchId"]!, variant, sign * (Qty.ToMilli(line["qty"]!.ToString()) + free) * factor / 1000);
+    }
+    var paid = (doc["payments"] as JsonArray ?? []).Sum(p => (long?)p?["amountPaise"] ?? 0);
+    Owe(s, (string?)doc["partyId"], sign * -((long)doc["expectedTotalPaise"]! - paid));
+}
+
+static void Owe(Shop s, string? party, long paise)
+{
+    if (s.List("parties").GetValueOrDefault(party ?? "") is { } doc)
+        doc["balancePaise"] = ((long?)doc["balancePaise"] ?? 0) + paise;
 }
 
 sealed record Call(HttpRequest Request, JsonObject Body, string Token, User User, Shop Shop)

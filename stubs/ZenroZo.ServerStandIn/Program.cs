@@ -233,7 +233,6 @@ On("GET", "businesses/{b}/sync/pull", c =>
     var s = c.Shop;
     if (!s.Devices.TryGetValue(c.Request.Query["deviceId"].ToString(), out var device))
         return Error(404, "NOT_FOUND", "This device is not registered.");
-    device["lastSyncAt"] = DateTimeOffset.UtcNow.ToString("o");
     JsonArray All(string kind) => new([.. s.List(kind).Values.Select(d => (JsonNode?)d.DeepClone())]);
     var pull = Detail(s);
     pull["shops"] = new JsonObject { [s.BranchId] = ShopBlock(s) };

@@ -87,7 +87,7 @@ public sealed class OfflineRoutesTests : IDisposable
 
     /// <summary>The purchase screen's Save with no internet: the preview's total, then the purchase at it.</summary>
     [Fact]
-    public async Task Purchase_saved_offline_after_its_preview_is_listed_with_its_stock_added()
+    public async Task Purchase_saved_offline_after_its_preview_is_listed_with_its_stock_added_and_cancelled_takes_it_back()
     {
         var (server, _, sync, offline) = await Pulled();
         server.Down = true;
@@ -107,6 +107,9 @@ public sealed class OfflineRoutesTests : IDisposable
         var listed = Assert.Single((await offline.Get("businesses/b1/purchases"))["items"]!.AsArray())!;
         Assert.Equal((id, 5600L), ((string?)listed["id"], (long)listed["totalPaise"]!));
         Assert.Equal("15.000", (string?)(await offline.Get("businesses/b1/stock"))["items"]![0]!["qty"]);
+        // Cancelled, its stock goes back: the product, not the variant, says the item tracks stock.
+        await offline.Send("POST", $"businesses/b1/purchases/{id}/cancel", J("{ 'reason': 'entered twice' }"));
+        Assert.Equal("10.000", (string?)(await offline.Get("businesses/b1/stock"))["items"]![0]!["qty"]);
     }
 
     /// <summary>What the copy can't answer (the Rx filter, units and expiring, a line's batches) comes from the page kept online.</summary>

@@ -41,11 +41,11 @@ public sealed partial class LocalShop
             throw Invalid(("reason", "This purchase is already cancelled"));
 
         var deltas = new List<(string Source, string Branch, string Ref, long Amount)>();
-        // Only lines whose variant is on this computer and tracks stock give a stock delta; the
+        // Only lines whose item is on this computer and tracks stock give a stock delta; the
         // quantity is turned to thousandths and negated, so 2.5 becomes -2500.
         foreach (var node in purchase["lines"]?.AsArray() ?? [])
             if (s.ByVariant.TryGetValue((string?)node?["variantId"] ?? "", out var hit) &&
-                (bool?)hit.Variant["trackStock"] == true)
+                (bool?)hit.Product["trackStock"] == true)
                 deltas.Add(("stock", (string)purchase["branchId"]!, (string)node!["variantId"]!,
                     -Qty.ToMilli((string?)node["baseQty"])));
 

@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Pelvolio.Desktop.Api;
 using Pelvolio.Desktop.Offline;
 using ZenroZo.Application;
+using ZenroZo.Desktop.Items;
 using ZenroZo.Infrastructure.Offline;
 
 namespace ZenroZo.Tests;
@@ -175,5 +176,16 @@ public sealed class LocalShopTests : IDisposable
         Assert.Equal("7.000", Qty(shop.StockList(new Dictionary<string, string>())));
         var row = Assert.Single(copy.Outbox());
         Assert.Equal("/businesses/b1/stock/adjustments", row.Path);
+    }
+
+    [Fact]
+    public async Task A_stock_line_in_the_backup_reads_back_with_every_column_the_import_needs()
+    {
+        var (_, _, _, shop) = await Pulled();
+        var row = ItemActions.StockRow(shop.StockList(new Dictionary<string, string>())["items"]![0]!);
+        var read = ImportRules.ReadSheet([[.. row.Select(c => c.Key)], [.. row.Select(c => c.Value?.ToString() ?? "")]]).Rows[0];
+
+        Assert.Equal("12", read["gst"]);
+        Assert.Empty(ImportRules.Columns.Where(c => c.Label.EndsWith('*') && !read.ContainsKey(c.Key)).Select(c => c.Key));
     }
 }

@@ -23,28 +23,34 @@ public static class ItemActions
 
     // ---------------------------------------------------------------- fetching whole lists
 
-    /// <summary>Every row of a limit/offset list, page after page until one comes back short.</summary>
+    /// <summary>Every row of a limit/offset list, page after page until one comes back short or again.</summary>
     public static async Task<List<JsonNode>> AllOffsets(ShopServer api, string path, params (string Key, string? Value)[] q)
     {
         const int size = 100;
         var all = new List<JsonNode>();
+        var seen = new HashSet<string>();
         for (var offset = 0; ; offset += size)
         {
             var page = await api.Get(path, [.. q, ("limit", size.ToString(Inv)), ("offset", offset.ToString(Inv))]);
+            // Offline, a list the copy can't answer gets the same kept page for every offset.
+            if (!seen.Add(page.ToJsonString())) return all;
             var items = page["items"]?.AsArray().Select(n => n!).ToList() ?? [];
             all.AddRange(items);
             if (items.Count < size) return all;
         }
     }
 
-    /// <summary>Every row of a cursor list (/stock), following nextCursor to the end.</summary>
+    /// <summary>Every row of a cursor list (/stock), following nextCursor to the end or to a page come back again.</summary>
     public static async Task<List<JsonNode>> AllPages(ShopServer api, string path, params (string, string?)[] q)
     {
         var all = new List<JsonNode>();
+        var seen = new HashSet<string>();
         string? cursor = null;
         do
         {
             var page = await api.Get(path, [.. q, ("limit", "100"), ("cursor", cursor)]);
+            // Offline, a /stock query the copy can't answer gets the same kept page for every cursor.
+            if (!seen.Add(page.ToJsonString())) break;
             all.AddRange(page["items"]?.AsArray().Select(n => n!) ?? []);
             cursor = (string?)page["nextCursor"];
         } while (cursor is { Length: > 0 });
@@ -79,11 +85,14 @@ public static class ItemActions
             [H("cf.salt")] = Text(l["custom"]?["salt"] ?? l["custom"]?["composition"]),
             [H("brand")] = Text(l["brand"]),
             [H("unit")] = Text(l["unit"]),
+            // The import reads GST as a percent: 1200 basis points is 12.
+            [H("gst")] = Num(l["gstRateBp"]) is { } bp ? bp / 100m : null,
             [H("mrp")] = Num(l["mrpPaise"]) is { } mrp ? mrp / 100m : null,
             [H("sale_price")] = Num(l["salePricePaise"]) is { } sale ? sale / 100m : null,
             [H("purchase_price")] = Num(l["purchasePricePaise"]) is { } cost ? cost / 100m : null,
             [H("barcode")] = Text(l["barcode"]),
             [H("rack")] = Text(l["rack"]),
+            [H("low_stock_qty")] = Num(l["lowStockQty"]),
             [H("opening_stock")] = Num(l["qty"]),
             [H("batch_no")] = Text(l["firstBatch"]?["batchNo"]),
             [H("expiry")] = expiry is { Length: >= 7 } ? expiry[5..7] + "/" + expiry[..4] : null,

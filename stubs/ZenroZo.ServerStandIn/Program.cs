@@ -7,6 +7,8 @@
 // is refused. Every other route answers 503, which the program reads as the server being out of reach.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
+using Pelvolio.Desktop.Api;
+using Pelvolio.Desktop.Offline;
 using Pelvolio.Desktop.Rules;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -338,14 +340,18 @@ foreach (var kind in new[] { "parties", "products", "offers", "categories" })
         // A replay of one already made is answered with what is held, so its opening stock counts once.
         if (c.Shop.List(kind).TryGetValue(id, out var held)) return Results.Json(new JsonObject { [one[kind]] = held.DeepClone() });
         doc["id"] = id;
-        doc["active"] ??= true;
         // A new party owes what it opened with, as the copy makes it.
         if (kind == "parties") doc["balancePaise"] = (long?)doc["openingBalancePaise"] ?? 0;
         if (kind == "products")
         {
+            // The program's own create rules: its defaults filled in, a refusal answered as their 422.
+            try { doc = ProductSchemas.Create.Parse(doc)!.AsObject(); }
+            catch (ApiException e) { return Error(422, e.Code, e.English, [.. e.Fields.Select(f => KeyValuePair.Create(f.Key, (JsonNode?)f.Value))]); }
+            Category(c.Shop, doc);
             Variants(doc);
             Opening(c.Shop, doc);
         }
+        doc["active"] ??= true;
         c.Shop.List(kind)[id] = doc;
         return Results.Json(new JsonObject { [one[kind]] = doc.DeepClone() });
     });
@@ -354,6 +360,7 @@ foreach (var kind in new[] { "parties", "products", "offers", "categories" })
         if (c.Shop.List(kind).GetValueOrDefault(c["id"]) is not { } doc) return Error(404, "NOT_FOUND", "Not found.");
         foreach (var (key, value) in c.Body) if (key != "id") doc[key] = value?.DeepClone();
         if (kind == "products") Variants(doc);
+        if (kind == "products" && c.Body.ContainsKey("categoryId")) Category(c.Shop, doc);
         return Results.Json(new JsonObject { [one[kind]] = doc.DeepClone() });
     });
 }
@@ -430,6 +437,12 @@ static void Opening(Shop s, JsonObject product)
         if (opening[i]?.ToString() is { Length: > 0 } qty && (string?)variants[i]?["id"] is { } variant)
             Move(s, s.BranchId, variant, Qty.ToMilli(qty));
 }
+
+// A product carries its category's id and name, as the copy builds it from the kept category.
+static void Category(Shop s, JsonObject product) =>
+    product["category"] = (string?)product["categoryId"] is { Length: > 0 } id
+        ? new JsonObject { ["id"] = id, ["name"] = (string?)s.List("categories").GetValueOrDefault(id)?["name"] ?? "" }
+        : null;
 
 // Each variant gets an id, and is active unless sent otherwise, as the copy makes them: the copy keeps this answer.
 static void Variants(JsonObject product)

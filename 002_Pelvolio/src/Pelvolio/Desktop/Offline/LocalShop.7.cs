@@ -104,8 +104,8 @@ public sealed partial class LocalShop
         bool In(string day) => string.Compare(day, from, StringComparison.Ordinal) >= 0
                             && string.Compare(day, to, StringComparison.Ordinal) <= 0;
         var all = AllInvoices();
-        // Invoices are filtered by the day that Settings.IstDay gives for their timestamp, but
-        // line 117 groups them by the raw invoiceDate string.
+        // Invoices are filtered and grouped by the day that Settings.IstDay gives for their
+        // timestamp.
         // A kept page already counts the server's bills, so only those made here are added to it.
         var bills = all.Where(i => (kept is null || i.pending) && In(Settings.IstDay(DateTimeOffset.Parse((string)i.doc["invoiceDate"]!, CultureInfo.InvariantCulture)))).Select(i => i.doc).ToList();
         // Returns come from pending local returns when a saved copy exists, otherwise from each
@@ -131,7 +131,7 @@ public sealed partial class LocalShop
 
         foreach (var inv in bills)
         {
-            var o = Day((string)inv["invoiceDate"]!);
+            var o = Day(Settings.IstDay(DateTimeOffset.Parse((string)inv["invoiceDate"]!, CultureInfo.InvariantCulture)));
             // A cancelled bill only raises the cancelled count; its amounts and payments are never
             // added.
             if ((string)inv["status"]! == "cancelled") { Add(o, "cancelled", 1); continue; }

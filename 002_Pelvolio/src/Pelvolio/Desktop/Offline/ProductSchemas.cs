@@ -254,5 +254,6 @@ public static class ProductSchemas
             .. Shape(false).Select(f => (f.Item1, f.Item2.Optional())),
             ("active", Z.Bool().Optional()),
             ("variants", Z.Array(Variant, min: 1, max: 200).Optional())],
-        true);
+        true)
+        .SuperRefine(WithRules);
 }

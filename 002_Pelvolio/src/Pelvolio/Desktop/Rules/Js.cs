@@ -158,7 +158,8 @@ internal static class Js
             {
                 // Steps back over a whole surrogate pair when one ends just before j, so the rune
                 // before j is read whole.
-                var r = Rune.GetRuneAt(s, j - (char.IsLowSurrogate(s[j - 1]) && j >= 2 && char.IsHighSurrogate(s[j - 2]) ? 2 : 1));
+                if (!Rune.TryGetRuneAt(s, j - (char.IsLowSurrogate(s[j - 1]) && j >= 2 && char.IsHighSurrogate(s[j - 2]) ? 2 : 1), out var r))
+                    return false;
                 j -= r.Utf16SequenceLength;
                 if (!CaseIgnorable(r))
                 {

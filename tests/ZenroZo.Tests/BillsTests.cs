@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Pelvolio.Desktop.Rules;
 using ZenroZo.Desktop.Bills;
 
 namespace ZenroZo.Tests;
@@ -95,5 +96,12 @@ public class BillsTests
         // A bill with no prescription and no doctor carries no note at all.
         Assert.Null(BillRules.Note("", false, "RX-12", "2026-12-13"));
         Assert.False(RegisterRules.Note(null).Rx);
+    }
+
+    [Fact]
+    public void An_offer_with_no_end_day_is_live()
+    {
+        Offer open = new("o1", "Monsoon", "item_pct", "all", null, 1000, null, null, null, null, "2026-06-01", null, true);
+        Assert.Equal([1000L], Offers.Apply([new OfferLine("p1", "c1", 1000, 2000)], [open], "2026-06-15").LineBp);
     }
 }

@@ -15,7 +15,7 @@ public static class Offers
     /// </summary>
     private static bool Live(Offer o, string today)
         => o.Active && string.CompareOrdinal(o.StartsOn, today) <= 0
-           && string.CompareOrdinal(today, o.EndsOn) <= 0;
+           && (string.IsNullOrEmpty(o.EndsOn) || string.CompareOrdinal(today, o.EndsOn) <= 0);
 
     private static bool Covers(Offer o, OfferLine l)
         => o.Target == "all"

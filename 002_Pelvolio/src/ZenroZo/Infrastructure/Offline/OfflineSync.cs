@@ -355,7 +355,7 @@ public sealed class OfflineSync : System.IDisposable
                 reason = e.Message;
                 // Rows without an invoice id in their body leave no dependents to skip.
                 var changed = (string?)r.Body["invoice"]?["id"];
-                if (r.Kind != "invoice" && r.Kind != "adjust" && changed != null)
+                if ((r.Kind == "invoice" || r.Kind == "adjust") && changed != null)
                 {
                     // Following invoice and adjust rows are scanned in seq order and skipped until
                     // one names another invoice. Only a contiguous run for the same bill is held

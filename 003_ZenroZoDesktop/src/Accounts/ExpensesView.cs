@@ -29,6 +29,7 @@ public sealed class ExpensesView : UserControl
     readonly TextBlock _problem = AccKit.Problem();
     readonly Button _save;
     List<JsonNode>? _items;
+    int _loadSeq;
     string _tab = "list";
     /// The one site — fetched on Loaded.
     string? _branchId;
@@ -120,13 +121,17 @@ public sealed class ExpensesView : UserControl
     async Task Load()
     {
         var (from, to) = ReportRules.Dates(AccKit.Picked(_period), Z.Today());
+        int seq = ++_loadSeq;
+        List<JsonNode>? items;
         try
         {
             string head = AccKit.Picked(_headFilter);
-            _items = Z.Items(await _api.Get("/expenses",
+            items = Z.Items(await _api.Get("/expenses",
                 ("from", from), ("to", to), ("category", head.Length > 0 ? head : null), ("limit", "200")));
         }
-        catch (Exception e) when (AccKit.Expected(e)) { _items = null; }
+        catch (Exception e) when (AccKit.Expected(e)) { items = null; }
+        if (seq != _loadSeq) return;
+        _items = items;
         Render();
     }
 

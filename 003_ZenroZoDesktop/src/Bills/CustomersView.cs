@@ -402,7 +402,7 @@ public sealed class CustomersView : UserControl
 
         save = AccKit.Wide(GridKit.Primary("Icon.Save", c == null ? GridKit.T("cu.add") : GridKit.T("st.save"), () => _ = Save()));
         foreach (var box in new[] { name, phone, gstin, address, city, pin, limit, opening, notes })
-            box.PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; _ = Save(); } };
+            box.PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; if (save.IsEnabled) _ = Save(); } };
         var cancel = AccKit.Wide(GridKit.Outline("Icon.X", GridKit.T("ct.cancel"), () => { _editing = _adding = false; RenderSide(); }, 28));
         cancel.Margin = new Thickness(0, 6, 0, 0);
         var rows = new List<UIElement>

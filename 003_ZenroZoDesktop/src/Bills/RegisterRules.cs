@@ -75,7 +75,7 @@ public static partial class RegisterRules
         string phone = ((string?)h?["who"]?["phone"])?.Trim() ?? "";
         // The first line's label is used untrimmed. With no lines, or no label, the bill shows
         // '—'.
-        return phone.Length > 0 ? phone : (string?)h?["lines"]?[0]?["label"] ?? "—";
+        return phone.Length > 0 ? phone : (string?)(h?["lines"] is JsonArray { Count: > 0 } ls ? ls[0]?["label"] : null) ?? "—";
     }
 
     /// <summary>Whether a parked bill is wanted by a search box's words: empty wants everything,

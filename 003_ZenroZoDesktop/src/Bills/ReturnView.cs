@@ -739,9 +739,11 @@ public sealed class ReturnView : UserControl
 
         DockPanel header = new() { Margin = new Thickness(12, 6, 12, 6) };
         header.Children.Add(GridKit.Docked(GridKit.Words(T("sr.reason"), 12.5, GridKit.B("Ink2"), FontWeights.Medium), Dock.Left, new Thickness(0, 0, 8, 0)));
-        // A WPF element can have only one parent. The reason picker is taken out of the previous
-        // bill's footer before it is added to this one.
+        // A WPF element can have only one parent. The reason picker and the other reused footer
+        // controls are taken out of the previous bill's footer before they are added to this one.
         if (_reason.Parent is Panel owner) owner.Children.Remove(_reason);
+        foreach (FrameworkElement reused in new FrameworkElement[] { _moneyStop, _modeHint, _total, _extra, _errorBand })
+            if (reused.Parent is Panel old) old.Children.Remove(reused);
         _reason.HorizontalAlignment = HorizontalAlignment.Left;
         header.Children.Add(_reason);
         panel.Children.Add(header);

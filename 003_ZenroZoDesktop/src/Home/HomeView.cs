@@ -953,7 +953,8 @@ public sealed class HomeView : UserControl
         canvas.Children.Add(lastLine);
 
         Polyline line = new() { Stroke = Trend, StrokeThickness = 2.5, StrokeLineJoin = PenLineJoin.Round };
-        Polygon fill = new() { Fill = new LinearGradientBrush(((SolidColorBrush)Faded(Trend, 0.22)).Color, Color.FromArgb(0, 255, 255, 255), 90) };
+        var trendColor = ((SolidColorBrush)Trend).Color;
+        Polygon fill = new() { Fill = new LinearGradientBrush(Color.FromArgb((byte)(0.22 * 255), trendColor.R, trendColor.G, trendColor.B), Color.FromArgb(0, 255, 255, 255), 90) };
         // The fill begins on the baseline under Monday's point, w / 14 being the middle of the
         // first of seven columns, and closes on the baseline under today's.
         fill.Points.Add(new(w / 14, Y(0)));

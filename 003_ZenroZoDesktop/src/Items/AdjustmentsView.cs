@@ -54,7 +54,7 @@ public sealed class AdjustmentsView : UserControl
     private int _days = 30, _page = 1, _size = 50, _ask;
     private JsonNode? _data, _medicine; // what the server last said; the medicine locked onto, or null
     private List<JsonNode> _lines = [];
-    private bool _loaded, _cost, _filling;
+    private bool _loaded, _cost, _filling, _saving;
 
     /// <summary>
     /// Two layouts for the table. The value column appears only when the server sends rupee
@@ -616,6 +616,8 @@ public sealed class AdjustmentsView : UserControl
 
     private async Task Save()
     {
+        if (_saving) return;
+        _saving = true;
         try
         {
             // Every save asks the server's root for the branch list and posts under the first
@@ -651,5 +653,6 @@ public sealed class AdjustmentsView : UserControl
         }
         catch (Exception ex) when (ex is ServerError or HttpRequestException or TaskCanceledException)
         { Say(false, ex is ServerError se && se.Fields.Count > 0 ? se.Fields.Values.First() : ex.Message); }
+        finally { _saving = false; }
     }
 }

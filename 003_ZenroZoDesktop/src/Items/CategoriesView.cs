@@ -602,6 +602,7 @@ public sealed class CategoriesView : UserControl
         // The name line is swapped in place for the edit box, keeping its place among the counts
         // and error lines; a reload redraws the panel and brings back the plain name.
         int at = who.Children.IndexOf(name);
+        if (at < 0) return;
         who.Children.RemoveAt(at);
         who.Children.Insert(at, line);
         box.Focus();

@@ -274,14 +274,15 @@ namespace ZenroZo.Desktop.Items
             if (styles != null)
             {
                 var custom = styles.Element(Main + "numFmts")?.Elements(Main + "numFmt")
-                    .Where((f) => Regex.IsMatch((string?)f.Attribute("formatCode") ?? "", "[dmy]", RegexOptions.IgnoreCase))
+                    .Where((f) => Regex.IsMatch(Regex.Replace((string?)f.Attribute("formatCode") ?? "", "\\[[^\\]]*\\]|\"[^\"]*\"", ""), "[dmy]", RegexOptions.IgnoreCase))
                     .Select((f) => (int?)f.Attribute("numFmtId") ?? -1).ToHashSet() ?? [];
                 var xf = styles.Element(Main + "cellXfs")?.Elements(Main + "xf").ToList() ?? [];
                 for (var i = 0; i < xf.Count; i++)
                 {
                     var m = (int?)xf[i].Attribute("numFmtId");
                     // Built-in number formats 14 to 22 are the SpreadsheetML date and time
-                    // formats. Custom formats count as dates when their code contains d, m or y.
+                    // formats. Custom formats count as dates when their code contains d, m or y
+                    // outside bracketed sections and quoted text.
                     // The stored index i is the xf position a cell's "s" attribute refers to.
                     if (m.HasValue && ((m >= 14 && m <= 22) || custom.Contains(m.Value))) dateStyles.Add(i);
                 }

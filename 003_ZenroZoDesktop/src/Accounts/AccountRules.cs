@@ -52,7 +52,7 @@ public static class AccountRules
             .Replace("₹", "", StringComparison.Ordinal).Trim();
         // At most two decimals are accepted, so no amount is ever rounded; "12.345" returns null
         // rather than 1234.
-        if (!Regex.IsMatch(t, @"^-?\d+(\.\d{1,2})?$"))
+        if (!Regex.IsMatch(t, @"^-?[0-9]+(\.[0-9]{1,2})?$"))
         {
             return null;
         }
@@ -240,7 +240,7 @@ public static class AccountRules
         t = Regex.Replace(t, @"\b(cr|dr)\.?$", "", RegexOptions.IgnoreCase);
         t = Regex.Replace(t, @"[₹,()\s]|rs\.?|inr", "", RegexOptions.IgnoreCase);
         t = t.TrimStart('-');
-        if (!Regex.IsMatch(t, @"^\d+(\.\d{1,2})?$"))
+        if (!Regex.IsMatch(t, @"^[0-9]+(\.[0-9]{1,2})?$"))
         {
             return null;
         }

@@ -222,7 +222,7 @@ public sealed class MsmeView : UserControl
             if (!AccountRules.UdyamRe.IsMatch(u)) { AccKit.Say(problem, GridKit.T("ms.err.udyam")); return; }
             // Agreed days are optional, but when given must be one to three digits, so the parse
             // below cannot fail or overflow.
-            if (days.Text.Trim().Length > 0 && !System.Text.RegularExpressions.Regex.IsMatch(days.Text.Trim(), @"^\d{1,3}$"))
+            if (days.Text.Trim().Length > 0 && !System.Text.RegularExpressions.Regex.IsMatch(days.Text.Trim(), @"^[0-9]{1,3}$"))
             { AccKit.Say(problem, GridKit.T("ms.err.days")); return; }
             save.IsEnabled = false;
             try

@@ -111,14 +111,14 @@ public static partial class BillRules
     };
 
     // Quantity: up to 3 decimals, no exponent; it must also be above zero.
-    [GeneratedRegex(@"^\d{1,11}(\.\d{1,3})?$")]
+    [GeneratedRegex(@"^[0-9]{1,11}(\.[0-9]{1,3})?$")]
     private static partial Regex QtyPattern();
 
     // Percent discount: up to 2 decimals; at most 100 is checked after parsing.
-    [GeneratedRegex(@"^\d{1,3}(\.\d{1,2})?$")]
+    [GeneratedRegex(@"^[0-9]{1,3}(\.[0-9]{1,2})?$")]
     private static partial Regex DiscountPattern();
 
-    [GeneratedRegex(@"^\d{1,9}(\.\d{1,2})?$")]
+    [GeneratedRegex(@"^[0-9]{1,9}(\.[0-9]{1,2})?$")]
     private static partial Regex MoneyPattern();
 
     /// <summary>

@@ -23,7 +23,7 @@ public static partial class ReturnRules
         T("rr.expired"), T("rr.wrong"), T("rr.doctor"), T("rr.notNeeded"), T("rr.damaged")];
 
     // Up to three decimals.
-    [GeneratedRegex(@"^\d{1,11}(\.\d{1,3})?$")]
+    [GeneratedRegex(@"^[0-9]{1,11}(\.[0-9]{1,3})?$")]
     private static partial Regex QtyPattern();
 
     /// <summary>A quantity in thousandths — exact, so quarter kilos add up.</summary>

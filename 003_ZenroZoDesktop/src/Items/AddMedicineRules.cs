@@ -50,8 +50,8 @@ public static partial class AddMedicineRules
     /// <summary>
     /// Prices take at most two decimals; there is no sign or exponent.
     /// </summary>
-    [GeneratedRegex(@"^\d+(\.\d{1,2})?$")] private static partial Regex PriceText();
-    [GeneratedRegex(@"^\d+(\.\d{1,3})?$")] private static partial Regex QtyText();
+    [GeneratedRegex(@"^[0-9]+(\.[0-9]{1,2})?$")] private static partial Regex PriceText();
+    [GeneratedRegex(@"^[0-9]+(\.[0-9]{1,3})?$")] private static partial Regex QtyText();
     /// <summary>
     /// An HSN code is 4, 6 or 8 digits.
     /// </summary>

@@ -17,7 +17,7 @@ public static partial class AdjustRules
     public static string? ModeFor(string reason) => reason switch { "count" => "counted", "received" or "found" => "add", "other" => null, _ => "remove" };
 
     // The quantity rule: up to eleven whole digits and up to three decimals.
-    [GeneratedRegex("^\\d{1,11}(\\.\\d{1,3})?$")] private static partial Regex QtyPattern();
+    [GeneratedRegex("^[0-9]{1,11}(\\.[0-9]{1,3})?$")] private static partial Regex QtyPattern();
 
     /// <summary>
     /// Returns either a body or a message key, never both; the caller decides the mode, because

@@ -9,7 +9,7 @@ public static partial class ItemRules
     /// <summary>
     /// Up to eleven whole digits and three decimals. Compared in text, so precision never meets float.
     /// </summary>
-    [GeneratedRegex(@"^\d{1,11}(\.\d{1,3})?$")]
+    [GeneratedRegex(@"^[0-9]{1,11}(\.[0-9]{1,3})?$")]
     private static partial Regex QtyText();
 
     /// <summary>Whether the text is a sellable quantity: positive, in range, and exact.</summary>

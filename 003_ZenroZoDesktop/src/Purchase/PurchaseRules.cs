@@ -13,9 +13,9 @@ public static class PurchaseRules
 
     public static readonly int[] GstRates = [0, 5, 12, 18, 28, 40];
 
-    private static readonly Regex QtyPattern = new(@"^\d{1,9}(\.\d{1,3})?$");
-    private static readonly Regex PctPattern = new(@"^\d{1,3}(\.\d{1,2})?$");
-    private static readonly Regex ExpiryPattern = new(@"^(\d{1,2})[/-](\d{2}|\d{4})$");
+    private static readonly Regex QtyPattern = new(@"^[0-9]{1,9}(\.[0-9]{1,3})?$");
+    private static readonly Regex PctPattern = new(@"^[0-9]{1,3}(\.[0-9]{1,2})?$");
+    private static readonly Regex ExpiryPattern = new(@"^([0-9]{1,2})[/-]([0-9]{2}|[0-9]{4})$");
 
     /// <summary>One line for a found medicine. The rate is in rupees, per strip when the item has one.</summary>
     public static PurLine LineOf(JsonNode m)

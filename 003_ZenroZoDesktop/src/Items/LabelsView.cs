@@ -269,7 +269,7 @@ public sealed class LabelsView : UserControl
     {
         string word = _find.Text.Trim();
         // Fewer than two characters gives no search and hides the match list.
-        if (word.Length < 2) { _matches.Visibility = Visibility.Collapsed; return; }
+        if (word.Length < 2) { _matches.Items.Clear(); _matches.Visibility = Visibility.Collapsed; return; }
         var body = await Ask("/stock", ("q", word), ("limit", "8"));
         // The text is read again after the await: if the user kept typing while the request ran,
         // this result is for an older word and is dropped, so a slow reply cannot overwrite newer

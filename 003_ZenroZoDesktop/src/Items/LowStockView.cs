@@ -445,7 +445,15 @@ public sealed class LowStockView : UserControl
         }
         catch (Exception ex) when (ex is ServerError or HttpRequestException or TaskCanceledException)
         {
-            data = null;
+            // Only the latest request reports its failure; the message stands in place of the rows.
+            if (ask != _ask) return;
+            _rows.Children.Clear();
+            var failed = Words(ex.Message, 13, B("Danger"));
+            failed.TextWrapping = TextWrapping.Wrap;
+            failed.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            failed.Margin = new Thickness(0, 24, 0, 24);
+            _rows.Children.Add(failed);
+            return;
         }
         // A stale answer is dropped whole, before any field is written, so the list, counts and
         // filters always come from the same response.

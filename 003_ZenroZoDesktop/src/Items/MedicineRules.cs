@@ -101,10 +101,10 @@ public static class MedicineRules
     };
 
     /// <summary>
-    /// A null unit is passed straight through as the key.
+    /// A null unit shows as an empty name.
     /// </summary>
     public static string UnitName(string? unit) =>
-        Units.GetValueOrDefault(unit!, unit!);
+        unit is null ? "" : Units.GetValueOrDefault(unit, unit);
 
     static readonly string[] Months =
         ["Jan", "Feb", "Mar", "Apr", "May", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec"];

@@ -308,8 +308,13 @@ public partial class MainWindow : Window
             }
             catch (Exception e) when (e is Microsoft.Data.Sqlite.SqliteException or IOException)
             {
-                // A copy that cannot be read counts as nothing waiting, so sign-out goes ahead.
-                waiting = 0;
+                // A copy that cannot be read may still hold unsent sales, so it says why and stays
+                // signed in with the copy kept.
+                System.Windows.MessageBox.Show(this,
+                    Items.GridKit.T("ol.lastError", ("why", e.Message)),
+                    Items.GridKit.T("nav.logout"),
+                    MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
             }
             if (waiting > 0)
             {

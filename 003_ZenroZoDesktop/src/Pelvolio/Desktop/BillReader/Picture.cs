@@ -136,8 +136,8 @@ public sealed class Picture {
 		var s = Math.Abs(Math.Sin(a));
 		// The bounding box of the rotated rectangle: a 100x50 picture turned 90 degrees gives a
 		// 50x100 canvas.
-		var dw = (int)Math.Ceiling(Width * c + Height * s);
-		var dh = (int)Math.Ceiling(Width * s + Height * c);
+		var dw = (int)Math.Ceiling(Width * c + Height * s - 1e-9);
+		var dh = (int)Math.Ceiling(Width * s + Height * c - 1e-9);
 		var result = White(dw, dh);
 		var cos = Math.Cos(a);
 		var sin = Math.Sin(a);

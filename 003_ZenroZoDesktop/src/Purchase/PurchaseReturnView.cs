@@ -61,9 +61,10 @@ public sealed class PurchaseReturnView : UserControl
     ReturnRules.Calc? _calc;
     bool _roundOff;
     string _back = "khata";
-    // Sent on every Save and rotated only after the note exists, so a lost
-    // reply replays the same note instead of writing the same goods back twice.
+    // Sent on every Save and rotated after the note exists or when another bill is saved, so a
+    // lost reply replays the same note instead of writing the same goods back twice.
     string _returnId = Guid.NewGuid().ToString();
+    string? _returnFor;
     bool _busy;
     int _askFind;
 
@@ -474,6 +475,8 @@ public sealed class PurchaseReturnView : UserControl
             // A zero total sends no refund line even for cash, UPI, card or bank.
             if (_back != "khata" && _calc.Total > 0)
                 refunds.Add(new JsonObject { ["mode"] = _back, ["amountPaise"] = _calc.Total });
+            var billId = (string?)_p["id"];
+            if (_returnFor != billId) { _returnId = Guid.NewGuid().ToString(); _returnFor = billId; }
 
             var n = await _api.Post($"/purchase-returns/{_returnId}", new JsonObject
             {

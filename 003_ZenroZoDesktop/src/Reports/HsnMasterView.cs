@@ -368,6 +368,7 @@ public sealed class HsnMasterView : UserControl
             // Disabled during the request so a second click or Enter cannot send the same patch
             // twice; the finally block re-enables it whatever the outcome.
             save.IsEnabled = false;
+            int sent = rate.SelectedItem is ComboBoxItem { Tag: int s } ? s : now;
 
             try
             {
@@ -376,7 +377,7 @@ public sealed class HsnMasterView : UserControl
                 await _api.Patch("/products/" + (string?)p["id"], new JsonObject
                 {
                     ["hsnCode"] = code.Length > 0 ? code : null,
-                    ["gstRateBp"] = rate.SelectedItem is ComboBoxItem { Tag: int t } ? t : now
+                    ["gstRateBp"] = sent
                 });
 
                 // So a second line keeps the codes already written, not the ones as loaded.
@@ -384,8 +385,8 @@ public sealed class HsnMasterView : UserControl
                 // Written back into the cached node so a later edit on this row compares against
                 // the saved values, and so the header counts and the other tabs reflect the change
                 // without a reload.
-                p["gstRateBp"] = rate.SelectedItem is ComboBoxItem { Tag: int bp } ? bp : now;
-                save.Visibility = Visibility.Collapsed;
+                p["gstRateBp"] = sent;
+                Dirty(null, null);
                 state.Content = GridKit.Words("✓ " + GridKit.T("gr.h.saved"), 12, GridKit.B("Sales"));
                 RenderHeader(); // missing-HSN went down by one
             }

@@ -64,7 +64,7 @@ public static class ReportRules
 
     /// <summary>Union of the received and refunded per-mode maps, largest receipts first; either map may be missing.</summary>
     public static List<JsonNode?> ModeRows(JsonObject? received, JsonObject? refunded) =>
-        (received?.Select(p => p.Key).Concat(refunded?.Select(p => p.Key) ?? []) ?? [])
+        (received?.Select(p => p.Key) ?? []).Concat(refunded?.Select(p => p.Key) ?? [])
             .Distinct(StringComparer.Ordinal)
             .Select(m => (JsonNode?)new JsonObject
             {

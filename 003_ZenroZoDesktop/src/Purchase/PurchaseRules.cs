@@ -214,7 +214,7 @@ public static class PurchaseRules
             var gst = decimal.TryParse(Cell(row, "gst")?.TrimEnd('%'), NumberStyles.Number, CultureInfo.InvariantCulture, out var g) ? (int?)g : null;
             var exp = Cell(row, "expiry");
             var month = exp is null ? null : Items.ImportRules.MonthText(exp);
-            // MonthText's yyyy-MM becomes the box's MM/YY, so 2026-03 becomes 03/26. Any other
+            // MonthText's MM/yyyy becomes the box's MM/YY, so 03/2026 becomes 03/26. Any other
             // shape leaves the expiry null.
             lines.Add(new SheetLine(name, Cell(row, "barcode"), Cell(row, "batch"), month is { Length: 7 } ? month[..2] + "/" + month[5..] : null,
                 Cell(row, "qty"), Cell(row, "free"), Plain(Cell(row, "rate")), Cell(row, "disc")?.TrimEnd('%'), gst, Plain(Cell(row, "mrp"))));

@@ -7,13 +7,13 @@ namespace ZenroZo.Desktop.Items
 {
     /// <summary>
     /// ZenroZo item-import column recognition. The server reads the CSV header row with exact string
-    /// equality, so a field must arrive under its canonical key (§20.3) — headers are normalised against a
+    /// equality, so a field must arrive under its canonical key — headers are normalised against a
     /// curated alias table before the CSV is posted, to lift acceptance beyond exact-match hobbling.
     /// </summary>
     public static partial class ImportRules
     {
         /// <summary>
-        /// Canonical columns the server's import understands (§20.3). Label is what staff see.
+        /// Canonical columns the server's import understands. Label is what staff see.
         /// </summary>
         public static readonly (string Key, string Label, string Example)[] Columns =
         [
@@ -25,7 +25,7 @@ namespace ZenroZo.Desktop.Items
         ];
 
         /// <summary>
-        /// Header synonyms -> canonical key (§20.3, CBP's 10, widened for Tally/GoFrugal/Marg/RetailEasy).
+        /// Header synonyms -> canonical key (CBP's 10, widened for Tally/GoFrugal/Marg/RetailEasy).
         /// Matching is exact and case/space-insensitive: substring matching would read "MFG Company" as
         /// the date column "mfg", or "Stock Value" as "stock".
         /// </summary>
@@ -112,7 +112,7 @@ namespace ZenroZo.Desktop.Items
                 serverRow >= 2 && serverRow - 2 < Lines.Count ? Lines[serverRow - 2] : serverRow;
         }
 
-        /// <summary>MM.YYYY in any common spelling (08/2027, 8-27, 08.2027, Aug 2027) normalised to MM/YYYY; the server enforces it (§20.3).</summary>
+        /// <summary>MM.YYYY in any common spelling (08/2027, 8-27, 08.2027, Aug 2027) normalised to MM/YYYY; the server enforces it.</summary>
         static readonly string[] MonthNames = ["jan", "feb", "mar", "apr", "may", "jun", "jul", "aug", "sep", "oct", "nov", "dec"];
 
         [GeneratedRegex(@"^(\d{1,2})[/\-.](\d{2}|\d{4})$")] private static partial Regex MonthYear();

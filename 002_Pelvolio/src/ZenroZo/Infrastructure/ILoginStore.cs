@@ -3,7 +3,7 @@ namespace ZenroZo.Infrastructure;
 /// <summary>
 /// Where the login is kept between runs, so the app can open straight into
 /// where the user left it. This is not the database this shop works from
-/// offline (`ZenroZo/docs/clients/COMMON.md` §8): that holds the offline outbox,
+/// offline: that holds the offline outbox,
 /// and the login here is not part of it. The access token lives in memory
 /// only and expires, so what is kept is the refresh token — best-effort at
 /// best, because on machines without an OS credential vault the file is

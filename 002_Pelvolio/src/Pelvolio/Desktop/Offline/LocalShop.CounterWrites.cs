@@ -349,9 +349,9 @@ public sealed partial class LocalShop
                 // still shows it and a second reversal is refused as already reversed.
                 if (mine != null)
                 {
-                    var pending2 = (t.Kv("pending:payments") as JsonArray) ?? [];
-                    foreach (var p in pending2.OfType<JsonObject>().Where(p => (string?)p["id"] == id)) p["status"] = "reversed";
-                    t.PutKv("pending:payments", pending2);
+                    var pendingPayments = (t.Kv("pending:payments") as JsonArray) ?? [];
+                    foreach (var p in pendingPayments.OfType<JsonObject>().Where(p => (string?)p["id"] == id)) p["status"] = "reversed";
+                    t.PutKv("pending:payments", pendingPayments);
                 }
                 // The cached detail is only rewritten when it existed, so a payment known only
                 // from the pending list gets no cache row.

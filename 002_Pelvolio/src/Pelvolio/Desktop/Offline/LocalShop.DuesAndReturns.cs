@@ -125,24 +125,24 @@ public sealed partial class LocalShop
         // Only a bill with nothing at all left on any line is fully returned, as the screen counts it.
         var allReturned = invLines.All(lo => FullyReturned(lo, thisMilli));
         var returns = inv["returns"] as JsonArray ?? new JsonArray();
-        var returned0 = returns.Sum(r => Js.Whole(r["totalPaise"]));
+        var returnedBefore = returns.Sum(r => Js.Whole(r["totalPaise"]));
         // Passes what is still left on the bill after earlier returns, so the return total can be
         // measured against that remainder.
-        var (total0, roundOff) = Returns.Total(priced.Sum(p => p.amounts.TotalPaise), (bool?)s["roundOff"] ?? false, allReturned, Js.Whole(inv["totalPaise"]) - returned0);
+        var (returnTotal, roundOff) = Returns.Total(priced.Sum(p => p.amounts.TotalPaise), (bool?)s["roundOff"] ?? false, allReturned, Js.Whole(inv["totalPaise"]) - returnedBefore);
 
         // The total must equal the one the screen showed. Otherwise the recomputed total is sent
         // back so the user can check and save again.
-        if (total0 != input.ExpectedTotalPaise)
-            throw new ApiException(409, "TOTAL_MISMATCH", "The return total changed. Check and save again.", "वापसी का कुल बदल गया। देखकर फिर सेव करें।", new Dictionary<string, string>(), new JsonObject { ["bill"] = new JsonObject { ["totalPaise"] = total0 } });
+        if (returnTotal != input.ExpectedTotalPaise)
+            throw new ApiException(409, "TOTAL_MISMATCH", "The return total changed. Check and save again.", "वापसी का कुल बदल गया। देखकर फिर सेव करें।", new Dictionary<string, string>(), new JsonObject { ["bill"] = new JsonObject { ["totalPaise"] = returnTotal } });
 
         var refunded = input.Refunds.Sum(r => r.AmountPaise);
-        if (refunded > total0) throw Invalid(("refunds", "Money back is more than the return total"));
+        if (refunded > returnTotal) throw Invalid(("refunds", "Money back is more than the return total"));
         var partyId = (string?)inv["partyId"];
 
         // A bill with no party has no khata to carry credit, so the whole return must be paid
         // back.
-        if (string.IsNullOrEmpty(partyId) && refunded != total0)
-            throw Invalid(("refunds", "Pay back the full ₹" + (total0 / 100.0).ToString(CultureInfo.InvariantCulture) + " — this customer has no khata"));
+        if (string.IsNullOrEmpty(partyId) && refunded != returnTotal)
+            throw Invalid(("refunds", "Pay back the full ₹" + (returnTotal / 100.0).ToString(CultureInfo.InvariantCulture) + " — this customer has no khata"));
 
         var now = _now();
         var day = Settings.IstDay(now);
@@ -164,8 +164,8 @@ public sealed partial class LocalShop
 
             var outLines = priced.Select(p =>
             {
-                var qty0 = Qty.Decimal(Qty.ToMilli((string)p.line["qty"]!));
-                var total1 = Qty.ToMilli((string)p.line["qty"]!);
+                var billedQty = Qty.Decimal(Qty.ToMilli((string)p.line["qty"]!));
+                var billedMilli = Qty.ToMilli((string)p.line["qty"]!);
                 var returned = Qty.ToMilli((string?)p.line["returnedQty"] ?? "0");
 
                 return (JsonNode)new JsonObject
@@ -173,11 +173,11 @@ public sealed partial class LocalShop
                     ["invoiceLineId"] = p.line["id"]!.DeepClone(), ["productId"] = p.line["productId"]?.DeepClone(), ["name"] = p.line["name"]?.DeepClone(),
                     ["nameHindi"] = p.line["nameHindi"]?.DeepClone(), ["batchId"] = p.line["batchId"]?.DeepClone(), ["qty"] = Qty.FromMilli(p.thisMilli),
                     ["item"] = p.line["item"]?.DeepClone(), ["disposition"] = p.input.Disposition,
-                    ["unit"] = p.line["unit"]!.DeepClone(), ["unitPricePaise"] = p.line["unitPricePaise"]?.DeepClone(), ["invoiceQtyOfWhole"] = qty0.Whole,
-                    ["invoiceQtyOfNum"] = qty0.Num, ["invoiceQtyOfDen"] = qty0.Den, ["taxablePaise"] = p.amounts.TaxablePaise,
+                    ["unit"] = p.line["unit"]!.DeepClone(), ["unitPricePaise"] = p.line["unitPricePaise"]?.DeepClone(), ["invoiceQtyOfWhole"] = billedQty.Whole,
+                    ["invoiceQtyOfNum"] = billedQty.Num, ["invoiceQtyOfDen"] = billedQty.Den, ["taxablePaise"] = p.amounts.TaxablePaise,
                     ["cgstPaise"] = p.amounts.CgstPaise, ["sgstPaise"] = p.amounts.SgstPaise, ["igstPaise"] = p.amounts.IgstPaise,
                     ["cessPaise"] = p.amounts.CessPaise, ["totalPaise"] = p.amounts.TotalPaise,
-                    ["remainingQty"] = Qty.FromMilli(Math.Max(total1 - returned - p.thisMilli, 0)),
+                    ["remainingQty"] = Qty.FromMilli(Math.Max(billedMilli - returned - p.thisMilli, 0)),
                 };
             }).ToArray();
             var outRefunds = input.Refunds.Select(RefundOf).ToArray();
@@ -186,7 +186,7 @@ public sealed partial class LocalShop
                 ["id"] = id, ["returnNo"] = $"{series.Prefix}{seq}", ["returnDate"] = day, ["invoice"] = new JsonObject { ["id"] = inv["id"]!.DeepClone(), ["invoiceNo"] = inv["invoiceNo"]!.DeepClone() },
                 ["partyId"] = partyId, ["partySnapshot"] = inv["partySnapshot"]?.DeepClone(), ["placeOfSupply"] = inv["placeOfSupply"]?.DeepClone(), ["isInterstate"] = inv["isInterstate"]?.DeepClone(),
                 ["applyRoundOff"] = (bool?)s["roundOff"] ?? false, ["reason"] = input.Reason, ["status"] = "submitted",
-                ["totalPaise"] = total0, ["roundOffPaise"] = roundOff, ["refundedPaise"] = refunded, ["knockedOffPaise"] = total0 - refunded,
+                ["totalPaise"] = returnTotal, ["roundOffPaise"] = roundOff, ["refundedPaise"] = refunded, ["knockedOffPaise"] = returnTotal - refunded,
                 ["lines"] = new JsonArray(outLines), ["refunds"] = new JsonArray(outRefunds),
                 ["createdByName"] = userName, ["createdAt"] = at,
             };
@@ -200,7 +200,7 @@ public sealed partial class LocalShop
 
             // Only the part not paid back lowers the amount paid, and never below what has already
             // been returned. For example, paid 5000, total 1200, refund 200 gives 4000.
-            if (refunded != total0 && Js.WholeOrNull(inv["paidPaise"]) is { } k) inv["paidPaise"] = Math.Max(k - (total0 - refunded), by);
+            if (refunded != returnTotal && Js.WholeOrNull(inv["paidPaise"]) is { } k) inv["paidPaise"] = Math.Max(k - (returnTotal - refunded), by);
             t.Exec("UPDATE invoices SET doc = $2 WHERE id = $1", input.InvoiceId, inv);
 
             // Restock echo (only for good stock) and party balance echo — the server moves the ledgers on
@@ -214,8 +214,8 @@ public sealed partial class LocalShop
             }
             // Credit goes to the party only when some of the total stays unpaid; e.g. a 1000-paise
             // return with 400 refunded gives -600.
-            if (!string.IsNullOrEmpty(partyId) && total0 - refunded > 0)
-                ShopCopy.AddDelta(t, id, "balance", partyId, "", -total0 + refunded, false);
+            if (!string.IsNullOrEmpty(partyId) && returnTotal - refunded > 0)
+                ShopCopy.AddDelta(t, id, "balance", partyId, "", -returnTotal + refunded, false);
             // The note is held here until the server has it, and reads and replays of this id use
             // this copy.
             var pending = (JsonArray?)t.Kv("pending:returns") ?? new JsonArray(); pending.Add(result.DeepClone());
@@ -224,10 +224,10 @@ public sealed partial class LocalShop
             // claimed without its return.
             t.PutKv($"seq:{series.Id}", seq + 1);
 
-            var body2 = (JsonObject)body.DeepClone();
+            var queuedBody = (JsonObject)body.DeepClone();
             // Each line also carries its lineNo, so the server can find the line of a bill this
             // computer made and it has since numbered.
-            body2["lines"] = new JsonArray(input.Lines.Select(r => (JsonNode)new JsonObject
+            queuedBody["lines"] = new JsonArray(input.Lines.Select(r => (JsonNode)new JsonObject
             { ["invoiceLineId"] = r.InvoiceLineId, ["qty"] = r.Qty, ["disposition"] = r.Disposition,
               ["lineNo"] = byId[r.InvoiceLineId]["lineNo"]?.DeepClone() }).ToArray());
             // The outbox row shares the return's id, and its body carries the claimed sequence and
@@ -235,7 +235,7 @@ public sealed partial class LocalShop
             t.Exec("INSERT INTO outbox (id, kind, method, path, body, key, label, status, error, created_at)\n" +
                 "VALUES ($1, 'return', 'POST', $2, $3, $4, $5, 'pending', NULL, $6)",
                 id, $"/businesses/{Copy.BusinessId}/sync/returns/{id}",
-                new JsonObject { ["deviceId"] = device.Id, ["return"] = body2, ["seriesId"] = series.Id, ["returnSeq"] = seq,
+                new JsonObject { ["deviceId"] = device.Id, ["return"] = queuedBody, ["seriesId"] = series.Id, ["returnSeq"] = seq,
                     ["returnDate"] = day, ["at"] = at },
                 _newId(), (string)result["returnNo"]!, at);
             return result;

@@ -29,12 +29,12 @@ public sealed partial class LocalShop
         // A purchase still waiting in the queue is preferred over the copy kept from the server,
         // because it is the newer local version.
         var fromQueue = PendingList("purchases").FirstOrDefault(p => (string?)p?["id"] == id) as JsonObject;
-        var pending = Db.Read(t => t.Scalar("SELECT value FROM cache WHERE key = $1",
+        var cached = Db.Read(t => t.Scalar("SELECT value FROM cache WHERE key = $1",
             $"/businesses/{Copy.BusinessId}/purchases/{id}") as string) is { } raw
             ? JsonNode.Parse(raw) : null;
         // The purchase is cloned so setting the cancelled fields does not change the queued or
         // cached node before the write succeeds.
-        var purchase = (fromQueue ?? pending?["purchase"] as JsonObject)?.DeepClone().AsObject()
+        var purchase = (fromQueue ?? cached?["purchase"] as JsonObject)?.DeepClone().AsObject()
             ?? throw new ApiException(0, "NETWORK", "No internet, and this purchase is not on this computer yet.", "इंटरनेट नहीं है, और यह इस कंप्यूटर पर अभी नहीं है।");
 
         if ((string?)purchase["status"] == "cancelled")

@@ -72,7 +72,7 @@ public sealed partial class LocalShop
 
     private static object? InvoiceRow(ShopTx t, string id) => t.Scalar("SELECT 1 FROM invoices WHERE id = $1", id);
 
-    private JsonObject InvoiceDoc(int seq, string id, string branchId, PricedBill priced, DeviceSeries s, string day, JsonObject? partyRow, JsonObject body, GstBillResult r0, long paid, long udhaar, string at, string userName, JsonArray pays) => new()
+    private JsonObject InvoiceDoc(int seq, string id, string branchId, PricedBill priced, DeviceSeries s, string day, JsonObject? partyRow, JsonObject body, GstBillResult totals, long paid, long udhaar, string at, string userName, JsonArray pays) => new()
     {
         ["id"] = id,
         ["branchId"] = branchId,
@@ -85,19 +85,19 @@ public sealed partial class LocalShop
         ["placeOfSupply"] = priced.PlaceOfSupply,
         ["isInterstate"] = priced.Interstate,
         ["priceTier"] = body["priceTier"]?.DeepClone(),
-        ["grossPaise"] = r0.GrossPaise,
-        ["discountPaise"] = r0.DiscountPaise,
+        ["grossPaise"] = totals.GrossPaise,
+        ["discountPaise"] = totals.DiscountPaise,
         ["billDiscountPaise"] = body["billDiscountPaise"]?.DeepClone(),
-        ["taxablePaise"] = r0.TaxablePaise,
-        ["cgstPaise"] = r0.CgstPaise,
-        ["sgstPaise"] = r0.SgstPaise,
-        ["igstPaise"] = r0.IgstPaise,
-        ["cessPaise"] = r0.CessPaise,
-        ["roundOffPaise"] = r0.RoundOffPaise,
-        ["totalPaise"] = r0.TotalPaise,
+        ["taxablePaise"] = totals.TaxablePaise,
+        ["cgstPaise"] = totals.CgstPaise,
+        ["sgstPaise"] = totals.SgstPaise,
+        ["igstPaise"] = totals.IgstPaise,
+        ["cessPaise"] = totals.CessPaise,
+        ["roundOffPaise"] = totals.RoundOffPaise,
+        ["totalPaise"] = totals.TotalPaise,
         ["paidPaise"] = paid,
         ["balancePaise"] = udhaar,
-        ["taxSummary"] = JsonSerializer.SerializeToNode(r0.TaxSummary, Api.Json.Options),
+        ["taxSummary"] = JsonSerializer.SerializeToNode(totals.TaxSummary, Api.Json.Options),
         ["notes"] = body["notes"]?.DeepClone(),
         ["stockWarnings"] = null,
         ["status"] = "final",
@@ -111,7 +111,7 @@ public sealed partial class LocalShop
         {
             // Tax lines are matched to priced lines by position, so both lists must be in the same
             // order and of the same length.
-            var line = r0.Lines[i];
+            var line = totals.Lines[i];
             return (JsonNode)new JsonObject
             {
                 // Each line and payment gets a fresh id of its own, separate from the bill id.
@@ -162,13 +162,13 @@ public sealed partial class LocalShop
     /// <summary>
     /// A bill, written in one transaction: the document under the series' next number, a stock delta per tracked line, the party's balance delta, the advanced number and the outbox row that replays it on the server.
     /// </summary>
-    private JsonObject SaveInvoice(ShopTx t, string id, string branchId, PricedBill priced, DeviceSeries s, string day, JsonObject? partyRow, JsonObject body, GstBillResult r0, long paid, long udhaar, string at, string userName, JsonArray pays, List<PricedLine> tracked, Device device, JsonObject send)
+    private JsonObject SaveInvoice(ShopTx t, string id, string branchId, PricedBill priced, DeviceSeries s, string day, JsonObject? partyRow, JsonObject body, GstBillResult totals, long paid, long udhaar, string at, string userName, JsonArray pays, List<PricedLine> tracked, Device device, JsonObject send)
     {
         // The series number comes from the local key-value store once used, falling back to the
         // synced series start; it is advanced to seq + 1 in the same transaction, so a failed save
         // leaves the number unused.
         var seq = (int?)t.Kv("seq:" + s.Id) ?? s.NextNumber;
-        var doc = InvoiceDoc(seq, id, branchId, priced, s, day, partyRow, body, r0, paid, udhaar, at, userName, pays);
+        var doc = InvoiceDoc(seq, id, branchId, priced, s, day, partyRow, body, totals, paid, udhaar, at, userName, pays);
         // The bill is stored pending = 1 so it stays local until the outbox row below is replayed.
         t.Exec("INSERT INTO invoices (id, doc, pending, created_at) VALUES ($1, $2, 1, $3)", id, doc, at);
         foreach (var line in tracked)

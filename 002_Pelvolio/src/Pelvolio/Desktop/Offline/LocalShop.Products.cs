@@ -35,8 +35,8 @@ public sealed partial class LocalShop
         if (clash.Count > 0) throw Invalid(clash.ToArray());
 
         var opening = (input["openingQty"] as JsonArray ?? new JsonArray())
-            .Select((q, i) => (id: (string?)q, i))
-            .Where(x => !string.IsNullOrEmpty(x.id) && double.Parse(x.id!, System.Globalization.CultureInfo.InvariantCulture) > 0)
+            .Select((q, i) => (qty: (string?)q, i))
+            .Where(x => !string.IsNullOrEmpty(x.qty) && double.Parse(x.qty!, System.Globalization.CultureInfo.InvariantCulture) > 0)
             .ToList();
         var me = cur.Detail["me"]!;
         if (opening.Count > 0 && !Can("stock.adjust"))
@@ -101,14 +101,14 @@ public sealed partial class LocalShop
             }).ToArray()),
             ["pending"] = true,
         };
-        Db.Write(t => SaveProduct(t, id, product, input, branch, opening.Select(x => (x.id!, x.i)).ToList(), variants!, raw));
+        Db.Write(t => SaveProduct(t, id, product, input, branch, opening.Select(x => (x.qty!, x.i)).ToList(), variants!, raw));
         return new JsonObject
         {
-            ["product"] = WithStock((JsonObject)product),
+            ["product"] = WithStock(product),
             ["stock"] = new JsonArray(opening.Select(x => (JsonNode)new JsonObject
             {
                 ["variantId"] = variants[x.i]!["id"]!.DeepClone(),
-                ["qty"] = double.Parse(x.id!, System.Globalization.CultureInfo.InvariantCulture),
+                ["qty"] = double.Parse(x.qty!, System.Globalization.CultureInfo.InvariantCulture),
             }).ToArray()),
         };
     }

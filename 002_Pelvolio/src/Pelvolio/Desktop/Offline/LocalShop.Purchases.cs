@@ -350,10 +350,7 @@ public sealed partial class LocalShop
         if (pending != null)
             return new JsonObject { ["purchase"] = pending.DeepClone() };
 
-        JsonNode? copy = kept?.DeepClone();
-        if (copy == null)
-            throw NotFound();
-        return copy;
+        return kept?.DeepClone() ?? throw NotFound();
     }
 
     public JsonObject PurchasesList(JsonNode? kept)

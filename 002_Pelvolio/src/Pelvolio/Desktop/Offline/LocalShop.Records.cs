@@ -20,7 +20,7 @@ public sealed partial class LocalShop
         string priceTier = (string?)body["priceTier"] ?? "retail";
         long? discPaise = Js.WholeOrNull(body["billDiscountPaise"]);
 
-        IReadOnlyList<BillLineInput> bline = [.. lines.Select(line =>
+        IReadOnlyList<BillLineInput> billLines = [.. lines.Select(line =>
         {
             string? variantId = (string?)line!["variantId"];
             string? qtyText = (string?)line["qty"];
@@ -37,7 +37,7 @@ public sealed partial class LocalShop
             partyId,
             c is not null ? new BillCustomer((string?)c["name"], (string?)c["phone"]) : null,
             priceTier,
-            bline,
+            billLines,
             discPaise ?? 0);
     }
 

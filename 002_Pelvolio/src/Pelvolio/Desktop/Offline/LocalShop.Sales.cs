@@ -25,12 +25,12 @@ public sealed partial class LocalShop
             : new JsonObject { ["date"] = day, ["bills"] = 0, ["salesPaise"] = 0 };
         // Cancelled invoices are left out. Each invoice's creation time is turned into the IST day
         // before comparing, so sales after midnight UTC still count on the right local day.
-        List<JsonObject> islip = AllInvoices().Where(i => Settings.IstDay(Js.DateTime(i.Item1["createdAt"])) == day && (string)i.Item1["status"]! != "cancelled").Select(i => i.Item1).ToList();
-        blob["bills"] = islip.Count;
-        blob["salesPaise"] = islip.Sum(i => Js.Whole(i["totalPaise"]));
-        blob["collectedPaise"] = islip.Sum(i => Js.Whole(i["paidPaise"]));
+        List<JsonObject> todaysBills = AllInvoices().Where(i => Settings.IstDay(Js.DateTime(i.Item1["createdAt"])) == day && (string)i.Item1["status"]! != "cancelled").Select(i => i.Item1).ToList();
+        blob["bills"] = todaysBills.Count;
+        blob["salesPaise"] = todaysBills.Sum(i => Js.Whole(i["totalPaise"]));
+        blob["collectedPaise"] = todaysBills.Sum(i => Js.Whole(i["paidPaise"]));
         // Udhaar is what was left unpaid: total minus paid, summed over today's bills.
-        blob["udhaarPaise"] = islip.Sum(i => Js.Whole(i["totalPaise"]) - Js.Whole(i["paidPaise"]));
+        blob["udhaarPaise"] = todaysBills.Sum(i => Js.Whole(i["totalPaise"]) - Js.Whole(i["paidPaise"]));
         return blob;
     }
 
@@ -47,10 +47,10 @@ public sealed partial class LocalShop
         return Db.Read(tx =>
         {
             List<DeviceSeries> all = tx.Kv("series")?.Deserialize<List<DeviceSeries>>(Pelvolio.Desktop.Api.Json.Options) ?? [];
-            DeviceSeries? created = all.FirstOrDefault(x => x.BranchId == branchId && x.FinancialYear == fy && x.DocType == docType);
+            DeviceSeries? found = all.FirstOrDefault(x => x.BranchId == branchId && x.FinancialYear == fy && x.DocType == docType);
             // A stored "seq:" counter wins over the series' NextNumber, because it holds numbers
             // already given out offline.
-            return created is null ? null : ((DeviceSeries Series, int Next)?)(created, (int?)tx.Kv("seq:" + created.Id) ?? created.NextNumber);
+            return found is null ? null : ((DeviceSeries Series, int Next)?)(found, (int?)tx.Kv("seq:" + found.Id) ?? found.NextNumber);
         });
     }
 
@@ -222,16 +222,16 @@ public sealed partial class LocalShop
         }
         var tracked = priced.Priced.Where(x => x.TrackStock).ToList();
         Dictionary<string, long> current = StockMilli([branchId], tracked.Select(x => x.VariantId).ToHashSet());
-        Dictionary<string, long>? negAfter = new();
+        Dictionary<string, long>? takenMilli = new();
         foreach (var (ix, x) in priced.Priced.Index())
             if (x.TrackStock)
             {
                 // The stored stock minus the amount earlier lines took for this variant minus this
                 // line. All of these are in thousandths of the base unit.
-                long left = current.GetValueOrDefault(x.VariantId) - negAfter.GetValueOrDefault(x.VariantId) - x.BaseQtyMilli;
+                long left = current.GetValueOrDefault(x.VariantId) - takenMilli.GetValueOrDefault(x.VariantId) - x.BaseQtyMilli;
                 // Add this line's quantity after working out `left`, so the next line of the same
                 // variant sees it.
-                negAfter[x.VariantId] = negAfter.GetValueOrDefault(x.VariantId) + x.BaseQtyMilli;
+                takenMilli[x.VariantId] = takenMilli.GetValueOrDefault(x.VariantId) + x.BaseQtyMilli;
                 if (left < 0)
                 {
                     if ((bool?)shop["allowNegativeStock"] != true)

@@ -46,17 +46,17 @@ public sealed partial class LocalShop
     public JsonObject StockSummary(IReadOnlyDictionary<string, string> q)
     {
         Require("stock.view");
-        var page = StockRows(q.GetValueOrDefault("branchId"));
+        var rows = StockRows(q.GetValueOrDefault("branchId"));
         var summary = new JsonObject
         {
-            ["items"] = page.Count,
-            ["low"] = page.Count(r => r.Severity == "low"),
-            ["out"] = page.Count(r => r.Severity == "out"),
+            ["items"] = rows.Count,
+            ["low"] = rows.Count(r => r.Severity == "low"),
+            ["out"] = rows.Count(r => r.Severity == "out"),
         };
         // Stock value is only reported to users who may view cost; rows without a value count as
         // zero.
         if (Can("product.cost.view"))
-            summary["valuePaise"] = page.Sum(r => r.ValuePaise ?? 0);
+            summary["valuePaise"] = rows.Sum(r => r.ValuePaise ?? 0);
         return summary;
     }
 
@@ -75,13 +75,13 @@ public sealed partial class LocalShop
                           Qty: StockMilli([(string)b["id"]!], [variantId]).GetValueOrDefault(variantId)))
             .ToList();
         var name = (string)product["name"]!;
-        var alias = (string?)variant["label"];
+        var variantLabel = (string?)variant["label"];
         return new JsonObject
         {
             ["item"] = new JsonObject
             {
                 ["variantId"] = variantId, ["productId"] = product["id"]?.DeepClone(),
-                ["label"] = alias is { Length: > 0 } ? $"{name} · {alias}" : name,
+                ["label"] = variantLabel is { Length: > 0 } ? $"{name} · {variantLabel}" : name,
                 ["unit"] = product["baseUnit"]?.DeepClone(),
                 ["lowStockQty"] = product["lowStockQty"]?.DeepClone(),
                 ["trackStock"] = product["trackStock"]?.DeepClone(),

@@ -204,9 +204,9 @@ public sealed partial class LocalShop
         var offset = string.IsNullOrEmpty(p) ? 0 : (int)JsNumber(p).GetValueOrDefault();
         // The summary covers the whole filtered set and ignores the cursor. Only "final" bills
         // count toward totals, and every other status, drafts included, lands in "cancelled".
-        var page = all.Where(r => (string)r.doc["status"]! == "final").ToList();
-        var totalPaise = page.Sum(r => Js.Whole(r.doc["totalPaise"]));
-        var paidPaise = page.Sum(r => Js.Whole(r.doc["paidPaise"]));
+        var finalBills = all.Where(r => (string)r.doc["status"]! == "final").ToList();
+        var totalPaise = finalBills.Sum(r => Js.Whole(r.doc["totalPaise"]));
+        var paidPaise = finalBills.Sum(r => Js.Whole(r.doc["paidPaise"]));
         var res = new JsonObject
         {
             ["items"] = new JsonArray(all.Skip(offset).Take(pageSize).Select(r =>
@@ -239,8 +239,8 @@ public sealed partial class LocalShop
         if (offset == 0)
             res["summary"] = new JsonObject
             {
-                ["bills"] = page.Count,
-                ["cancelled"] = all.Count - page.Count,
+                ["bills"] = finalBills.Count,
+                ["cancelled"] = all.Count - finalBills.Count,
                 ["totalPaise"] = totalPaise,
                 ["paidPaise"] = paidPaise,
                 ["udhaarPaise"] = totalPaise - paidPaise,

@@ -233,9 +233,9 @@ public sealed partial record ReturnInput(
 
         string? Str(JsonNode? v, bool present, string path)
         {
-            if (v is JsonValue library && library.GetValueKind() == System.Text.Json.JsonValueKind.String)
+            if (v is JsonValue value && value.GetValueKind() == System.Text.Json.JsonValueKind.String)
             {
-                return library.GetValue<string>();
+                return value.GetValue<string>();
             }
             Add(path, Expected("string", v, present));
             return null;
@@ -247,17 +247,17 @@ public sealed partial record ReturnInput(
             long min, long? max)
         {
             // A numeric string such as "100" is refused here. Only a JSON number is accepted.
-            if (v is not JsonValue library || library.GetValueKind() != System.Text.Json.JsonValueKind.Number)
+            if (v is not JsonValue value || value.GetValueKind() != System.Text.Json.JsonValueKind.Number)
             {
                 Add(path, Expected("number", v, present));
                 return null;
             }
             // Integers are read as long first so values above 2^53 keep their digits. A fractional
             // value like 2.5 falls through to decimal or double and is then refused as not whole.
-            double d = library.TryGetValue(out long l) ? l
-                : library.TryGetValue(out int i) ? i
-                : library.TryGetValue(out decimal m) ? (double)m
-                : library.GetValue<double>();
+            double d = value.TryGetValue(out long l) ? l
+                : value.TryGetValue(out int i) ? i
+                : value.TryGetValue(out decimal m) ? (double)m
+                : value.GetValue<double>();
             if (d != Math.Floor(d))
             {
                 Add(path, "Invalid input: expected int, received number");
@@ -289,8 +289,8 @@ public sealed partial record ReturnInput(
 
         string? Enum(JsonNode? v, string[] options, string path)
         {
-            string? s = v is JsonValue library && library.GetValueKind() == System.Text.Json.JsonValueKind.String
-                ? library.GetValue<string>() : null;
+            string? s = v is JsonValue value && value.GetValueKind() == System.Text.Json.JsonValueKind.String
+                ? value.GetValue<string>() : null;
             if (s is not null && options.Contains(s))
             {
                 return s;

@@ -143,7 +143,7 @@ public sealed class ShopCopy
 
   static bool TracksStock(ShopTx t, string variantId) =>
     t.Scalar("SELECT json_extract(p.doc, '$.trackStock') FROM products p, json_each(p.doc, '$.variants') v" +
-      "\r\nWHERE json_extract(v.value, '$.id') = $1 LIMIT 1", variantId) is long on && (long)on == 1;
+      "\r\nWHERE json_extract(v.value, '$.id') = $1 LIMIT 1", variantId) is long on && on == 1;
 
   internal static void AddDelta(ShopTx t, string opId, string kind, string a, string b, long amount, bool sent) =>
     t.Exec("INSERT INTO deltas (op_id, kind, a, b, amount, sent) VALUES ($1, $2, $3, $4, $5, $6)",

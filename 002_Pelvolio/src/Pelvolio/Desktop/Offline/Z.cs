@@ -187,20 +187,20 @@ public sealed class Z
     /// foreign schema's issues are adopted (generic copy-mode message).</summary>
     public Z Or(Z other) => new((v, present, path, issues) =>
     {
-        var li = new ZIssues();
+        var leftIssues = new ZIssues();
         // Each branch runs against its own issue list, so a failed first branch leaves nothing
         // behind when the second succeeds.
-        var lr = Run(v, present, path, li);
-        if (li.List.Count == 0 && !lr.Issues) return lr;
-        var ri = new ZIssues();
-        var rr = other.Run(v, present, path, ri);
-        if (ri.List.Count == 0 && !rr.Issues) return rr;
+        var leftResult = Run(v, present, path, leftIssues);
+        if (leftIssues.List.Count == 0 && !leftResult.Issues) return leftResult;
+        var rightIssues = new ZIssues();
+        var rightResult = other.Run(v, present, path, rightIssues);
+        if (rightIssues.List.Count == 0 && !rightResult.Issues) return rightResult;
         var options = new List<(ZIssues, ZResult)>();
         // Only branches that failed without aborting are candidates. When exactly one remains, its
         // detailed issues are reported. When both or neither remain, a single "Invalid input" at
         // this path is reported instead.
-        if (!lr.Aborted) options.Add((li, lr));
-        if (!rr.Aborted) options.Add((ri, rr));
+        if (!leftResult.Aborted) options.Add((leftIssues, leftResult));
+        if (!rightResult.Aborted) options.Add((rightIssues, rightResult));
         if (options.Count == 1)
         {
             foreach (var (at, message) in options[0].Item1.List)

@@ -64,14 +64,14 @@ public static class Gst
             return new Taxed(amount - 2 * half - cess, half, half, 0, cess, amount);
         }
 
-        var cess2 = Js.Div(amount * l.CessRateBp, 10000);
+        var cessOnTop = Js.Div(amount * l.CessRateBp, 10000);
         if (bill.Interstate)
         {
             var igst = Js.Div(amount * gstRateBp, 10000);
-            return new Taxed(amount, 0, 0, igst, cess2, amount + igst + cess2);
+            return new Taxed(amount, 0, 0, igst, cessOnTop, amount + igst + cessOnTop);
         }
-        var half2 = Js.Div(amount * gstRateBp, 10000 * 2);
-        return new Taxed(amount, half2, half2, 0, cess2, amount + 2 * half2 + cess2);
+        var halfOnTop = Js.Div(amount * gstRateBp, 10000 * 2);
+        return new Taxed(amount, halfOnTop, halfOnTop, 0, cessOnTop, amount + 2 * halfOnTop + cessOnTop);
     }
 
     /// <summary>A line's tax at one rate.</summary>

@@ -36,7 +36,7 @@ public static class Pricing
 
         // Only a shop on the "regular" GST type charges tax forward; any other value, including a
         // missing one, turns it off.
-        var forward = shop.GstType == "regular";
+        var chargeTax = shop.GstType == "regular";
 
         // ---- Customer, who is paying -------------------------------------------------------
         PricedPartySnapshot? customer = null;
@@ -184,7 +184,7 @@ public static class Pricing
             throw new PricingError("VALIDATION_FAILED", fieldErrors.ToList());
 
         // ---- Bill totals ---------------------------------------------------------------------
-        var totals = Gst.CalculateBill(new GstBillInput(lines.Select(p => new GstLineInput(p.QtyMilli, p.RatePaise, p.RateIncludesTax, p.DiscountBp, p.GstRateBp, p.CessRateBp, p.GstPriceBand)).ToList(), input.BillDiscountPaise, forward, interState, shop.RoundOff));
+        var totals = Gst.CalculateBill(new GstBillInput(lines.Select(p => new GstLineInput(p.QtyMilli, p.RatePaise, p.RateIncludesTax, p.DiscountBp, p.GstRateBp, p.CessRateBp, p.GstPriceBand)).ToList(), input.BillDiscountPaise, chargeTax, interState, shop.RoundOff));
 
         // ---- Bill-level discount capped against the gross amount ----
         // Up to what the offers give, the bill discount needs no check.
@@ -194,7 +194,7 @@ public static class Pricing
             throw new PricingError("FORBIDDEN", new[] { new KeyValuePair<string, string>("billDiscountPaise", "Max discount you can give is " + Pct(maxBp) + "%") });
 
         // The returned lines hold only items that passed every check.
-        return new PricedBill(forward, customer, dest, interState, lines, totals);
+        return new PricedBill(chargeTax, customer, dest, interState, lines, totals);
     }
 
     /// <summary>

@@ -305,7 +305,7 @@ public sealed class OfflineServer : IServer
     {
         var wanted = SaltKey(salt);
         var products = Products();
-        var out_ = new JsonArray();
+        var matches = new JsonArray();
         string? cursor = null;
         do
         {
@@ -324,11 +324,11 @@ public sealed class OfflineServer : IServer
                 if (string.IsNullOrWhiteSpace(lineSalt) || SaltKey(lineSalt) != wanted) continue;
                 line["form"] = product?["details"]?["custom"]?["form"]?.DeepClone();
                 line["category"] = product?["category"]?["name"]?.DeepClone();
-                out_.Add(line.DeepClone());
+                matches.Add(line.DeepClone());
             }
             cursor = (string?)page["nextCursor"];
         } while (cursor != null);
-        return new JsonObject { ["items"] = out_ };
+        return new JsonObject { ["items"] = matches };
     }
 
     /// <summary>Two words or ten, upper case or not, are one salt.</summary>

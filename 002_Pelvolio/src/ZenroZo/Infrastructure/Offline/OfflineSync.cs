@@ -10,7 +10,7 @@ using ZenroZo.Application;
 namespace ZenroZo.Infrastructure.Offline;
 
 /// <summary>
-/// SYNC-2 (`docs/clients/COMMON.md` §8): the loop keeping a shop's copy in
+/// The loop keeping a shop's copy in
 /// step. A round pushes what the shop kept while offline and, on its
 /// own clock, pulls what changed on the server. Sales move first, because
 /// nothing else is urgent.
@@ -133,9 +133,9 @@ public sealed class OfflineSync : System.IDisposable
             }
 
             // A sale has been waiting its whole time offline: it goes first.
-            var pending = await Push();
+            var pushedAll = await Push();
             // The rest is everything the office did, pulled on its own clock.
-            if (forcePull || !pending || (System.DateTime.UtcNow - _lastPull) >= PullEvery)
+            if (forcePull || !pushedAll || (System.DateTime.UtcNow - _lastPull) >= PullEvery)
             {
                 await Pull(device);
                 Synced?.Invoke();
@@ -379,23 +379,22 @@ public sealed class OfflineSync : System.IDisposable
                 }
             }
 
-            var row = r;
             if (reason == null)
             {
                 _shop.Db.Write(t =>
                 {
                     // The outbox delete and the sent flag are written in one transaction, so a
                     // sent row is never left pending with unmarked deltas.
-                    t.Exec("DELETE FROM outbox WHERE seq = $1", row.Seq);
+                    t.Exec("DELETE FROM outbox WHERE seq = $1", r.Seq);
                     // The row's deltas are sent; the next pull clears them.
-                    t.Exec("UPDATE deltas SET sent = 1 WHERE op_id = $1", row.Id);
+                    t.Exec("UPDATE deltas SET sent = 1 WHERE op_id = $1", r.Id);
                 });
             }
             else
             {
                 _shop.Db.Write(t => t.Exec(
                     "UPDATE outbox SET status = 'failed', error = $2 WHERE seq = $1",
-                    row.Seq,
+                    r.Seq,
                     reason));
             }
         }
@@ -414,13 +413,12 @@ public sealed class OfflineSync : System.IDisposable
     {
         var since = _shop.Db.Read(t =>
             (bool?)t.Kv("pulled") == true ? (string?)t.Kv("serverTime") : null);
-        var data = await _server.Get(ShopServer.Path(
+        var body = await _server.Get(ShopServer.Path(
             _shop.BusinessId,
             "/sync/pull",
             ("deviceId", device.Id),
             ("since", since)));
 
-        var body = data;
         // The whole pull is applied in one write transaction, so a bad field or failed insert
         // leaves the old copy whole.
         _shop.Db.Write(t =>

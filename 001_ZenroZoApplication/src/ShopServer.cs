@@ -54,11 +54,11 @@ public sealed class ShopServer(IServer server, string businessId)
         params (string Key, string? Value)[] query)
     {
         // Empty values are left out; keys and values are escaped as query components.
-        var q = query.Where(q => !string.IsNullOrEmpty(q.Value))
+        var pairs = query.Where(q => !string.IsNullOrEmpty(q.Value))
                      .Select(q => $"{Uri.EscapeDataString(q.Key)}={Uri.EscapeDataString(q.Value!)}")
                      .ToList();
         // Rest is appended as-is, so it needs its own leading slash: Path("b1", "/products",
         // ("q","a b")) gives "businesses/b1/products?q=a%20b".
-        return $"businesses/{businessId}{rest}" + (q.Count == 0 ? "" : "?" + string.Join('&', q));
+        return $"businesses/{businessId}{rest}" + (pairs.Count == 0 ? "" : "?" + string.Join('&', pairs));
     }
 }

@@ -75,18 +75,18 @@ public sealed record ShopSession(
         }
 
         // Read after any create so name, role and permissions come from the business itself.
-        var work = await server.Get($"businesses/{id}");
+        var detail = await server.Get($"businesses/{id}");
 
         // Missing fields fall back to "", "pharmacy" or an empty permission set, so Can returns
         // false rather than throwing.
         return new ShopSession(
             id,
-            (string?)work["business"]?["name"] ?? (string?)pharmacy?["name"] ?? "",
-            (string?)work["business"]?["businessType"] ?? "pharmacy",
-            (string?)work["me"]?["role"] ?? "",
+            (string?)detail["business"]?["name"] ?? (string?)pharmacy?["name"] ?? "",
+            (string?)detail["business"]?["businessType"] ?? "pharmacy",
+            (string?)detail["me"]?["role"] ?? "",
             (string?)me["user"]!["name"] ?? "",
             (string?)me["user"]!["phone"] ?? "",
-            (work["me"]?["permissions"]?.AsArray().Select(p => (string?)p!).ToHashSet())
+            (detail["me"]?["permissions"]?.AsArray().Select(p => (string?)p!).ToHashSet())
                 ?? new HashSet<string>()
         )
         { UserId = (string?)me["user"]!["id"] ?? "",

@@ -21,7 +21,7 @@ var users = new Dictionary<string, User>();     // phone → user
 var logins = new Dictionary<string, User>();    // access token → user
 var renewals = new Dictionary<string, User>();  // refresh token → user
 var shops = new Dictionary<string, Shop>();
-var one = new Dictionary<string, string>
+var singular = new Dictionary<string, string>
 {
     ["parties"] = "party", ["products"] = "product", ["offers"] = "offer",
     ["payments"] = "payment", ["purchases"] = "purchase", ["expenses"] = "expense", ["categories"] = "category",
@@ -75,12 +75,12 @@ JsonObject Detail(Shop s) => new()
 // What a bill prints for the shop, per branch.
 JsonObject ShopBlock(Shop s)
 {
-    string? Say(string key) => (string?)s.Business[key];
+    string? Field(string key) => (string?)s.Business[key];
     return new()
     {
-        ["name"] = Say("name"), ["legalName"] = Say("legalName"), ["phone"] = Say("phone"), ["gstin"] = Say("gstin"),
-        ["stateCode"] = Say("stateCode"),
-        ["address"] = string.Join(", ", new[] { Say("addressLine1"), Say("city"), Say("pincode") }.Where(x => !string.IsNullOrEmpty(x))),
+        ["name"] = Field("name"), ["legalName"] = Field("legalName"), ["phone"] = Field("phone"), ["gstin"] = Field("gstin"),
+        ["stateCode"] = Field("stateCode"),
+        ["address"] = string.Join(", ", new[] { Field("addressLine1"), Field("city"), Field("pincode") }.Where(x => !string.IsNullOrEmpty(x))),
     };
 }
 
@@ -338,7 +338,7 @@ foreach (var kind in new[] { "parties", "products", "offers", "categories" })
         var doc = (JsonObject)c.Body.DeepClone();
         var id = (string?)doc["id"] ?? Guid.NewGuid().ToString();
         // A replay of one already made is answered with what is held, so its opening stock counts once.
-        if (c.Shop.List(kind).TryGetValue(id, out var held)) return Results.Json(new JsonObject { [one[kind]] = held.DeepClone() });
+        if (c.Shop.List(kind).TryGetValue(id, out var held)) return Results.Json(new JsonObject { [singular[kind]] = held.DeepClone() });
         doc["id"] = id;
         // A new party owes what it opened with, as the copy makes it.
         if (kind == "parties") doc["balancePaise"] = (long?)doc["openingBalancePaise"] ?? 0;
@@ -353,7 +353,7 @@ foreach (var kind in new[] { "parties", "products", "offers", "categories" })
         }
         doc["active"] ??= true;
         c.Shop.List(kind)[id] = doc;
-        return Results.Json(new JsonObject { [one[kind]] = doc.DeepClone() });
+        return Results.Json(new JsonObject { [singular[kind]] = doc.DeepClone() });
     });
     On("PATCH", $"businesses/{{b}}/{kind}/{{id}}", c =>
     {
@@ -361,7 +361,7 @@ foreach (var kind in new[] { "parties", "products", "offers", "categories" })
         foreach (var (key, value) in c.Body) if (key != "id") doc[key] = value?.DeepClone();
         if (kind == "products") Variants(doc);
         if (kind == "products" && c.Body.ContainsKey("categoryId")) Category(c.Shop, doc);
-        return Results.Json(new JsonObject { [one[kind]] = doc.DeepClone() });
+        return Results.Json(new JsonObject { [singular[kind]] = doc.DeepClone() });
     });
 }
 
@@ -390,12 +390,12 @@ foreach (var (kind, undo, undone) in new[] { ("payments", "reverse", "reversed")
     {
         // A preview is the server working the bill out, which is not rebuilt here.
         if (c["id"] == "preview") return NotServed();
-        if (c.Shop.List(kind).TryGetValue(c["id"], out var held)) return Results.Json(new JsonObject { [one[kind]] = held.DeepClone() });
+        if (c.Shop.List(kind).TryGetValue(c["id"], out var held)) return Results.Json(new JsonObject { [singular[kind]] = held.DeepClone() });
         var doc = (JsonObject)c.Body.DeepClone();
         doc["id"] = c["id"];
         c.Shop.List(kind)[c["id"]] = doc;
         Moves(c.Shop, kind, doc, 1);
-        return Results.Json(new JsonObject { [one[kind]] = doc.DeepClone() });
+        return Results.Json(new JsonObject { [singular[kind]] = doc.DeepClone() });
     });
     On("POST", $"businesses/{{b}}/{kind}/{{id}}/{undo}", c =>
     {
@@ -403,7 +403,7 @@ foreach (var (kind, undo, undone) in new[] { ("payments", "reverse", "reversed")
         // Undone once: a repeat moves nothing back a second time.
         if ((string?)doc["status"] != undone) Moves(c.Shop, kind, doc, -1);
         doc["status"] = undone;
-        return Results.Json(new JsonObject { [one[kind]] = doc.DeepClone() });
+        return Results.Json(new JsonObject { [singular[kind]] = doc.DeepClone() });
     });
 }
 

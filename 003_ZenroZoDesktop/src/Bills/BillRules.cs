@@ -286,7 +286,7 @@ public static partial class BillRules
     /// A bill line as stored, field for field, so LineOf reads back exactly what was saved.
     public static JsonObject LineJson(BillLine l)
     {
-        var o = new JsonObject
+        return new JsonObject
         {
             ["variantId"] = l.VariantId, ["productId"] = l.ProductId, ["label"] = l.Label,
             ["unit"] = l.Unit, ["custom"] = l.Custom?.DeepClone(),
@@ -296,7 +296,6 @@ public static partial class BillRules
             ["sellBy"] = l.ByStrip ? "strip" : "loose", ["qty"] = l.Qty, ["discount"] = l.Discount,
             ["discIn"] = l.InRupees ? "rs" : "pct",
         };
-        return o;
     }
 
     public static BillLine LineOf(JsonNode n) => new()

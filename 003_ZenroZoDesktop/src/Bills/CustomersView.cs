@@ -100,15 +100,14 @@ public sealed class CustomersView : UserControl
 
     void RenderHead()
     {
-        var w = _summary;
         // Clicking this stat toggles the filter between "receive" and "all". The resulting
         // SelectionChanged reloads the list.
-        var owed = GridKit.Stat("Icon.IndianRupee", GridKit.T("cu.toCollect"), w == null ? null : MedicineRules.Rupees(Js.Whole(w["receivePaise"])),
+        var owed = GridKit.Stat("Icon.IndianRupee", GridKit.T("cu.toCollect"), _summary == null ? null : MedicineRules.Rupees(Js.Whole(_summary["receivePaise"])),
             AccKit.Picked(_who) == "receive", () => AccKit.Pick(_who, AccKit.Picked(_who) == "receive" ? "all" : "receive"), true);
         _head.Content = ListPage.Header(GridKit.T("cu.title"),
-            [GridKit.Stat("Icon.Users", GridKit.T("cu.count"), w == null ? null : GridKit.Count(Js.Whole(w["parties"]))),
+            [GridKit.Stat("Icon.Users", GridKit.T("cu.count"), _summary == null ? null : GridKit.Count(Js.Whole(_summary["parties"]))),
              owed,
-             GridKit.Stat("Icon.ShieldAlert", GridKit.T("cu.overLimit"), w == null ? null : GridKit.Count(Js.Whole(w["overLimit"])))],
+             GridKit.Stat("Icon.ShieldAlert", GridKit.T("cu.overLimit"), _summary == null ? null : GridKit.Count(Js.Whole(_summary["overLimit"])))],
             Can("party.manage") ? GridKit.Primary("Icon.UserPlus", GridKit.T("cu.add"), () => { _adding = true; _editing = false; RenderSide(); }) : null);
     }
 
@@ -245,14 +244,14 @@ public sealed class CustomersView : UserControl
             items.Add(new Border { Child = note, Background = GridKit.Hex("#fff8e1"), BorderBrush = GridKit.Hex("#f0d58a"),
                 BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(8, 3, 8, 3), Margin = new Thickness(0, 0, 0, 6) });
         }
-        var grid = new List<(string, TextBlock)> { (GridKit.T("bh.colMobile"), Words((string?)c["phone"] ?? "—")) };
+        var facts = new List<(string, TextBlock)> { (GridKit.T("bh.colMobile"), Words((string?)c["phone"] ?? "—")) };
         string addr = string.Join(", ", new[] { (string?)c["billingAddress"], (string?)c["city"], (string?)c["pincode"] }.Where(x => !string.IsNullOrEmpty(x)));
-        grid.Add((GridKit.T("cu.address"), Words(addr.Length > 0 ? addr : "—")));
-        grid.Add(("GSTIN", Words((string?)c["gstin"] ?? "—")));
-        grid.Add((GridKit.T("cu.limit"), Words(limit is { } n ? MedicineRules.Rupees(n) : GridKit.T("cu.noLimit"))));
+        facts.Add((GridKit.T("cu.address"), Words(addr.Length > 0 ? addr : "—")));
+        facts.Add(("GSTIN", Words((string?)c["gstin"] ?? "—")));
+        facts.Add((GridKit.T("cu.limit"), Words(limit is { } n ? MedicineRules.Rupees(n) : GridKit.T("cu.noLimit"))));
         string? ns = (string?)c["notes"];
-        if (ns != null && ns.Length > 0) grid.Add((GridKit.T("cu.notes"), Words(ns)));
-        items.Add(GridKit.Facts(grid, 96));
+        if (ns != null && ns.Length > 0) facts.Add((GridKit.T("cu.notes"), Words(ns)));
+        items.Add(GridKit.Facts(facts, 96));
 
         var ledger = GridKit.IconText("Icon.BookOpenText", GridKit.T("cu.khata"), GridKit.B("Ink"), 14, FontWeights.SemiBold);
         ledger.Margin = new Thickness(0, 8, 0, 4);
@@ -324,7 +323,7 @@ public sealed class CustomersView : UserControl
         var limitRaw = c?["creditLimitPaise"]; long? lim = limitRaw?.GetValueKind() == JsonValueKind.Number ? Js.Whole(limitRaw) : null;
         // The limit is stored in paise and shown in rupees with up to two decimals, using the
         // invariant culture. For example, 150050 paise becomes "1500.5".
-        limit.Text = lim is long l2 ? ((decimal)l2 / 100).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "";
+        limit.Text = lim is long paise ? ((decimal)paise / 100).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "";
         long oldOpening = c == null ? 0 : Js.Whole(c["openingBalancePaise"]);
         opening.Text = c == null ? "" : ((decimal)oldOpening / 100).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
         notes.Text = (string?)c?["notes"] ?? "";

@@ -94,10 +94,9 @@ public sealed class HeldView : UserControl
     {
         // With no business or no session info, or when the stored text is not a JSON array, the
         // list is empty rather than failing.
-        var all = _shell.Info?.BusinessId is { } biz && JsonNode.Parse(_shell.Prefs.Held(biz)) is JsonArray a
+        _held = _shell.Info?.BusinessId is { } biz && JsonNode.Parse(_shell.Prefs.Held(biz)) is JsonArray a
             ? a.Select((JsonNode n) => n).ToList()
             : new();
-        _held = all;
     }
 
     // # · when · who · mobile · lines · amount · wait.

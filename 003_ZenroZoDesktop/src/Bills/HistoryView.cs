@@ -407,9 +407,9 @@ public sealed class HistoryView : UserControl
         if ((string?)r["replacedByNo"] is { } by)
             status.ToolTip = GridKit.T("bh.replaced", ("n", by));
         grid.Children.Add(GridKit.Cell(status, col++, 30, cols));
-        var who2 = GridKit.Words((string?)r["createdBy"] ?? "—", 12.5, GridKit.B("Ink2"));
-        who2.ToolTip = who2.Text;
-        grid.Children.Add(GridKit.Cell(who2, col, 30, cols));
+        var createdBy = GridKit.Words((string?)r["createdBy"] ?? "—", 12.5, GridKit.B("Ink2"));
+        createdBy.ToolTip = createdBy.Text;
+        grid.Children.Add(GridKit.Cell(createdBy, col, 30, cols));
         string id = (string?)r["id"] ?? "";
         // double-click opens the bill's own page
         var line = GridKit.Line(grid, id == _picked, (string?)r["invoiceNo"] ?? "", () => Pick(id));
@@ -532,10 +532,10 @@ public sealed class HistoryView : UserControl
         sideFacts.Add((GridKit.T("bh.colBy"), GridKit.Words((string?)bill["createdByName"] ?? "—", 12.5)));
         body.Children.Add(GridKit.Facts(sideFacts, 100));
 
-        double[] cat = [56, 20, 24];
-        string[] col = [GridKit.T("bh.medicine"), GridKit.T("bh.qty"), GridKit.T("bh.colAmount")];
+        double[] widths = [56, 20, 24];
+        string[] heads = [GridKit.T("bh.medicine"), GridKit.T("bh.qty"), GridKit.T("bh.colAmount")];
         var lines = bill["lines"]?.AsArray() ?? [];
-        var box = GridKit.MiniTable(cat, col, [1, 2],
+        var box = GridKit.MiniTable(widths, heads, [1, 2],
             lines.Select(l => new FrameworkElement[]
             {
                 GridKit.Words((string?)l!["item"]?["label"] ?? "", 12),

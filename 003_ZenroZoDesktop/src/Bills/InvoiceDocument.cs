@@ -79,7 +79,7 @@ public static class InvoiceDocument
         while (hi - lo > InvoiceRules.Dip(1))
         {
             var mid = (lo + hi) / 2;
-            (OnePage(mid) ? new Action<double>(v => hi = v) : v => lo = v)(mid);
+            if (OnePage(mid)) hi = mid; else lo = mid;
         }
         // The page size is set on the paginator as well, because it keeps its own size apart from
         // the document's.

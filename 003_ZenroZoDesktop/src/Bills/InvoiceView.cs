@@ -225,13 +225,13 @@ public sealed class InvoiceView : UserControl
         bar.ColumnDefinitions.Add(new ColumnDefinition());
         bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         bar.ColumnDefinitions.Add(new ColumnDefinition());
-        var id = new DockPanel { VerticalAlignment = VerticalAlignment.Center };
-        id.Children.Add(GridKit.Docked(new Icon { Data = (Geometry)FindResource("Icon.CircleCheck"), Size = 20, Foreground = GridKit.B("Sales"), VerticalAlignment = VerticalAlignment.Center }, Dock.Left, new Thickness(0, 0, 10, 0)));
+        var summary = new DockPanel { VerticalAlignment = VerticalAlignment.Center };
+        summary.Children.Add(GridKit.Docked(new Icon { Data = (Geometry)FindResource("Icon.CircleCheck"), Size = 20, Foreground = GridKit.B("Sales"), VerticalAlignment = VerticalAlignment.Center }, Dock.Left, new Thickness(0, 0, 10, 0)));
         _total.Margin = new Thickness(12, 0, 12, 0);
         _total.VerticalAlignment = VerticalAlignment.Center;
-        id.Children.Add(GridKit.Docked(_total, Dock.Right));
-        id.Children.Add(new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { _title, _sub } });
-        bar.Children.Add(id);
+        summary.Children.Add(GridKit.Docked(_total, Dock.Right));
+        summary.Children.Add(new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { _title, _sub } });
+        bar.Children.Add(summary);
 
         // the template tiles, centered in the bar
         var pickLabel = GridKit.Words(GridKit.T("iv.template").ToUpperInvariant(), 11, GridKit.B("Ink2"), FontWeights.SemiBold);

@@ -238,17 +238,17 @@ public static class MedicalInvoice
         tbl.Margin = new(36, 0, 0, 12);
         var crest = new BlockUIContainer(Mark(66));
         crest.Margin = new(0, 26, 12, 0);
-        var name2 = new Section();
-        name2.Blocks.Add(P(new(0, 30, 0, 0), R(words[0], 30, GridKit.Hex("#17221c"), true), R(words.Length > 1 ? " " + words[1] : "", 30, Green, true)));
-        name2.Blocks.Add(P(null, R("Chemist & Druggist", 15, Green)));
-        var chips1 = new WrapPanel { Margin = new(0, 10, 0, 0) };
+        var brandName = new Section();
+        brandName.Blocks.Add(P(new(0, 30, 0, 0), R(words[0], 30, GridKit.Hex("#17221c"), true), R(words.Length > 1 ? " " + words[1] : "", 30, Green, true)));
+        brandName.Blocks.Add(P(null, R("Chemist & Druggist", 15, Green)));
+        var chips = new WrapPanel { Margin = new(0, 10, 0, 0) };
         for (var i = 0; i < Kinds.Length; i++)
         {
-            if (i > 0) chips1.Children.Add(new TextBlock { Text = "|", Foreground = GridKit.Hex("#9bb8a8"), Margin = new(6, 2, 6, 0), FontSize = 12.5 });
-            chips1.Children.Add(new Border { Background = Soft, CornerRadius = new(11), Padding = new(12, 2, 12, 3),
+            if (i > 0) chips.Children.Add(new TextBlock { Text = "|", Foreground = GridKit.Hex("#9bb8a8"), Margin = new(6, 2, 6, 0), FontSize = 12.5 });
+            chips.Children.Add(new Border { Background = Soft, CornerRadius = new(11), Padding = new(12, 2, 12, 3),
                 Child = new TextBlock { Text = Kinds[i], FontSize = 12.5, Foreground = Dark } });
         }
-        name2.Blocks.Add(new BlockUIContainer(chips1) { Margin = new(0) });
+        brandName.Blocks.Add(new BlockUIContainer(chips) { Margin = new(0) });
         var meta = new Section();
         foreach (var (ic, t) in new[]
         {
@@ -260,7 +260,7 @@ public static class MedicalInvoice
         // Corner() pins its leaves to the cell's top-right with Stretch.None, so they keep their
         // 230×200 size whatever the band height.
         var band = new TableCell(meta) { Padding = new(20, 34, 12, 8), BorderThickness = new(1, 0, 0, 0), BorderBrush = Divider, Background = Corner() };
-        Row(tbl, new TableCell(crest), new TableCell(name2), band);
+        Row(tbl, new TableCell(crest), new TableCell(brandName), band);
         doc.Blocks.Add(tbl);
         var board = Grid(300, 28, 433);
         board.Margin = new(16, 6, 16, 0);
@@ -285,7 +285,7 @@ public static class MedicalInvoice
         if (S(party?["phone"]) is { Length: > 0 } pp) customer.Add(P(new(18, 2, 0, 0), R("Mobile: " + pp, 13.5)));
         if (S(party?["gstin"]) is { Length: > 0 } pg) customer.Add(P(new(18, 2, 0, 0), R("GSTIN: " + pg, 13.5)));
         if (S(inv["notes"]) is { Length: > 0 } note) customer.Add(P(new(18, 4, 0, 0), R(note, 12.5, Sub)));
-        var meta2 = Grid(26, 124, 14, 173);
+        var billDetails = Grid(26, 124, 14, 173);
         var pays = string.Join(" + ", (inv["payments"]?.AsArray() ?? []).Select(p => InvoiceRules.PayWord((string?)p!["mode"])));
         foreach (var (icon, label, val, strong) in new[]
         {
@@ -294,13 +294,13 @@ public static class MedicalInvoice
             ("Icon.UserRound", "Customer Type", S(inv["partyId"])!.Length > 0 ? "Regular Customer" : "Walk-in Customer", false),
             ("Icon.Wallet", "Payment Mode", pays.Length > 0 ? pays : "Not paid", false)
         })
-            Row(meta2,
+            Row(billDetails,
                 Cell(P(null, Glyph(icon, 17, Green, 0)), pad: new(0, 5, 0, 5)),
                 Cell(P(null, R(label, 14)), pad: new(0, 5, 0, 5)),
                 Cell(P(null, R(":", 14)), pad: new(0, 5, 0, 5)),
                 Cell(P(null, R(val, 14, null, strong)), pad: new(0, 5, 0, 5)));
         if (look.Header is "brand" or "bar")
-        { Row(details, Cells(new(0, 0, 18, 0), [.. customer]), new(meta2) { Padding = new(22, 0, 0, 0), BorderThickness = new(1, 0, 0, 0), BorderBrush = Divider }); }
+        { Row(details, Cells(new(0, 0, 18, 0), [.. customer]), new(billDetails) { Padding = new(22, 0, 0, 0), BorderThickness = new(1, 0, 0, 0), BorderBrush = Divider }); }
         else
         {
             // Two framed boxes instead of one tinted band.
@@ -314,7 +314,7 @@ public static class MedicalInvoice
             details = Grid(372, 361); details.CellSpacing = 12;
             details.Margin = new(12, 8, 12, 8);
             var col = mono ? Brushes.Black : LineBrush;
-            Row(details, Cells(new(14), [.. customer]), new(meta2) { Padding = new(14, 8, 14, 8) });
+            Row(details, Cells(new(14), [.. customer]), new(billDetails) { Padding = new(14, 8, 14, 8) });
             foreach (var c in details.RowGroups[0].Rows[0].Cells)
             { c.BorderBrush = col; c.BorderThickness = new(1); }
         }
@@ -339,13 +339,13 @@ public static class MedicalInvoice
             var sub = string.Join(" · ", new[] { salt,
                 (string?)line!["item"]?["hsnCode"] is { Length: > 0 } code ? "HSN " + code : null }
                 .Where(x => !string.IsNullOrEmpty(x)));
-            var name3 = P(null, R(S(line["item"]?["label"]), 13, null, true));
-            if (sub.Length > 0) { name3.Inlines.Add(new LineBreak()); name3.Inlines.Add(R(sub, 12, Sub)); }
+            var medicineName = P(null, R(S(line["item"]?["label"]), 13, null, true));
+            if (sub.Length > 0) { medicineName.Inlines.Add(new LineBreak()); medicineName.Inlines.Add(R(sub, 12, Sub)); }
             var mrp = InvoiceRules.LineMrp(line);
             var cells = new Block[]
             {
                 P(null, R(line["lineNo"]?.ToString()! ?? "", 13)),
-                name3,
+                medicineName,
                 P(null, R((string?)v?["batchNo"] ?? "—", 13)),
                 P(null, R(MonthYear((string?)v?["expiry"]), 13)),
                 P(null, R(InvoiceRules.QtyShort(S(line["qty"])) + " " + InvoiceRules.UnitWord(S(line["unit"])), 13)),
@@ -369,32 +369,32 @@ public static class MedicalInvoice
         // rate row.
         if (gst && sums.Count > 0)
         {
-        var by = Grid(64, 120, 112, 96);
-        by.BorderBrush = mono ? Brushes.Black : LineBrush;
-        by.BorderThickness = new(1);
+        var gstSummary = Grid(64, 120, 112, 96);
+        gstSummary.BorderBrush = mono ? Brushes.Black : LineBrush;
+        gstSummary.BorderThickness = new(1);
         var head = new TableRow();
         head.Cells.Add(new(P(null, Glyph("Icon.Layers", 17, Green), R("GST Summary", 15, null, true))) { ColumnSpan = 4, Background = Soft, Padding = new(14, 8, 14, 8) });
-        by.RowGroups[0].Rows.Add(head);
-        Row(by, new[] { "GST %", "Taxable Value (₹)", "GST Amount (₹)", "Total (₹)" }.Select(
+        gstSummary.RowGroups[0].Rows.Add(head);
+        Row(gstSummary, new[] { "GST %", "Taxable Value (₹)", "GST Amount (₹)", "Total (₹)" }.Select(
             (h, i) => Cell(P(null, R(h, 12, null, true)), i == 0 ? TextAlignment.Left : TextAlignment.Right,
                 new(i == 0 ? 12 : 6, 7, i == 3 ? 12 : 6, 7))).ToArray());
         foreach (var r in sums)
         {
             var tax = M(r["cgstPaise"]) + M(r["sgstPaise"]) + M(r["igstPaise"]) + M(r["cessPaise"]);
-            Row(by, [.. new[] { $"{(decimal)M(r["gstRateBp"]) / 100m:0.##}%", InvoiceRules.Amount(M(r["taxablePaise"])),
+            Row(gstSummary, [.. new[] { $"{(decimal)M(r["gstRateBp"]) / 100m:0.##}%", InvoiceRules.Amount(M(r["taxablePaise"])),
                 InvoiceRules.Amount(tax), InvoiceRules.Amount(M(r["taxablePaise"]) + tax) }.Select(
                 (v, i) => Cell(P(null, R(v, 13)), i == 0 ? TextAlignment.Left : TextAlignment.Right,
                     new(12, 7, 12, 7), null, new(0, 1, 0, 0)))]);
         }
-        left.Add(by);
+        left.Add(gstSummary);
         }
         var save = InvoiceRules.YouSave(inv);
         if (save > 0)
         {
-            var save2 = P(new(0, 12, 0, 0), R("You saved ₹" + InvoiceRules.Amount(save) + " on MRP", 13, Dark, true));
-            if (mono) { save2.BorderBrush = Brushes.Black; save2.BorderThickness = new(1); } else save2.Background = Soft;
-            save2.Padding = new(14, 5, 14, 5);
-            left.Add(save2);
+            var savedNote = P(new(0, 12, 0, 0), R("You saved ₹" + InvoiceRules.Amount(save) + " on MRP", 13, Dark, true));
+            if (mono) { savedNote.BorderBrush = Brushes.Black; savedNote.BorderThickness = new(1); } else savedNote.Background = Soft;
+            savedNote.Padding = new(14, 5, 14, 5);
+            left.Add(savedNote);
         }
         // An empty paragraph keeps the left cell from being empty when there is no summary and no
         // savings.
@@ -410,63 +410,63 @@ public static class MedicalInvoice
         // With one GST rate, CGST and SGST each show half of it: 1200 bp becomes "(6%)". IGST
         // shows the full rate: 1200 bp becomes "(12%)". With mixed rates or no rates, no
         // percentage is shown.
-        var csPart = mixRates.Count == 1 ? $" ({(decimal)mixRates[0] / 200:0.##}%)" : "";
-        var isPart = mixRates.Count == 1 ? $" ({(decimal)mixRates[0] / 100:0.##}%)" : "";
-        var juice = new List<(string, string)> {
+        var halfRatePart = mixRates.Count == 1 ? $" ({(decimal)mixRates[0] / 200:0.##}%)" : "";
+        var igstRatePart = mixRates.Count == 1 ? $" ({(decimal)mixRates[0] / 100:0.##}%)" : "";
+        var totalRows = new List<(string, string)> {
             ("Total MRP", "₹" + InvoiceRules.Amount(mrpTotal)),
             ("Sub Total", "₹" + InvoiceRules.Amount(M(inv["grossPaise"]))),
             ("Total Discount", "(₹" + InvoiceRules.Amount(M(inv["discountPaise"])) + ")") };
-        if (gst) juice.Add(("Taxable Amount", "₹" + InvoiceRules.Amount(M(inv["taxablePaise"]))));
+        if (gst) totalRows.Add(("Taxable Amount", "₹" + InvoiceRules.Amount(M(inv["taxablePaise"]))));
         // Interstate bills show IGST alone; otherwise the tax is split into CGST and SGST lines.
-        if (gst && (bool?)inv["isInterstate"] == true) juice.Add(("IGST" + isPart, "₹" + InvoiceRules.Amount(M(inv["igstPaise"]))));
-        else if (gst) { juice.Add(("CGST" + csPart, "₹" + InvoiceRules.Amount(M(inv["cgstPaise"])))); juice.Add(("SGST" + csPart, "₹" + InvoiceRules.Amount(M(inv["sgstPaise"])))); }
+        if (gst && (bool?)inv["isInterstate"] == true) totalRows.Add(("IGST" + igstRatePart, "₹" + InvoiceRules.Amount(M(inv["igstPaise"]))));
+        else if (gst) { totalRows.Add(("CGST" + halfRatePart, "₹" + InvoiceRules.Amount(M(inv["cgstPaise"])))); totalRows.Add(("SGST" + halfRatePart, "₹" + InvoiceRules.Amount(M(inv["sgstPaise"])))); }
         // A round-off line appears only when it is non-zero.
-        if (M(inv["roundOffPaise"]) != 0) juice.Add(("Round Off", "₹" + InvoiceRules.Amount(M(inv["roundOffPaise"]))));
+        if (M(inv["roundOffPaise"]) != 0) totalRows.Add(("Round Off", "₹" + InvoiceRules.Amount(M(inv["roundOffPaise"]))));
         var sheet = Grid(200, 129);
-        foreach (var (l2, r2) in juice)
-            Row(sheet, Cell(P(null, R(l2, 14)), pad: new(0, 5, 0, 5), border: new(0, 0, 0, 1)), Cell(P(null, R(r2, 14)), TextAlignment.Right, new(0, 5, 0, 5), border: new(0, 0, 0, 1)));
-        var mix = Grid(150, 179);
-        mix.Margin = new(0, 10, 0, 0);
+        foreach (var (label, amount) in totalRows)
+            Row(sheet, Cell(P(null, R(label, 14)), pad: new(0, 5, 0, 5), border: new(0, 0, 0, 1)), Cell(P(null, R(amount, 14)), TextAlignment.Right, new(0, 5, 0, 5), border: new(0, 0, 0, 1)));
+        var grandTotal = Grid(150, 179);
+        grandTotal.Margin = new(0, 10, 0, 0);
         // Only the "solid" table puts the grand total on a dark fill. Other designs draw an
         // outline in the cell borders instead.
         var inverse = look.Table == "solid";
         var ink = inverse ? Brushes.White : Dark;
-        Row(mix, Cell(P(null, R("Grand Total", 18, ink, true)), pad: new(16, 10, 0, 10), back: inverse ? Dark : null),
+        Row(grandTotal, Cell(P(null, R("Grand Total", 18, ink, true)), pad: new(16, 10, 0, 10), back: inverse ? Dark : null),
             Cell(P(null, R("₹" + InvoiceRules.Amount(M(inv["totalPaise"])), 24, ink, true)),
                 TextAlignment.Right, new(0, 6, 16, 6), back: inverse ? Dark : null));
         if (!inverse)
         {
             // Without a dark fill the grand total gets an outline instead.
-            var mc = mix.RowGroups[0].Rows[0].Cells;
-            (mc[0].BorderBrush, mc[1].BorderBrush) = mono ? (Brushes.Black, Brushes.Black) : (Green, Green);
-            (mc[0].BorderThickness, mc[1].BorderThickness) = mono
+            var cells = grandTotal.RowGroups[0].Rows[0].Cells;
+            (cells[0].BorderBrush, cells[1].BorderBrush) = mono ? (Brushes.Black, Brushes.Black) : (Green, Green);
+            (cells[0].BorderThickness, cells[1].BorderThickness) = mono
                 ? (new Thickness(0, 3, 0, 3), new Thickness(0, 3, 0, 3))
                 : (new Thickness(2, 2, 0, 2), new Thickness(0, 2, 2, 2));
         }
-        Row(foot, Cells(new(0), [.. left]), new(), Cells(new(0), sheet, mix));
+        Row(foot, Cells(new(0), [.. left]), new(), Cells(new(0), sheet, grandTotal));
         doc.Blocks.Add(foot);
         // Amount in words, led by a round rupee badge.
         var coin = new Border { Width = 24, Height = 24, CornerRadius = new(12), Background = Dark, Margin = new(0, 0, 12, 0),
             Child = new Icon { Data = (Geometry)System.Windows.Application.Current.FindResource("Icon.IndianRupee"), Size = 14, Foreground = Brushes.White,
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
-        var words3 = P(new(20, 20, 20, 0), new InlineUIContainer(coin) { BaselineAlignment = BaselineAlignment.Center },
+        var amountInWords = P(new(20, 20, 20, 0), new InlineUIContainer(coin) { BaselineAlignment = BaselineAlignment.Center },
             R("Amount in Words:   ", 14, null, true), R(InvoiceRules.AmountInWords(M(inv["totalPaise"])), 14, null, false, true));
         if (mono)
         {
-            words3.BorderThickness = new(1); words3.BorderBrush = Brushes.Black;
-            words3.Padding = new(16, 9, 16, 9);
+            amountInWords.BorderThickness = new(1); amountInWords.BorderBrush = Brushes.Black;
+            amountInWords.Padding = new(16, 9, 16, 9);
         }
         else
         {
-            words3.Background = Soft;
-            words3.Padding = new(16, 9, 16, 9);
+            amountInWords.Background = Soft;
+            amountInWords.Padding = new(16, 9, 16, 9);
         }
-        doc.Blocks.Add(words3);
+        doc.Blocks.Add(amountInWords);
         var upi = S(shop["upiId"]);
         // Without a UPI ID the QR column is dropped and the two remaining columns widen to fill
         // the same 745 DIPs.
-        var catch2 = upi.Length > 0 ? Grid(130, 250, 365) : Grid(250, 495);
-        catch2.Margin = new(24, 22, 24, 0);
+        var paymentTerms = upi.Length > 0 ? Grid(130, 250, 365) : Grid(250, 495);
+        paymentTerms.Margin = new(24, 22, 24, 0);
         var cols = new List<TableCell>();
         if (upi.Length > 0)
         {
@@ -498,26 +498,26 @@ public static class MedicalInvoice
         foreach (var t in tnc is { Length: > 0 } ? tnc.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray() : Terms)
             list.ListItems.Add(new ListItem(P(new(0, 0, 0, 2), R(t, 12.5))));
         cols.Add(Cells(new(18, 0, 0, 0), P(null, Glyph("Icon.ScrollText", 15, Green), R("Terms & Conditions:", 14, null, true)), list));
-        Row(catch2, [.. cols]);
-        doc.Blocks.Add(catch2);
+        Row(paymentTerms, [.. cols]);
+        doc.Blocks.Add(paymentTerms);
         var end = Grid(477, 240);
         end.Margin = new(36, 22, 40, 16);
-        var guess = new TableCell { Padding = new(0) };
+        var signature = new TableCell { Padding = new(0) };
         // The 34-DIP gap under "For …" leaves room for a handwritten signature above the rule.
-        guess.Blocks.Add(P(new(0, 0, 0, 34), R("For " + name, 12, Sub)));
-        var forward = P(null, R("Authorized Signatory", 14, null, true));
-        forward.BorderBrush = GridKit.Hex("#3d4a43"); forward.BorderThickness = new(0, 1, 0, 0);
-        forward.Padding = new(0, 4, 0, 0);
-        guess.Blocks.Add(forward);
-        foreach (var b in guess.Blocks) b.TextAlignment = TextAlignment.Center;
-        Row(end, new TableCell(), guess);
+        signature.Blocks.Add(P(new(0, 0, 0, 34), R("For " + name, 12, Sub)));
+        var signatory = P(null, R("Authorized Signatory", 14, null, true));
+        signatory.BorderBrush = GridKit.Hex("#3d4a43"); signatory.BorderThickness = new(0, 1, 0, 0);
+        signatory.Padding = new(0, 4, 0, 0);
+        signature.Blocks.Add(signatory);
+        foreach (var b in signature.Blocks) b.TextAlignment = TextAlignment.Center;
+        Row(end, new TableCell(), signature);
         doc.Blocks.Add(end);
         // The spacer above the footer is grown by PushDown so the footer lands at the page bottom.
-        var footByShop = Foot(doc, shop, look, name);
+        var footer = Foot(doc, shop, look, name);
         // The spacer starts at zero; PushDown sets its height once the document is complete.
         var spacer = new Border { Height = 0 };
         doc.Blocks.Add(new BlockUIContainer(spacer) { Margin = new(0) });
-        doc.Blocks.Add(footByShop);
+        doc.Blocks.Add(footer);
         PushDown(doc, spacer);
     }
     /// <summary>Header for the "bar", "split" and "center" papers.</summary>
@@ -611,8 +611,8 @@ public static class MedicalInvoice
     /// <summary>Bottom banner in the paper's footer style, carrying the shop's thank-you line.</summary>
     private static Block Foot(FlowDocument doc, JsonNode shop, Look look, string name)
     {
-        var rawF = S(shop["footer"]).Trim();
-        var thanksText = rawF is { Length: > 0 } ? rawF : "Thank you for shopping with us!";
+        var shopFooter = S(shop["footer"]).Trim();
+        var thanksText = shopFooter is { Length: > 0 } ? shopFooter : "Thank you for shopping with us!";
         StackPanel Thanks(Brush ink, double size, double icon)
         {
             var sp = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };

@@ -71,7 +71,7 @@ public sealed class ReturnView : UserControl
     /// </summary>
     private readonly Dictionary<string, string> _qty = new();
     private readonly HashSet<string> _damaged = new();              // lines coming back damaged
-    private readonly Dictionary<string, (TextBox box, TextBlock total, Border problem, Border band)> _lines = new();
+    private readonly Dictionary<string, (TextBox box, TextBlock total, Border problem, Border row)> _lines = new();
     private ReturnRules.Calc _calc;
     /// <summary>
     /// _returnId is sent with the save as both path and idempotency value. It is replaced only
@@ -451,7 +451,7 @@ public sealed class ReturnView : UserControl
         _rows.Children.Clear();
         if (_found.Count == 0)
         {
-            _rows.Children.Add(GridKit.Empty(_word.Length > 0 ? T("sr.noMatch", ("q", (object)_word)) : T("sr.noToday"), null));
+            _rows.Children.Add(GridKit.Empty(_word.Length > 0 ? T("sr.noMatch", ("q", _word)) : T("sr.noToday"), null));
             return;
         }
         DateTimeOffset now = DateTimeOffset.UtcNow;
@@ -619,25 +619,25 @@ public sealed class ReturnView : UserControl
             grid.Children.Add(GridKit.Cell(GridKit.Right(GridKit.Words(ReturnRules.FromMilli(row.Left), 12.5, ink, FontWeights.SemiBold)), column++, height: 30, columns: n));
 
             TextBlock rowTotal = GridKit.Right(GridKit.Words("—", 12.5, GridKit.B("Ink"), FontWeights.SemiBold));
-            Border band = new() { Visibility = Visibility.Collapsed, Padding = new Thickness(8, 2, 8, 3), BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 0, 0, 1),
+            Border problemBand = new() { Visibility = Visibility.Collapsed, Padding = new Thickness(8, 2, 8, 3), BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 0, 0, 1),
                 Child = GridKit.Words("", 12, GridKit.B("Danger")) };
-            Border back = new() { Child = grid, BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 0, 0, 1) };
+            Border rowBorder = new() { Child = grid, BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 0, 0, 1) };
             // The problem names the line, so a screen reader needs the same name.
-            AutomationProperties.SetName(back, label);
+            AutomationProperties.SetName(rowBorder, label);
             if (spent)
             {
                 // Everything has come back: nothing left to enter against.
                 grid.Children.Add(GridKit.Cell(GridKit.Words(T("sr.allReturned"), 12, GridKit.B("Ink2")), column++, height: 30, columns: n));
                 grid.Children.Add(GridKit.Cell(new Border(), column++, height: 30, columns: n));
                 grid.Children.Add(GridKit.Cell(rowTotal, column, height: 30, columns: n));
-                _rows.Children.Add(back);
-                _rows.Children.Add(band);
+                _rows.Children.Add(rowBorder);
+                _rows.Children.Add(problemBand);
                 continue;
             }
 
             string id = row.Id;
-            string label2 = $"{T("sr.colQty")} · {label}";
-            TextBox box = NewBillView.LineBox("", label2);
+            string qtyName = $"{T("sr.colQty")} · {label}";
+            TextBox box = NewBillView.LineBox("", qtyName);
             box.TextChanged += (_, _) =>
             {
                 // The raw text is kept as typed. ReturnRules.Work parses it and reports any
@@ -675,10 +675,10 @@ public sealed class ReturnView : UserControl
             grid.Children.Add(GridKit.Cell(condition, column++, height: 30, columns: n, pad: 4));
 
             grid.Children.Add(GridKit.Cell(rowTotal, column, height: 30, columns: n));
-            _lines[id] = (box, rowTotal, band, back);
+            _lines[id] = (box, rowTotal, problemBand, rowBorder);
 
-            _rows.Children.Add(back);
-            _rows.Children.Add(band);
+            _rows.Children.Add(rowBorder);
+            _rows.Children.Add(problemBand);
         }
     }
 
@@ -717,7 +717,7 @@ public sealed class ReturnView : UserControl
             line.problem.Visibility = row.Problem == null ? Visibility.Collapsed : Visibility.Visible;
             line.box.BorderBrush = row.Problem == null ? GridKit.B("LineStrong") : GridKit.B("Danger");
             // The row is tinted only while some quantity is being returned on it now.
-            line.band.Background = row.Now > 0 ? GridKit.Hex("#80cde8e6") : Brushes.Transparent;
+            line.row.Background = row.Now > 0 ? GridKit.Hex("#80cde8e6") : Brushes.Transparent;
         }
         _total.Text = MedicineRules.Rupees(_calc.Total);
         List<string> around = new();

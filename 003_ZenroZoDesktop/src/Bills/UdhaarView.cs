@@ -125,7 +125,7 @@ public sealed class UdhaarView : UserControl
         var due = _dues;
         // The "old" total counts bills due for more than 30 days, matching the 30-day age filter
         // that its stat toggles.
-        var over60 = _all.Where(l => l.Days > 30).Sum(l => l.DuePaise);
+        var over30 = _all.Where(l => l.Days > 30).Sum(l => l.DuePaise);
         _header.Children.Clear();
         _header.Children.Add(Docked(Words(T(_suppliers ? "po.title" : "ud.title"), 15, B("Ink"), FontWeights.Bold), Dock.Left, new(0, 0, 12, 0)));
         _header.Children.Add(Docked(_suppliers
@@ -135,7 +135,7 @@ public sealed class UdhaarView : UserControl
             Stat("Icon.Users", T(_suppliers ? "po.suppliers" : "ud.customers"), due is null ? null : Count(Js.Whole(due["count"]))),
             Stat("Icon.ReceiptText", T(_suppliers ? "po.bills" : "ud.bills"), due is null ? null : Count(Js.Whole(due["unpaidBills"]?["count"]))),
             Stat("Icon.IndianRupee", T(_suppliers ? "po.total" : "ud.total"), due is null ? null : MedicineRules.Rupees(Js.Whole(due["totalPaise"]))),
-            Stat("Icon.CalendarClock", T("ud.old"), due is null ? null : MedicineRules.Rupees(over60), _ageKey == "30", () => { if (_age is not null) ListPage.Set(_age, _ageKey == "30" ? "all" : "30"); }, true),
+            Stat("Icon.CalendarClock", T("ud.old"), due is null ? null : MedicineRules.Rupees(over30), _ageKey == "30", () => { if (_age is not null) ListPage.Set(_age, _ageKey == "30" ? "all" : "30"); }, true),
         ]);
         stats.VerticalAlignment = VerticalAlignment.Center;
         _header.Children.Add(stats);
@@ -269,12 +269,10 @@ public sealed class UdhaarView : UserControl
             RenderModes();
             form.Children.Add(withAmount);
             _noteBox ??= NewBillView.Hinted(_note);
-            var sept = _noteBox.Parent as Panel;
-            sept?.Children.Remove(_noteBox);
+            (_noteBox.Parent as Panel)?.Children.Remove(_noteBox);
             _noteBox.Margin = new(0, 6, 0, 0);
             form.Children.Add(_noteBox);
-            var stept = _error.Parent as Panel;
-            stept?.Children.Remove(_error);
+            (_error.Parent as Panel)?.Children.Remove(_error);
             _error.Margin = new(0, 4, 0, 0);
             _error.TextWrapping = TextWrapping.Wrap;
             form.Children.Add(_error);

@@ -81,7 +81,7 @@ public sealed class NewPurchaseView : UserControl
     /// dropped save sends the same id in the path and as the request key, and the server can see it
     /// as the same purchase.
     /// </summary>
-    private string _purchaseId = Guid.NewGuid().ToString();   // for a re-save after a dropped line (US-07)
+    private string _purchaseId = Guid.NewGuid().ToString();   // for a re-save after a dropped line
     private string? _branchId;
     private bool _busy;
     private int _askFind, _askPrice;
@@ -251,9 +251,9 @@ public sealed class NewPurchaseView : UserControl
             held.Margin = new Thickness(8, 0, 0, 0);
             _adding.Children.Add(held);
         }
-        var add1 = GridKit.Primary("Icon.Plus", GridKit.T("pu.addSupplier"), async () => await AddSupplier());
-        add1.Margin = new Thickness(8, 0, 0, 0);
-        _adding.Children.Add(add1);
+        var addSupplier = GridKit.Primary("Icon.Plus", GridKit.T("pu.addSupplier"), async () => await AddSupplier());
+        addSupplier.Margin = new Thickness(8, 0, 0, 0);
+        _adding.Children.Add(addSupplier);
         var cancel = GridKit.Outline("Icon.X", GridKit.T("ct.cancel"), () => _adding.Visibility = Visibility.Collapsed, 28);
         cancel.Margin = new Thickness(6, 0, 0, 0);
         _adding.Children.Add(cancel);
@@ -267,7 +267,7 @@ public sealed class NewPurchaseView : UserControl
         pick.Children.Add(_matches);
 
         // The lines. Every box named after its column in the bill's own words
-        // (US-14) and drawn like the bill's (US-13), now that it needs the
+        // and drawn like the bill's, now that it needs the
         // room.
         var heads = GridKit.Heads(Columns,
             ["#", GridKit.T("bh.medicine"), GridKit.T("pu.col.unit"), GridKit.T("pu.col.batch"), GridKit.T("pu.col.expiry"),
@@ -307,7 +307,7 @@ public sealed class NewPurchaseView : UserControl
         var left = new StackPanel { Orientation = Orientation.Horizontal };
         left.VerticalAlignment = VerticalAlignment.Center;
 
-        // The three lines the bill had, with its own labels (US-34).
+        // The three lines the bill had, with its own labels.
         _billDisc.TextAlignment = TextAlignment.Right; _other.TextAlignment = TextAlignment.Right;
         void Cost(string text, FrameworkElement box)
         {
@@ -417,7 +417,7 @@ public sealed class NewPurchaseView : UserControl
         _said.Content = null;
         // Focus is queued at Input priority so the rebuilt row is in the tree before the batch box
         // takes focus.
-        Dispatcher.InvokeAsync(() => _ui[line.Key].Boxes["batch"].Focus(), DispatcherPriority.Input);   // US-03
+        Dispatcher.InvokeAsync(() => _ui[line.Key].Boxes["batch"].Focus(), DispatcherPriority.Input);
     }
 
     private void RenderRows()
@@ -451,7 +451,7 @@ public sealed class NewPurchaseView : UserControl
                     Background = new SolidColorBrush(Color.FromRgb(0xFF, 0xF4, 0xD6)),
                     CornerRadius = new CornerRadius(3), Padding = new Thickness(4, 0, 4, 0), HorizontalAlignment = HorizontalAlignment.Left,
                     ToolTip = GridKit.T("pu.newTagHint"),
-                    Child = GridKit.Words(GridKit.T("pu.newTag"), 10.5, new SolidColorBrush(Color.FromRgb(0x9A, 0x67, 0x00)), FontWeights.SemiBold),
+                    Child = GridKit.Words(GridKit.T("pu.newTag"), 10.5, GridKit.Amber, FontWeights.SemiBold),
                 };
                 var namePart = new StackPanel { Orientation = Orientation.Horizontal };
                 namePart.Children.Add(badge);
@@ -498,7 +498,7 @@ public sealed class NewPurchaseView : UserControl
             row.Children.Add(GridKit.Cell(Box("free", l.Free, v => l.Free = v, right: true), 6, 30, n, 3));
             row.Children.Add(GridKit.Cell(Box("rate", l.Rate, v => l.Rate = v, right: true), 7, 30, n, 3));
             row.Children.Add(GridKit.Cell(Box("disc", l.Disc, v => l.Disc = v, right: true), 8, 30, n, 3));
-            ComboBox gst = new();                            // named and reachable like the box (US-14)
+            ComboBox gst = new();                            // named and reachable like the box
             gst.Height = 24; gst.FontSize = 12; gst.VerticalContentAlignment = VerticalAlignment.Center;
             foreach (var rate in PurchaseRules.GstRates)
             {
@@ -563,7 +563,7 @@ public sealed class NewPurchaseView : UserControl
         // Restarting the timer on every change means pricing runs once, after the last keystroke
         // in a burst. Line problems are still updated at once on each change.
         _pricing.Stop();
-        _pricing.Start();                                  // two keys in, count once (US-02, US-03)
+        _pricing.Start();                                  // two keys in, count once
     }
 
     /// <summary>
@@ -655,7 +655,7 @@ public sealed class NewPurchaseView : UserControl
         try
         {
             // New medicines first: each gets its product page, once, so a
-            // dropped connection and a second press never make it twice (US-08).
+            // dropped connection and a second press never make it twice.
             foreach (var nl in _lines.Where(l => l.IsNew && l.Made is null))
             {
                 var made = await _api.Post("/products", PurchaseRules.NewMedicineBody(nl), nl.Key);
@@ -668,11 +668,11 @@ public sealed class NewPurchaseView : UserControl
             var head = Head();
             // The total is counted again right before saving, not taken from the screen, which may
             // still show a dash or an older count.
-            var total = await _api.Post("/purchases/preview", PurchaseRules.PreviewBody(head, _lines));
-            var printed = Js.Whole(total["bill"]?["totalPaise"]);
-            await _api.Post("/purchases/" + _purchaseId, PurchaseRules.SaveBody(_branchId, head, _lines, _mode, printed), _purchaseId);
+            var preview = await _api.Post("/purchases/preview", PurchaseRules.PreviewBody(head, _lines));
+            var total = Js.Whole(preview["bill"]?["totalPaise"]);
+            await _api.Post("/purchases/" + _purchaseId, PurchaseRules.SaveBody(_branchId, head, _lines, _mode, total), _purchaseId);
             var sup = (_supplier.SelectedItem as ComboBoxItem)?.Content as string ?? "";
-            ListPage.Say(_said, GridKit.T("pu.saved", ("no", head.BillNo.Trim()), ("name", sup), ("total", MedicineRules.Rupees(printed))));
+            ListPage.Say(_said, GridKit.T("pu.saved", ("no", head.BillNo.Trim()), ("name", sup), ("total", MedicineRules.Rupees(total))));
             // The form is reset only after the save call returns. On an error the lines, head and
             // purchase id all stay, so the same bill can be saved again.
             _purchaseId = Guid.NewGuid().ToString();
@@ -729,7 +729,7 @@ public sealed class NewPurchaseView : UserControl
                     {
                         await using var stream = File.OpenRead(path);
                         sheet = path.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase)
-                            ? ImportRules.ReadXlsx(stream, "MM/yyyy")     // a workbook keeps the dates Excel typed; CSV its text (US-15)
+                            ? ImportRules.ReadXlsx(stream, "MM/yyyy")     // a workbook keeps the dates Excel typed; CSV its text
                             : ImportRules.ReadCsv(await new StreamReader(stream).ReadToEndAsync());
                     }
                 }
@@ -790,7 +790,7 @@ public sealed class NewPurchaseView : UserControl
         if (_billNo.Text.Trim().Length == 0 && head.InvoiceNo is { Length: > 0 } no)
             _billNo.Text = no.Length <= 40 ? no : no[..40];
         var when = BillDates.IsoDate(head.Date);
-        // Never set a future date from the OCR's reading of the paper (US-06.6).
+        // Never set a future date from the OCR's reading of the paper.
         if (when is not null && string.CompareOrdinal(when, India.Today(DateTimeOffset.UtcNow)) <= 0
             && DateTime.TryParseExact(when, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day))
             _billDate.SelectedDate = day;

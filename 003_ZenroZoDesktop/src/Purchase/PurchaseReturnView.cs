@@ -57,7 +57,7 @@ public sealed class PurchaseReturnView : UserControl
     List<JsonNode> _found = [];
     int _hi;
     string _word = "";
-    JsonNode? _p;
+    JsonNode? _purchase;
     ReturnRules.Calc? _calc;
     bool _roundOff;
     string _back = "khata";
@@ -126,7 +126,7 @@ public sealed class PurchaseReturnView : UserControl
         {
             // Shortcuts only act while a bill is open; on the finder screen F8, F4 and Escape fall
             // through to the focused control.
-            if (_p is null) return;
+            if (_purchase is null) return;
             if (e.Key == Key.F8) { e.Handled = true; await Save(); }
             else if (e.Key == Key.F4 && _calc is not null)
             {
@@ -144,10 +144,10 @@ public sealed class PurchaseReturnView : UserControl
             _search.Focus();
             try
             {
-                var n = await _api.Get("");
+                var me = await _api.Get("");
                 // Round-off is read once when the view loads and passed to every ReturnWork call;
                 // if the settings fetch fails, totals are worked without rounding.
-                _roundOff = (bool?)n?["business"]?["settings"]?["roundOff"] == true;
+                _roundOff = (bool?)me?["business"]?["settings"]?["roundOff"] == true;
             }
             catch (Exception e) when (e is ServerError or HttpRequestException or TaskCanceledException or InvalidOperationException) { _roundOff = false; }
             await Today();
@@ -201,10 +201,10 @@ public sealed class PurchaseReturnView : UserControl
     async Task Today()
     {
         var day = ListPage.Today();
-        var n = await Ask("/purchase-returns", ("from", day), ("to", day), ("limit", "30"));
-        RenderStats(n?["summary"]);
+        var today = await Ask("/purchase-returns", ("from", day), ("to", day), ("limit", "30"));
+        RenderStats(today?["summary"]);
         if (_card is null) return;
-        var rows = ListPage.Items(n);
+        var rows = ListPage.Items(today);
         var list = new StackPanel();
         if (rows.Count == 0)
         {
@@ -236,7 +236,7 @@ public sealed class PurchaseReturnView : UserControl
 
     void ShowFinder()
     {
-        _p = null;
+        _purchase = null;
         if (_finder is null)
         {
             _finder = new StackPanel { Margin = new Thickness(6, 8, 6, 8) };
@@ -257,13 +257,13 @@ public sealed class PurchaseReturnView : UserControl
         // Each search takes a ticket; a reply that comes back after a newer search started is
         // dropped, so a slow answer for an old word cannot replace the list for the current one.
         var ask = ++_askFind;
-        var n = await Ask("/purchases", ("q", _word.Length > 0 ? _word : null), ("status", "final"), ("limit", "10"));
+        var page = await Ask("/purchases", ("q", _word.Length > 0 ? _word : null), ("status", "final"), ("limit", "10"));
         // The highlight goes back to the first bill on every new result list.
         if (ask != _askFind) return; // an older answer changes nothing
-        _found = ListPage.Items(n); _hi = 0;
+        _found = ListPage.Items(page); _hi = 0;
         // While a bill is open, a late search answer only updates _found and does not draw over
         // the bill's lines.
-        if (_p is null) RenderFound();
+        if (_purchase is null) RenderFound();
     }
 
     static readonly GridLength[] FindColumns = [new(18, GridUnitType.Star), new(14, GridUnitType.Star), new(36, GridUnitType.Star), new(16, GridUnitType.Star), new(16, GridUnitType.Star)];
@@ -289,7 +289,7 @@ public sealed class PurchaseReturnView : UserControl
 
     async Task Another()
     {
-        _p = null; _error.Visibility = Visibility.Collapsed;
+        _purchase = null; _error.Visibility = Visibility.Collapsed;
         ShowFinder(); _search.Text = ""; _word = "";
         await Find(); _search.Focus();
     }
@@ -297,11 +297,11 @@ public sealed class PurchaseReturnView : UserControl
     async Task Open(string id)
     {
         _said.Content = null;
-        var n = await Ask($"/purchases/{id}");
-        var p = n?["purchase"];
+        var reply = await Ask($"/purchases/{id}");
+        var p = reply?["purchase"];
         // All per-bill state is cleared before the fetch result is checked, so a failed open never
         // leaves quantities or boxes from the previous bill behind.
-        _p = p; _qty.Clear(); _boxes.Clear(); _amounts.Clear(); _reason.Reset();
+        _purchase = p; _qty.Clear(); _boxes.Clear(); _amounts.Clear(); _reason.Reset();
         // Every opened bill starts with refund mode khata.
         _back = "khata"; _error.Visibility = Visibility.Collapsed;
         if (p is null) { _top.Content = Words(T("pl.notFound"), 13, B("Ink2")); return; }
@@ -439,10 +439,10 @@ public sealed class PurchaseReturnView : UserControl
 
     void Recalc()
     {
-        if (_p is null) return;
-        // Runs on every keystroke in a quantity box; the whole calculation is redone from _p and
+        if (_purchase is null) return;
+        // Runs on every keystroke in a quantity box; the whole calculation is redone from _purchase and
         // _qty, and _calc is replaced, so Save and F4 always see the latest typed values.
-        _calc = PurchaseRules.ReturnWork(_p, _qty, _roundOff);
+        _calc = PurchaseRules.ReturnWork(_purchase, _qty, _roundOff);
         foreach (var row in _calc.Rows)
             if (_amounts.TryGetValue(row.Id, out var t))
                 t.Text = row.Money is { } m ? MedicineRules.Rupees(m.Total) : (row.Problem ?? "—");
@@ -457,7 +457,7 @@ public sealed class PurchaseReturnView : UserControl
     {
         // _busy blocks a second Save from Enter, F8 or the button while a Post is still waiting,
         // so the same goods cannot be sent twice at once.
-        if (_p is null || _calc is null || _busy) return;
+        if (_purchase is null || _calc is null || _busy) return;
         if (!_calc.Chosen.Any()) { Fail(T("sr.err.pick")); return; }
         var problem = _calc.Problem;
         if (problem is not null) { Fail(problem); return; }
@@ -475,12 +475,12 @@ public sealed class PurchaseReturnView : UserControl
             // A zero total sends no refund line even for cash, UPI, card or bank.
             if (_back != "khata" && _calc.Total > 0)
                 refunds.Add(new JsonObject { ["mode"] = _back, ["amountPaise"] = _calc.Total });
-            var billId = (string?)_p["id"];
+            var billId = (string?)_purchase["id"];
             if (_returnFor != billId) { _returnId = Guid.NewGuid().ToString(); _returnFor = billId; }
 
-            var n = await _api.Post($"/purchase-returns/{_returnId}", new JsonObject
+            var saved = await _api.Post($"/purchase-returns/{_returnId}", new JsonObject
             {
-                ["purchaseId"] = (string?)_p["id"],
+                ["purchaseId"] = (string?)_purchase["id"],
                 ["reason"] = _reason.Text.Trim(), ["lines"] = lines, ["refunds"] = refunds,
                 ["expectedTotalPaise"] = _calc.Total
             }, _returnId);
@@ -490,12 +490,12 @@ public sealed class PurchaseReturnView : UserControl
 
             // Mode and total are copied before Another runs, because Another resets the view and
             // the next open would reset _back to khata.
-            var how = _back; var total = Js.Whole(n!["debitNote"]?["totalPaise"]);
+            var how = _back; var total = Js.Whole(saved!["debitNote"]?["totalPaise"]);
             // _busy is cleared before Another and Today; if either of those throws, the flag is
             // already free for the next Save.
             _busy = false;
             await Another();
-            ListPage.Say(_said, T(how == "khata" ? "pr.savedKhata" : "pr.saved", ("no", (string?)n!["debitNote"]?["returnNo"] ?? ""), ("total", MedicineRules.Rupees(total)), ("how", BackWord(how))));
+            ListPage.Say(_said, T(how == "khata" ? "pr.savedKhata" : "pr.saved", ("no", (string?)saved!["debitNote"]?["returnNo"] ?? ""), ("total", MedicineRules.Rupees(total)), ("how", BackWord(how))));
             await Today();
         }
         catch (Exception e) when (e is ServerError or HttpRequestException or TaskCanceledException)

@@ -124,7 +124,7 @@ public static class PurchaseRules
                 var wrong = ReturnRules.QtyError(typed, (string?)line["unit"] ?? "");
                 // A format error from QtyError is shown before the generic type message.
                 if (milli is null || wrong is not null) error = wrong ?? Items.GridKit.T("qt.type");
-                else if (milli > bought - back) error = Items.GridKit.T("qt.left", ("n", (object)ReturnRules.FromMilli(bought - back)));
+                else if (milli > bought - back) error = Items.GridKit.T("qt.left", ("n", ReturnRules.FromMilli(bought - back)));
                 else take = milli.Value;
             }
             // Money stays null when nothing is taken, which keeps the line out of the refund and
@@ -268,9 +268,7 @@ public static class PurchaseRules
         if (line.Barcode is { } code && found.Where(m => (string?)m["barcode"] == code).ToList() is { Count: 1 } byCode) return byCode[0];
         var want = Words(line.Name);
         var byName = found.Where(m => string.Join(' ', Words((string?)m["label"] ?? "")) == string.Join(' ', want)).ToList();
-        var done = byName.Where(m => string.Join(' ', Words((string?)m["label"] ?? "")) == string.Join(' ', want)).ToList();
-        var hit = done.Count > 0 ? done : byName;
-        return hit.Count == 1 ? hit[0] : null;
+        return byName.Count == 1 ? byName[0] : null;
     }
 
     /// <summary>A sheet line the register has no item for, as a new line. It takes a fresh id as key and variant, is marked new, and carries the sheet's name and barcode.</summary>

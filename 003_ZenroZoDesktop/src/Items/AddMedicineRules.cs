@@ -215,12 +215,12 @@ public static partial class AddMedicineRules
             ["name"] = f.Name.Trim(),
             ["categoryId"] = categoryId,
             ["brand"] = f.Company.Trim(),
-            ["hsnCode"] = Nn(f.Hsn),
+            ["hsnCode"] = TrimmedOrNull(f.Hsn),
             ["gstRateBp"] = f.GstBp,
             ["baseUnit"] = f.Unit,
             ["trackStock"] = true,
-            ["lowStockQty"] = Nn(f.MinStock),
-            ["rack"] = Nn(f.Rack),
+            ["lowStockQty"] = TrimmedOrNull(f.MinStock),
+            ["rack"] = TrimmedOrNull(f.Rack),
             ["details"] = details,
             ["variants"] = new JsonArray
             {
@@ -230,7 +230,7 @@ public static partial class AddMedicineRules
                     ["mrpPaise"] = ToPaise(f.Mrp),
                     ["purchasePricePaise"] = f.Purchase.Trim().Length > 0 ? ToPaise(f.Purchase) : null,
                     ["wholesalePricePaise"] = f.Wholesale.Trim().Length > 0 ? ToPaise(f.Wholesale) : null,
-                    ["barcode"] = Nn(f.Barcode),
+                    ["barcode"] = TrimmedOrNull(f.Barcode),
                 },
             },
         };
@@ -289,7 +289,7 @@ public static partial class AddMedicineRules
     /// and the first variant is overlaid in place; extras ride back via the shared variant shape.</summary>
     public static JsonObject EditBody(MedicineForm f, string categoryId, JsonNode product)
     {
-        var b = (JsonObject)ProductBody(f, categoryId)!;
+        var b = ProductBody(f, categoryId);
         // An edit never re-sends opening stock.
         b.Remove("openingQty");
         b.Remove("openingBatch");
@@ -312,7 +312,7 @@ public static partial class AddMedicineRules
             b["altUnitFactor"] = null;
         }
         b["active"] = f.Active;
-        var variants = (JsonArray?)product["variants"]?.AsArray() ?? new JsonArray();
+        var variants = product["variants"]?.AsArray() ?? new JsonArray();
         var first = (JsonObject)b["variants"]![0]!;
         // With no server variants, the form's variant is sent as is. Otherwise only the first
         // variant takes the form's prices and barcode, and the rest keep their own values.
@@ -348,7 +348,7 @@ public static partial class AddMedicineRules
     /// Returns the trimmed text, or null when it is blank, so empty optional fields are sent as
     /// JSON null.
     /// </summary>
-    internal static string? Nn(string s) => s.Trim().Length > 0 ? s.Trim() : null;
+    internal static string? TrimmedOrNull(string s) => s.Trim().Length > 0 ? s.Trim() : null;
     /// <summary>
     /// Paise are shown with two decimals. For example, 123450 shows as "1234.50", and a missing
     /// value shows as blank.

@@ -625,8 +625,8 @@ public sealed class AdjustmentsView : UserControl
             // the caught kinds and the exception leaves the handler.
             string branch = (string)(await _api.Get(""))["branches"]![0]!["id"]!;
             string? expiry = _expiry.SelectedDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-            var (body, unset) = AdjustRules.Body(branch, (string?)_medicine?["variantId"], Reason, Mode, _qty.Text, _note.Text, _batchNo.Text, expiry);
-            if (body is null) { Say(false, GridKit.T(unset!)); return; }
+            var (body, errorKey) = AdjustRules.Body(branch, (string?)_medicine?["variantId"], Reason, Mode, _qty.Text, _note.Text, _batchNo.Text, expiry);
+            if (body is null) { Say(false, GridKit.T(errorKey!)); return; }
 
             string qty = _qty.Text.Trim();
             // A fresh key on each call, so a second click sends a second change rather than

@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using ZenroZo.Application;
 using ZenroZo.Desktop.Shell;
-using Spr = ZenroZo.Desktop.Items.MedicineRules;
 
 namespace ZenroZo.Desktop.Items;
 
@@ -170,14 +169,14 @@ public sealed class CategoriesView : UserControl
         split.ColumnDefinitions.Add(new ColumnDefinition());
         split.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
         split.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(356) });
-        var head2 = GridKit.Heads(Columns,
+        var heads = GridKit.Heads(Columns,
             new[]
             {
                 "#", GridKit.T("ct.colName"), GridKit.T("ct.colMedicines"), GridKit.T("ct.colSalts"), GridKit.T("ct.colCompanies"),
                 GridKit.T("ct.colInStock"), GridKit.T("ct.colLow"), GridKit.T("ct.colQty"), GridKit.T("ct.colValue"), "",
             },
             [2, 3, 4, 5, 7, 8]);
-        split.Children.Add(GridKit.ListCard(_tabs, head2, _rows, _foot));
+        split.Children.Add(GridKit.ListCard(_tabs, heads, _rows, _foot));
         Grid.SetColumn(_details, 2);
         split.Children.Add(_details);
         Grid.SetRow(split, 4);
@@ -258,17 +257,17 @@ public sealed class CategoriesView : UserControl
     private void RenderStats()
     {
         JsonNode? s = _data?["summary"];
-        string? In(string key) => s?[key] is { } n ? GridKit.Count(Js.Whole(n)) : null;
+        string? CountOf(string key) => s?[key] is { } n ? GridKit.Count(Js.Whole(n)) : null;
         _stats.Content = GridKit.Stats(
         [
-            GridKit.Stat("Icon.FolderTree", GridKit.T("ct.categories"), In("categories"), _show == "all" && _picked != "none",
+            GridKit.Stat("Icon.FolderTree", GridKit.T("ct.categories"), CountOf("categories"), _show == "all" && _picked != "none",
                 async () => { _picked = null; await SetShow("all", true); }),
-            GridKit.Stat("Icon.Pill", GridKit.T("ct.medicines"), In("medicines"), false),
-            GridKit.Stat("Icon.TriangleAlert", GridKit.T("ct.reorder"), In("reorder"), _show == "reorder",
+            GridKit.Stat("Icon.Pill", GridKit.T("ct.medicines"), CountOf("medicines"), false),
+            GridKit.Stat("Icon.TriangleAlert", GridKit.T("ct.reorder"), CountOf("reorder"), _show == "reorder",
                 async () => await SetShow("reorder")),
-            GridKit.Stat("Icon.CircleOff", GridKit.T("ct.empty"), In("empty"), _show == "empty",
+            GridKit.Stat("Icon.CircleOff", GridKit.T("ct.empty"), CountOf("empty"), _show == "empty",
                 async () => await SetShow("empty")),
-            GridKit.Stat("Icon.FolderTree", GridKit.T("ct.noCategory"), In("noCategory"), _picked == "none",
+            GridKit.Stat("Icon.FolderTree", GridKit.T("ct.noCategory"), CountOf("noCategory"), _picked == "none",
                 async () => { _picked = "none"; RenderStats(); RenderRows(); await LoadDetails(); }),
         ]);
     }
@@ -420,7 +419,7 @@ public sealed class CategoriesView : UserControl
             5, 32, cols));
         (Brush tone, FontWeight weight) = GridKit.LowOutTone(r);
         main.Children.Add(GridKit.Cell(GridKit.Words(GridKit.LowOut(r), 13, tone, weight), 6, 32, cols));
-        main.Children.Add(GridKit.Cell(GridKit.Right(GridKit.Words(Spr.Qty((string?)r["qty"]), 13)), 7, 32, cols));
+        main.Children.Add(GridKit.Cell(GridKit.Right(GridKit.Words(MedicineRules.Qty((string?)r["qty"]), 13)), 7, 32, cols));
         main.Children.Add(GridKit.Cell(GridKit.Right(GridKit.Words(GridKit.Value(r), 13)), 8, 32, cols));
         // Only rows whose id parses as a Guid get the actions menu; any other row gets an empty
         // cell, so the column stays aligned.
@@ -525,19 +524,19 @@ public sealed class CategoriesView : UserControl
                     : GridKit.Words(GridKit.T("co.inStockOf", ("n", GridKit.Count(inStock)), ("m", GridKit.Count(totalMeds))), 12.5,
                         inStock == 0 ? GridKit.B("Danger") : GridKit.B("Sales"), FontWeights.SemiBold)),
                 (GridKit.T("ct.colLow"), GridKit.Words(GridKit.LowOut(r!), 12.5, tone, weight)),
-                (GridKit.T("ct.colQty"), GridKit.Words(Spr.Qty((string?)r!["qty"]), 12.5)),
+                (GridKit.T("ct.colQty"), GridKit.Words(MedicineRules.Qty((string?)r!["qty"]), 12.5)),
             };
             // Cost value is shown only when the server sent the key; a key sent with a null value
             // shows a dash, which keeps "not sent" apart from "unknown".
             if (r is JsonObject ro && ro.ContainsKey("valuePaise"))
-                detail.Add((GridKit.T("co.costValue"), GridKit.Words(r["valuePaise"] is { } v ? Spr.Rupees(Js.Whole(v)) : "—", 12.5)));
-            detail.Add((GridKit.T("co.saleValue"), GridKit.Words(Spr.Rupees(GridKit.N(r!["saleValuePaise"])), 12.5)));
+                detail.Add((GridKit.T("co.costValue"), GridKit.Words(r["valuePaise"] is { } v ? MedicineRules.Rupees(Js.Whole(v)) : "—", 12.5)));
+            detail.Add((GridKit.T("co.saleValue"), GridKit.Words(MedicineRules.Rupees(GridKit.N(r!["saleValuePaise"])), 12.5)));
             body.Children.Add(GridKit.Facts(detail, 104));
         }
 
-        var mt = GridKit.Words(GridKit.T("ct.meds"), 12.5, GridKit.B("Ink"), FontWeights.SemiBold);
-        mt.Margin = new Thickness(0, 8, 0, 4);
-        body.Children.Add(mt);
+        var medsTitle = GridKit.Words(GridKit.T("ct.meds"), 12.5, GridKit.B("Ink"), FontWeights.SemiBold);
+        medsTitle.Margin = new Thickness(0, 8, 0, 4);
+        body.Children.Add(medsTitle);
         string today = India.Today(DateTimeOffset.UtcNow);
         body.Children.Add(GridKit.MiniTable([38, 28, 13, 21],
             new[] { GridKit.T("ct.medName"), GridKit.T("ct.medCompany"), GridKit.T("ct.medQty"), GridKit.T("ct.medExpiry") }, [2],

@@ -453,7 +453,7 @@ public sealed class CompaniesView : UserControl
     {
         child.VerticalAlignment = VerticalAlignment.Center;
         var c = new Border { Child = child, Height = height, Padding = new Thickness(pad, 0, pad, 0),
-            BorderBrush = Hex("#d5dfdd"), BorderThickness = new Thickness(0, 0, column == columns - 1 ? 0 : 1, 0) };
+            BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 0, column == columns - 1 ? 0 : 1, 0) };
         Grid.SetColumn(c, column);
         return c;
     }
@@ -482,8 +482,8 @@ public sealed class CompaniesView : UserControl
             // Tells screen readers which tab is the active one, since the look alone marks it.
             AutomationProperties.SetItemStatus(tab, on ? "selected" : "");
             // A copy for the closure, kept apart from the loop's tuple parts.
-            var key0 = key;
-            tab.Click += async (_, _) => await SetShow(key0);
+            var tabKey = key;
+            tab.Click += async (_, _) => await SetShow(tabKey);
             strip.Children.Add(tab);
         }
         _tabs.Content = strip;
@@ -575,7 +575,7 @@ public sealed class CompaniesView : UserControl
             for (var i = 0; i < 8; i++)
                 _rows.Children.Add(new Border
                 {
-                    Padding = new Thickness(10, 9, 10, 9), BorderBrush = Hex("#d5dfdd"), BorderThickness = new Thickness(0, 0, 0, 1),
+                    Padding = new Thickness(10, 9, 10, 9), BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 0, 0, 1),
                     Child = new Border { Height = 13, CornerRadius = new CornerRadius(4), Background = B("Sunken") },
                 });
             return;
@@ -623,11 +623,11 @@ public sealed class CompaniesView : UserControl
             stock == 0 ? FontWeights.SemiBold : FontWeights.Normal)), 4, 32, columns));
         var low = LowOut(r);
         g.Children.Add(Cell(Words(low, 13,
-            N(r["out"]) > 0 ? B("Danger") : N(r["low"]) > 0 ? Hex("#b4530a") : B("Ink2"),
+            N(r["out"]) > 0 ? B("Danger") : N(r["low"]) > 0 ? GridKit.Orange : B("Ink2"),
             N(r["out"]) > 0 ? FontWeights.SemiBold : FontWeights.Normal), 5, 32, columns));
         var expiring = N(r["expiring"]);
         g.Children.Add(Cell(Right(Words(expiring > 0 ? Count(expiring) : "—", 13,
-            expiring > 0 ? Hex("#9a6700") : B("Ink2"),
+            expiring > 0 ? GridKit.Amber : B("Ink2"),
             expiring > 0 ? FontWeights.Medium : FontWeights.Normal)), 6, 32, columns));
         g.Children.Add(Cell(Right(Words(MedicineRules.Qty((string?)r["qty"]), 13)), 7, 32, columns));
         g.Children.Add(Cell(Right(Words(Value(r), 13)), 8, 32, columns));
@@ -639,14 +639,14 @@ public sealed class CompaniesView : UserControl
             24, new Thickness(4, 0, 4, 0), T("md.more") + " " + company, 4);
         more.ToolTip = T("md.more");
         more.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-        var morec = Cell(more, 9, 32, columns);
-        morec.Padding = new Thickness(0);
-        g.Children.Add(morec);
+        var moreCell = Cell(more, 9, 32, columns);
+        moreCell.Padding = new Thickness(0);
+        g.Children.Add(moreCell);
 
         var selected = company == _picked;
         var row = new Border
         {
-            Child = g, BorderBrush = Hex("#d5dfdd"), BorderThickness = new Thickness(0, 0, 0, 1),
+            Child = g, BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 0, 0, 1),
             Background = selected ? B("MedSoft") : System.Windows.Media.Brushes.Transparent,
             Cursor = System.Windows.Input.Cursors.Hand,
         };
@@ -767,15 +767,15 @@ public sealed class CompaniesView : UserControl
             t.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             t.Margin = new Thickness(0, 8, 0, 0);
             none.Children.Add(t);
-            var nonec = Card(none, new Thickness(14));
-            nonec.VerticalAlignment = VerticalAlignment.Top;
-            _details.Content = nonec;
+            var noneCard = Card(none, new Thickness(14));
+            noneCard.VerticalAlignment = VerticalAlignment.Top;
+            _details.Content = noneCard;
             return;
         }
 
         var company = (string?)r["company"] ?? "";
         var stockIn = N(r["inStock"]);
-        var meds0 = N(r["medicines"]);
+        var medicineCount = N(r["medicines"]);
         var expiring = N(r["expiring"]);
         var all = meds?.Select(n => n!).ToList();
 
@@ -803,7 +803,7 @@ public sealed class CompaniesView : UserControl
             Children =
             {
             firm,
-            Words(T("co.counts", ("n", Count(meds0)), ("s", Count(N(r["salts"])))), 12, B("Ink2")),
+            Words(T("co.counts", ("n", Count(medicineCount)), ("s", Count(N(r["salts"])))), 12, B("Ink2")),
             },
         });
         body.Children.Add(new Border { Background = Hex("#99cde8e6"), CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 8, 10, 8), Child = head });
@@ -814,13 +814,13 @@ public sealed class CompaniesView : UserControl
         var low = LowOut(r);
         var rowsOf = new List<(string, TextBlock)>
         {
-            (T("co.colInStock"), Words(T("co.inStockOf", ("n", Count(stockIn)), ("m", Count(meds0))),
+            (T("co.colInStock"), Words(T("co.inStockOf", ("n", Count(stockIn)), ("m", Count(medicineCount))),
                 12.5, stockIn == 0 ? B("Danger") : B("Sales"), FontWeights.SemiBold)),
             (T("co.colLow"), Words(low, 12.5,
-                N(r["out"]) > 0 ? B("Danger") : N(r["low"]) > 0 ? Hex("#b4530a") : B("Ink"),
+                N(r["out"]) > 0 ? B("Danger") : N(r["low"]) > 0 ? GridKit.Orange : B("Ink"),
                 N(r["out"]) > 0 ? FontWeights.SemiBold : FontWeights.Normal)),
             (T("co.colExpiring"), Words(expiring == 0 ? "—" : expiring == 1 ? T("co.batch1") : T("co.batches", ("n", Count(expiring))),
-                12.5, expiring > 0 ? Hex("#9a6700") : B("Ink"),
+                12.5, expiring > 0 ? GridKit.Amber : B("Ink"),
                 expiring > 0 ? FontWeights.Medium : FontWeights.Normal)),
             (T("co.colQty"), Words(MedicineRules.Qty((string?)r["qty"]), 12.5)),
         };
@@ -883,7 +883,7 @@ public sealed class CompaniesView : UserControl
             nameText.ToolTip = form is not null ? name + " · " + form : name;
             var salt = Words((string?)m["salt"] ?? "—", 12, B("Ink2")); salt.ToolTip = (string?)m["salt"];
             var qty = Right(Words(MedicineRules.Qty((string?)m["qty"]), 12,
-                status == "out" ? B("Danger") : status == "low" ? Hex("#b4530a") : B("Ink"),
+                status == "out" ? B("Danger") : status == "low" ? GridKit.Orange : B("Ink"),
                 status == "out" ? FontWeights.SemiBold : FontWeights.Normal));
             TextBlock expiry;
             // Medicines with no first-batch expiry show a dash and no tone.
@@ -892,7 +892,7 @@ public sealed class CompaniesView : UserControl
                 expiry = MedicineRules.ExpiryTone((string)exp!, today) switch
                 {
                     MedicineRules.Tone.Expired => Words(MedicineRules.ExpiryMonth((string)exp!), 12, Hex("#ba1a1a"), FontWeights.Medium),
-                    MedicineRules.Tone.Near => Words(MedicineRules.ExpiryMonth((string)exp!), 12, Hex("#9a6700"), FontWeights.Medium),
+                    MedicineRules.Tone.Near => Words(MedicineRules.ExpiryMonth((string)exp!), 12, GridKit.Amber, FontWeights.Medium),
                     _ => Words(MedicineRules.ExpiryMonth((string)exp!), 12),
                 };
             }
@@ -901,7 +901,7 @@ public sealed class CompaniesView : UserControl
             FrameworkElement[] cells = [nameText, salt, qty, expiry];
             for (var i = 0; i < cells.Length; i++)
                 row.Children.Add(Cell(cells[i], i, 26, cells.Length, 6));
-            list.Children.Add(new Border { Child = row, BorderBrush = Hex("#d5dfdd"), BorderThickness = new Thickness(0, 1, 0, 0) });
+            list.Children.Add(new Border { Child = row, BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 1, 0, 0) });
         }
 
         body.Children.Add(new Border

@@ -716,7 +716,7 @@ public static class GridKit
     /// <summary>The counting band: a picture and the given content beside it.</summary>
     public static Border Banner(string art, FrameworkElement who)
     {
-        var band = new Border
+        return new Border
         {
             Child = new DockPanel
             {
@@ -726,7 +726,6 @@ public static class GridKit
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(10, 8, 10, 8),
         };
-        return band;
     }
 
     public static Border Nothing(string art, string text)

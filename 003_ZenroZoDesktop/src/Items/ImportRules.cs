@@ -25,7 +25,7 @@ namespace ZenroZo.Desktop.Items
         ];
 
         /// <summary>
-        /// Header synonyms -> canonical key (CBP's 10, widened for Tally/GoFrugal/Marg/RetailEasy).
+        /// Header synonyms -> canonical key (the common headers, widened for Tally/GoFrugal/Marg/RetailEasy).
         /// Matching is exact and case/space-insensitive: substring matching would read "MFG Company" as
         /// the date column "mfg", or "Stock Value" as "stock".
         /// </summary>
@@ -45,7 +45,7 @@ namespace ZenroZo.Desktop.Items
             ["batch"] = "batch_no", ["batch no"] = "batch_no", ["batch number"] = "batch_no",
             ["expiry"] = "expiry", ["exp"] = "expiry", ["expiry date"] = "expiry", ["exp date"] = "expiry",
             ["mfg"] = "mfg", ["mfg date"] = "mfg", ["manufacturing date"] = "mfg",
-            // Indian software vocabularies (RetailEasy, Marg, Tally, GoFrugal) that sit outside CBP's ten.
+            // Indian software vocabularies (RetailEasy, Marg, Tally, GoFrugal) that sit outside the common headers.
             ["s rate"] = "sale_price", ["sales rate"] = "sale_price", ["retail price"] = "sale_price",
             ["p rate"] = "purchase_price", ["pur rate"] = "purchase_price", ["pur price"] = "purchase_price", ["cost"] = "purchase_price",
             ["mfg by"] = "brand", ["company name"] = "brand", ["mfr name"] = "brand", ["manufacturer name"] = "brand", ["marketed by"] = "brand",
@@ -61,16 +61,16 @@ namespace ZenroZo.Desktop.Items
 
         static Dictionary<string, string> Build()
         {
-            var seen = new Dictionary<string, string>();
+            var lookup = new Dictionary<string, string>();
             foreach (var (key, label, _) in Columns)
             {
-                seen[Norm(label)] = key;
-                seen[Norm(key)] = key;
+                lookup[Norm(label)] = key;
+                lookup[Norm(key)] = key;
             }
             // Aliases are written after the labels and keys, so an alias wins whenever both
             // normalise to the same text.
-            foreach (var (alias, key) in Aliases) seen[Norm(alias)] = key;
-            return seen;
+            foreach (var (alias, key) in Aliases) lookup[Norm(alias)] = key;
+            return lookup;
         }
 
         /// <summary>Bracketed side remarks ("(40 mg)"): composition noise in the product name.</summary>
@@ -291,10 +291,10 @@ namespace ZenroZo.Desktop.Items
             // Worksheet parts are compared by ordinal name and the lowest one is read.
             var sheet = zip.Entries.Select((e) => e.FullName).Where((n) => n.StartsWith("xl/worksheets/sheet", StringComparison.Ordinal))
                 .Order(StringComparer.Ordinal).FirstOrDefault();
-            var findRows = (sheet != null ? Xml(zip, sheet) : null)?.Root?.Element(Main + "sheetData")?.Elements(Main + "row")
+            var rowElements = (sheet != null ? Xml(zip, sheet) : null)?.Root?.Element(Main + "sheetData")?.Elements(Main + "row")
                 ?? System.Array.Empty<System.Xml.Linq.XElement>();
             var rows = new List<List<string>>();
-            foreach (var r in findRows)
+            foreach (var r in rowElements)
             {
                 // Row numbers are 1-based. Skipped rows are padded with empty lists, so list index
                 // plus one stays equal to the sheet row that ReadSheet reports.

@@ -215,10 +215,10 @@ public sealed class ImportView : UserControl
         // _sheet must be set here. Check assigns it before any request, and BringIn only runs once
         // a report exists.
         var rows = new JsonArray();
-        foreach (var sheet in _sheet!.Rows)
+        foreach (var cells in _sheet!.Rows)
         {
             var row = new JsonObject();
-            foreach (var (key, value) in sheet)
+            foreach (var (key, value) in cells)
             {
                 // Every cell goes as it stands, so the server sees the same rows on validate and
                 // on commit.

@@ -310,7 +310,7 @@ public sealed class LabelsView : UserControl
         // A failed or empty fetch leaves an empty list, never null, so the row offers only the
         // no-batch choice.
         pick.Batches = body?["batches"]?.AsArray()
-            .Select(n => (JsonNode)n!).ToList() ?? [];
+            .Select(n => n!).ToList() ?? [];
         // The first batch returned is chosen by default; -1 means no batch, which keeps batch
         // number and expiry off the label.
         pick.Batch = pick.Batches.Count > 0 ? 0 : -1;

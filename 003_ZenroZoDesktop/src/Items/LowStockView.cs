@@ -189,9 +189,9 @@ public sealed class LowStockView : UserControl
         var s = _data?["summary"];
         var cards = new List<FrameworkElement>
         {
-            Stat("Icon.Layers", T("ls.total"), Count2("total"), "all"),
-            Stat("Icon.TriangleAlert", T("ls.low"), Count2("low"), "low"),
-            Stat("Icon.PackageX", T("ls.out"), Count2("out"), "out"),
+            Stat("Icon.Layers", T("ls.total"), CountOf("total"), "all"),
+            Stat("Icon.TriangleAlert", T("ls.low"), CountOf("low"), "low"),
+            Stat("Icon.PackageX", T("ls.out"), CountOf("out"), "out"),
         };
         // The value card shows as a skeleton before the first answer, then stays only if the
         // server sent an order value.
@@ -208,7 +208,7 @@ public sealed class LowStockView : UserControl
         }
         _stats.Content = grid;
 
-        string? Count2(string key) => s?[key] is { } c ? Count(Js.Whole(c)) : null;
+        string? CountOf(string key) => s?[key] is { } c ? Count(Js.Whole(c)) : null;
     }
 
     // An active card gets a border; a count not yet loaded waits as a skeleton.
@@ -228,9 +228,8 @@ public sealed class LowStockView : UserControl
         face.Children.Add(Words(title, 12.5, Hex("#e6ffffff"), FontWeights.Medium));
         if (show is null)
         {
-            var plain = new Border { Child = face, Background = B("MedStrong"), CornerRadius = new CornerRadius(10),
+            return new Border { Child = face, Background = B("MedStrong"), CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(12, 0, 12, 0), Height = 32 };
-            return plain;
         }
         var active = _show == show;
         // The status key doubles as the click target; a null key means the card is read-only and
@@ -389,7 +388,7 @@ public sealed class LowStockView : UserControl
     {
         child.VerticalAlignment = VerticalAlignment.Center;
         var cell = new Border { Child = child, Height = height, Padding = new Thickness(8, 0, 8, 0),
-            BorderBrush = Hex("#d5dfdd"),
+            BorderBrush = GridKit.GridLine,
             BorderThickness = new Thickness(0, 0, column == Columns.Length - 1 ? 0 : 1, 0) };
         Grid.SetColumn(cell, column);
         return cell;
@@ -527,7 +526,7 @@ public sealed class LowStockView : UserControl
         {
             for (var i = 0; i < 8; i++)
                 _rows.Children.Add(new Border { Padding = new Thickness(10, 9, 10, 9),
-                    BorderBrush = Hex("#d5dfdd"),
+                    BorderBrush = GridKit.GridLine,
                     BorderThickness = new Thickness(0, 0, 0, 1),
                     Child = new Border { Height = 13, CornerRadius = new CornerRadius(4),
                     Background = B("Sunken") } });
@@ -559,7 +558,7 @@ public sealed class LowStockView : UserControl
         row.Children.Add(Cell(name, 1, 32));
         row.Children.Add(Cell(Words((string?)b["brand"] ?? "—"), 2, 32));
         // Out-of-stock quantities show in the danger colour; low ones in amber.
-        var qty = Words(Qty(b["qty"]), 13, bad ? B("Danger") : Hex("#b4530a"), FontWeights.SemiBold);
+        var qty = Words(Qty(b["qty"]), 13, bad ? B("Danger") : GridKit.Orange, FontWeights.SemiBold);
         row.Children.Add(Cell(Right(qty), 3, 32));
         row.Children.Add(Cell(Right(Words(b["lowStockQty"] is null ? "—" : Qty(b["lowStockQty"]), 13, B("Ink2"))), 4, 32));
         row.Children.Add(Cell(Right(Words(Qty(b["sold30"]))), 5, 32));
@@ -580,7 +579,7 @@ public sealed class LowStockView : UserControl
         row.Children.Add(actions);
 
         var picked = id == _picked;
-        var face = new Border { Child = row, BorderBrush = Hex("#d5dfdd"),
+        var face = new Border { Child = row, BorderBrush = GridKit.GridLine,
             BorderThickness = new Thickness(0, 0, 0, 1), Background = picked ? B("MedSoft") : System.Windows.Media.Brushes.Transparent,
             Cursor = Cursors.Hand };
         // Hover shading skips the picked row so its selected background stays.
@@ -671,17 +670,17 @@ public sealed class LowStockView : UserControl
         var tone = bad ? "#b42318" : "#b4530a";
         var panel = new DockPanel();
 
-        var senior = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
-        senior.Children.Add(Docked(Pic("lowstock", 16), Dock.Left, new Thickness(0, 0, 7, 0)));
+        var titleRow = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
+        titleRow.Children.Add(Docked(Pic("lowstock", 16), Dock.Left, new Thickness(0, 0, 7, 0)));
         var customFields = b["custom"] as JsonObject;
         // Every custom field is passed on as text, with null values as empty strings.
         if (MedicineRules.NeedsRx(customFields?.ToDictionary(p => p.Key, p => p.Value?.ToString() ?? "")))
         {
-            senior.Children.Add(Docked(new Border { Background = Hex("#ffdad6"), CornerRadius = new CornerRadius(4),
+            titleRow.Children.Add(Docked(new Border { Background = Hex("#ffdad6"), CornerRadius = new CornerRadius(4),
                 Padding = new Thickness(6, 0, 6, 1), Child = Words("Rx", 12, B("Danger"), FontWeights.Bold) }, Dock.Right));
         }
-        senior.Children.Add(Words(T("ls.details"), 14, B("Ink"), FontWeights.SemiBold));
-        panel.Children.Add(Docked(senior, Dock.Top));
+        titleRow.Children.Add(Words(T("ls.details"), 14, B("Ink"), FontWeights.SemiBold));
+        panel.Children.Add(Docked(titleRow, Dock.Top));
 
         // The actions work on the selected line, each shown only to those
         // allowed it.
@@ -723,10 +722,10 @@ public sealed class LowStockView : UserControl
         var drugName = Words((string?)b["label"] ?? "", 14, B("Ink"), FontWeights.SemiBold);
         drugName.ToolTip = (string?)b["label"];
         who.Children.Add(drugName);
-        var troubled = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        troubled.Children.Add(Words(((string?)customFields?["form"] ?? MedicineRules.UnitName((string?)b["unit"] ?? "")) + " · ", 12, B("Ink2")));
-        troubled.Children.Add(Words(T(bad ? "ls.tabOut" : "ls.tabLow"), 12, Hex(tone), FontWeights.Medium));
-        who.Children.Add(troubled);
+        var formAndState = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        formAndState.Children.Add(Words(((string?)customFields?["form"] ?? MedicineRules.UnitName((string?)b["unit"] ?? "")) + " · ", 12, B("Ink2")));
+        formAndState.Children.Add(Words(T(bad ? "ls.tabOut" : "ls.tabLow"), 12, Hex(tone), FontWeights.Medium));
+        who.Children.Add(formAndState);
         head.Children.Add(who);
         summary.Children.Add(head);
 

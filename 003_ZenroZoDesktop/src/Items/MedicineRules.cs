@@ -43,12 +43,12 @@ public static class MedicineRules
             return Enumerable.Range(1, Math.Max(1, pages)).ToList();
         // The window excludes the first and last page because edges and end always add them, and
         // Distinct would drop the duplicates anyway.
-        var tail = new[] { current - 1, current, current + 1 }.Where(n => n > 1 && n < pages);
+        var window = new[] { current - 1, current, current + 1 }.Where(n => n > 1 && n < pages);
         var edges = current <= 4 ? new[] { 1, 2, 3, 4, 5 } : new[] { 1 };
         // Near the end the last five pages are kept, mirroring the first five at the start, so a
         // window never sits beside a lone edge page. For example, current 20 of 20 keeps 16 to 20.
         var end = current >= pages - 3 ? new[] { pages - 4, pages - 3, pages - 2, pages - 1, pages } : new[] { pages };
-        var keep = edges.Concat(tail).Concat(end).Distinct().Order().ToList();
+        var keep = edges.Concat(window).Concat(end).Distinct().Order().ToList();
         var pagesOut = new List<int>();
         for (var i = 0; i < keep.Count; i++)
         {

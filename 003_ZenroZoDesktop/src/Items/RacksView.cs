@@ -376,7 +376,7 @@ public sealed class RacksView : UserControl
         // list.
         var count = Columns.Length;
         var picked = rack == _picked;
-        var out1 = GridKit.N(r["inStock"]);
+        var inStock = GridKit.N(r["inStock"]);
         var expiring = GridKit.N(r["expiring"]);
 
         var row = GridKit.RowGrid(Columns);
@@ -390,10 +390,10 @@ public sealed class RacksView : UserControl
             GridKit.Right(GridKit.Words(GridKit.Count(GridKit.N(r["medicines"])), 13)), 2, 32, count, 7));
         row.Children.Add(GridKit.Cell(
             GridKit.Right(GridKit.Words(
-                GridKit.T("co.inStockOf", ("n", GridKit.Count(out1)),
+                GridKit.T("co.inStockOf", ("n", GridKit.Count(inStock)),
                     ("m", GridKit.Count(GridKit.N(r["medicines"])))), 13,
-                out1 == 0 ? GridKit.B("Danger") : GridKit.B("Ink"),
-                out1 == 0 ? FontWeights.SemiBold : FontWeights.Normal)), 3, 32, count, 7));
+                inStock == 0 ? GridKit.B("Danger") : GridKit.B("Ink"),
+                inStock == 0 ? FontWeights.SemiBold : FontWeights.Normal)), 3, 32, count, 7));
         var (tone, weight) = GridKit.LowOutTone(r);
         row.Children.Add(GridKit.Cell(
             GridKit.Words(GridKit.LowOut(r), 13, tone, weight), 4, 32, count, 7));
@@ -688,7 +688,7 @@ public sealed class RacksView : UserControl
         note.Margin = new Thickness(0, 4, 0, 0);
         stack.Children.Add(note);
 
-        var box = new Border
+        return new Border
         {
             Child = stack,
             BorderBrush = GridKit.B("Line"),
@@ -697,6 +697,5 @@ public sealed class RacksView : UserControl
             Padding = new Thickness(8),
             Margin = new Thickness(0, 8, 0, 0),
         };
-        return box;
     }
 }

@@ -376,7 +376,7 @@ public sealed class SaltsView : UserControl
     {
         child.VerticalAlignment = VerticalAlignment.Center;
         // The last column has no right divider, so the row ends at the card border.
-        var border = new Border { Child = child, Height = height, Padding = new Thickness(pad, 0, pad, 0), BorderBrush = Hex("#d5dfdd"), BorderThickness = new Thickness(0, 0, column == columns - 1 ? 0 : 1, 0) };
+        var border = new Border { Child = child, Height = height, Padding = new Thickness(pad, 0, pad, 0), BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 0, column == columns - 1 ? 0 : 1, 0) };
         Grid.SetColumn(border, column);
         return border;
     }
@@ -406,8 +406,8 @@ public sealed class SaltsView : UserControl
             AutomationProperties.SetName(tab, T(label));
             // Screen readers get the pressed tab as "selected".
             AutomationProperties.SetItemStatus(tab, on ? "selected" : "");
-            var key2 = key;
-            tab.Click += async (_, _) => await SetShow(key2);
+            var tabKey = key;
+            tab.Click += async (_, _) => await SetShow(tabKey);
             row.Children.Add(tab);
         }
         _tabs.Content = row;
@@ -489,7 +489,7 @@ public sealed class SaltsView : UserControl
         if (!_loaded)
         {
             for (var i = 0; i < 8; i++)
-                _rows.Children.Add(new Border { Padding = new Thickness(10, 9, 10, 9), BorderBrush = Hex("#d5dfdd"), BorderThickness = new Thickness(0, 0, 0, 1),
+                _rows.Children.Add(new Border { Padding = new Thickness(10, 9, 10, 9), BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 0, 0, 1),
                     Child = new Border { Height = 13, CornerRadius = new CornerRadius(4), Background = B("Sunken") } });
             return;
         }
@@ -549,7 +549,7 @@ public sealed class SaltsView : UserControl
         grid.Children.Add(menuCell);
 
         var selected = salt == _picked;
-        var face = new Border { Child = grid, BorderBrush = Hex("#d5dfdd"), BorderThickness = new Thickness(0, 0, 0, 1),
+        var face = new Border { Child = grid, BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 0, 0, 1),
             Background = selected ? B("MedSoft") : Brushes.Transparent, Cursor = Cursors.Hand };
         // Hover tinting never touches the selected row, so its highlight stays while the pointer
         // passes over it.
@@ -756,26 +756,26 @@ public sealed class SaltsView : UserControl
             // Stock is coloured by status: "out" in the danger tone, "low" in amber, anything else
             // in plain ink.
             var stockText = Right(Words(MedicineRules.Qty((string)line["qty"]), 12, lineOut ? B("Danger")
-                : status == "low" ? Hex("#b4530a") : B("Ink"), lineOut ? FontWeights.SemiBold : FontWeights.Normal));
+                : status == "low" ? GridKit.Orange : B("Ink"), lineOut ? FontWeights.SemiBold : FontWeights.Normal));
             var priceText = Right(Words(MedicineRules.Rupees(Paise(line["salePricePaise"])), 12, cheap ? B("Sales") : B("Ink"), cheap ? FontWeights.SemiBold : FontWeights.Normal));
             if (cheap) priceText.ToolTip = T("sc.cheapTag");
             FrameworkElement[] texts = { nameText, Words((string)line["brand"] ?? "—", 12), stockText, priceText };
             for (var i = 0; i < texts.Length; i++) lgrid.Children.Add(Cell(texts[i], i, 26, texts.Length, 6));
-            table.Children.Add(new Border { Child = lgrid, BorderBrush = Hex("#d5dfdd"), BorderThickness = new Thickness(0, 1, 0, 0), Background = cheap ? Hex("#99e3f3ea") : Brushes.Transparent });
+            table.Children.Add(new Border { Child = lgrid, BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 1, 0, 0), Background = cheap ? Hex("#99e3f3ea") : Brushes.Transparent });
         }
         panel.Children.Add(new Border { Child = table, BorderBrush = B("Line"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), ClipToBounds = true });
 
         // The advice box: out of stock in the danger tone, otherwise in the sales tone.
-        (string back, string trim) advice =
+        (string ink, string fill) advice =
             !stocked ? ("#b42318", "#fde8e6")
             : ("#18794e", "#e3f3ea");
         // The lightbulb names this as advice.
         var note = new DockPanel();
-        note.Children.Add(Docked(new Ui.Icon { Data = (Geometry)FindResource("Icon.Lightbulb"), Size = 13, Foreground = Hex(advice.back), VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 2, 6, 0) }, Dock.Left));
+        note.Children.Add(Docked(new Ui.Icon { Data = (Geometry)FindResource("Icon.Lightbulb"), Size = 13, Foreground = Hex(advice.ink), VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 2, 6, 0) }, Dock.Left));
         // The advice key depends on stock first. When the salt is stocked, a single medicine gets
         // its own text, since there is nothing to compare it with.
-        note.Children.Add(new TextBlock { Text = T(!stocked ? "sc.adviceOut" : medicines == 1 ? "sc.one" : "sc.adviceIn"), FontSize = 12, Foreground = Hex(advice.back), TextWrapping = TextWrapping.Wrap });
-        panel.Children.Add(new Border { Background = Hex(advice.trim), CornerRadius = new CornerRadius(8), Padding = new Thickness(8, 6, 8, 6), Margin = new Thickness(0, 8, 0, 0), Child = note });
+        note.Children.Add(new TextBlock { Text = T(!stocked ? "sc.adviceOut" : medicines == 1 ? "sc.one" : "sc.adviceIn"), FontSize = 12, Foreground = Hex(advice.ink), TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new Border { Background = Hex(advice.fill), CornerRadius = new CornerRadius(8), Padding = new Thickness(8, 6, 8, 6), Margin = new Thickness(0, 8, 0, 0), Child = note });
 
         column.Children.Add(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Focusable = false, Content = panel });
         // The panel sizes to its own content, but never taller than its column, so it never

@@ -480,10 +480,8 @@ public sealed class HomeView : UserControl
         // figures for the one now shown. Both answers are dropped together, so the sale and the
         // figure it is compared with always belong to one period.
         if (asked != _period) return; // the picker was changed while this was on its way back
-        var s = now.Result?["summary"];
-        var b = before.Result?["summary"];
-        _sale = s;
-        _salePrev = b;
+        _sale = now.Result?["summary"];
+        _salePrev = before.Result?["summary"];
         RenderCards();
     }
 
@@ -498,10 +496,8 @@ public sealed class HomeView : UserControl
         await Task.WhenAll(now, before);
         // An answer for a period that has since been changed is dropped here as well.
         if (asked != _period) return;
-        var s = now.Result?["summary"];
-        var b = before.Result?["summary"];
-        _buy = s;
-        _buyPrev = b;
+        _buy = now.Result?["summary"];
+        _buyPrev = before.Result?["summary"];
         RenderCards();
     }
 
@@ -716,21 +712,21 @@ public sealed class HomeView : UserControl
         {
             var sum = _stockSum;
             // the customer count where known, then how many items are low or out
-            string? err = null;
+            string? note = null;
             if (sum != null)
             {
                 var low = T("home.lowOnStock", ("n", Js.Whole(sum["low"]) + Js.Whole(sum["out"])));
                 var customers = _customers?["summary"]?["parties"];
                 // The customer count leads only once that answer is in; until then the note
                 // carries only the low count.
-                err = customers != null
+                note = customers != null
                     ? $"{T("home.customersN", ("n", Count(Js.Whole(customers))))} · {low}"
                     : low;
             }
             // Items out of stock are taken from the item count, so this card shows only what can
             // be sold now.
             row.Add(Card("stock", T("home.itemsInStock"), sum == null ? null : Count(Js.Whole(sum["items"]) - Js.Whole(sum["out"])),
-                null, null, true, err, "/batches"));
+                null, null, true, note, "/batches"));
         }
         var grid = new Grid();
         for (int i = 0; i < row.Count; i++)
@@ -991,13 +987,13 @@ public sealed class HomeView : UserControl
         {
             // Days still to come have no figure this week, so the tip shows the same weekday of
             // the week before.
-            var (ToDate, Bills) = i <= dow ? thisWeek[i] : lastWeek[i];
+            var (net, bills) = i <= dow ? thisWeek[i] : lastWeek[i];
             // « Today » instead of the day's name for today
             var when = i == dow ? T("home.pToday") : DayName(days[i]);
             // the rupee writes the whole crores out — ₹2,03,65,765 in both languages
             var say = new TextBlock { Foreground = Brushes.White, FontSize = 12 };
-            say.Inlines.Add(new Run(when + " " + Rupees(ToDate)) { FontWeight = FontWeights.SemiBold });
-            say.Inlines.Add(new Run("  " + BillCount(Bills)) { Foreground = White(0.7), FontSize = 11 });
+            say.Inlines.Add(new Run(when + " " + Rupees(net)) { FontWeight = FontWeights.SemiBold });
+            say.Inlines.Add(new Run("  " + BillCount(bills)) { Foreground = White(0.7), FontSize = 11 });
             tip.Child = say;
             // The tip has to be measured before its DesiredSize can place it, since it is set down
             // before any layout pass.
@@ -1007,7 +1003,7 @@ public sealed class HomeView : UserControl
             // don't push it past either edge. The Max(0, ...) keeps a tip wider than the plot at
             // the left edge.
             Canvas.SetLeft(tip, Math.Clamp(bx - tip.DesiredSize.Width / 2, 0, Math.Max(0, w - tip.DesiredSize.Width)));
-            Canvas.SetTop(tip, Math.Max(0, Y(ToDate) - tip.DesiredSize.Height - 10));
+            Canvas.SetTop(tip, Math.Max(0, Y(net) - tip.DesiredSize.Height - 10));
         }
         // today is shown before the pointer comes near the chart
         Show(dow);
@@ -1253,22 +1249,22 @@ public sealed class HomeView : UserControl
 
     private static ControlTemplate BareToggle()
     {
-        var sidelines = new FrameworkElementFactory(typeof(ContentPresenter));
+        var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
         // The toggle shows only its content, with no chrome of its own; the pencil's face draws
         // its hover state itself.
-        return new ControlTemplate(typeof(ToggleButton)) { VisualTree = sidelines };
+        return new ControlTemplate(typeof(ToggleButton)) { VisualTree = presenter };
     }
 
     // A filled rounded slab under its own words, with no border.
     private static ControlTemplate PillTemplate(Brush background, double radius, Thickness padding)
     {
-        var sidelines = new FrameworkElementFactory(typeof(Border));
-        sidelines.SetValue(Border.BackgroundProperty, background);
-        sidelines.SetValue(Border.CornerRadiusProperty, new CornerRadius(radius));
-        sidelines.SetValue(Border.PaddingProperty, padding);
-        sidelines.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+        var slab = new FrameworkElementFactory(typeof(Border));
+        slab.SetValue(Border.BackgroundProperty, background);
+        slab.SetValue(Border.CornerRadiusProperty, new CornerRadius(radius));
+        slab.SetValue(Border.PaddingProperty, padding);
+        slab.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
         // The template is made for ButtonBase, so one template fits any button.
-        return new ControlTemplate(typeof(ButtonBase)) { VisualTree = sidelines };
+        return new ControlTemplate(typeof(ButtonBase)) { VisualTree = slab };
     }
 
     // -- recent bills / low stock — a line per item ──
@@ -1328,7 +1324,7 @@ public sealed class HomeView : UserControl
     // One recent bill as a row that opens it.
     private Button BillRow(JsonNode b)
     {
-        var void_ = (string?)b["status"] == "cancelled";
+        var cancelled = (string?)b["status"] == "cancelled";
         var balance = Js.Whole(b["balancePaise"]);
         var grid = BillGrid();
 
@@ -1343,18 +1339,18 @@ public sealed class HomeView : UserControl
         grid.Children.Add(At(say(When((string?)b["createdAt"]!), 12, Ink(0.7), FontWeights.Normal), 2));
         // A cancelled bill shows as cancelled whatever is still owed on it. Otherwise any balance
         // above zero is udhaar, and anything else is paid.
-        grid.Children.Add(At(void_ ? Chip(T("home.cancelled"), Danger) : balance > 0 ? Chip(T("home.udhaar"), Khata) : Chip(T("home.paid"), Up), 3));
-        var amount = say(Rupees(Js.Whole(b["totalPaise"])), 12.5, void_ ? Ink(0.45) : Ink(1), FontWeights.SemiBold);
+        grid.Children.Add(At(cancelled ? Chip(T("home.cancelled"), Danger) : balance > 0 ? Chip(T("home.udhaar"), Khata) : Chip(T("home.paid"), Up), 3));
+        var amount = say(Rupees(Js.Whole(b["totalPaise"])), 12.5, cancelled ? Ink(0.45) : Ink(1), FontWeights.SemiBold);
         amount.TextAlignment = TextAlignment.Right;
         amount.Margin = new Thickness(0); // the last column needs no gap after it
-        if (void_) amount.TextDecorations = TextDecorations.Strikethrough;
+        if (cancelled) amount.TextDecorations = TextDecorations.Strikethrough;
         grid.Children.Add(At(amount, 4));
 
         var id = (string)b["id"]!;
         // the row opens the bill itself
         var row = Hot(grid, () => _shell.Open("/bills/invoice", new Bills.InvoiceView(_shell, id, null)), 8, new(10, 6, 10, 6));
         // Only a bill with money still owed, and not cancelled, gets the due tooltip.
-        if (balance > 0 && !void_) ToolTipService.SetToolTip(row, T("home.due", ("amount", Rupees(balance)))); // "due amount"
+        if (balance > 0 && !cancelled) ToolTipService.SetToolTip(row, T("home.due", ("amount", Rupees(balance)))); // "due amount"
         return row;
     }
 
@@ -1421,12 +1417,12 @@ public sealed class HomeView : UserControl
         if (detail.Length > 0) text.Children.Add(new TextBlock { Text = detail, FontSize = 11, Foreground = Ink(0.6), TextTrimming = TextTrimming.CharacterEllipsis });
 
         // out of stock, or how much is left
-        bool out_ = (string?)item["status"] == "out";
+        bool soldOut = (string?)item["status"] == "out";
         // A quantity that is missing or can't be read shows as 0. Trailing zeros are dropped:
         // 2.500 shows as 2.5.
-        string left = decimal.TryParse(item["qty"]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var qtyA) ? qtyA.ToString("0.###", CultureInfo.InvariantCulture) : "0";
+        string left = decimal.TryParse(item["qty"]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var qty) ? qty.ToString("0.###", CultureInfo.InvariantCulture) : "0";
         var stock = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right };
-        var stockBadge = out_ ? Chip(T("home.outStock"), Danger) : Chip(T("home.left", ("n", left)), Khata);
+        var stockBadge = soldOut ? Chip(T("home.outStock"), Danger) : Chip(T("home.left", ("n", left)), Khata);
         stockBadge.HorizontalAlignment = HorizontalAlignment.Right;
         stock.Children.Add(stockBadge);
         // an underlined "order more" link under the badge, for those who may buy stock
@@ -1440,9 +1436,8 @@ public sealed class HomeView : UserControl
         }
 
         var inner = new DockPanel { Children = { Docked(avatar, Dock.Left), Docked(stock, Dock.Right, new Thickness(10, 0, 0, 0)), text } };
-        var flat = new Border { Child = inner, Padding = new Thickness(6, 7, 6, 7),
+        return new Border { Child = inner, Padding = new Thickness(6, 7, 6, 7),
             BorderBrush = Ink(0.1), BorderThickness = new Thickness(0, first ? 0 : 1, 0, 0) };
-        return flat;
     }
 
     // The page is as tall as the viewport less the margins, but never shorter than the least height.

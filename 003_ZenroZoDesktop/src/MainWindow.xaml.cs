@@ -383,13 +383,13 @@ public partial class MainWindow : Window
             Height = 140,
             Margin = new Thickness(0, 0, 0, 16),
         });
-        var list = GridKit.Words(GridKit.T("login.noServerTitle"), 20, GridKit.B("Ink"), System.Windows.FontWeights.SemiBold);
-        list.TextWrapping = TextWrapping.Wrap;
-        panel.Children.Add(list);
-        var short_ = GridKit.Words(GridKit.T("login.noServer"), 14, GridKit.B("Ink2"));
-        short_.TextWrapping = TextWrapping.Wrap;
-        short_.Margin = new Thickness(0, 6, 0, 18);
-        panel.Children.Add(short_);
+        var title = GridKit.Words(GridKit.T("login.noServerTitle"), 20, GridKit.B("Ink"), System.Windows.FontWeights.SemiBold);
+        title.TextWrapping = TextWrapping.Wrap;
+        panel.Children.Add(title);
+        var message = GridKit.Words(GridKit.T("login.noServer"), 14, GridKit.B("Ink2"));
+        message.TextWrapping = TextWrapping.Wrap;
+        message.Margin = new Thickness(0, 6, 0, 18);
+        panel.Children.Add(message);
         var retry = GridKit.Primary("Icon.RotateCw", GridKit.T("login.retry"), () =>
         {
             ShowLoading();
@@ -398,9 +398,9 @@ public partial class MainWindow : Window
         retry.HorizontalAlignment = HorizontalAlignment.Left;
         var row = new StackPanel { Orientation = Orientation.Horizontal };
         row.Children.Add(retry);
-        var out_ = GridKit.Outline("Icon.LogOut", GridKit.T("nav.logout"), () => _ = LogOut(), 28);
-        out_.Margin = new Thickness(10, 0, 0, 0);
-        row.Children.Add(out_);
+        var signOut = GridKit.Outline("Icon.LogOut", GridKit.T("nav.logout"), () => _ = LogOut(), 28);
+        signOut.Margin = new Thickness(10, 0, 0, 0);
+        row.Children.Add(signOut);
         panel.Children.Add(row);
         Body.Content = new Grid
         {

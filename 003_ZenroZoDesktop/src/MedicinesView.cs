@@ -174,8 +174,8 @@ void RenderStats(){
 }
 UIElement Stat(string icon,string title,string? value,MedicineRules.Tab? tab){
 	var content=new DockPanel();
-	content.Children.Add(Docked(new Border{Width=24,Height=24,CornerRadius=new(12),Background=(Brush)Hex("#26ffffff"),Child=new Icon{Data=Glyph(icon),Size=14,Foreground=Brushes.White,HorizontalAlignment=System.Windows.HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center}},Dock.Left,new(0,0,8,0)));
-	content.Children.Add(Docked(value==null?new Border{Height=16,Width=30,CornerRadius=new(4),Background=(Brush)Hex("#40ffffff")}:(FrameworkElement)Words(value,16,Brushes.White,FontWeights.Bold),Dock.Right,new(8,0,0,0)));
+	content.Children.Add(Docked(new Border{Width=24,Height=24,CornerRadius=new(12),Background=Hex("#26ffffff"),Child=new Icon{Data=Glyph(icon),Size=14,Foreground=Brushes.White,HorizontalAlignment=System.Windows.HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center}},Dock.Left,new(0,0,8,0)));
+	content.Children.Add(Docked(value==null?new Border{Height=16,Width=30,CornerRadius=new(4),Background=Hex("#40ffffff")}:(FrameworkElement)Words(value,16,Brushes.White,FontWeights.Bold),Dock.Right,new(8,0,0,0)));
 	content.Children.Add(Words(title,12.5,Hex("#e6ffffff"),FontWeights.Medium));
 	// A stat that has no tab is only a label and cannot be clicked.
 	if(tab is not{}t)return new Border{Child=content,Background=B("MedStrong"),CornerRadius=new(10),Padding=new(12,0,12,0),Height=32};
@@ -222,7 +222,7 @@ UIElement ListCard(){
 	return Card(card);
 }
 /// <summary>One grid cell: fixed-height child, hairline right divider, 6px horizontal padding.</summary>
-static Border GridCell(FrameworkElement child,int column,double height,int columns){child.VerticalAlignment=VerticalAlignment.Center;var b=new Border{Child=child,Height=height,Padding=new(6,0,6,0),BorderBrush=(Brush)Hex("#d5dfdd"),BorderThickness=new(0,0,column==columns-1?0:1,0)};Grid.SetColumn(b,column);return b;}
+static Border GridCell(FrameworkElement child,int column,double height,int columns){child.VerticalAlignment=VerticalAlignment.Center;var b=new Border{Child=child,Height=height,Padding=new(6,0,6,0),BorderBrush=GridKit.GridLine,BorderThickness=new(0,0,column==columns-1?0:1,0)};Grid.SetColumn(b,column);return b;}
 /// One half of the two-way view toggle at the top of the list.
 Button Toggle(string icon,string name,Func<bool>on,Action set,CornerRadius corners){
 	var glyph=new Icon{Data=(Geometry?)FindResource(icon),Size=15};
@@ -278,7 +278,7 @@ int Pages=>Total is{}total?Math.Max(1,(int)Math.Ceiling(total/(double)_size)):_p
 void RenderRows(){
 	_rows.Children.Clear();
 	// Until the first page arrives, eight grey placeholder rows stand in for the list.
-	if(!_loaded){for(int i=0;i<8;i++)_rows.Children.Add(new Border{Padding=new(10,9,10,9),BorderBrush=(Brush)Hex("#d5dfdd"),BorderThickness=new(0,0,0,1),Child=new Border{Height=13,CornerRadius=new(4),Background=B("Sunken")}});return;}
+	if(!_loaded){for(int i=0;i<8;i++)_rows.Children.Add(new Border{Padding=new(10,9,10,9),BorderBrush=GridKit.GridLine,BorderThickness=new(0,0,0,1),Child=new Border{Height=13,CornerRadius=new(4),Background=B("Sunken")}});return;}
 	// When a search is active, the empty message names the query that found nothing.
 	if(_lines.Count==0){var none=Words(_q.Length>0?T("md.noneSearch",("q",_q)):T("md.none"),13,B("Ink2"));none.HorizontalAlignment=System.Windows.HorizontalAlignment.Center;none.Margin=new(0,24,0,24);_rows.Children.Add(none);return;}
 	var today=India.Today(DateTimeOffset.UtcNow);
@@ -295,21 +295,21 @@ UIElement Row(JsonNode line,int n,string today){
 	g.Children.Add(GridCell(num,1,height,columns));
 	var name=Text((string?)line["label"]??"");name.ToolTip=(string?)line["label"]+" · "+MedicineRules.Form(custom,(string?)line["unit"]??"");
 	g.Children.Add(GridCell(name,2,height,columns));
-	var facts=Text(MedicineRules.Salt(custom)??"—",B("Ink2"));g.Children.Add(GridCell(facts,3,height,columns));
+	var salt=Text(MedicineRules.Salt(custom)??"—",B("Ink2"));g.Children.Add(GridCell(salt,3,height,columns));
 	g.Children.Add(GridCell(Text((string?)line["brand"]??"—"),4,height,columns));
 	var batch=Text((string?)line["firstBatch"]?["batchNo"]??"—");g.Children.Add(GridCell(batch,5,height,columns));
 	var expiry=(string?)line["firstBatch"]?["expiry"];
 	g.Children.Add(GridCell(expiry==null?Text("—"):ExpiryText(expiry,today,13),6,height,columns));
 	// Out or low goes red and bold: the two ways a medicine can stall a counter.
-	bool zero=(string?)line["status"]!="ok";var qty=Text(MedicineRules.Qty((string?)line["qty"]),zero?B("Danger"):B("Ink"));qty.TextAlignment=TextAlignment.Right;
-	if(zero)qty.FontWeight=FontWeights.SemiBold;
+	bool lowOrOut=(string?)line["status"]!="ok";var qty=Text(MedicineRules.Qty((string?)line["qty"]),lowOrOut?B("Danger"):B("Ink"));qty.TextAlignment=TextAlignment.Right;
+	if(lowOrOut)qty.FontWeight=FontWeights.SemiBold;
 	g.Children.Add(GridCell(qty,7,height,columns));
 	g.Children.Add(GridCell(Money(line["mrpPaise"]),8,height,columns));g.Children.Add(GridCell(Money(line["salePricePaise"]),9,height,columns));
 	var more=IconButton("Icon.EllipsisVertical",B("Ink2"),T("md.more")+": "+(string?)line["label"],b=>ItemActions.Menu(b,ItemActions.MedicineMenu(_shell,(string?)line["productId"]??"",(string?)line["variantId"]??"",(string?)line["label"]??"",(string?)line["unit"]??"")));
 	more.HorizontalAlignment=System.Windows.HorizontalAlignment.Center;var moreBorder=GridCell(more,10,height,columns);moreBorder.Padding=new(0);g.Children.Add(moreBorder);
 	bool open=id==_picked;
-	var face=new Border{Child=g,BorderBrush=(Brush)Hex("#d5dfdd"),BorderThickness=new(0,0,0,1),Background=open?B("MedSoft"):Brushes.Transparent,Cursor=Cursors.Hand,Tag=id};
-	face.MouseEnter+=(_,_)=>{if(id!=_picked)face.Background=(Brush)Hex("#f4fbfa");};face.MouseLeave+=(_,_)=>{if(id!=_picked)face.Background=Brushes.Transparent;};
+	var face=new Border{Child=g,BorderBrush=GridKit.GridLine,BorderThickness=new(0,0,0,1),Background=open?B("MedSoft"):Brushes.Transparent,Cursor=Cursors.Hand,Tag=id};
+	face.MouseEnter+=(_,_)=>{if(id!=_picked)face.Background=Hex("#f4fbfa");};face.MouseLeave+=(_,_)=>{if(id!=_picked)face.Background=Brushes.Transparent;};
 	// A click on the row's checkbox or menu button is left to that control and does not open the
 	// row. A click on the row already open does nothing.
 	face.MouseLeftButtonUp+=async(_,e)=>{if(e.OriginalSource is DependencyObject d&&IsIn<CheckBox>(d)||e.OriginalSource is DependencyObject d2&&IsIn<Button>(d2))return;if(_picked==id)return;_picked=id;RenderRows();await LoadDetails();};
@@ -324,7 +324,7 @@ static TextBlock Text(string text,Brush? brush=null)=>Words(text,13,brush??B("In
 
 /// <summary>Rupees from a paise figure, or a dash where the figure is absent.</summary>
 static TextBlock Money(JsonNode?paise){var t=Text(paise==null?"—":MedicineRules.Rupees(Js.Whole(paise)));t.TextAlignment=TextAlignment.Right;return t;}
-static TextBlock ExpiryText(string day,string today,double size=13){var tone=MedicineRules.ExpiryTone(day,today);return tone switch{MedicineRules.Tone.Expired=>Words(MedicineRules.ExpiryMonth(day),size,Hex("#ba1a1a"),FontWeights.Medium),MedicineRules.Tone.Near=>Words(MedicineRules.ExpiryMonth(day),size,Hex("#9a6700"),FontWeights.Medium),_=>Words(MedicineRules.ExpiryMonth(day),size)};}
+static TextBlock ExpiryText(string day,string today,double size=13){var tone=MedicineRules.ExpiryTone(day,today);return tone switch{MedicineRules.Tone.Expired=>Words(MedicineRules.ExpiryMonth(day),size,Hex("#ba1a1a"),FontWeights.Medium),MedicineRules.Tone.Near=>Words(MedicineRules.ExpiryMonth(day),size,GridKit.Amber,FontWeights.Medium),_=>Words(MedicineRules.ExpiryMonth(day),size)};}
 static Dictionary<string,string>?Custom(JsonNode?n)=>n is JsonObject o?o.Where(p=>p.Value is JsonValue).ToDictionary(p=>p.Key,p=>p.Value!.ToString()):null;
 /// <summary>
 /// Each call takes a new _ask number, and a reply is dropped if a newer request has gone out since.
@@ -381,18 +381,18 @@ async Task LoadDetails(){
 	// The id is taken now so that later answers can be checked against the row that is open by
 	// then.
 	var id=_picked;// sent regardless, and a late answer for a row already left behind is dropped on arrival
-	var product=Ask("/products/"+(string?)line["productId"]);var stock=Ask("/stock/variants/"+id);
-	await Task.WhenAll(product,stock);
+	var productAsk=Ask("/products/"+(string?)line["productId"]);var stock=Ask("/stock/variants/"+id);
+	await Task.WhenAll(productAsk,stock);
 	// Answers for a row that is no longer open are dropped, so they cannot overwrite the panel of
 	// the row now shown.
 	if(id!=_picked)return;// left while the answers were in flight - this row isn't open any more
-	var product_=product.Result?["product"];var batches=stock.Result?["batches"]?.AsArray();
-	RenderDetails(line,product_,batches);
+	var product=productAsk.Result?["product"];var batches=stock.Result?["batches"]?.AsArray();
+	RenderDetails(line,product,batches);
 	// The picture is fetched apart and drops in when - and only when - it lands.
-	var image=(string?)product_?["imageUrl"];if(image is not{Length:>0})return;
+	var image=(string?)product?["imageUrl"];if(image is not{Length:>0})return;
 	// The photo is shown only if the same row is still open. A failed or unreadable fetch leaves
 	// the placeholder picture in place.
-	try{var bytes=await _api.Image(image);if(id==_picked)RenderDetails(line,product_,batches,bytes);}
+	try{var bytes=await _api.Image(image);if(id==_picked)RenderDetails(line,product,batches,bytes);}
 	catch(Exception e)when(e is ServerError or HttpRequestException or TaskCanceledException or NotSupportedException){}
 }
 void RenderDetails(JsonNode? line,JsonNode? product=null,JsonArray? batches=null,byte[]? photo=null){
@@ -409,11 +409,11 @@ void RenderDetails(JsonNode? line,JsonNode? product=null,JsonArray? batches=null
 	box.Children.Add(BoxHead("items",T("md.details"),edit));
 	var head=new DockPanel{Margin=new(0,2,0,0)};
 	// The placeholder picture stays until photo bytes are present.
-	var art=new Border{Width=48,Height=48,CornerRadius=new(8),BorderBrush=B("Line"),BorderThickness=new(1),Background=(Brush)Hex("#f4fbfa"),ClipToBounds=true,Child=photo==null?Pic("salt",28):Photo(photo)};
+	var art=new Border{Width=48,Height=48,CornerRadius=new(8),BorderBrush=B("Line"),BorderThickness=new(1),Background=Hex("#f4fbfa"),ClipToBounds=true,Child=photo==null?Pic("salt",28):Photo(photo)};
 	head.Children.Add(Docked(art,Dock.Left,new(0,0,10,0)));
 	var big=new StackPanel{VerticalAlignment=VerticalAlignment.Center};
 	var name=new DockPanel();
-	if(MedicineRules.NeedsRx(custom))name.Children.Add(Docked(new Border{Background=(Brush)Hex("#ffdad6"),CornerRadius=new(4),Padding=new(6,0,6,1),VerticalAlignment=VerticalAlignment.Center,ToolTip=T("md.rx"),Child=Words("Rx",12,B("Danger"),FontWeights.Bold)},Dock.Right));
+	if(MedicineRules.NeedsRx(custom))name.Children.Add(Docked(new Border{Background=Hex("#ffdad6"),CornerRadius=new(4),Padding=new(6,0,6,1),VerticalAlignment=VerticalAlignment.Center,ToolTip=T("md.rx"),Child=Words("Rx",12,B("Danger"),FontWeights.Bold)},Dock.Right));
 	var med=Words((string?)line["label"]??"",14,B("Ink"),FontWeights.SemiBold);med.ToolTip=(string?)line["label"];name.Children.Add(med);// full name on hover - the table truncates it
 	big.Children.Add(name);
 	var sub=new StackPanel{Orientation=Orientation.Horizontal};sub.Children.Add(Words(MedicineRules.Form(custom,unit),12,B("Ink2")));
@@ -424,7 +424,7 @@ void RenderDetails(JsonNode? line,JsonNode? product=null,JsonArray? batches=null
 	var defs=new Grid{Margin=new(0,8,0,0)};defs.ColumnDefinitions.Add(new(){Width=new(124)});defs.ColumnDefinitions.Add(new());
 	(string,string?)[]rows={(T("md.salt"),MedicineRules.Salt(custom)),(T("md.company"),product==null?(string?)line["brand"]:(string?)product["brand"]),(T("md.category"),(string?)product?["category"]?["name"]),(T("md.hsn"),(string?)product?["hsnCode"]),(T("md.barcode"),(string?)line["barcode"]),(T("md.rack"),product==null?(string?)line["rack"]:(string?)product["rack"])};
 	// An empty or missing value shows as a dash.
-	for(int i=0;i<rows.Length;i++){defs.RowDefinitions.Add(new(){Height=GridLength.Auto});var k=new Border{Child=Words(rows[i].Item1,12.5,B("Ink2")),BorderBrush=(Brush)Hex("#b3d5dfdd"),BorderThickness=new(0,0,0,1),Padding=new(0,3,0,3)};var v=new Border{Child=Words(string.IsNullOrEmpty(rows[i].Item2)?"—":rows[i].Item2!,12.5),BorderBrush=(Brush)Hex("#b3d5dfdd"),BorderThickness=new(0,0,0,1),Padding=new(0,3,0,3)};Grid.SetRow(k,i);Grid.SetRow(v,i);defs.Children.Add(k);defs.Children.Add(At(v,1));}
+	for(int i=0;i<rows.Length;i++){defs.RowDefinitions.Add(new(){Height=GridLength.Auto});var k=new Border{Child=Words(rows[i].Item1,12.5,B("Ink2")),BorderBrush=Hex("#b3d5dfdd"),BorderThickness=new(0,0,0,1),Padding=new(0,3,0,3)};var v=new Border{Child=Words(string.IsNullOrEmpty(rows[i].Item2)?"—":rows[i].Item2!,12.5),BorderBrush=Hex("#b3d5dfdd"),BorderThickness=new(0,0,0,1),Padding=new(0,3,0,3)};Grid.SetRow(k,i);Grid.SetRow(v,i);defs.Children.Add(k);defs.Children.Add(At(v,1));}
 	box.Children.Add(defs);panel.Children.Add(Card(box,new(10,8,10,8)));
 	var stock=new StackPanel();
 	var add=Press(IconText("Icon.Plus",T("md.addBatch"),Brushes.White,13,FontWeights.Medium),B("MedStrong"),null,()=>ItemActions.Adjust(_shell,variantId,label,"received"),28,new(8,0,8,0),T("md.addBatch"));add.Visibility=Can("stock.adjust")?Visibility.Visible:Visibility.Collapsed;
@@ -434,23 +434,23 @@ void RenderDetails(JsonNode? line,JsonNode? product=null,JsonArray? batches=null
 	bool cost=line["purchasePricePaise"]!=null||((JsonObject)line).ContainsKey("purchasePricePaise");
 	// These are relative star widths: batch number, expiry, stock, purchase when shown, and MRP.
 	var cols=cost?new double[]{1.2,1.1,.7,1,1}:new double[]{1.2,1.1,.8,1};
-	Grid Bg()=>RowOf(cols);
+	Grid NewRow()=>RowOf(cols);
 	Border Cell(FrameworkElement child,int i,double height){var c=GridCell(child,i,height,cols.Length);c.Padding=new(6,0,6,0);return c;}
 	var table=new StackPanel();
-	var head_=Bg();var heads=cost?new[]{"md.bNo","md.bExpiry","md.bStock","md.bPurchase","md.bMrp"}:new[]{"md.bNo","md.bExpiry","md.bStock","md.bMrp"};
-	for(int i=0;i<heads.Length;i++){var t=Words(T(heads[i]).ToUpper(CultureInfo.InvariantCulture),10.5,B("Ink2"),FontWeights.Medium);if(i>=2)t.TextAlignment=TextAlignment.Right;head_.Children.Add(Cell(t,i,24));}
-	table.Children.Add(new Border{Child=head_,Background=Hex("#e4ebea"),BorderBrush=B("Line"),BorderThickness=new(0,0,0,1)});
+	var headRow=NewRow();var heads=cost?new[]{"md.bNo","md.bExpiry","md.bStock","md.bPurchase","md.bMrp"}:new[]{"md.bNo","md.bExpiry","md.bStock","md.bMrp"};
+	for(int i=0;i<heads.Length;i++){var t=Words(T(heads[i]).ToUpper(CultureInfo.InvariantCulture),10.5,B("Ink2"),FontWeights.Medium);if(i>=2)t.TextAlignment=TextAlignment.Right;headRow.Children.Add(Cell(t,i,24));}
+	table.Children.Add(new Border{Child=headRow,Background=Hex("#e4ebea"),BorderBrush=B("Line"),BorderThickness=new(0,0,0,1)});
 	string today=India.Today(DateTimeOffset.UtcNow);
 	// No batches yet means the stock answer has not arrived, so a placeholder bar is drawn. An
 	// empty array is a real answer and shows a message instead.
 	if(batches==null)table.Children.Add(new Border{Height=13,CornerRadius=new(4),Background=B("Sunken"),Margin=new(6,7,6,7)});
 	else if(batches.Count==0)table.Children.Add(new Border{Padding=new(6,5,6,5),Child=Words(T("md.noBatches"),12.5,B("Ink2"))});
 	foreach(var b in batches??new JsonArray()){
-		var row=Bg();var day=(string?)b!["expiry"];var vals=new List<FrameworkElement>{Words((string?)b["batchNo"]??"—",12.5),day!=null?ExpiryText(day,today,12.5):Words("—",12.5),RightWords(MedicineRules.Qty((string?)b["qty"]))};
+		var row=NewRow();var day=(string?)b!["expiry"];var vals=new List<FrameworkElement>{Words((string?)b["batchNo"]??"—",12.5),day!=null?ExpiryText(day,today,12.5):Words("—",12.5),RightWords(MedicineRules.Qty((string?)b["qty"]))};
 		if(cost)vals.Add(RightWords(line["purchasePricePaise"]is{}u?MedicineRules.Rupees(Js.Whole(u)):"—"));
 		vals.Add(RightWords(line["mrpPaise"]is{}m?MedicineRules.Rupees(Js.Whole(m)):"—"));
 		for(int i=0;i<vals.Count;i++)row.Children.Add(Cell(vals[i],i,26));
-		table.Children.Add(new Border{Child=row,BorderBrush=(Brush)Hex("#d5dfdd"),BorderThickness=new(0,1,0,0)});
+		table.Children.Add(new Border{Child=row,BorderBrush=GridKit.GridLine,BorderThickness=new(0,1,0,0)});
 	}
 	stock.Children.Add(new Border{Child=table,BorderBrush=B("Line"),BorderThickness=new(1),CornerRadius=new(8),ClipToBounds=true});
 	var batchesCard=Card(stock,new(10,8,10,10));batchesCard.Margin=new(0,8,0,0);panel.Children.Add(batchesCard);

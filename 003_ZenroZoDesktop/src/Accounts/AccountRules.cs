@@ -193,14 +193,14 @@ public static class AccountRules
         m = Regex.Match(t, @"^(\d{1,2})[/.\- ](\d{1,2})[/.\- ](\d{2,4})");
         if (m.Success)
         {
-            var a = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
-            var b = int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
+            var day = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+            var month = int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
             // A two-digit year is always read as 20yy.
             var y = m.Groups[3].Value.Length == 2 ? 2000 + int.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture)
                 : int.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture);
             // Day-first is assumed: 03/04/2024 reads as 2024-04-03. Only the month is
             // range-checked beyond 1..31, so 31/02 still passes as a date string.
-            return b is < 1 or > 12 || a is < 1 or > 31 ? null : $"{y}-{b:00}-{a:00}";
+            return month is < 1 or > 12 || day is < 1 or > 31 ? null : $"{y}-{month:00}-{day:00}";
         }
         m = Regex.Match(t, @"^(\d{1,2})[/.\- ]?([a-z]{3})[a-z]*[/.\-, ]+(\d{2,4})", RegexOptions.IgnoreCase);
         if (m.Success)

@@ -365,15 +365,15 @@ public sealed class BankStatementView : UserControl
             var r = await _api.Get($"/bank-accounts/{Acc}/statement/{id}/candidates");
             foreach (var c in r!["items"]?.AsArray().Select(n => n!) ?? [])
             {
-                var src = (string?)c["src"] ?? ""; var mid = (string?)c["id"] ?? ""; var mt = (string?)c["title"] ?? "";
+                var src = (string?)c["src"] ?? ""; var matchId = (string?)c["id"] ?? ""; var title = (string?)c["title"] ?? "";
                 var row = new DockPanel { Margin = new Thickness(0, 0, 0, 4) };
-                row.Children.Add(GridKit.Docked(GridKit.Primary("Icon.Link2", GridKit.T("bs.match"), () => Act(new JsonObject { ["action"] = "match", ["matchType"] = src, ["matchId"] = mid }, GridKit.T("bs.matchedWith", ("what", mt)))), Dock.Right));
-                var dt = new StackPanel();
-                dt.Children.Add(GridKit.Words(mt, 12.5, GridKit.B("Ink"), FontWeights.Medium));
+                row.Children.Add(GridKit.Docked(GridKit.Primary("Icon.Link2", GridKit.T("bs.match"), () => Act(new JsonObject { ["action"] = "match", ["matchType"] = src, ["matchId"] = matchId }, GridKit.T("bs.matchedWith", ("what", title)))), Dock.Right));
+                var details = new StackPanel();
+                details.Children.Add(GridKit.Words(title, 12.5, GridKit.B("Ink"), FontWeights.Medium));
                 // The amount shown is inPaise plus outPaise, so a candidate with either side
                 // filled shows that one value, e.g. 0 + 150000 paise.
-                dt.Children.Add(GridKit.Words(InvoiceRules.Dmy((string?)c["date"] ?? "") + ((string?)c["ref"] is { Length: > 0 } r2 ? " · " + r2 : "") + " · " + MedicineRules.Rupees(Js.Whole(c["inPaise"]) + Js.Whole(c["outPaise"])), 11.5, GridKit.B("Ink2")));
-                row.Children.Add(dt);
+                details.Children.Add(GridKit.Words(InvoiceRules.Dmy((string?)c["date"] ?? "") + ((string?)c["ref"] is { Length: > 0 } r2 ? " · " + r2 : "") + " · " + MedicineRules.Rupees(Js.Whole(c["inPaise"]) + Js.Whole(c["outPaise"])), 11.5, GridKit.B("Ink2")));
+                row.Children.Add(details);
                 list.Children.Add(row);
             }
             // The no-candidates text is added only on success with nothing returned; a failed

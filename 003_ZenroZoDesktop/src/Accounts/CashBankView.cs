@@ -242,14 +242,14 @@ public sealed class CashBankView : UserControl
             {
                 // Column 6 is the amount and takes the kind's colour; column 0 is the row number
                 // and stays muted even when cancelled.
-                var tb = ListPage.Text(cells[c], c, move.Length,
+                var cell = ListPage.Text(cells[c], c, move.Length,
                     c == 6 ? tone : c == 0 ? GridKit.B("Ink2") : cancelled ? GridKit.B("Ink3") : null,
                     c is 2 or 6 ? FontWeights.SemiBold : null, right: c == 6);
-                if (cancelled && tb.Child is TextBlock text)
+                if (cancelled && cell.Child is TextBlock text)
                 {
                     text.TextDecorations = TextDecorations.Strikethrough;
                 }
-                row.Children.Add(tb);
+                row.Children.Add(cell);
             }
             // Cancelled entries and users without manage rights get no cancel button, so an entry
             // can be cancelled only once from here.
@@ -368,7 +368,7 @@ public sealed class CashBankView : UserControl
                     GridKit.Words(Money(m, "balancePaise"), 12, GridKit.B("Ink"), FontWeights.Medium),
                 ];
                 ((TextBlock)cells[1]).TextTrimming = TextTrimming.CharacterEllipsis;
-                ((FrameworkElement)cells[1]).ToolTip = title;
+                cells[1].ToolTip = title;
                 ((TextBlock)cells[2]).TextAlignment = ((TextBlock)cells[3]).TextAlignment = TextAlignment.Right;
                 for (var c = 0; c < cells.Length; c++)
                 {
@@ -538,7 +538,7 @@ public sealed class CashBankView : UserControl
         var opening = AccKit.Box(GridKit.T("cb.openingBal"), 16, money: true);
         opening.Text = "0";
         var date = AccKit.Date(GridKit.T("cb.openingDate"), ListPage.Today());
-        var main = AccKit.Combo(GridKit.T("cb.isDefault"),
+        var isDefault = AccKit.Combo(GridKit.T("cb.isDefault"),
             new[] { ("no", GridKit.T("cb.no")), ("yes", GridKit.T("cb.yes")) }, "no");
         var problem = AccKit.Problem();
         Button save = null!;
@@ -582,7 +582,7 @@ public sealed class CashBankView : UserControl
                     ["ifsc"] = ifsc.Text.Trim().Length > 0 ? ifsc.Text.Trim() : null,
                     ["openingBalancePaise"] = open,
                     ["openingDate"] = AccKit.Day(date),
-                    ["isDefault"] = AccKit.Picked(main) == "yes",
+                    ["isDefault"] = AccKit.Picked(isDefault) == "yes",
                 }, key);
                 ListPage.Say(_said, GridKit.T("cb.accountSaved", ("name", name.Text.Trim())));
 
@@ -604,7 +604,7 @@ public sealed class CashBankView : UserControl
             AccKit.Field(GridKit.T("cb.c.name"), name), AccKit.Field(GridKit.T("cb.c.bank"), bank),
             AccKit.Two(AccKit.Field(GridKit.T("cb.c.no"), no), AccKit.Field(GridKit.T("cb.c.ifsc"), ifsc)),
             AccKit.Two(AccKit.Field(GridKit.T("cb.openingBal"), opening), AccKit.Field(GridKit.T("cb.openingDate"), date)),
-            AccKit.Field(GridKit.T("cb.isDefault"), main), Wrap(GridKit.T("cb.defaultHint")), problem, save);
+            AccKit.Field(GridKit.T("cb.isDefault"), isDefault), Wrap(GridKit.T("cb.defaultHint")), problem, save);
         Render();
     }
 }

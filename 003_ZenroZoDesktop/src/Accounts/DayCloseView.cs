@@ -31,7 +31,7 @@ public sealed class DayCloseView : UserControl
                                                    Padding = new Thickness(10, 6, 10, 6) },
                                _expected = GridKit.Words("", 12.5, weight: System.Windows.FontWeights.Bold);
     private string? _branch;
-    private JsonNode? _p, _history;
+    private JsonNode? _preview, _history;
     private string _tab = "count";
     private TextBox? _reason;
     private Button? _close;
@@ -89,7 +89,7 @@ public sealed class DayCloseView : UserControl
         return ListPage.Screen(_header, _said, _open, ListPage.Body(GridKit.Card(pane), _side, 330));
     }
 
-    private string Date2 => AccKit.Day(_date);
+    private string PickedDay => AccKit.Day(_date);
 
     /// <summary>
     /// A count that is blank, not a whole number or negative counts as zero notes. A blank coins
@@ -104,14 +104,14 @@ public sealed class DayCloseView : UserControl
     /// If it cannot be read, the server's openingCashPaise is used. On every other day the typed
     /// value is ignored.
     /// </summary>
-    private long Opening() => _p is not null && (bool?)_p["firstClose"] == true && _opening.Text.Trim().Length > 0
-        ? AccountRules.PaiseOfText(_opening.Text) ?? Js.Whole(_p["openingCashPaise"]) : Js.Whole(_p?["openingCashPaise"]);
+    private long Opening() => _preview is not null && (bool?)_preview["firstClose"] == true && _opening.Text.Trim().Length > 0
+        ? AccountRules.PaiseOfText(_opening.Text) ?? Js.Whole(_preview["openingCashPaise"]) : Js.Whole(_preview?["openingCashPaise"]);
 
     /// <summary>
     /// Example in paise: an opening of 500000, with 1250000 cash in and 300000 cash out, gives
     /// 1450000 expected, which is ₹14,500.
     /// </summary>
-    private long ExpectedCash() => Opening() + Js.Whole(_p?["cashInPaise"]) - Js.Whole(_p?["cashOutPaise"]);
+    private long ExpectedCash() => Opening() + Js.Whole(_preview?["cashInPaise"]) - Js.Whole(_preview?["cashOutPaise"]);
 
     private void Recount()
     {
@@ -140,12 +140,12 @@ public sealed class DayCloseView : UserControl
         _header.AddLeft(AccKit.Detach(_date));
         // On a closed day the stats come from the stored close record, not from the count boxes. A
         // reopened closed day therefore still shows what was saved.
-        var a = _p?["closed"];
+        var closed = _preview?["closed"];
         var stats = GridKit.Stats(new List<FrameworkElement>
         {
-            GridKit.Stat("Icon.Wallet", GridKit.T("dc.expected"), _p is not null ? MedicineRules.Rupees(a is null ? ExpectedCash() : Js.Whole(a["expectedCashPaise"])) : null),
-            GridKit.Stat("Icon.Coins", GridKit.T("dc.counted"), _p is not null ? MedicineRules.Rupees(a is null ? Counted() : Js.Whole(a["countedCashPaise"])) : null),
-            GridKit.Stat("Icon.Percent", GridKit.T("dc.difference"), _p is not null ? AccountRules.Signed(a is null ? Counted() - ExpectedCash() : Js.Whole(a["variancePaise"])) : null),
+            GridKit.Stat("Icon.Wallet", GridKit.T("dc.expected"), _preview is not null ? MedicineRules.Rupees(closed is null ? ExpectedCash() : Js.Whole(closed["expectedCashPaise"])) : null),
+            GridKit.Stat("Icon.Coins", GridKit.T("dc.counted"), _preview is not null ? MedicineRules.Rupees(closed is null ? Counted() : Js.Whole(closed["countedCashPaise"])) : null),
+            GridKit.Stat("Icon.Percent", GridKit.T("dc.difference"), _preview is not null ? AccountRules.Signed(closed is null ? Counted() - ExpectedCash() : Js.Whole(closed["variancePaise"])) : null),
         });
         stats.VerticalAlignment = VerticalAlignment.Center;
         _header.SetStats(stats, stats.Children.Count);
@@ -158,7 +158,7 @@ public sealed class DayCloseView : UserControl
         {
             // Both the preview and the history must load. If either fails, the error replaces the
             // body and the previous side pane and counts are left as they were.
-            _p = await _api.Get("/day-close/preview", ("branchId", _branch), ("date", Date2));
+            _preview = await _api.Get("/day-close/preview", ("branchId", _branch), ("date", PickedDay));
             _history = await _api.Get("/day-close", ("branchId", _branch));
         }
         catch (Exception x) when (AccKit.Expected(x))
@@ -172,7 +172,7 @@ public sealed class DayCloseView : UserControl
         _coins.Text = _opening.Text = "";
         // At most eight unclosed days are shown, and the day being viewed is left out. Clicking
         // one switches the date picker, which reloads.
-        var open = (_history?["openDays"]?.AsArray().Select(n => (string?)n ?? "") ?? []).Where(d => d != Date2).Take(8).ToList();
+        var open = (_history?["openDays"]?.AsArray().Select(n => (string?)n ?? "") ?? []).Where(d => d != PickedDay).Take(8).ToList();
         if (open.Count > 0)
         {
             var row = new WrapPanel();
@@ -207,17 +207,17 @@ public sealed class DayCloseView : UserControl
         // Picking a tab only re-renders the body from the preview already loaded. Nothing is
         // fetched again.
         _tabs.Content = GridKit.Tabs([("count", "dc.t.count"), ("day", "dc.t.day"), ("past", "dc.t.past")], _tab, null, k => { _tab = k; Render(); });
-        if (_p is null) return;
-        bool closed = _p["closed"] is not null;
+        if (_preview is null) return;
+        bool closed = _preview["closed"] is not null;
         if (_tab == "count")
         {
-            var b = _p["breakdown"];
+            var b = _preview["breakdown"];
             // previousCloseDate is shown as a date only when it has at least ten characters, the
             // yyyy-MM-dd part. Otherwise a dash is shown.
-            string? prev = (string?)_p["previousCloseDate"];
+            string? prev = (string?)_preview["previousCloseDate"];
             var rows = new List<(string, string, Brush?, bool)>
             {
-                ((bool?)_p["firstClose"] == true ? GridKit.T("dc.openingFirst")
+                ((bool?)_preview["firstClose"] == true ? GridKit.T("dc.openingFirst")
                     : GridKit.T("dc.opening", ("date", prev is { Length: >= 10 } ? InvoiceRules.Dmy(prev) : "—")),
                  MedicineRules.Rupees(Opening()), null, false),
             };
@@ -229,7 +229,7 @@ public sealed class DayCloseView : UserControl
                 rows.Add(("− " + GridKit.T("dc.b." + key), MedicineRules.Rupees(Js.Whole(b?[key])), Js.Whole(b?[key]) != 0 ? GridKit.Hex("#b3261e") : null, false));
             var left = new StackPanel();
             left.Children.Add(GridKit.Words(GridKit.T("dc.shouldHave",
-                ("from", InvoiceRules.Dmy((string?)_p["fromDate"] ?? "")), ("to", InvoiceRules.Dmy((string?)_p["date"] ?? ""))), 12.5, GridKit.B("Ink"), System.Windows.FontWeights.SemiBold));
+                ("from", InvoiceRules.Dmy((string?)_preview["fromDate"] ?? "")), ("to", InvoiceRules.Dmy((string?)_preview["date"] ?? ""))), 12.5, GridKit.B("Ink"), System.Windows.FontWeights.SemiBold));
             left.Children.Add(AccKit.Lines(rows));
             var expectedLine = new DockPanel { Background = GridKit.B("Paper") };
             expectedLine.Children.Add(GridKit.Docked(AccKit.Detach(_expected), Dock.Right));
@@ -277,7 +277,7 @@ public sealed class DayCloseView : UserControl
         }
         if (_tab == "day")
         {
-            var s = _p["summary"];
+            var s = _preview["summary"];
             var rows = new List<(string, string, Brush?, bool)>
             {
                 (GridKit.T("dc.s.bills"), Js.Whole(s?["bills"]).ToString(System.Globalization.CultureInfo.InvariantCulture), null, false),
@@ -308,8 +308,8 @@ public sealed class DayCloseView : UserControl
             new GridLength(90), new GridLength(16, GridUnitType.Star), new GridLength(16, GridUnitType.Star),
             new GridLength(14, GridUnitType.Star), new GridLength(24, GridUnitType.Star), new GridLength(16, GridUnitType.Star),
         ];
-        var grid3 = new StackPanel();
-        grid3.Children.Add(new Border
+        var past = new StackPanel();
+        past.Children.Add(new Border
         {
             Child = GridKit.Heads(widths, [GridKit.T("rp.c.date"), GridKit.T("dc.expected"), GridKit.T("dc.counted"), GridKit.T("dc.difference"),
                                            GridKit.T("dc.reason"), GridKit.T("dc.closedBy")], [1, 2, 3]),
@@ -328,18 +328,18 @@ public sealed class DayCloseView : UserControl
             line.Children.Add(ListPage.Text(AccountRules.Signed(difference), 3, 6, difference != 0 ? GridKit.Hex("#b3261e") : null, right: true));
             line.Children.Add(ListPage.Text((string?)r["varianceReason"] ?? "—", 4, 6, GridKit.B("Ink2")));
             line.Children.Add(ListPage.Text((string?)r["closedBy"] ?? "—", 5, 6, GridKit.B("Ink2")));
-            grid3.Children.Add(GridKit.Line(line, false, InvoiceRules.Dmy(day), () =>
+            past.Children.Add(GridKit.Line(line, false, InvoiceRules.Dmy(day), () =>
                 _date.SelectedDate = DateTime.ParseExact(day, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)));
         }
-        _body.Content = grid3;
+        _body.Content = past;
     }
 
     private void RenderSide()
     {
-        if (_p is null) return;
-        string stamp = InvoiceRules.Dmy((string?)_p["date"] ?? "");
-        var a = _p["closed"];
-        if (a is not null)
+        if (_preview is null) return;
+        string stamp = InvoiceRules.Dmy((string?)_preview["date"] ?? "");
+        var closed = _preview["closed"];
+        if (closed is not null)
         {
             // The side pane for a closed day holds no editable fields. These are nulled so that
             // Recount does not update controls that are no longer shown.
@@ -348,17 +348,17 @@ public sealed class DayCloseView : UserControl
             _closeLabel = null;
             var rows = new List<UIElement>
             {
-                Wrap(GridKit.T("dc.closedSays", ("counted", MedicineRules.Rupees(Js.Whole(a["countedCashPaise"]))),
-                    ("expected", MedicineRules.Rupees(Js.Whole(a["expectedCashPaise"])))))
+                Wrap(GridKit.T("dc.closedSays", ("counted", MedicineRules.Rupees(Js.Whole(closed["countedCashPaise"]))),
+                    ("expected", MedicineRules.Rupees(Js.Whole(closed["expectedCashPaise"])))))
             };
-            if (Js.Whole(a["variancePaise"]) != 0)
-                rows.Add(Wrap(GridKit.T("dc.closedDiff", ("amount", AccountRules.Signed(Js.Whole(a["variancePaise"]))),
-                    ("why", (string?)a["varianceReason"] ?? "")), GridKit.Hex("#b3261e")));
+            if (Js.Whole(closed["variancePaise"]) != 0)
+                rows.Add(Wrap(GridKit.T("dc.closedDiff", ("amount", AccountRules.Signed(Js.Whole(closed["variancePaise"]))),
+                    ("why", (string?)closed["varianceReason"] ?? "")), GridKit.Hex("#b3261e")));
             // The hand-over line appears only when the close stored a kept amount, which Save
             // sends only when cash was taken out.
-            if (a["keptCashPaise"] is not null)
-                rows.Add(Wrap(GridKit.T("dc.closedKept", ("kept", MedicineRules.Rupees(Js.Whole(a["keptCashPaise"]))),
-                    ("to", GridKit.T("dc.to." + (string?)a["handoverTo"])))));
+            if (closed["keptCashPaise"] is not null)
+                rows.Add(Wrap(GridKit.T("dc.closedKept", ("kept", MedicineRules.Rupees(Js.Whole(closed["keptCashPaise"]))),
+                    ("to", GridKit.T("dc.to." + (string?)closed["handoverTo"])))));
             _side.Content = AccKit.Pane(GridKit.T("dc.closedTitle", ("date", stamp)), [.. rows]);
             return;
         }
@@ -370,13 +370,13 @@ public sealed class DayCloseView : UserControl
         var kept = GridKit.Words("", 12, GridKit.B("Ink2"));
         // The kept amount is the counted total minus what is taken out, never below zero. Example:
         // ₹14,400 counted with ₹10,000 out leaves ₹4,400.
-        void TextNow()
+        void ShowKept()
         {
-            long o = AccountRules.PaiseOfText(outBox.Text.Trim().Length == 0 ? "0" : outBox.Text) ?? 0;
-            kept.Text = GridKit.T("dc.keptWords", ("amount", MedicineRules.Rupees(Math.Max(0, Counted() - o))));
+            long takenOut = AccountRules.PaiseOfText(outBox.Text.Trim().Length == 0 ? "0" : outBox.Text) ?? 0;
+            kept.Text = GridKit.T("dc.keptWords", ("amount", MedicineRules.Rupees(Math.Max(0, Counted() - takenOut))));
         }
-        outBox.TextChanged += (_, _) => TextNow();
-        TextNow();
+        outBox.TextChanged += (_, _) => ShowKept();
+        ShowKept();
         // What the payment app says came in by UPI, card and bank, entered to be checked
         // against what the day's bills recorded.
         var checks = AccountRules.Modes.Where(m => m is "upi" or "card" or "bank")
@@ -389,14 +389,14 @@ public sealed class DayCloseView : UserControl
             AccKit.Say(problem, null);
             long now = Counted();
             long difference = now - ExpectedCash();
-            long? o = AccountRules.PaiseOfText(outBox.Text.Trim().Length == 0 ? "0" : outBox.Text);
+            long? takenOut = AccountRules.PaiseOfText(outBox.Text.Trim().Length == 0 ? "0" : outBox.Text);
             // The checks run in this order: taken-out amount, then reason, then opening. The
             // taken-out amount must be readable and between zero and the counted total.
-            if (o is null || o < 0 || o > now) { AccKit.Say(problem, GridKit.T("dc.err.out")); return; }
+            if (takenOut is null || takenOut < 0 || takenOut > now) { AccKit.Say(problem, GridKit.T("dc.err.out")); return; }
             // A difference needs a reason of at least three characters, not counting surrounding
             // spaces.
             if (difference != 0 && _reason.Text.Trim().Length < 3) { AccKit.Say(problem, GridKit.T("dc.err.reason")); return; }
-            bool opening = (bool?)_p["firstClose"] == true && _opening.Text.Trim().Length > 0;
+            bool opening = (bool?)_preview["firstClose"] == true && _opening.Text.Trim().Length > 0;
             if (opening && AccountRules.PaiseOfText(_opening.Text) is null) { AccKit.Say(problem, GridKit.T("dc.err.opening")); return; }
             // The button is disabled while the request runs, so a second click cannot send a
             // second close.
@@ -413,7 +413,7 @@ public sealed class DayCloseView : UserControl
                     if (int.TryParse(b.Text.Trim(), out int c) && c > 0) notes[n.ToString(System.Globalization.CultureInfo.InvariantCulture)] = c;
                 var body = new JsonObject
                 {
-                    ["branchId"] = _branch, ["closeDate"] = (string?)_p["date"], ["countedCashPaise"] = now,
+                    ["branchId"] = _branch, ["closeDate"] = (string?)_preview["date"], ["countedCashPaise"] = now,
                     ["denominations"] = new JsonObject { ["notes"] = notes, ["coinsPaise"] =
                         AccountRules.PaiseOfText(_coins.Text.Trim().Length == 0 ? "0" : _coins.Text) ?? 0 },
                 };
@@ -421,9 +421,9 @@ public sealed class DayCloseView : UserControl
                 if (difference != 0) body["varianceReason"] = _reason.Text.Trim();
                 // The kept amount and hand-over details are sent only when some cash is taken out.
                 // Example: ₹14,400 counted with ₹10,000 out sends a kept amount of 1000000 paise.
-                if (o > 0)
+                if (takenOut > 0)
                 {
-                    body["keptCashPaise"] = now - o;
+                    body["keptCashPaise"] = now - takenOut;
                     body["handoverTo"] = AccKit.Picked(to);
                     if (handNote.Text.Trim().Length > 0) body["handoverNote"] = handNote.Text.Trim();
                 }
@@ -433,7 +433,7 @@ public sealed class DayCloseView : UserControl
                 if (checkNode.Count > 0) body["checks"] = checkNode;
                 if (note.Text.Trim().Length > 0) body["note"] = note.Text.Trim();
                 await _api.Post("/day-close/" + key, body, key);
-                ListPage.Say(_said, GridKit.T("dc.done", ("date", InvoiceRules.Dmy((string?)_p["date"] ?? "")), ("counted", MedicineRules.Rupees(now))));
+                ListPage.Say(_said, GridKit.T("dc.done", ("date", InvoiceRules.Dmy((string?)_preview["date"] ?? "")), ("counted", MedicineRules.Rupees(now))));
                 // Reloading shows the day as closed, which replaces this pane and nulls _close.
                 await Load();
             }
@@ -443,16 +443,16 @@ public sealed class DayCloseView : UserControl
         _close = AccKit.Wide(GridKit.Primary("Icon.IndianRupee", GridKit.T("dc.close", ("amount", MedicineRules.Rupees(Counted()))), Save));
         // If a later day is already closed, this day cannot be closed, and the warning below gives
         // that later date.
-        _close.IsEnabled = _p["laterClosed"] == null;
+        _close.IsEnabled = _preview["laterClosed"] == null;
         // The button's inner text is found once, so Recount can change the amount without
         // rebuilding the button.
         _closeLabel = Label(_close);
 
         var fields = new List<UIElement>();
-        string? laterClosed = (string?)_p["laterClosed"];
+        string? laterClosed = (string?)_preview["laterClosed"];
         if (laterClosed is not null)
             fields.Add(Wrap(GridKit.T("dc.laterClosed", ("date", InvoiceRules.Dmy(laterClosed))), GridKit.Hex("#b3261e")));
-        if ((bool?)_p["firstClose"] == true)
+        if ((bool?)_preview["firstClose"] == true)
             fields.Add(AccKit.Field(GridKit.T("dc.firstOpening"), AccKit.Detach(_opening)));
         fields.Add(AccKit.Field(GridKit.T("dc.reasonNeeded"), _reason));
         fields.Add(AccKit.Two(AccKit.Field(GridKit.T("dc.takenOut"), outBox), AccKit.Field(GridKit.T("dc.handoverTo"), to)));
@@ -461,10 +461,10 @@ public sealed class DayCloseView : UserControl
         var checksHead = GridKit.Words(GridKit.T("dc.checks"), 12.5, GridKit.B("Ink"), System.Windows.FontWeights.SemiBold);
         checksHead.Margin = new Thickness(0, 8, 0, 2);
         fields.Add(checksHead);
-        var checkCols = new UniformGrid3();
+        var checkCols = new FieldRow();
         // Each check's label shows what the day's bills recorded for that mode, so the app's
         // figure can be compared right beside it.
-        foreach (var (m, b) in checks) checkCols.Add(AccKit.Field(AccountRules.ModeWord(m) + " · " + MedicineRules.Rupees(Js.Whole(_p["summary"]?["receivedByMode"]?[m])), b));
+        foreach (var (m, b) in checks) checkCols.Add(AccKit.Field(AccountRules.ModeWord(m) + " · " + MedicineRules.Rupees(Js.Whole(_preview["summary"]?["receivedByMode"]?[m])), b));
         fields.Add(checkCols.Grid);
         fields.Add(AccKit.Field(GridKit.T("ex.note"), note));
         fields.Add(problem);
@@ -477,7 +477,7 @@ public sealed class DayCloseView : UserControl
     /// Fields are placed side by side with a fixed 6-pixel gap column between each pair. Example:
     /// three fields make five columns, with the fields in columns 0, 2 and 4.
     /// </summary>
-    private sealed class UniformGrid3
+    private sealed class FieldRow
     {
         public Grid Grid { get; } = new();
         public void Add(FrameworkElement f)

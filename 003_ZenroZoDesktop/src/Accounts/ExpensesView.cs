@@ -4,10 +4,10 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Text.Json.Nodes;
 using ZenroZo.Application;
+using ZenroZo.Desktop.Bills;
 using ZenroZo.Desktop.Items;
 using ZenroZo.Desktop.Reports;
 using ZenroZo.Desktop.Shell;
-using Z = ZenroZo.Desktop.Bills.ListPage;
 
 namespace ZenroZo.Desktop.Accounts;
 
@@ -39,7 +39,7 @@ public sealed class ExpensesView : UserControl
         _shell = shell; _api = shell.Api;
         _headFilter = AccKit.Combo(GridKit.T("ex.allHeads"), [("", GridKit.T("ex.allHeads")), .. AccountRules.Heads.Select(h => (h, AccountRules.HeadWord(h)))], "");
         _period = AccKit.Combo(GridKit.T("bh.period"), [.. ReportRules.Periods.Select(p => (p, GridKit.T("rp.p." + p)))], "thisMonth");
-        _date = AccKit.Date(GridKit.T("rp.c.date"), Z.Today());
+        _date = AccKit.Date(GridKit.T("rp.c.date"), ListPage.Today());
         _head = AccKit.Combo(GridKit.T("ex.head"), [.. AccountRules.Heads.Select(h => (h, AccountRules.HeadWord(h)))], "rent");
         _mode = AccKit.Combo(GridKit.T("rp.c.mode"), [.. AccountRules.Modes.Select(m => (m, AccountRules.ModeWord(m)))], "cash");
         _save = AccKit.Wide(GridKit.Primary("Icon.IndianRupee", GridKit.T("ex.save"), () => _ = Save()));
@@ -85,10 +85,10 @@ public sealed class ExpensesView : UserControl
             AccKit.Field(GridKit.T("ex.paidTo"), _paidTo),
             AccKit.Field(GridKit.T("ex.note"), _note),
             _problem, _save);
-        return Z.Screen(_header,
+        return ListPage.Screen(_header,
             // 3:1:1:auto — "All heads" would clip in a narrower column.
-            Z.Filters((GridKit.SearchBox(_search, GridKit.T("ex.search")), new(3, GridUnitType.Star)), (_headFilter, new(1, GridUnitType.Star)), (_period, new(1, GridUnitType.Star)), (clear, GridLength.Auto)),
-            _said, Z.Body(list, form, sideWidth: 300));
+            ListPage.Filters((GridKit.SearchBox(_search, GridKit.T("ex.search")), new(3, GridUnitType.Star)), (_headFilter, new(1, GridUnitType.Star)), (_period, new(1, GridUnitType.Star)), (clear, GridLength.Auto)),
+            _said, ListPage.Body(list, form, sideWidth: 300));
     }
 
     List<JsonNode> Shown()
@@ -120,13 +120,13 @@ public sealed class ExpensesView : UserControl
 
     async Task Load()
     {
-        var (from, to) = ReportRules.Dates(AccKit.Picked(_period), Z.Today());
+        var (from, to) = ReportRules.Dates(AccKit.Picked(_period), ListPage.Today());
         int seq = ++_loadSeq;
         List<JsonNode>? items;
         try
         {
             string head = AccKit.Picked(_headFilter);
-            items = Z.Items(await _api.Get("/expenses",
+            items = ListPage.Items(await _api.Get("/expenses",
                 ("from", from), ("to", to), ("category", head.Length > 0 ? head : null), ("limit", "200")));
         }
         catch (Exception e) when (AccKit.Expected(e)) { items = null; }
@@ -159,7 +159,7 @@ public sealed class ExpensesView : UserControl
                 var vals = new[] { (i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), Bills.InvoiceRules.Dmy((string?)e["expenseDate"] ?? ""), AccountRules.HeadWord((string?)e["category"]), (string?)e["paidTo"] ?? "—", AccountRules.ModeWord((string?)e["mode"]), dead ? GridKit.T("ex.cancelledWord") + ": " + (string?)e["cancelReason"] : (string?)e["note"] ?? "—", (string?)e["createdBy"] ?? "—", MedicineRules.Rupees(Js.Whole(e["amountPaise"])) };
                 for (int c = 0; c < vals.Length; c++)
                 {
-                    var t = Z.Text(vals[c], c, cols.Length, c == 0 ? GridKit.B("Ink2") : muted, (c == 2 || c == 7) && !dead ? FontWeights.SemiBold : null, right: c == 7 || c == 5);
+                    var t = ListPage.Text(vals[c], c, cols.Length, c == 0 ? GridKit.B("Ink2") : muted, (c == 2 || c == 7) && !dead ? FontWeights.SemiBold : null, right: c == 7 || c == 5);
                     // The reason column stays unstruck so the reason can still be read.
                     if (dead && c != 5) if (t.Child is TextBlock tb) tb.TextDecorations = TextDecorations.Strikethrough;
                     g.Children.Add(t);
@@ -192,10 +192,10 @@ public sealed class ExpensesView : UserControl
             {
                 var (head, count, amount) = buckets[i];
                 var g = GridKit.RowGrid(cols);
-                g.Children.Add(Z.Text((i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), 0, cols.Length, GridKit.B("Ink2")));
-                g.Children.Add(Z.Text(AccountRules.HeadWord(head), 1, cols.Length, null, FontWeights.SemiBold));
-                g.Children.Add(Z.Text(count.ToString(System.Globalization.CultureInfo.InvariantCulture), 2, cols.Length, null, null, right: true));
-                g.Children.Add(Z.Text(MedicineRules.Rupees(amount), 3, cols.Length, null, FontWeights.SemiBold, right: true));
+                g.Children.Add(ListPage.Text((i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), 0, cols.Length, GridKit.B("Ink2")));
+                g.Children.Add(ListPage.Text(AccountRules.HeadWord(head), 1, cols.Length, null, FontWeights.SemiBold));
+                g.Children.Add(ListPage.Text(count.ToString(System.Globalization.CultureInfo.InvariantCulture), 2, cols.Length, null, null, right: true));
+                g.Children.Add(ListPage.Text(MedicineRules.Rupees(amount), 3, cols.Length, null, FontWeights.SemiBold, right: true));
                 _rows.Children.Add(new Border { Child = g, BorderBrush = GridKit.GridLine, BorderThickness = new(0, 0, 0, 1) });
             }
             if (buckets.Count > 0)
@@ -204,16 +204,16 @@ public sealed class ExpensesView : UserControl
         // Runs after either tab, so the empty message can sit below the heads view as well.
         if (_items is not null && shown.Count == 0)
             _rows.Children.Add(GridKit.Empty(_search.Text.Trim().Length > 0 ? GridKit.T("rp.noneSearch", ("q", _search.Text.Trim())) : GridKit.T("ex.none")));
-        var (from, to) = ReportRules.Dates(AccKit.Picked(_period), Z.Today());
+        var (from, to) = ReportRules.Dates(AccKit.Picked(_period), ListPage.Today());
         _foot.Content = GridKit.Words(Bills.InvoiceRules.Dmy(from) + " – " + Bills.InvoiceRules.Dmy(to), 12.5, GridKit.B("Ink2"));
     }
 
     static Border TotalRow(GridLength[] cols, int moneyAt, string count, string money, int countAt = -1)
     {
         var g = GridKit.RowGrid(cols);
-        g.Children.Add(Z.Text(GridKit.T("rp.total"), 1, cols.Length, null, FontWeights.SemiBold));
-        if (countAt >= 0) g.Children.Add(Z.Text(count, countAt, cols.Length, null, FontWeights.SemiBold, right: true));
-        g.Children.Add(Z.Text(money, moneyAt, cols.Length, null, FontWeights.SemiBold, right: true));
+        g.Children.Add(ListPage.Text(GridKit.T("rp.total"), 1, cols.Length, null, FontWeights.SemiBold));
+        if (countAt >= 0) g.Children.Add(ListPage.Text(count, countAt, cols.Length, null, FontWeights.SemiBold, right: true));
+        g.Children.Add(ListPage.Text(money, moneyAt, cols.Length, null, FontWeights.SemiBold, right: true));
         return new Border { Child = g, Background = GridKit.B("Band"), BorderBrush = GridKit.B("Line"), BorderThickness = new(0, 1, 0, 1) };
     }
 
@@ -228,7 +228,7 @@ public sealed class ExpensesView : UserControl
         {
             await _api.Post("/expenses/" + (string?)e["id"] + "/cancel",
                 new JsonObject { ["reason"] = why }, Guid.NewGuid().ToString());
-            Z.Say(_said, GridKit.T("ex.cancelled", ("what", AccountRules.HeadWord((string?)e["category"])), ("amount", MedicineRules.Rupees(Js.Whole(e["amountPaise"])))));
+            ListPage.Say(_said, GridKit.T("ex.cancelled", ("what", AccountRules.HeadWord((string?)e["category"])), ("amount", MedicineRules.Rupees(Js.Whole(e["amountPaise"])))));
             await Load();
         }
         catch (Exception ex) when (AccKit.Expected(ex)) { MessageBox.Show(AccKit.Refusal(ex), GridKit.T("ac.expenses")); }
@@ -246,7 +246,7 @@ public sealed class ExpensesView : UserControl
         // An "other" head needs a note that says what it was.
         if (head == "other" && _note.Text.Trim().Length == 0) { AccKit.Say(_problem, GridKit.T("ex.err.note")); return; }
         // Ordinal compare works only if both days use the same fixed-width year-first format.
-        if (string.CompareOrdinal(AccKit.Day(_date), Z.Today()) > 0) { AccKit.Say(_problem, GridKit.T("ex.err.future")); return; }
+        if (string.CompareOrdinal(AccKit.Day(_date), ListPage.Today()) > 0) { AccKit.Say(_problem, GridKit.T("ex.err.future")); return; }
         // A save with no branch is dropped without a message; the branch is fetched on Loaded and
         // stays null if that fetch failed. The IsEnabled check stops Enter in a box from sending a
         // second save while the first is still awaiting.
@@ -262,7 +262,7 @@ public sealed class ExpensesView : UserControl
             if (_paidTo.Text.Trim().Length > 0) item["paidTo"] = _paidTo.Text.Trim();
             if (_note.Text.Trim().Length > 0) item["note"] = _note.Text.Trim();
             await _api.Post("/expenses/" + id, item, id);
-            Z.Say(_said, GridKit.T("ex.saved", ("what", AccountRules.HeadWord(head)), ("amount", MedicineRules.Rupees(paise.Value)), ("mode", AccountRules.ModeWord(AccKit.Picked(_mode)))));
+            ListPage.Say(_said, GridKit.T("ex.saved", ("what", AccountRules.HeadWord(head)), ("amount", MedicineRules.Rupees(paise.Value)), ("mode", AccountRules.ModeWord(AccKit.Picked(_mode)))));
             // Date, head and mode stay as they were, ready for the next entry of the same kind.
             _amount.Text = _paidTo.Text = _note.Text = "";
             _amount.Focus();

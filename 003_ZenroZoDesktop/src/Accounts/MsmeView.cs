@@ -25,7 +25,7 @@ public sealed class MsmeView : UserControl
     private readonly StackPanel _side = new();
     private readonly TextBox _rate = AccKit.Box(GridKit.T("ms.bankRate"), 6, true);
     private readonly ContentControl _supplier = new() { Focusable = false };
-    private JsonNode? _r;
+    private JsonNode? _report;
     private string? _picked;
 
     public MsmeView(ShellView shell)
@@ -70,7 +70,7 @@ public sealed class MsmeView : UserControl
         right.Children.Add(AccKit.Detach(_rate));
         right.Children.Add(GridKit.Words(" %", 12.5, GridKit.B("Ink2")));
         _header.AddRight(right);
-        var s = _r?["summary"];
+        var s = _report?["summary"];
         string? Of(string k) => s == null ? null : MedicineRules.Rupees(Js.Whole(s[k]));
         var stats = GridKit.Stats([
             GridKit.Stat("Icon.Wallet", GridKit.T("ms.open"), Of("openPaise")),
@@ -91,12 +91,12 @@ public sealed class MsmeView : UserControl
         // to pick its own rate.
         string? bp = t.Length > 0 && decimal.TryParse(t, NumberStyles.Number, CultureInfo.InvariantCulture,
             out var pct) && pct >= 0 ? ((long)decimal.Round(pct * 100)).ToString(CultureInfo.InvariantCulture) : null;
-        try { _r = await _api.Get("/reports/msme", ("bankRateBp", bp)); }
-        catch (Exception x) when (AccKit.Expected(x)) { _r = null; }
+        try { _report = await _api.Get("/reports/msme", ("bankRateBp", bp)); }
+        catch (Exception x) when (AccKit.Expected(x)) { _report = null; }
         // Only a blank box is filled from the server's rate, so a rate the user typed is never
         // overwritten. 850 basis points shows as 8.5.
-        if (t.Length == 0 && _r != null)
-            _rate.Text = ((decimal)Js.Whole(_r["bankRateBp"]) / 100m).ToString("0.##", CultureInfo.InvariantCulture);
+        if (t.Length == 0 && _report != null)
+            _rate.Text = ((decimal)Js.Whole(_report["bankRateBp"]) / 100m).ToString("0.##", CultureInfo.InvariantCulture);
         RenderHeader();
         Render();
     }
@@ -105,44 +105,44 @@ public sealed class MsmeView : UserControl
     /// A missing report or missing suppliers array gives an empty list, so callers never need a
     /// null check.
     /// </summary>
-    private List<JsonNode> Suppliers => _r?["suppliers"]?.AsArray().Select(n => n!).ToList() ?? [];
+    private List<JsonNode> Suppliers => _report?["suppliers"]?.AsArray().Select(n => n!).ToList() ?? [];
 
     private void Render()
     {
-        GridLength[] w = [new(32), new(3, GridUnitType.Star), new(2, GridUnitType.Star), new(82), new(88), new(90), new(68), new(68)];
-        _heads.Content = GridKit.Heads(w, ["#", GridKit.T("rp.c.supplier"), GridKit.T("ms.bill"), GridKit.T("ms.payBy"),
+        GridLength[] cols = [new(32), new(3, GridUnitType.Star), new(2, GridUnitType.Star), new(82), new(88), new(90), new(68), new(68)];
+        _heads.Content = GridKit.Heads(cols, ["#", GridKit.T("rp.c.supplier"), GridKit.T("ms.bill"), GridKit.T("ms.payBy"),
             GridKit.T("ms.days"), GridKit.T("ms.openCol"), GridKit.T("ms.interest"), GridKit.T("ms.s43b")], [4, 5, 6]);
         _rows.Children.Clear();
         // The row number runs across all suppliers' bills, not per supplier, and doubles as the
         // count used for the empty state below.
         var n = 0;
-        var fy = (string?)_r?["fy"]?["label"] ?? "";
+        var fy = (string?)_report?["fy"]?["label"] ?? "";
         foreach (var s in Suppliers)
         {
             var pid = (string?)s["partyId"] ?? "";
             foreach (var h in s["bills"]?.AsArray().Select(x => x!) ?? [])
             {
-                var row = GridKit.RowGrid(w);
+                var row = GridKit.RowGrid(cols);
                 var late = Js.Whole(h["lateDays"]);
-                var tof = Js.Whole(h["daysLeft"]);
-                var intr = Js.Whole(h["interestPaise"]);
+                var daysLeft = Js.Whole(h["daysLeft"]);
+                var interest = Js.Whole(h["interestPaise"]);
                 var risk = (bool?)h["atRisk43b"] == true;
-                row.Children.Add(ListPage.Text((++n).ToString(CultureInfo.InvariantCulture), 0, w.Length, GridKit.B("Ink2")));
-                row.Children.Add(ListPage.Text((string?)s["name"] ?? "", 1, w.Length, null, FontWeights.SemiBold, tip: true));
-                row.Children.Add(ListPage.Text(((string?)h["ref"] ?? "—") + " · " + InvoiceRules.Dmy((string?)h["date"] ?? ""), 2, w.Length, null, null, tip: true));
-                row.Children.Add(ListPage.Text(InvoiceRules.Dmy((string?)h["dueDate"] ?? ""), 3, w.Length, null, FontWeights.Medium));
+                row.Children.Add(ListPage.Text((++n).ToString(CultureInfo.InvariantCulture), 0, cols.Length, GridKit.B("Ink2")));
+                row.Children.Add(ListPage.Text((string?)s["name"] ?? "", 1, cols.Length, null, FontWeights.SemiBold, tip: true));
+                row.Children.Add(ListPage.Text(((string?)h["ref"] ?? "—") + " · " + InvoiceRules.Dmy((string?)h["date"] ?? ""), 2, cols.Length, null, null, tip: true));
+                row.Children.Add(ListPage.Text(InvoiceRules.Dmy((string?)h["dueDate"] ?? ""), 3, cols.Length, null, FontWeights.Medium));
                 // Late bills show days late in red. Otherwise days left are shown, turning amber
                 // at seven days or fewer.
-                row.Children.Add(ListPage.Text(late > 0 ? GridKit.T("ms.late", ("n", late)) : GridKit.T("ms.left", ("n", tof)),
-                    4, w.Length, late > 0 ? GridKit.Hex("#b3261e") : tof <= 7 ? GridKit.Amber : null,
+                row.Children.Add(ListPage.Text(late > 0 ? GridKit.T("ms.late", ("n", late)) : GridKit.T("ms.left", ("n", daysLeft)),
+                    4, cols.Length, late > 0 ? GridKit.Hex("#b3261e") : daysLeft <= 7 ? GridKit.Amber : null,
                     late > 0 ? FontWeights.SemiBold : null, true));
-                row.Children.Add(ListPage.Text(MedicineRules.Rupees(Js.Whole(h["openPaise"])), 5, w.Length, null, FontWeights.SemiBold, true));
-                row.Children.Add(ListPage.Text(intr > 0 ? MedicineRules.Rupees(intr) : "—", 6, w.Length,
-                    intr > 0 ? GridKit.Hex("#b3261e") : null, null, true));
+                row.Children.Add(ListPage.Text(MedicineRules.Rupees(Js.Whole(h["openPaise"])), 5, cols.Length, null, FontWeights.SemiBold, true));
+                row.Children.Add(ListPage.Text(interest > 0 ? MedicineRules.Rupees(interest) : "—", 6, cols.Length,
+                    interest > 0 ? GridKit.Hex("#b3261e") : null, null, true));
                 // At risk takes precedence. A supplier that is not covered by the rule shows a
                 // dash even with open bills.
                 var verdict = risk ? GridKit.T("ms.short.risk") : (bool?)s["applies43b"] == true ? GridKit.T("ms.short.ok") : "—";
-                var cell = ListPage.Text(verdict, 7, w.Length, risk ? GridKit.Hex("#b3261e") : GridKit.B("Ink2"),
+                var cell = ListPage.Text(verdict, 7, cols.Length, risk ? GridKit.Hex("#b3261e") : GridKit.B("Ink2"),
                     risk ? FontWeights.SemiBold : null);
                 cell.ToolTip = risk ? GridKit.T("ms.atRisk", ("fy", fy)) : (bool?)s["applies43b"] == true ? GridKit.T("ms.inTime") : GridKit.T("ms.notApplies");
                 row.Children.Add(cell);
@@ -151,11 +151,11 @@ public sealed class MsmeView : UserControl
         }
         // With suppliers present but no bills, everything is paid; with no suppliers at all, the
         // hint explains how to add one. Before the first load nothing is shown.
-        if (_r != null && n == 0)
+        if (_report != null && n == 0)
             _rows.Children.Add(GridKit.Empty(GridKit.T(Suppliers.Count > 0 ? "ms.allPaid" : "ms.none"),
                 Suppliers.Count > 0 ? null : GridKit.T("ms.noneHint")));
-        _foot.Content = GridKit.Words(_r == null ? "" : GridKit.T("ms.foot",
-            ("date", InvoiceRules.Dmy((string?)_r["asOf"] ?? "")), ("fy", fy), ("end", InvoiceRules.Dmy((string?)_r["fy"]?["end"] ?? ""))),
+        _foot.Content = GridKit.Words(_report == null ? "" : GridKit.T("ms.foot",
+            ("date", InvoiceRules.Dmy((string?)_report["asOf"] ?? "")), ("fy", fy), ("end", InvoiceRules.Dmy((string?)_report["fy"]?["end"] ?? ""))),
             12.5, GridKit.B("Ink2"));
     }
 

@@ -320,8 +320,8 @@ public static class ReadBill
                 var at = cells.FindIndex(x => x.Col == c);
                 if (at >= 0) { cells[at] = (c, cells[at].Text + " " + b.Text); } else { cells.Add((c, b.Text)); }
             }
-            var hasName = cells.FindIndex(x => x.Col == Col.Name);
-            var name = hasName >= 0 ? ImportFile.JsTrim(cells[hasName].Text) : null;
+            var nameAt = cells.FindIndex(x => x.Col == Col.Name);
+            var name = nameAt >= 0 ? ImportFile.JsTrim(cells[nameAt].Text) : null;
             var hasOther = cells.Any(x => x.Col != Col.Name);
             if (!hasOther)
             {

@@ -39,7 +39,7 @@ namespace Pelvolio.Desktop.Shell
                 return new Thickness();
             }
 
-            var monitor = MonitorFromWindow(hwnd, 2u);
+            var monitor = MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
             MONITORINFO info = new MONITORINFO
             {
                 cbSize = Marshal.SizeOf<MONITORINFO>()
@@ -73,7 +73,7 @@ namespace Pelvolio.Desktop.Shell
                 return IntPtr.Zero;
             }
 
-            var monitor = MonitorFromWindow(hwnd, 2u);
+            var monitor = MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
             MONITORINFO info = new MONITORINFO
             {
                 cbSize = Marshal.SizeOf<MONITORINFO>()
@@ -86,12 +86,12 @@ namespace Pelvolio.Desktop.Shell
             /* A maximized window is placed in monitor coordinates. Both the position the
                window is placed at and how far it may spread are made into what its
                screen's own working space is. */
-            var info_ = Marshal.PtrToStructure<MINMAXINFO>(lParam);
-            info_.ptMaxPosition.X = info.rcWork.Left - info.rcMonitor.Left;
-            info_.ptMaxPosition.Y = info.rcWork.Top - info.rcMonitor.Top;
-            info_.ptMaxSize.X = info.rcWork.Right - info.rcWork.Left;
-            info_.ptMaxSize.Y = info.rcWork.Bottom - info.rcWork.Top;
-            Marshal.StructureToPtr(info_, lParam, fDeleteOld: false);
+            var minMax = Marshal.PtrToStructure<MINMAXINFO>(lParam);
+            minMax.ptMaxPosition.X = info.rcWork.Left - info.rcMonitor.Left;
+            minMax.ptMaxPosition.Y = info.rcWork.Top - info.rcMonitor.Top;
+            minMax.ptMaxSize.X = info.rcWork.Right - info.rcWork.Left;
+            minMax.ptMaxSize.Y = info.rcWork.Bottom - info.rcWork.Top;
+            Marshal.StructureToPtr(minMax, lParam, fDeleteOld: false);
             return IntPtr.Zero;
         }
 

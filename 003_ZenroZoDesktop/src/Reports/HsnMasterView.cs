@@ -77,8 +77,7 @@ public sealed class HsnMasterView : UserControl
             filters.Add((GridKit.Words(GridKit.T("gr.h.readOnly"), 12.5, GridKit.B("Ink2")), GridLength.Auto));
         }
 
-        TextBlock foot = GridKit.Words(GridKit.T("gr.h.foot"), 12.5, GridKit.B("Ink2"));
-        _foot.Content = foot;
+        _foot.Content = GridKit.Words(GridKit.T("gr.h.foot"), 12.5, GridKit.B("Ink2"));
 
         RenderHeader();
 
@@ -206,7 +205,7 @@ public sealed class HsnMasterView : UserControl
 
             foreach (IGrouping<string, JsonNode> g in byHsn)
             {
-                Grid tr = GridKit.RowGrid(_columns);
+                Grid row = GridKit.RowGrid(_columns);
 
                 (string? pharma, string why) =
                     GstRules.PharmaHsn.FirstOrDefault(h => g.Key.StartsWith(h.Prefix, StringComparison.Ordinal));
@@ -224,7 +223,7 @@ public sealed class HsnMasterView : UserControl
 
                 for (int i = 0; i < cells.Length; i++)
                 {
-                    tr.Children.Add(ListPage.Text(cells[i], i, _columns.Length,
+                    row.Children.Add(ListPage.Text(cells[i], i, _columns.Length,
                         i == 0 ? GridKit.B("Ink2") : null,
                         i is 1 ? FontWeights.SemiBold : null,
                         tip: i == 5));
@@ -232,7 +231,7 @@ public sealed class HsnMasterView : UserControl
 
                 _rows.Children.Add(new Border
                 {
-                    Child = tr,
+                    Child = row,
                     BorderBrush = GridKit.GridLine,
                     BorderThickness = new Thickness(0, 0, 0, 1)
                 });
@@ -280,12 +279,12 @@ public sealed class HsnMasterView : UserControl
     private Border Line(JsonNode p, int n)
     {
         string name = (string?)p["name"] ?? "";
-        int width = _columns.Length;
-        Grid tr = GridKit.RowGrid(_columns);
+        int columnCount = _columns.Length;
+        Grid row = GridKit.RowGrid(_columns);
 
-        tr.Children.Add(ListPage.Text(n.ToString(CultureInfo.InvariantCulture),
-            0, width, GridKit.B("Ink2")));
-        tr.Children.Add(ListPage.Text(name, 1, width, weight: FontWeights.SemiBold, tip: true));
+        row.Children.Add(ListPage.Text(n.ToString(CultureInfo.InvariantCulture),
+            0, columnCount, GridKit.B("Ink2")));
+        row.Children.Add(ListPage.Text(name, 1, columnCount, weight: FontWeights.SemiBold, tip: true));
 
         TextBox hsn = new()
         {
@@ -421,18 +420,18 @@ public sealed class HsnMasterView : UserControl
 
         save.Click += async (_, _) => await Save();
 
-        tr.Children.Add(GridKit.Cell(hsn, 2, 30, width, 4));
-        tr.Children.Add(GridKit.Cell(rate, 3, 30, width, 4));
-        tr.Children.Add(GridKit.Cell(split, 4, 30, width, 7));
+        row.Children.Add(GridKit.Cell(hsn, 2, 30, columnCount, 4));
+        row.Children.Add(GridKit.Cell(rate, 3, 30, columnCount, 4));
+        row.Children.Add(GridKit.Cell(split, 4, 30, columnCount, 7));
 
         StackPanel actions = new() { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         actions.Children.Add(save);
         actions.Children.Add(state);
-        tr.Children.Add(GridKit.Cell(actions, 5, 30, width, 4));
+        row.Children.Add(GridKit.Cell(actions, 5, 30, columnCount, 4));
 
         return new Border
         {
-            Child = tr,
+            Child = row,
             BorderBrush = GridKit.GridLine,
             BorderThickness = new Thickness(0, 0, 0, 1)
         };

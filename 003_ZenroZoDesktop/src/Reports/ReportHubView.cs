@@ -15,7 +15,7 @@ using static ZenroZo.Desktop.Items.GridKit;
 
 namespace ZenroZo.Desktop.Reports;
 
-/// <summary>The data hub (spec/desktop-data-hub.md): one host every data screen shares
+/// <summary>The data hub: one host every data screen shares
 /// - toolbar, date bar, stat cards, table, footer - with each screen a catalogue
 /// entry rather than a file of its own.</summary>
 public sealed class ReportHubView : UserControl
@@ -270,13 +270,13 @@ public sealed class ReportHubView : UserControl
         Render();
     }
 
-    /// <summary>Rows = visible rows from the loaded book (desktop-data-hub.md).</summary>
+    /// <summary>Rows = visible rows from the loaded book.</summary>
     private void Render()
     {
         RenderHeader();
         _rows.Children.Clear();
         var rows = Shown();
-        int total = _columns.Length;
+        int columnCount = _columns.Length;
         if (_failed)
         {
             // A failed load says so in place of the rows, with the reason when
@@ -300,11 +300,11 @@ public sealed class ReportHubView : UserControl
             // hides rows.
             var index = Words(!_report.NoIndex ? (i + 1).ToString(CultureInfo.InvariantCulture) : "",
                 12.5, B("Ink2")); index.TextAlignment = TextAlignment.Center;
-            line.Children.Add(GridKit.Cell(index, 0, 30, total, 7));
+            line.Children.Add(GridKit.Cell(index, 0, 30, columnCount, 7));
             for (int c = 0; c < _report.Cols.Length; c++)
             {
                 var col = _report.Cols[c];
-                var cell = ListPage.Text(col.Show(rows[i]), c + 1, total, col.Tone?.Invoke(rows[i]),
+                var cell = ListPage.Text(col.Show(rows[i]), c + 1, columnCount, col.Tone?.Invoke(rows[i]),
                     col.Bold || strong ? FontWeights.SemiBold : null, col.Right, true);
                 // A marked cell takes its fill, with white words over it.
                 if (col.MarkBg?.Invoke(rows[i]) is { } bg) { cell.Background = bg; ((TextBlock)cell.Child).Foreground = System.Windows.Media.Brushes.White; }
@@ -319,7 +319,7 @@ public sealed class ReportHubView : UserControl
         if (rows.Count > 0 && _report.Cols.Any(static c => c.Sum != null))
         {
             var sum = GridKit.RowGrid(_columns);
-            sum.Children.Add(GridKit.Cell(new Border(), 0, 30, total, 7));
+            sum.Children.Add(GridKit.Cell(new Border(), 0, 30, columnCount, 7));
             for (int c = 0; c < _report.Cols.Length; c++)
             {
                 var col = _report.Cols[c];
@@ -327,7 +327,7 @@ public sealed class ReportHubView : UserControl
                 // never drawn.
                 string text = c == 0 ? T("rp.total")
                     : col.Sum is (var key, var fmt) ? Write(fmt, ReportRules.Sum(rows, key)) : "";
-                sum.Children.Add(ListPage.Text(text, c + 1, total, null,
+                sum.Children.Add(ListPage.Text(text, c + 1, columnCount, null,
                     FontWeights.SemiBold, col.Right, false));
             }
             _rows.Children.Add(new Border {

@@ -106,10 +106,10 @@ public sealed class BusinessProfileView : UserControl
             _gst.Children.Clear();
             // A missing gstType is shown as "unregistered". The value picks the label key "gr.su."
             // + value, so an unknown value reaches GridKit.T as an unlisted key.
-            var unregistered = (string?)b["gstType"] ?? "unregistered";
+            var gstType = (string?)b["gstType"] ?? "unregistered";
             _gst.Children.Add(GridKit.Facts(
                 [
-                    (GridKit.T("gr.su.type"), GridKit.Words(GridKit.T("gr.su." + unregistered), 13, GridKit.B("Ink"), FontWeights.SemiBold)),
+                    (GridKit.T("gr.su.type"), GridKit.Words(GridKit.T("gr.su." + gstType), 13, GridKit.B("Ink"), FontWeights.SemiBold)),
                     (GridKit.T("gr.c.gstin"), GridKit.Words(((string?)b["gstin"]) is { Length: > 0 } g ? g : "—", 13, GridKit.B("Ink"))),
                     (GridKit.T("gr.su.state"), GridKit.Words(Reports.GstRules.PlaceName((string?)b["stateCode"]), 13, GridKit.B("Ink"))),
                     (GridKit.T("gr.su.legal"), GridKit.Words(((string?)b["legalName"]) is { Length: > 0 } l ? l : "—", 13, GridKit.B("Ink"))),

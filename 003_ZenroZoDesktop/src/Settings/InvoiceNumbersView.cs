@@ -80,7 +80,7 @@ public sealed class InvoiceNumbersView : UserControl
             // Newest financial year first, compared as ordinal strings, then in the order of
             // SettingsRules.DocTypes; an unknown doc type gets index -1 and sorts before the known
             // ones within its year.
-            JsonNode s = await _api.Get("/document-series"); _series = ListPage.Items(s).OrderByDescending(s => (string?)s["financialYear"], StringComparer.Ordinal)
+            JsonNode answer = await _api.Get("/document-series"); _series = ListPage.Items(answer).OrderByDescending(s => (string?)s["financialYear"], StringComparer.Ordinal)
                 .ThenBy(s => Array.IndexOf(SettingsRules.DocTypes, (string?)s["docType"] ?? "")).ToList();
         }
         catch (Exception ex) when (AccKit.Expected(ex)) { ListPage.Say(_said, GridKit.T("rp.failed")); }
@@ -141,7 +141,7 @@ public sealed class InvoiceNumbersView : UserControl
         // box, since only the default flag can still change; otherwise an unparsable, zero or
         // negative start falls back to 1, so "INV" with "abc" previews as "INV1".
         string FirstNo() => $"{prefix.Text.Trim()}{(locked && series != null ? Js.Whole(series["nextNumber"]) : long.TryParse(start.Text.Trim(), out long from) && from > 0 ? from : 1)}";
-        void Preview() => first.Text = GridKit.T("inv.firstWill", ("no", (object)FirstNo()));
+        void Preview() => first.Text = GridKit.T("inv.firstWill", ("no", FirstNo()));
         prefix.TextChanged += (_, _) => Preview(); start.TextChanged += (_, _) => Preview(); Preview();
         TextBlock problem = AccKit.Problem();
         WpfButton? save = null;
@@ -168,7 +168,7 @@ public sealed class InvoiceNumbersView : UserControl
                         ["prefix"] = prefix.Text.Trim(), ["startNumber"] = from, ["isDefault"] = main.On });
                 // FirstNo is read before Load replaces the form, so the message quotes the number
                 // shown when Save was pressed.
-                ListPage.Say(_said, GridKit.T(series == null ? "inv.added" : "inv.saved", ("first", (object)FirstNo())));
+                ListPage.Say(_said, GridKit.T(series == null ? "inv.added" : "inv.saved", ("first", FirstNo())));
                 // Clearing the pick makes the reloaded side panel open a blank add form instead of
                 // the edited series.
                 _picked = null; await Load();

@@ -146,7 +146,7 @@ public sealed class StaffView : UserControl
 
             // Only an explicit `allBranches: false` lists branches; true or a missing field shows
             // "all branches". A member whose branch ids match no known branch shows a dash.
-            var all = (bool?)m["allBranches"] == false
+            var branchText = (bool?)m["allBranches"] == false
                 ? (string.Join(", ", _branches.Where(b => m["branchIds"]?.AsArray()
                         .Any(x => (string)x == (string)b["id"]) == true)
                     .Select(b => (string)b["name"])) is { Length: > 0 } names ? names : "—")
@@ -158,7 +158,7 @@ public sealed class StaffView : UserControl
             // The star marks members whose access was changed from their role's defaults; Edit
             // explains it in amber.
             line.Children.Add(ListPage.Text(T("stf.role." + role) + ((bool?)m["customAccess"] == true ? " *" : ""), 3, Cols.Length));
-            line.Children.Add(ListPage.Text(all, 4, Cols.Length, GridKit.B("Ink2"), null, false, true));
+            line.Children.Add(ListPage.Text(branchText, 4, Cols.Length, GridKit.B("Ink2"), null, false, true));
 
             var who = Who(m);
             // Owner rows can't be picked, so Edit never opens for an owner and an owner can't be

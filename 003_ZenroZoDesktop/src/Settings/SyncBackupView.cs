@@ -13,7 +13,6 @@ using ZenroZo.Desktop.Items;
 using ZenroZo.Desktop.Shell;
 using ZenroZo.Desktop.Ui;
 using ZenroZo.Infrastructure.Offline;
-using GridRow = System.Windows.Controls.Grid;
 
 namespace ZenroZo.Desktop.Settings;
 
@@ -234,7 +233,7 @@ public sealed partial class SyncBackupView : UserControl
                 var remove = GridKit.Outline("Icon.Trash2", GridKit.T("ol.remove"),
                     () => Remove(row), 24);
                 remove.Margin = new Thickness(6, 2, 6, 2);
-                GridRow.SetColumn(remove, 4);
+                Grid.SetColumn(remove, 4);
                 g.Children.Add(remove);
             }
             _hereRows.Children.Add(new Border { Child = g, BorderBrush = GridKit.GridLine, BorderThickness = new Thickness(0, 0, 0, 1) });

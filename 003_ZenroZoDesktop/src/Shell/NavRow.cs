@@ -21,13 +21,12 @@ public class NavRow : Button
 
     public NavRow()
     {
-        var row = _row;
         DockPanel.SetDock(_picture, Dock.Left);
         DockPanel.SetDock(_chevron, Dock.Right);
-        row.Children.Add(_picture);
-        row.Children.Add(_chevron);
-        row.Children.Add(_label);
-        _face.Child = row;
+        _row.Children.Add(_picture);
+        _row.Children.Add(_chevron);
+        _row.Children.Add(_label);
+        _face.Child = _row;
         Content = _face;
         Cursor = Cursors.Hand;
         HorizontalContentAlignment = HorizontalAlignment.Stretch;

@@ -37,6 +37,8 @@ public class BillsTests
         loose.Discount = "18";   // ₹18 off ₹180 is 10%
         loose.InRupees = true;
         Assert.True(BillRules.LinesOk(lines));
+        // Digits typed on a Hindi keyboard are refused, not a crash.
+        Assert.False(BillRules.QtyOk("२"));
 
         var paid = BillRules.SplitOf("", "100", "", 24000)!;
         var body = BillRules.SaleBody("b1", lines, " Asha ", "9876543210", "", paid, 24000, billDiscountPaise: 500);

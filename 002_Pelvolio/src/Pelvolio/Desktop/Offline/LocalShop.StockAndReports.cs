@@ -107,7 +107,8 @@ public sealed partial class LocalShop
         // Invoices are filtered and grouped by the day that Settings.IstDay gives for their
         // timestamp.
         // A kept page already counts the server's bills, so only those made here are added to it.
-        var bills = all.Where(i => (kept is null || i.pending) && In(Settings.IstDay(DateTimeOffset.Parse((string)i.doc["invoiceDate"]!, CultureInfo.InvariantCulture)))).Select(i => i.doc).ToList();
+        var bills = all.Where(i => kept is null || i.pending)
+            .Select(i => (Doc: i.doc, On: Settings.IstDay(Js.DateTime(i.doc["invoiceDate"])))).Where(b => In(b.On)).ToList();
         // Returns come from pending local returns when a saved copy exists, otherwise from each
         // invoice's own returns; the payment list is always empty here, so returns never move
         // received or refunded amounts by mode.
@@ -129,9 +130,9 @@ public sealed partial class LocalShop
         var refD = kept?["refundedByMode"] as JsonObject;
         var refs = refD is not null ? (JsonObject)refD.DeepClone() : [];
 
-        foreach (var inv in bills)
+        foreach (var (inv, invoiceDay) in bills)
         {
-            var o = Day(Settings.IstDay(DateTimeOffset.Parse((string)inv["invoiceDate"]!, CultureInfo.InvariantCulture)));
+            var o = Day(invoiceDay);
             // A cancelled bill only raises the cancelled count; its amounts and payments are never
             // added.
             if ((string)inv["status"]! == "cancelled") { Add(o, "cancelled", 1); continue; }
